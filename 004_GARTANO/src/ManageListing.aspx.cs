@@ -1,0 +1,22 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+namespace GARTANO
+{
+    public class ManageListing : System.Web.UI.Page
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            PreRender += new EventHandler(Listing_PreRender);
+        }
+
+        private void Listing_PreRender(object sender, EventArgs e)
+        {
+            GARTANOMaster Ref = ((GARTANOMaster)Master);
+            Ref.LayOut = (int)MivaLia.Settings.LayOut.ManageListing;
+
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace GARTANO
+{
+    public partial class SkydriveRedirect
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

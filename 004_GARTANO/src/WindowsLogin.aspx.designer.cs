@@ -1,0 +1,7 @@
+namespace GARTANO
+{
+    public partial class WindowsLogin
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlGenericControl InvalidVaultError;
+    }
+}

@@ -1,0 +1,711 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security;
+using System.Security.Principal;
+using System.Security.Cryptography;
+using System.Web;
+using System.Web.Caching;
+using System.Web.Security;
+using System.Web.Configuration;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+using COMAPI = CyviRel.Web.Service.Structs.Input;
+using CyviRel.Web.Service.Context;
+using System.Security.AccessControl;
+using Authentication = CyviRel.Web.Service.Structs.Input.Authentication;
+using PRIVITOR.Utils;
+using CyviRel.Web.Service.Structs;
+using System.Web.SessionState;
+using CyviRel.Web.Service.Context.Connection;
+using CyviRel.Web.Service;
+
+namespace MivaLia
+{
+	public class LogicContext : IDisposable, CyviRel.Web.Service.Extension.ILogicContext
+    {
+        private HttpApplicationState m_Application;
+        private PRIVITORSession m_Session;
+
+        private Options m_optionsCache;
+        private Settings m_settingsCache;
+
+        /// <summary>
+        /// Gets existing LogicContext or creates new one
+        /// </summary>
+        /// <returns></returns>
+        public static LogicContext Acquire(HttpContext context)
+        {
+            object authorizationLock = null;
+            COMAPI.Authentication authentication = LogicContext.GetAuthenticationFromToken(context) ?? LogicContext.GetAuthenticationFromRequest(context) ?? LogicContext.GetAuthorizationFromToken(context);
+            if (authentication == null)
+                return new LogicContext(context);
+            if (!string.IsNullOrEmpty(authentication.VaultGuid))
+            {
+                if (authentication.VaultGuid[0] != '{')
+                    authentication.VaultGuid = "{" + authentication.VaultGuid;
+                if (authentication.VaultGuid[authentication.VaultGuid.Length - 1] != '}')
+                    authentication.VaultGuid += "}";
+            }
+            if (authentication.authenticationType == Authentication.AuthType.SSO)
+            {
+                WindowsIdentity current = HttpContext.Current.User.Identity as WindowsIdentity;
+                if (current == null || current.User == null)
+                    throw new PRIVITOR.AuthenticationFailedException();
+                authentication.Username = current.User.Value;
+            }
+            string key = string.Format("u={0}&p={1}&d={2}&t={3}&v={4}&c={5}&url={6}&e={7}&m={8}&id={9}", new object[]
+      {
+        (object) authentication.Username,
+        (object) authentication.Password,
+        (object) authentication.Domain,
+        (object) authentication.AuthenticationType,
+        (object) authentication.VaultGuid,
+        (object) authentication.ComputerName,
+        (object) authentication.URL,
+        (object) authentication.Expiration,
+        (object) authentication.Method,
+        (object) authentication.SessionID
+      });
+            bool authorizationTaken = false;
+            LogicContext result;
+            try
+            {
+                Monitor.Enter(authorizationLock = PRIVITORSession.GlobalSessionLock, ref authorizationTaken);
+                PRIVITORSession obj = (PRIVITORSession)context.Cache.Get(key);
+                if (obj != null)
+                {
+                    result = new LogicContext(context, obj);
+                }
+                else
+                {
+                    PRIVITORSession privitorSession = new PRIVITORSession();
+                    LogicContext logicContext = new LogicContext(context, privitorSession);
+                    logicContext.LogIn(authentication);
+                    logicContext.AuthenticationToken = authentication;
+                    try
+                    {
+                        if (!string.IsNullOrEmpty(authentication.VaultGuid))
+                            logicContext.LogInToVault(authentication.VaultGuid);
+                    }
+                    catch
+                    {
+                        return logicContext;
+                    }
+                    int num = 0;
+                    if (context != null && context.Session != null)
+                        num = context.Session.Timeout;
+                    if (num > 0)
+                        context.Cache.Insert(key, (object)privitorSession, (CacheDependency)null, Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes((double)num), CacheItemPriority.High, new CacheItemRemovedCallback(LogicContext.SessionRemovedCallback));
+                    else
+                        context.Cache[key] = (object)privitorSession;
+                    result = logicContext;
+                }
+            }
+            finally
+            {
+                if (authorizationTaken)
+                    Monitor.Exit(authorizationLock);
+            }
+            result.ReadOnlySession = authentication.SessionID == null;
+            result.ReadOnly = authentication.ReadOnly;
+            return result;
+        }
+
+
+        private static Authentication GetAuthenticationFromRequest(HttpContext context)
+        {
+            string requestParameter1 = Helper.GetRequestParameter(context, "X-Username", "username");
+            string requestParameter2 = Helper.GetRequestParameter(context, "X-Password", "password");
+            if (string.IsNullOrEmpty(requestParameter1) || requestParameter2 == null)
+                return (Authentication)null;
+            Authentication authentication = new Authentication();
+            authentication.Username = requestParameter1;
+            authentication.Password = requestParameter2;
+            bool result;
+            if (bool.TryParse(Helper.GetRequestParameter(context, "X-WindowsUser", "windowsUser"), out result))
+            {
+                authentication.WindowsUser = new bool?(result);
+                if (authentication.WindowsUser.Value)
+                    authentication.Domain = Helper.GetRequestParameter(context, "X-Domain", "domain");
+            }
+            else
+            {
+                string str = Helper.GetRequestParameter(context, "X-AuthType", "authType") ?? "automatic";
+                if (((IEnumerable<string>)new string[4]
+        {
+          "cyvirel",
+          "windows",
+          "sso",
+          "automatic"
+        }).Contains<string>(str.ToLower()))
+                    authentication.AuthenticationType = str.ToLower();
+            }
+            authentication.VaultGuid = Helper.GetRequestParameter(context, "X-Vault", "vault");
+            authentication.ComputerName = Helper.GetRequestParameter(context, "X-ComputerName", "computername");
+            authentication.SessionID = Helper.GetRequestParameter(context, "X-SessionID", "sessionID");
+            return authentication;
+        }
+
+        private static Authentication GetAuthenticationFromToken(HttpContext context)
+        {
+            string requestParameter = Helper.GetRequestParameter(context, "X-Authentication", "auth");
+            if (string.IsNullOrEmpty(requestParameter))
+                return (Authentication)null;
+            Authentication authentication = Authentication.Decode(requestParameter);
+            if (string.IsNullOrEmpty(authentication.VaultGuid))
+                authentication.VaultGuid = Helper.GetRequestParameter(context, "X-Vault", "vault");
+            string requestParameter1 = Helper.GetRequestParameter(context, "X-ComputerName", "computername");
+            if (!string.IsNullOrEmpty(requestParameter1))
+                authentication.ComputerName = requestParameter1;
+            string requestParameter2 = Helper.GetRequestParameter(context, "X-SessionID", "sessionID");
+            if (!string.IsNullOrEmpty(requestParameter2))
+                authentication.SessionID = requestParameter2;
+            return authentication;
+        }
+
+        private static Authentication GetAuthorizationFromToken(HttpContext context)
+        {
+            
+            try
+            {
+                var s = context.Request.Headers["Authorization"];
+                if (s != null && s.ToLower().StartsWith("bearer"))
+                {
+                    string pluginId = "CyviRel.AuthenticationProviders.OAuth";
+                    PRIVITORSession   session = new PRIVITORSession();
+                    LogicContext logic = new LogicContext(context, session);
+                    PluginCollection plugins = PluginCollection.Acquire(logic);
+                    PluginInstance plugin = plugins[pluginId];
+                    ServerCommunicationProxy serverComm = new ServerCommunicationProxy(plugin.PluginInfo, context.Request.Headers["X-Vault"] != null ? context.Request.Headers["X-Vault"] : null);
+                    IHttpHandler handler = plugin.Plugin.CreateHandler(plugin.Configuration, plugin.Endpoint, serverComm);
+                    string action = context.Request.Headers["X-Action"] != null && context.Request.Headers["X-Action"].Length > 0 ? context.Request.Headers["X-Action"] : "verifytoken";
+                    context.Request.Headers.Add("X-Action", action);
+                    handler.ProcessRequest(context);
+                }
+
+            }
+            catch (Exception)
+            {
+                throw new UnauthorizedAccessException();
+            }
+            return null;
+        }
+
+        private LogicContext(HttpContext context)
+          : this(context, (PRIVITORSession)null)
+        {
+        }
+
+        private LogicContext(HttpContext context, PRIVITORSession session)
+        {
+            this.HttpContext = context;
+            this.m_Application = context.Application;
+            this.m_Session = session;
+            if (System.Web.HttpContext.Current.Session == null)
+                return;
+            if (this.m_Session == null)
+            {
+                object defaultSessionLock = (object)null;
+                bool defaultSessionLockTaken = false;
+                try
+                {
+                    Monitor.Enter(defaultSessionLock = PRIVITORSession.GlobalSessionLock, ref defaultSessionLockTaken);
+                    this.m_Session = (PRIVITORSession)System.Web.HttpContext.Current.Session["defaultSession"];
+                    if (this.m_Session == null)
+                    {
+                        this.m_Session = new PRIVITORSession();
+                        this.m_Session["IsDefaultContext"] = (object)true;
+                        System.Web.HttpContext.Current.Session["defaultSession"] = (object)this.m_Session;
+                    }
+                }
+                finally
+                {
+                    if (defaultSessionLockTaken)
+                        Monitor.Exit((object)defaultSessionLock);
+                }
+            }
+            this.InitSession();
+        }
+
+        public static void SessionRemovedCallback(string key, object value, CacheItemRemovedReason reason)
+        {
+            PRIVITORSession privitorSession = value as PRIVITORSession;
+            if (privitorSession == null || reason != CacheItemRemovedReason.Expired)
+                return;
+            CyviRelAPI.Vault vault2 = (CyviRelAPI.Vault)null;
+            try
+            {
+                vault2 = (CyviRelAPI.Vault)privitorSession["Vault"];
+            }
+            catch (Exception )
+            {
+            }
+            if (vault2 == null || !((CyviRelAPI.IVault)vault2).LoggedIn)
+                return;
+
+            ((CyviRelAPI.IVault)vault2).LogOutSilent();
+        }
+
+        public void InitSession()
+        {
+            if ((bool)(this.Session.GetOrAdd("isInitialized", (Func<string, object>)(s => (object)false))))
+                return;
+            Action action = this.AcquireWriterLock();
+            if ((bool)(this.Session.GetOrAdd("isInitialized", (Func<string, object>)(s => (object)false))))
+                return;
+            bool readOnlySession = this.ReadOnlySession;
+            this.ReadOnlySession = false;
+            object obj1 = new object();
+            this.Session["RegistryLock"] = obj1;
+            bool lockTaken = false;
+            object obj2 = null;
+            try
+            {
+                Monitor.Enter(obj2 = obj1, ref lockTaken);
+                try
+                {
+                    this.LoadDefaultSessionSettings();
+                    this.Session["isInitialized"] = (object)true;
+                    this.ReadOnlySession = readOnlySession;
+                }
+                finally
+                {
+                    action();
+                }
+            }
+            finally
+            {
+                if (lockTaken)
+                    Monitor.Exit(obj2);
+            }
+        }
+
+        public List<CyviRelAPI.MFAuthType> GetAuthTypePriority(COMAPI.Authentication auth)
+        {
+            List<CyviRelAPI.MFAuthType> mfAuthTypeList = new List<CyviRelAPI.MFAuthType>();
+            if (auth.authenticationType == COMAPI.Authentication.AuthType.Automatic)
+            {
+                mfAuthTypeList.Add(CyviRelAPI.MFAuthType.MFAuthTypeSpecificCyviRelUser);
+                mfAuthTypeList.Add(CyviRelAPI.MFAuthType.MFAuthTypeSpecificWindowsUser);
+                if (this.Settings.SystemLevel.LoginMode || auth.IsWindowsUsername)
+                    mfAuthTypeList.Reverse();
+            }
+            else
+                mfAuthTypeList.Add(auth.authenticationType == COMAPI.Authentication.AuthType.Windows ? CyviRelAPI.MFAuthType.MFAuthTypeSpecificWindowsUser : CyviRelAPI.MFAuthType.MFAuthTypeSpecificCyviRelUser);
+            return mfAuthTypeList;
+        }
+
+        public CyviRelAPI.MFServerConnection LogIn(COMAPI.Authentication auth)
+        {
+            string authority = System.Web.HttpContext.Current.Request.Url.Authority;
+            if (auth.authenticationType != COMAPI.Authentication.AuthType.SSO)
+            {
+                BasicConnection connection = new BasicConnection(authority, this.Options);
+                CyviRelAPI.MFServerConnection serverConnection = connection.Connect(auth, this.Settings.SystemLevel);
+                this.SetConnection((IConnection)connection);
+                return serverConnection;
+            }
+            if (string.IsNullOrEmpty(auth.Plugin))
+            {
+                WindowsConnection connection = new WindowsConnection(authority, this.Options);
+                CyviRelAPI.MFServerConnection serverConnection = connection.Connect(auth);
+                this.SetConnection((IConnection)connection);
+                return serverConnection;
+            }
+            throw new NotImplementedException();
+        }
+
+        public void SetConnection(IConnection connection)
+        {
+            this.LogOut(false);
+            this.Connection = connection;
+        }
+
+        protected string ComputerName { get; set; }
+
+        public void LogInToVault(string guid)
+        {
+            this.Connection.LogInToVault(guid);
+            object obj = new object();
+            int currentLoggedInUserId = ((CyviRelAPI.IVault)this.Vault).CurrentLoggedInUserID;
+            if (this.Vault != (CyviRelAPI.Vault)null && this.Application[currentLoggedInUserId.ToString()] == null)
+                this.Application[currentLoggedInUserId.ToString()] = obj;
+        }
+
+        public void LogOut(bool resetSession)
+        {
+            if (this.IsLoggedOnToVault && ((CyviRelAPI.IVault)this.Vault).LoggedIn)
+                ((CyviRelAPI.IVault)this.Vault).LogOutSilent();
+            if (this.IsLoggedOnToApplication)
+                ((CyviRelAPI.CyviRelServerApplication)this.CyviRelApplication).Disconnect();
+            this.Connection = (IConnection)null;
+            this.SessionMaintainer.ClearItems();
+            if (resetSession)
+            {
+                this.Options.SetSessionValueNull("IsPasswordChangeAllowed");
+                this.Session.Clear();
+            }
+        }
+
+        public void SetFileTransferMACKey(byte[] key)
+        {
+            this.Session["FileTransferMACKey"] = (object)key;
+        }
+
+        public HMAC GetFileTransferMACCipher()
+        {
+            if (!this.IsLoggedOnToVault)
+                throw new SystemException();
+            byte[] numArray = (byte[])this.Session["FileTransferMACKey"];
+            if (numArray == null || numArray.Length == 0)
+                throw new SystemException("Invalid file transfer key.");
+             byte[] key = numArray;
+            return (HMAC)new HMACSHA256(key);
+        }
+
+        public void LoadDefaultSessionSettings()
+        {
+            PRIVITORSession session = this.m_Session;
+            this.AuthenticationToken = (COMAPI.Authentication)null;
+            this.Connection = (IConnection)null;
+            if (this.Options.SessionTimeout > 0)
+                System.Web.HttpContext.Current.Session.Timeout = this.Options.SessionTimeout;
+            string applicationTitle = this.Options.ApplicationTitle;
+            string autoLoginDomain = this.Options.AutoLoginDomain;
+            string autoLoginPassword = this.Options.AutoLoginPassword;
+            string autoLoginUsername = this.Options.AutoLoginUsername;
+            string autoLoginVault = this.Options.AutoLoginVault;
+            string endpoint = this.Options.Endpoint;
+            string protocolSequence = this.Options.ProtocolSequence;
+            string server = this.Options.Server;
+            string version = this.Options.Version;
+            bool? loginText = this.Options.LoginText;
+            bool windowsUser = this.Options.AutoLoginWindowsUser;
+            bool? viewModeAllowed = this.Options.IsChangingViewModeAllowed;
+            bool loginAllowed = this.Options.IsWindowsLoginAllowed;
+            this.Options.AssociateVaultIDsAndGUIDs();
+            session["szTitle"] = string.Concat((object)Helper.LoadResourceString(0, 30000, false), (object)" ", this.Application["Version"]);
+            session["bConfirmBeforeOpenFileIfCheckedOutToOtherUser"] = (object)false;
+        }
+
+        public void UpgradeToWriter()
+        {
+            if (this.Session.Lock.IsReadLockHeld)
+                this.Session.Lock.ExitReadLock();
+            if (!this.Session.Lock.IsWriteLockHeld)
+                this.Session.Lock.EnterWriteLock();
+        }
+
+        public void DowngradeToReader()
+        {
+            if (this.Session.Lock.IsWriteLockHeld)
+                this.Session.Lock.ExitWriteLock();
+            if (!this.Session.Lock.IsReadLockHeld)
+                this.Session.Lock.EnterReadLock();
+        }
+
+        public Action AcquireWriterLock()
+        {
+            Action releaseMethod = (Action)null;
+            if (this.Session.Lock.IsWriteLockHeld)
+                return (Action)(() => {});
+            if (this.Session.Lock.IsReadLockHeld)
+            {
+                this.UpgradeToWriter();
+                if (releaseMethod == null)
+                    releaseMethod = (Action)(() => this.DowngradeToReader());
+                return releaseMethod;
+            }
+            this.Session.Lock.EnterReadLock();
+            return (Action)(() => this.Session.Lock.ExitReadLock());
+        }
+
+        public void WithImpersonation(Action action)
+        {
+            if (WindowsIdentity.GetCurrent().ImpersonationLevel != TokenImpersonationLevel.Anonymous
+              && WindowsIdentity.GetCurrent().ImpersonationLevel != TokenImpersonationLevel.None)
+            {
+                action();
+            }
+            else
+            {
+                if (this.Connection is WindowsConnection)
+                {
+                    WindowsImpersonationContext impersonationContext = (WindowsImpersonationContext)null;
+                    try
+                    {
+                        impersonationContext = WindowsIdentity.Impersonate(((WindowsConnection)this.Connection).Token);
+                        action();
+                    }
+                    finally
+                    {
+                        impersonationContext.Undo();
+                    }
+                }
+                else
+                    throw new NotSupportedException("Impersonation isn't supported when without Windows authentication");
+            }
+        }
+
+        public bool ReadOnlySession
+        {
+            get
+            {
+                return this.Session.IsReadOnly;
+            }
+            set
+            {
+                this.Session.IsReadOnly = value;
+            }
+        }
+
+        public bool ReadOnly { get; set; }
+
+        public ReaderWriterLockSlim SessionLock
+        {
+            get
+            {
+                return this.Session.Lock;
+            }
+        }
+
+        public Options Options
+        {
+            get
+            {
+                if (this.m_optionsCache == null)
+                    this.m_optionsCache = new Options(this);
+                return this.m_optionsCache;
+            }
+        }
+
+        public Settings Settings
+        {
+            get
+            {
+                if (this.m_settingsCache == null)
+                {
+                    if (this.Vault == (CyviRelAPI.Vault)null || !((CyviRelAPI.IVault)this.Vault).LoggedIn)
+                        this.m_settingsCache = new Settings();
+                    else
+                        this.m_settingsCache = new Settings(this, ((CyviRelAPI.IVault)this.Vault).GetGUID());
+                }
+                return this.m_settingsCache;
+            }
+        }
+
+        public SessionMaintainer SessionMaintainer
+        {
+            get
+            {
+                return new SessionMaintainer(this);
+            }
+        }
+
+        public bool IsLoggedOnToVault
+        {
+            get
+            {
+                return this.Vault != (CyviRelAPI.Vault)null;
+            }
+        }
+
+        public List<CyviRel.Web.Service.Structs.Vault> OnlineVaultList
+        {
+            get
+            {
+                return CyviRel.Web.Service.Structs.Vault.parseCollection(((CyviRelAPI.CyviRelServerApplication)this.CyviRelApplication).GetOnlineVaults());
+            }
+        }
+
+        public bool IsLoggedOnToApplication
+        {
+            get
+            {
+                IConnection connection = this.Connection;
+                if (connection == null)
+                    return false;
+                CyviRelAPI.CyviRelServerApplication mfFilesApplication = connection.Application;
+                return mfFilesApplication != (CyviRelAPI.CyviRelServerApplication)null;
+            }
+        }
+
+        public IConnection Connection
+        {
+            get
+            {
+                return (IConnection)this.Session["Connection"];
+            }
+            private set
+            {
+                this.Session["Connection"] = (object)value;
+            }
+        }
+
+        public CyviRelAPI.Vault Vault
+        {
+            get
+            {
+                IConnection connection = this.Connection;
+                if (connection == null)
+                    return (CyviRelAPI.Vault)null;
+                return connection.Vault;
+            }
+        }
+
+        public CyviRelAPI.CyviRelServerApplication CyviRelApplication
+        {
+            get
+            {
+                IConnection connection = this.Connection;
+                if (connection == null)
+                    return (CyviRelAPI.CyviRelServerApplication)null;
+                return connection.Application;
+            }
+        }
+
+        public bool? CanUseMobileSite
+        {
+            get
+            {
+                return this.Session["canUseMobileSite"] as bool?;
+            }
+            set
+            {
+                this.Session["canUseMobileSite"] = (object)value;
+            }
+        }
+
+        public HttpApplicationState Application
+        {
+            get
+            {
+                return this.m_Application;
+            }
+        }
+
+        public PRIVITORSession Session
+        {
+            get
+            {
+                return this.m_Session;
+            }
+        }
+
+        public HttpContext HttpContext { get; protected set; }
+
+        public PluginCollection Plugins
+        {
+            get
+            {
+                return PluginCollection.Acquire(this);
+            }
+        }
+
+        public COMAPI.Authentication AuthenticationToken
+        {
+            get
+            {
+                return (COMAPI.Authentication)this.Session["AuthenticationToken"];
+            }
+            protected set
+            {
+                this.Session["AuthenticationToken"] = (object)value;
+            }
+        }
+
+        public COMAPI.Authentication CurrentAuthenticationToken
+        {
+            get
+            {
+                if (this.Connection == null)
+                    return (COMAPI.Authentication)null;
+                return this.Connection.AuthenticationToken;
+            }
+        }
+
+        public bool IsDefaultContext
+        {
+            get
+            {
+                return this.Session["IsDefaultContext"] as bool? == true;
+            }
+        }
+
+        public string CyviRelVersion
+        {
+            get
+            {
+                return LogicContext.GetCyviRelVersion(this.Application);
+            }
+        }
+
+        public static string GetCyviRelVersion(HttpApplicationState application)
+        {
+            return application["Version"] as string;
+        }
+
+        public object VaultUserRegistryLock
+        {
+            get
+            {
+                return this.Application[((CyviRelAPI.ISessionInfo)((CyviRelAPI.IVault)this.Vault).SessionInfo).UserID.ToString()];
+            }
+        }
+
+
+        public bool DebugMode
+        {
+            get
+            {
+                return (this.HttpContext.Request.QueryString["debug"] ?? string.Empty).Equals("true", StringComparison.InvariantCultureIgnoreCase);
+            }
+        }
+
+        private void SetSecureStringToSession(string str, string key)
+        {
+            SecureString secureString1 = this.Session[key] as SecureString;
+            if (secureString1 != (SecureString)null)
+                secureString1.Dispose();
+            SecureString secureString2 = (SecureString)null;
+            if (str != null)
+            {
+                secureString2 = new SecureString();
+                foreach (char c in str.ToCharArray())
+                    secureString2.AppendChar(c);
+                secureString2.MakeReadOnly();
+            }
+            this.Session[key] = (object)secureString2;
+        }
+
+        private string GetSecureStringFromSession(string key)
+        {
+            SecureString secureString = this.Session[key] as SecureString;
+            if (secureString == (SecureString)null)
+                return (string)null;
+            IntPtr bstr = Marshal.SecureStringToBSTR(secureString);
+            try
+            {
+                return Marshal.PtrToStringBSTR(bstr);
+            }
+            finally
+            {
+                Marshal.FreeBSTR(bstr);
+            }
+        }
+
+        public void Dispose()
+        {
+            if (this.m_optionsCache == null)
+                return;
+            this.m_optionsCache.Dispose();
+        }
+
+        private static string[] persistedPropertyKeys = new string[1]
+        {
+      "timezoneOffset"
+        };
+    }
+}
