@@ -1,0 +1,38 @@
+#!/usr/bin/env bash
+# Builds the solution, then serves both web applications on 127.0.0.1:
+#   GARTANO  at http://127.0.0.1:$PORT/            (004_GARTANO/src)
+#   NORRARIA at http://127.0.0.1:$PORT/NORRARIA/   (009_NORRARIA/src)
+# through fastcgi-mono-server4 behind nginx. Ctrl-C (or SIGTERM) stops both.
+set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+PORT=${PORT:-8080}
+FCGI_PORT=${FCGI_PORT:-9000}
+run="$here/run"
+export MONO_IOMAP=all
+
+if [ "${NO_BUILD:-}" != 1 ]; then
+    dotnet build "$here/web/Backend.Web.csproj" -v q -nologo
+fi
+
+mkdir -p "$run/logs" "$run/tmp"
+sed -e "s|@ROOT@|$here|g" -e "s|@RUN@|$run|g" -e "s|@PORT@|$PORT|g" -e "s|@FCGI_PORT@|$FCGI_PORT|g" \
+    "$here/web/nginx.conf.in" > "$run/nginx.conf"
+
+pids=()
+stop() {
+    trap - INT TERM EXIT
+    for p in "${pids[@]}"; do kill "$p" 2>/dev/null || true; done
+    wait 2>/dev/null || true
+}
+trap stop INT TERM EXIT
+
+fastcgi-mono-server4 /applications=/:"$here/004_GARTANO/src/",/NORRARIA:"$here/009_NORRARIA/src/" \
+    /socket=tcp:127.0.0.1:$FCGI_PORT /printlog=false > "$run/logs/fastcgi.log" 2>&1 &
+pids+=($!)
+nginx -c "$run/nginx.conf" -p "$run" &
+pids+=($!)
+
+echo "GARTANO:  http://127.0.0.1:$PORT/Default.aspx"
+echo "NORRARIA: http://127.0.0.1:$PORT/NORRARIA/version.aspx"
+echo "REST:     http://127.0.0.1:$PORT/REST/...  and  http://127.0.0.1:$PORT/NORRARIA/REST/..."
+wait -n "${pids[@]}"
