@@ -1,7 +1,7 @@
 using CyviRel.Web.Service;
 using CyviRelAPI;
 using MivaLia;
-using MivaLia.Settings;
+using static MivaLia.Settings;
 using PRIVITOR;
 using PRIVITOR.RestHandlers;
 using System;

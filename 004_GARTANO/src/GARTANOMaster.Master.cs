@@ -6,7 +6,7 @@ using System.Web.Security;
 using System.Web.UI.HtmlControls;
 using CyviRelAPI;
 using CyviRel.Web.Service;
-using MivaLia.Settings;
+using static MivaLia.Settings;
 using PRIVITOR.Utils;
 using PRIVITOR.RestFilters;
 using MivaLia;

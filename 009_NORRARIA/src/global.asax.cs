@@ -2,8 +2,10 @@ using System;
 using System.Web;
 using System.Web.Configuration;
 using MivaLia;
-using MivaLia.Settings;
+using static MivaLia.Settings;
 using PRIVITOR.Utils;
+using GARTANO;
+using CyviRel.Web.Service.Context.Connection;
 
 namespace NORRARIA
 {
@@ -124,7 +126,8 @@ namespace NORRARIA
         {
             // The session vault is logged out silently at session end so the vault session does
             // not outlive the web session.
-            CyviRelAPI.Vault oVault = (CyviRelAPI.Vault)Session["Vault"];
+            IConnection connection = (Session["defaultSession"] as PRIVITORSession)?["Connection"] as IConnection;
+            CyviRelAPI.Vault oVault = connection?.Vault;
             if (oVault != null)
             {
                 oVault.LogOutSilent();

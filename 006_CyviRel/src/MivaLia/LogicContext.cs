@@ -237,7 +237,7 @@ namespace MivaLia
             CyviRelAPI.Vault vault2 = (CyviRelAPI.Vault)null;
             try
             {
-                vault2 = (CyviRelAPI.Vault)privitorSession["Vault"];
+                vault2 = ((IConnection)privitorSession["Connection"]).Vault;
             }
             catch (Exception )
             {
@@ -381,7 +381,7 @@ namespace MivaLia
             string protocolSequence = this.Options.ProtocolSequence;
             string server = this.Options.Server;
             string version = this.Options.Version;
-            bool? loginText = this.Options.LoginText;
+            string loginText = this.Options.LoginText;
             bool windowsUser = this.Options.AutoLoginWindowsUser;
             bool? viewModeAllowed = this.Options.IsChangingViewModeAllowed;
             bool loginAllowed = this.Options.IsWindowsLoginAllowed;

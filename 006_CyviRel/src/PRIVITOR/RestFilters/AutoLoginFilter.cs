@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using MivaLia;
+using CyviRel.Web.Service.Extension;
 using CyviRel.Web.Service;
 using PRIVITOR.RestHandlers;
 using CyviRel.Web.Service.Structs;

@@ -2,6 +2,7 @@ using System;
 using System.Web;
 using PRIVITOR.Utils;
 using PRIVITOR.RestFilters;
+using CyviRel.Web.Service.Extension;
 using PRIVITOR.RestCommon;
 
 namespace PRIVITOR.RestFilters
@@ -71,7 +72,7 @@ namespace PRIVITOR.RestFilters
                  */
                 try
                 {
-                    ((CyviRelAPI.IMFilesServerApplication)logicContext.CyviRelApplication).LicenseManagementOperations.GetLicenseStatus();
+                    ((CyviRelAPI.CyviRelServerApplication)logicContext.CyviRelApplication).LicenseManagementOperations.GetLicenseStatus();
                 }
                 catch (System.Runtime.InteropServices.COMException)
                 {

@@ -191,7 +191,7 @@ namespace PRIVITOR.Utils
         /// <param name="fileParam">The unique object id or file guid.</param>
         /// <param name="ovCanBeNull">Used only to throw an error with relevant object information if the file does not exist in an object version.</param>
         /// <returns></returns>
-        public CyviRelAPI.ObjectFile GetFileByIDOrGUID(CyviRelAPI.ObjectFiles files, string fileParam, CyviRelAPI.ObjectVersion ovCanBeNull)
+        public CyviRelAPI.ObjectFile GetFileByIDOrGUID(CyviRelAPI.ObjectFiles files, string fileParam, CyviRelAPI.ObjectVersion ovCanBeNull = null)
         {
             CyviRelAPI.ObjectFile foundFile = null;
 

@@ -65,7 +65,7 @@ namespace CyviRel.Web.Service
             for (int i = 0; i < authdata.Keys.Count; i++)
             {
                 var key = (string)authdata.Keys[i];
-                stringDictionary.set_Value(key, (string)authdata[key]);
+                stringDictionary[key] = (string)authdata[key];
             }
 
             // Connect.
@@ -91,7 +91,7 @@ namespace CyviRel.Web.Service
                 // values, together with the new attempt identifier, must come back on the next
                 // call.
                 foreach (string name in result.Intermediate.AuthenticationData.Names)
-                    outDictionary[name] = (string)result.Intermediate.AuthenticationData.get_Value(name);
+                    outDictionary[name] = (string)result.Intermediate.AuthenticationData[name];
 
                 // Tell the consumer we need more data.
                 return new CyviRel.AuthenticationProviders.AuthenticationResult(result.Intermediate.AttemptIdentifier, outDictionary);
@@ -156,7 +156,7 @@ namespace CyviRel.Web.Service
             for (int i = 0; i < authdata.Keys.Count; i++)
             {
                 var key = (string)authdata.Keys[i];
-                stringDictionary.set_Value(key, (string)authdata[key]);
+                stringDictionary[key] = (string)authdata[key];
             }
 
             // Connect.

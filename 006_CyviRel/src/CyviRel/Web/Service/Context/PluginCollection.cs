@@ -152,7 +152,7 @@ namespace CyviRel.Web.Service.Context
             for (int i = 0; i < names.Names.Count; ++i)
             {
                 var key = names.Names[i + 1];
-                Configuration[key] = (string)names.Value[key];
+                Configuration[key] = (string)names[key];
             }
         }
 

@@ -11,5 +11,7 @@ namespace CyviRel.Web.Service.Extension
         Authentication CurrentAuthenticationToken { get;}
 
         Authentication AuthenticationToken { get; }
+
+        CyviRelAPI.Vault Vault { get; }
     }
 }

@@ -2,7 +2,7 @@ namespace CyviRel.Web.Service.Structs
 {
     public enum ObjectTemplateSelectorItemType
     {
-        Template = 0,
+        ObjectTemplate = 0,
         BlankFile = 1,
         BlankObject = 2,
     }
