@@ -83,12 +83,12 @@ namespace GARTANO
                 {
                     if (string.IsNullOrEmpty(LogicContext.Options.AutoLoginVault))
                     {
-                        AutoLoginFilter.TryPerformAutoLogin(MethodSecurity.Unauthenticated,
+                        AutoLoginFilter.TryPerformAutoLogin(MethodSecurity.Application,
                             LogicContext);
                     }
                     else
                     {
-                        autologinSucessfull = AutoLoginFilter.TryPerformAutoLogin(MethodSecurity.Authenticated2, LogicContext);
+                        autologinSucessfull = AutoLoginFilter.TryPerformAutoLogin(MethodSecurity.Vault, LogicContext);
                         LogicContext = LogicContext.Acquire(Context);
                     }
                 }

@@ -34,7 +34,7 @@ namespace GARTANO {
 			Response.Expires = -200000;
 
 			if(!LogicContext.IsLoggedOnToVault) {
-				AutoLoginFilter.TryPerformAutoLogin( MethodSecurity.AlwaysPopupLoginBox, LogicContext );
+				AutoLoginFilter.TryPerformAutoLogin( MethodSecurity.Vault, LogicContext );
 			}
 
 			// Support "Automatic" from Web Server Windows Authentication
