@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+
+namespace CyviRel.Web.Service.Structs
+{
+    /// <summary>
+    /// A workflow definition as the client sees it.
+    /// </summary>
+    [Serializable]
+    public class Workflow
+    {
+        /// <summary>
+        /// The class the workflow is bound to; -3 means any class.
+        /// </summary>
+        public int ObjectClass;
+
+        public Workflow(CyviRelAPI.Workflow workflow)
+        {
+            ObjectClass = workflow.ObjectClass;
+        }
+
+        public Workflow()
+        {
+        }
+
+        public static Workflow[] ParseCollection(CyviRelAPI.Workflows workflows)
+        {
+            List<Workflow> list = new List<Workflow>();
+            foreach (CyviRelAPI.Workflow workflow in workflows)
+            {
+                list.Add(new Workflow(workflow));
+            }
+            return list.ToArray();
+        }
+    }
+}
