@@ -1,0 +1,153 @@
+// Tests of the stand-in for the document server and its client API, through the API as the project calls it.
+using System;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using CyviRelAPI;
+using Xunit;
+
+namespace CyviRelAPI.Tests
+{
+    public class ServerTests
+    {
+        const string SampleVault = "{476D03A0-E2A0-4441-AE3B-18D992AE4BE4}";
+
+        static CyviRelServerApplication Connect(string user, string password)
+        {
+            var app = new CyviRelServerApplication();
+            Assert.Equal(MFServerConnection.MFServerConnectionAuthenticated,
+                app.Connect(MFAuthType.MFAuthTypeSpecificCyviRelUser, user, password, null, "ncacn_ip_tcp", "localhost", "2266", "CYVIREL WWW", true));
+            return app;
+        }
+
+        static Vault LogIn(string user = "alice") => Connect(user, user).LogInToVault(SampleVault);
+
+        static ObjVer Ver(int type, int id, int version = -1)
+        {
+            var ov = new ObjVer();
+            ov.SetIDs(type, id, version);
+            return ov;
+        }
+
+        [Fact]
+        public void LogsInAndListsTheVaultsOfTheAccount()
+        {
+            var app = Connect("admin", "admin");
+            var vaults = app.GetOnlineVaults().Cast<VaultOnServer>().ToList();
+            Assert.Equal(new[] { "Sample Vault", "Archive" }, vaults.Select(v => v.Name));
+            Assert.All(vaults, v => Assert.Matches(@"^\{[0-9A-F-]{36}\}$", v.GUID));
+            var vault = vaults[1].LogIn();
+            Assert.True(vault.LoggedIn);
+            Assert.Equal("admin", vault.SessionInfo.AccountName);
+            vault.LogOutSilent();
+            Assert.False(vault.LoggedIn);
+            Assert.Single(Connect("bob", "bob").GetVaults().Cast<VaultOnServer>());
+        }
+
+        [Fact]
+        public void WrongPasswordFailsWithACodedCOMException()
+        {
+            var app = new CyviRelServerApplicationClass();
+            var e = Assert.Throws<COMException>(() => app.Connect(MFAuthType.MFAuthTypeSpecificCyviRelUser, "alice", "wrong", Type.Missing, "", "", "", "", true));
+            Assert.Matches(@"\(\d+\)$", e.Message);
+            Assert.Throws<COMException>(() => app.GetOnlineVaults());
+            Assert.Throws<COMException>(() => app.Connect(MFAuthType.MFAuthTypeSpecificWindowsUser, "alice", "alice", null, "", "", "", "", true));
+            app.Connect(MFAuthType.MFAuthTypeSpecificWindowsUser, "CORP\\winuser", "winuser", null, "", "", "", "", true);
+        }
+
+        [Fact]
+        public void ReadsPropertiesOfAnObjectFromTheDataFile()
+        {
+            var vault = LogIn();
+            var ovp = vault.ObjectOperations.GetObjectVersionAndProperties(Ver(0, 2), false);
+            Assert.Equal("Service agreement", ovp.VersionData.Title);
+            Assert.Equal("Contract", ovp.Properties.SearchForProperty(100).TypedValue.DisplayValue);
+            Assert.Equal("Example Corp", ovp.Properties.SearchForProperty(1001).TypedValue.DisplayValue);
+            Assert.Equal(1250.5, ovp.Properties.SearchForProperty(1003).TypedValue.Value);
+            Assert.Equal("Draft", vault.ObjectPropertyOperations.GetWorkflowState(Ver(0, 2)).State.GetValueAsUnlocalizedText());
+            var e = Assert.Throws<COMException>(() => ovp.Properties.SearchForProperty(44));
+            Assert.Contains("(0x8004000B)", e.Message);
+            // Object 0-3 is for Alice only.
+            Assert.Throws<COMException>(() => LogIn("bob").ObjectOperations.GetObjectInfo(Ver(0, 3)));
+        }
+
+        [Fact]
+        public void CreatedObjectStaysCheckedOutUntilCheckIn()
+        {
+            var vault = LogIn();
+            var props = new PropertyValues();
+            var pv = new PropertyValue { PropertyDef = 100 };
+            pv.TypedValue.SetValue(MFDataType.MFDatatypeLookup, 0);
+            props.Add(-1, pv);
+            pv.PropertyDef = 0;
+            pv.TypedValue.SetValue(MFDataType.MFDatatypeText, "Draft plan");
+            props.Add(-1, pv);
+            var files = new SourceObjectFilesClass();
+            files.AddEmptyFile("Plan", "txt");
+            var created = vault.ObjectOperations.CreateNewObjectEx(0, props, files, true, false);
+            var objVer = created.VersionData.ObjVer;
+            Assert.True(created.VersionData.ObjectCheckedOutToThisUser);
+            Assert.Equal("Draft plan", created.VersionData.Title);
+            Assert.Throws<COMException>(() => LogIn("bob").ObjectOperations.GetObjectInfo(Ver(0, objVer.ID)));
+
+            var checkedIn = vault.ObjectOperations.CheckIn(objVer);
+            Assert.False(checkedIn.ObjectCheckedOut);
+            var next = vault.ObjectOperations.CheckOut(objVer.ObjID);
+            Assert.Equal(2, next.ObjVer.Version);
+            var title = new PropertyValue { PropertyDef = 0 };
+            title.TypedValue.SetValue(MFDataType.MFDatatypeText, "Final plan");
+            vault.ObjectPropertyOperations.SetProperty(next.ObjVer, title);
+            Assert.Equal("Draft plan", LogIn("bob").ObjectOperations.GetObjectInfo(Ver(0, objVer.ID)).Title);
+            Assert.Equal("Draft plan", vault.ObjectOperations.UndoCheckout(next.ObjVer).Title);
+            Assert.Single(vault.ObjectOperations.GetHistory(objVer.ObjID).Cast<ObjectVersion>());
+        }
+
+        [Fact]
+        public void SearchesEvaluateConditionsOverTheObjects()
+        {
+            var vault = LogIn("bob");
+            var conditions = new SearchConditions();
+            var condition = new SearchCondition();
+            condition.Expression.SetStatusValueExpression(MFStatusType.MFStatusTypeObjectTypeID);
+            condition.TypedValue.SetValue(MFDataType.MFDatatypeLookup, 101);
+            conditions.Add(-1, condition);
+            Assert.Equal(2, vault.ObjectSearchOperations.SearchForObjectsByConditions(conditions, MFSearchFlags.MFSearchFlagNone, false).Count);
+
+            // The collection keeps a copy: changing the condition afterwards leaves the first search as it was.
+            condition.Expression.SetAnyFieldExpression(MFFullTextSearchFlags.MFFullTextSearchFlagsLookInFileData | MFFullTextSearchFlags.MFFullTextSearchFlagsTypeAllWords);
+            condition.TypedValue.SetValue(MFDataType.MFDatatypeText, "support services");
+            var found = vault.ObjectSearchOperations.SearchForObjectsByCondition(condition, false);
+            Assert.Equal("Service agreement", found[1].Title);
+            Assert.Single(found.Cast<ObjectVersion>());
+            Assert.Equal(2, vault.ObjectSearchOperations.SearchForObjectsByConditionsEx(conditions, 0, false, 10, 60).Count);
+
+            var items = vault.ValueListItemOperations.SearchForValueListItems(102, new SearchConditions(), false, MFExternalDBRefreshType.MFExtDBRefreshTypeNone);
+            Assert.Equal(3, items.Count);
+        }
+
+        [Fact]
+        public void FilesUploadAndDownloadInBlocks()
+        {
+            var vault = LogIn();
+            var objVer = vault.ObjectOperations.CheckOut(Ver(0, 1).ObjID).ObjVer;
+            var file = vault.ObjectFileOperations.GetFiles(objVer)[1];
+            var files = vault.ObjectFileOperations;
+            int upload = files.UploadFileBlockBegin();
+            files.UploadFileBlock(upload, 5, 6, Encoding.UTF8.GetBytes("world"));
+            files.UploadFileBlock(upload, 6, 0, Encoding.UTF8.GetBytes("hello "));
+            files.UploadFileCommit(upload, file.ID, file.Version, 11);
+            vault.ObjectOperations.CheckIn(objVer);
+
+            var latest = vault.ObjectOperations.GetObjectInfo(Ver(0, 1), true).Files[1];
+            var session = files.DownloadFileInBlocks_Begin(latest.ID, latest.Version);
+            Assert.Equal(11, session.FileSize);
+            var first = (byte[])files.DownloadFileInBlocks_ReadBlock(session.DownloadID, 8, 0);
+            var rest = (byte[])files.DownloadFileInBlocks_ReadBlock(session.DownloadID, 8, 8);
+            Assert.Equal("hello world", Encoding.UTF8.GetString(first.Concat(rest).ToArray()));
+            Assert.Empty((byte[])files.DownloadFileInBlocks_ReadBlock(session.DownloadID, 1, 11));
+            Assert.Throws<COMException>(() => files.DownloadFileInBlocks_ReadBlock(session.DownloadID, 1, 0));
+            var e = Assert.Throws<COMException>(() => files.AddFile(Ver(0, 1), "Welcome", "txt", ""));
+            Assert.EndsWith("(38)", e.Message);
+        }
+    }
+}
