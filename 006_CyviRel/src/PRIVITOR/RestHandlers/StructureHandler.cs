@@ -28,6 +28,10 @@ using TypedValue = CyviRel.Web.Service.Structs.TypedValue;
 using NamedACL = CyviRel.Web.Service.Structs.NamedACL;
 using AccessControlList = CyviRel.Web.Service.Structs.AccessControlList;
 using ClassGroup = CyviRel.Web.Service.Structs.ClassGroup;
+using Vault = CyviRelAPI.Vault;
+using ObjVer = CyviRelAPI.ObjVer;
+using ValueListItem = CyviRelAPI.ValueListItem;
+using ObjectVersion = CyviRelAPI.ObjectVersion;
 
 namespace PRIVITOR.RestHandlers
 {
