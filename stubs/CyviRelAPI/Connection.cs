@@ -32,15 +32,19 @@ namespace CyviRelAPI
         /// <summary>
         /// Hands the authentication data to the server side of the plug-in named in the data file (a type of its
         /// assembly that implements CyviRel.AuthenticationProviders.IServerAuthentication) and accepts the account it
-        /// names if the data file lists it. A result without an account name is another round.
+        /// names (the claim the plug-in's "AccountClaim" setting names, else "Principal.Identity.Name") if the data file
+        /// lists it. A result without an account name is another round.
         /// </summary>
         public AuthenticationResult ConnectWithAuthenticationData(PluginInfo pluginInfo, NamedValues authenticationData, string attemptIdentifier, TimeZoneInformation optionalClientTimezone, string protocolSequence, string endpoint_serverAddress, string endpointName, string computerName, bool rejectIfCompatibilityValidationFails)
         {
             CheckAddress(endpoint_serverAddress);
             var plugin = Srv.Plugins.FirstOrDefault(p => Server.Same(p.Name, pluginInfo?.Name)) ?? throw Err.Missing("Authentication plug-in", pluginInfo?.Name);
             var answer = PluginBridge.Validate(plugin, ((NamedValuesClass)authenticationData).D);
-            string user;
-            if (!answer.TryGetValue("AccountName", out user) && !answer.TryGetValue("UserName", out user))
+            string user, claim, authenticated;
+            if (!plugin.Config.TryGetValue("AccountClaim", out claim) || !answer.TryGetValue(claim, out user)) answer.TryGetValue("Principal.Identity.Name", out user);
+            if (answer.TryGetValue("Principal.Identity.IsAuthenticated", out authenticated) && !Server.Same(authenticated, "true"))
+                throw Err.E(Err.LoginFailed, "Login failed: the plug-in did not authenticate the user.");
+            if (string.IsNullOrEmpty(user))
                 return new AuthResult { Intermediate = new Round { AuthenticationData = NamedValuesClass.Of(answer), AttemptIdentifier = attemptIdentifier + "+" } };
             var found = Srv.Accounts.FirstOrDefault(a => Server.Same(a.Name, user) || Server.Same(a.FullName, user))
                 ?? throw Err.E(Err.LoginFailed, "Login failed: the account " + user + " is not known to the server.");
@@ -193,7 +197,11 @@ namespace CyviRelAPI
         }
     }
 
-    /// <summary>Calls the server side of an authentication plug-in, found by reflection in its assembly.</summary>
+    /// <summary>
+    /// Calls the server side of an authentication plug-in, found by reflection in its assembly: a type implementing
+    /// CyviRel.AuthenticationProviders.IServerAuthentication, whose Validate(authdata, configuration) takes and gives
+    /// string dictionaries (the class of that assembly implementing the parameter's interface).
+    /// </summary>
     internal static class PluginBridge
     {
         internal static Dictionary<string, string> Validate(Plugin plugin, Dictionary<string, string> data)
@@ -202,29 +210,31 @@ namespace CyviRelAPI
             var iface = asm.GetTypes().Select(t => t.GetInterface("CyviRel.AuthenticationProviders.IServerAuthentication")).FirstOrDefault(i => i != null)
                 ?? throw Err.Missing("Server authentication of the plug-in", plugin.Name);
             var type = asm.GetTypes().First(t => !t.IsAbstract && !t.IsInterface && iface.IsAssignableFrom(t));
-            var dict = iface.Assembly.GetType("CyviRel.AuthenticationProviders.StringDictionary", true);
             var validate = iface.GetMethod("Validate");
-            var result = validate.Invoke(Activator.CreateInstance(type), new[] { ToDict(dict, data), ToDict(dict, plugin.Config) });
+            var dictType = validate.ReturnType;
+            var dictClass = dictType.Assembly.GetTypes().First(t => !t.IsAbstract && !t.IsInterface && dictType.IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null);
+            var item = dictType.GetProperties().First(p => p.GetIndexParameters().Length == 1);
+            Func<Dictionary<string, string>, object> make = values =>
+            {
+                var d = Activator.CreateInstance(dictClass);
+                foreach (var kv in values) item.SetValue(d, kv.Value, new object[] { kv.Key });
+                return d;
+            };
+            object result;
+            try { result = validate.Invoke(Activator.CreateInstance(type), new[] { make(data), make(plugin.Config) }); }
+            catch (TargetInvocationException e) { throw Err.E(Err.LoginFailed, "Login failed: " + e.InnerException?.Message); }
             var answer = new Dictionary<string, string>();
             if (result == null) return answer;
-            var keys = result.GetType().GetProperty("Keys").GetValue(result, null);
-            int count = (int)keys.GetType().GetProperty("Count").GetValue(keys, null);
-            var item = result.GetType().GetProperties().First(p => p.GetIndexParameters().Length == 1 && p.GetIndexParameters()[0].ParameterType == typeof(string));
-            var at = keys.GetType().GetProperties().First(p => p.GetIndexParameters().Length == 1);
+            var keys = dictType.GetProperty("Keys").GetValue(result, null);
+            var keysType = dictType.GetProperty("Keys").PropertyType;
+            var at = keysType.GetProperties().First(p => p.GetIndexParameters().Length == 1);
+            int count = (int)keysType.GetProperty("Count").GetValue(keys, null);
             for (int i = 0; i < count; i++)
             {
                 var key = (string)at.GetValue(keys, new object[] { i });
                 answer[key] = (string)item.GetValue(result, new object[] { key });
             }
             return answer;
-        }
-
-        static object ToDict(Type type, Dictionary<string, string> values)
-        {
-            var d = Activator.CreateInstance(type);
-            var item = type.GetProperties().First(p => p.GetIndexParameters().Length == 1 && p.GetIndexParameters()[0].ParameterType == typeof(string));
-            foreach (var kv in values) item.SetValue(d, kv.Value, new object[] { kv.Key });
-            return d;
         }
     }
 }

@@ -68,7 +68,8 @@ namespace CyviRelAPI
             {
                 var o = Find(ov);
                 Require(o, access);
-                if (ov.Version >= 0 && ov.Version != o.Latest.Version) throw Err.E(Err.Invalid, "Version " + ov.Version + " is not the latest version of the object.");
+                // The version the check-out started from still names the checked-out version.
+                if (ov.Version >= 0 && ov.Version != o.Latest.Version && !(o.CheckedOutTo == User.ID && ov.Version == o.Latest.Version - 1)) throw Err.E(Err.Invalid, "Version " + ov.Version + " is not the latest version of the object.");
                 var v = o.CheckedOutTo == User.ID ? o.Latest : NewVersion(o);
                 change(v);
                 V.Stamp(v, User.ID, DateTime.UtcNow, false);

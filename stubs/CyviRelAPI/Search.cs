@@ -141,7 +141,8 @@ namespace CyviRelAPI
     /// <summary>Evaluates search conditions over objects and value-list items.</summary>
     internal static class Search
     {
-        internal const int Me = -100;
+        /// <summary>In a wanted lookup: -100 is the user who searches; -102 is documents and document collections (object types 0 and 9).</summary>
+        internal const int Me = -100, DocumentsAndCollections = -102;
 
         internal static bool MatchesItem(ValueListItemClass item, SearchConditionClass c)
         {
@@ -215,7 +216,7 @@ namespace CyviRelAPI
             return result;
         }
 
-        /// <summary>Whether the actual value meets the condition; -100 in a wanted lookup is the searching user.</summary>
+        /// <summary>Whether the actual value meets the condition (see Me for the pseudo lookups).</summary>
         internal static bool Compare(TypedValueClass actual, MFConditionType ct, TypedValueClass wanted, int me)
         {
             bool negate = ct == MFConditionType.MFConditionTypeNotEqual || ct == MFConditionType.MFConditionTypeDoesNotContain
@@ -229,7 +230,7 @@ namespace CyviRelAPI
             if (actual.IsNULL()) return false;
             if (actual.IsLookup || wanted.IsLookup)
             {
-                var want = wanted.IsLookup ? wanted.Lookups.Select(l => l.Item == Me ? me : l.Item).ToList()
+                var want = wanted.IsLookup ? wanted.Lookups.SelectMany(l => l.Item == Me ? new[] { me } : l.Item == DocumentsAndCollections ? new[] { 0, 9 } : new[] { l.Item }).ToList()
                     : new List<int> { Convert.ToInt32(wanted.V, CultureInfo.InvariantCulture) };
                 return actual.IsLookup ? actual.Lookups.Any(l => want.Contains(l.Item)) : want.Contains(Convert.ToInt32(actual.V, CultureInfo.InvariantCulture));
             }

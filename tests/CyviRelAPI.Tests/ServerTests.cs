@@ -149,5 +149,33 @@ namespace CyviRelAPI.Tests
             var e = Assert.Throws<COMException>(() => files.AddFile(Ver(0, 1), "Welcome", "txt", ""));
             Assert.EndsWith("(38)", e.Message);
         }
+
+        [Fact]
+        public void FolderListingsFollowViewsAndTheirLevels()
+        {
+            var views = LogIn().ViewOperations;
+            var top = views.GetFolderContents(new FolderDefs()).Cast<FolderContentItem>().Select(i => i.View.Name).ToList();
+            Assert.Contains("Documents by class", top);
+            Assert.DoesNotContain("Contracts by customer", top);
+
+            var defs = new FolderDefs();
+            var def = new FolderDef();
+            def.SetView(101);
+            defs.Add(-1, def);
+            var level = views.GetFolderContents(defs).Cast<FolderContentItem>().ToList();
+            Assert.Equal("Contracts by customer", level[0].View.Name);
+            var folders = level.Where(i => i.FolderContentItemType == MFFolderContentItemType.MFFolderContentItemTypePropertyFolder).ToList();
+            Assert.Equal(new[] { "Contract", "Document" }, folders.Select(f => f.PropertyFolder.DisplayValue));
+
+            def.SetPropertyFolder(folders[0].PropertyFolder);
+            defs.Add(-1, def);
+            var objects = views.GetFolderContents(defs).Cast<FolderContentItem>().Select(i => i.ObjectVersion.Title);
+            Assert.Equal(new[] { "Service agreement" }, objects);
+            Assert.Equal(101, defs[1].View);
+
+            def.SetTraditionalFolder(5);
+            defs.Add(-1, def);
+            Assert.Throws<COMException>(() => views.GetFolderContents(defs));
+        }
     }
 }
