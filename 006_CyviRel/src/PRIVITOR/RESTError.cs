@@ -115,7 +115,7 @@ namespace PRIVITOR
 				var match = comRegex.Match(innerException.Message);
 				if (match.Success)
 				{
-					var no = int.Parse(match.Groups[1].Value);
+					var no = match.Index;
 					var innerMessage = innerException.Message.Substring(no, innerException.Message.Length - no - match.Length).Trim();
 					stackBuilder.AppendLine();
 					stackBuilder.AppendLine("CyviRel:");

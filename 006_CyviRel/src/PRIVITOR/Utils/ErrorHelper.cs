@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
 namespace PRIVITOR.Utils
@@ -24,18 +23,21 @@ namespace PRIVITOR.Utils
         }
 
         /// <summary>
-        /// A COM error whose number is an HTTP error status gives that status (as
-        /// WebAccessException reads it); any other error gives 500.
+        /// The HTTP status of a server error: "not found" (11) gives 404, "access denied" (20) and
+        /// "login failed" (21) give 403, any other error 500.
         /// </summary>
         public static int GetHttpStatusCode(Exception e)
         {
-            if (e is COMException)
+            switch (ExtractCyviRelErrorCode(e.Message))
             {
-                uint code = ExtractCyviRelErrorCode(e.Message);
-                if (code >= 400 && code < 600)
-                    return (int)code;
+                case 11:
+                    return 404;
+                case 20:
+                case 21:
+                    return 403;
+                default:
+                    return 500;
             }
-            return 500;
         }
     }
 }

@@ -7,7 +7,7 @@ namespace CyviRel.Web.Service.Context.Connection
 {
     /// <summary>
     /// Connection that signs in with a user name and password, as a CyviRel user or as a Windows
-    /// user, and opens the vault the authentication names.
+    /// user.
     /// </summary>
     public class BasicConnection : IConnection
     {
@@ -41,21 +41,14 @@ namespace CyviRel.Web.Service.Context.Connection
             Exception lastError = null;
             foreach (var authType in authTypes)
             {
-                CyviRelAPI.MFServerConnection connection;
                 try
                 {
-                    connection = this.Connect(auth.CloneFor(authType), authType);
+                    return this.Connect(auth.CloneFor(authType), authType);
                 }
                 catch (System.Runtime.InteropServices.COMException e)
                 {
                     lastError = e;
-                    continue;
                 }
-                if (!String.IsNullOrEmpty(auth.VaultGuid))
-                {
-                    this.LogInToVault(auth.VaultGuid);
-                }
-                return connection;
             }
             throw lastError;
         }

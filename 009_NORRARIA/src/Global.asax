@@ -1,0 +1,1 @@
+<%@ Application Inherits="NORRARIA.Global" Language="C#" %>
