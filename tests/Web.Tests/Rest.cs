@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Web;
+using System.Web.Hosting;
+
+namespace Web.Tests
+{
+    /// <summary>
+    /// Runs REST requests in-process through ASP.NET: GARTANO's web.config and Global.asax in an
+    /// application domain of their own, the request going to REST.axd?restPath=... as the web
+    /// server's rewrite of /REST/... sends it. Usage:
+    ///   var session = new Rest.Session();            // the session cookie, kept across calls
+    ///   var r = Rest.Call("PUT", "/session", "{\"Username\":\"u\",\"Password\":\"p\"}", session);
+    ///   Assert.Equal(200, r.Status); var json = JToken.Parse(r.Body);
+    /// Headers (Accept, X-Authentication, ...) go in the optional dictionary.
+    /// </summary>
+    public static class Rest
+    {
+        private static readonly Lazy<Host> host = new Lazy<Host>(() =>
+            (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", PrepareSite()));
+
+        public class Session
+        {
+            public string Cookie;
+        }
+
+        [Serializable]
+        public class Response
+        {
+            public int Status;
+            public string Body;
+            public string ContentType;
+            public string SetCookie;
+        }
+
+        public static Response Call(string verb, string path, string body = null, Session session = null, IDictionary<string, string> headers = null)
+        {
+            var allHeaders = new Dictionary<string, string>(headers ?? new Dictionary<string, string>());
+            if (session != null && session.Cookie != null)
+                allHeaders["Cookie"] = session.Cookie;
+            if (body != null && !allHeaders.ContainsKey("Content-Type"))
+                allHeaders["Content-Type"] = "application/json";
+            Response response = host.Value.Call(verb, path, body ?? "", allHeaders.ToArray());
+            if (session != null && response.SetCookie != null)
+                session.Cookie = response.SetCookie.Split(';')[0];
+            return response;
+        }
+
+        /// <summary>
+        /// A copy of GARTANO's root (web.config, Global.asax) with the built assemblies in its bin.
+        /// </summary>
+        private static string PrepareSite()
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "004_GARTANO")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            string site = Path.Combine(Path.GetTempPath(), "web-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(site, "bin"));
+            foreach (string file in new[] { "web.config", "Global.asax" })
+                File.Copy(Path.Combine(root, "004_GARTANO", "src", file), Path.Combine(site, file));
+            foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith(".xml")))
+                File.Copy(dll, Path.Combine(site, "bin", Path.GetFileName(dll)));
+            return site;
+        }
+
+        public class Host : MarshalByRefObject
+        {
+            public Response Call(string verb, string path, string body, KeyValuePair<string, string>[] headers)
+            {
+                string[] parts = path.Split(new[] { '?' }, 2);
+                string query = "restPath=" + HttpUtility.UrlEncode(parts[0].TrimStart('/')) + (parts.Length > 1 ? "&" + parts[1] : "");
+                var request = new Request(verb, query, body, headers.ToDictionary(h => h.Key, h => h.Value));
+                HttpRuntime.ProcessRequest(request);
+                request.Done.WaitOne();
+                request.Response.Body = Encoding.UTF8.GetString(request.Output.ToArray());
+                return request.Response;
+            }
+
+            public override object InitializeLifetimeService()
+            {
+                return null;
+            }
+        }
+
+        private class Request : SimpleWorkerRequest
+        {
+            private string verb;
+            private byte[] body;
+            private Dictionary<string, string> headers;
+
+            public readonly ManualResetEvent Done = new ManualResetEvent(false);
+            public readonly MemoryStream Output = new MemoryStream();
+            public readonly Response Response = new Response();
+
+            public Request(string verb, string query, string body, Dictionary<string, string> headers)
+                : base("REST.axd", query, TextWriter.Null)
+            {
+                this.verb = verb;
+                this.body = Encoding.UTF8.GetBytes(body);
+                this.headers = headers;
+            }
+
+            public override string GetHttpVerbName() { return verb; }
+
+            public override string GetKnownRequestHeader(int index)
+            {
+                if (index == HeaderContentLength)
+                    return body.Length.ToString();
+                string value;
+                headers.TryGetValue(GetKnownRequestHeaderName(index), out value);
+                return value;
+            }
+
+            public override string GetUnknownRequestHeader(string name)
+            {
+                string value;
+                headers.TryGetValue(name, out value);
+                return value;
+            }
+
+            public override string[][] GetUnknownRequestHeaders()
+            {
+                return headers.Where(h => GetKnownRequestHeaderIndex(h.Key) < 0).Select(h => new[] { h.Key, h.Value }).ToArray();
+            }
+
+            public override byte[] GetPreloadedEntityBody() { return body; }
+
+            public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+
+            public override void SendStatus(int statusCode, string statusDescription) { Response.Status = statusCode; }
+
+            public override void SendKnownResponseHeader(int index, string value)
+            {
+                if (index == HeaderContentType)
+                    Response.ContentType = value;
+                else if (index == HeaderSetCookie)
+                    Response.SetCookie = value;
+            }
+
+            public override void SendUnknownResponseHeader(string name, string value)
+            {
+                if (name.Equals("Set-Cookie", StringComparison.OrdinalIgnoreCase))
+                    Response.SetCookie = value;
+                else if (name.Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
+                    Response.ContentType = value;
+            }
+
+            public override void SendResponseFromMemory(byte[] data, int length) { Output.Write(data, 0, length); }
+
+            public override void EndOfRequest() { Done.Set(); }
+        }
+    }
+}

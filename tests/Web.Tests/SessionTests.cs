@@ -1,0 +1,64 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Web.Tests
+{
+    public class SessionTests
+    {
+        private const string SampleVault = "{476D03A0-E2A0-4441-AE3B-18D992AE4BE4}";
+
+        private static Rest.Session LogIn(string user)
+        {
+            var session = new Rest.Session();
+            Assert.Equal(200, Rest.Call("PUT", "/session", "{\"Username\":\"" + user + "\",\"Password\":\"" + user + "\"}", session).Status);
+            Assert.Equal(200, Rest.Call("PUT", "/session/vault", "{\"GUID\":\"" + SampleVault + "\"}", session).Status);
+            return session;
+        }
+
+        [Fact]
+        public void LogInListsTheVaultsAndOpensOne()
+        {
+            var session = new Rest.Session();
+            var login = Rest.Call("PUT", "/session", "{\"Username\":\"alice\",\"Password\":\"alice\"}", session);
+            Assert.Equal(200, login.Status);
+            Assert.Contains(SampleVault, JArray.Parse(login.Body).Select(v => (string)v["GUID"]));
+            Assert.Equal(JArray.Parse(login.Body).Count, JArray.Parse(Rest.Call("GET", "/session/vaults", null, session).Body).Count);
+
+            Assert.Equal(200, Rest.Call("PUT", "/session/vault", "{\"GUID\":\"" + SampleVault + "\"}", session).Status);
+            var xml = Rest.Call("GET", "/session", null, session, new Dictionary<string, string> { { "Accept", "application/xml" } });
+            Assert.Equal("alice", XDocument.Parse(xml.Body).Root.Element("AccountName").Value);
+        }
+
+        [Fact]
+        public void WrongPasswordAnswersWithRESTError()
+        {
+            var r = Rest.Call("PUT", "/session", "{\"Username\":\"alice\",\"Password\":\"wrong\"}", new Rest.Session());
+            Assert.Equal(403, r.Status);
+            var error = JObject.Parse(r.Body);
+            Assert.Equal(403, (int)error["Status"]);
+            Assert.Equal("21", (string)error["Exception"]["InnerException"]["ErrorCode"]);
+        }
+
+        [Fact]
+        public void TokenLogsInALaterRequest()
+        {
+            var token = Rest.Call("POST", "/server/authenticationtokens", "{\"Username\":\"bob\",\"Password\":\"bob\",\"VaultGuid\":\"" + SampleVault + "\"}");
+            var header = new Dictionary<string, string> { { "X-Authentication", (string)JObject.Parse(token.Body)["Value"] } };
+            var info = Rest.Call("GET", "/session/sessioninfo", null, new Rest.Session(), header);
+            Assert.Equal(200, info.Status);
+            Assert.Equal("bob", (string)JObject.Parse(info.Body)["AccountName"]);
+        }
+
+        [Fact]
+        public void VaultCallAfterLogOutIsRefused()
+        {
+            var session = LogIn("alice");
+            Assert.Equal(200, Rest.Call("GET", "/session/sessioninfo", null, session).Status);
+            Assert.Equal(200, Rest.Call("DELETE", "/session", null, session).Status);
+            Assert.Equal(403, Rest.Call("GET", "/session/sessioninfo", null, session).Status);
+        }
+    }
+}
