@@ -11,7 +11,7 @@ namespace CyviRel.Web.Service
 {
     /// <summary>
     /// Localized strings of the current UI culture. The strings of a culture are read once from
-    /// App_Data/Strings.{culture}.json of the application, else from App_Data/Strings.json.
+    /// 003's resource Strings.{culture}.json, else from its Strings.json.
     /// </summary>
     public static class I18n
     {
@@ -44,14 +44,18 @@ namespace CyviRel.Web.Service
             CultureInfo culture = Thread.CurrentThread.CurrentUICulture;
             return translations.GetOrAdd(culture.Name, name =>
             {
-                string folder = Path.Combine(HttpRuntime.AppDomainAppPath ?? "", "App_Data");
-                string file = Path.Combine(folder, "Strings." + name + ".json");
-                bool translated = File.Exists(file);
+                Stream file = Resource("Strings." + name + ".json") ?? Resource("Strings." + culture.Parent.Name + ".json");
+                bool translated = file != null;
                 if (!translated)
-                    file = Path.Combine(folder, "Strings.json");
-                JObject strings = File.Exists(file) ? JObject.Parse(File.ReadAllText(file)) : new JObject();
-                return new LocalizedResources(culture, strings, translated);
+                    file = Resource("Strings.json");
+                using (var reader = new StreamReader(file))
+                    return new LocalizedResources(culture, JObject.Parse(reader.ReadToEnd()), translated);
             });
+        }
+
+        private static Stream Resource(string name)
+        {
+            return typeof(LocalizedResources).Assembly.GetManifestResourceStream("CyviRel.Web.Resources." + name);
         }
 
         /// <summary>

@@ -1,0 +1,11 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="NORRARIA.LoginSP" %>
+<!DOCTYPE html>
+<html><head><title>Log in</title><script src="js/app.js"></script></head>
+<body>
+<form id="form1" onsubmit="return signIn(this);">
+    <p id="message"><%= Request.QueryString["error"] == "true" ? "An error occurred. Please sign in again." : "" %></p>
+    <label>User name <input name="username" /></label>
+    <label>Password <input name="password" type="password" /></label>
+    <input type="submit" value="Log in" />
+</form>
+</body></html>
