@@ -51,14 +51,17 @@ namespace Web.Tests
         }
 
         /// <summary>
-        /// A copy of GARTANO's root (web.config, Global.asax) with the built assemblies in its bin.
+        /// A copy of GARTANO's root (web.config, Global.asax) with the built assemblies in its bin,
+        /// made afresh beside the test assembly.
         /// </summary>
         private static string PrepareSite()
         {
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "004_GARTANO")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
-            string site = Path.Combine(Path.GetTempPath(), "web-tests-" + Guid.NewGuid().ToString("N"));
+            string site = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site");
+            if (Directory.Exists(site))
+                Directory.Delete(site, true);
             Directory.CreateDirectory(Path.Combine(site, "bin"));
             foreach (string file in new[] { "web.config", "Global.asax" })
                 File.Copy(Path.Combine(root, "004_GARTANO", "src", file), Path.Combine(site, file));
