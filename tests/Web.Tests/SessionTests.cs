@@ -40,6 +40,11 @@ namespace Web.Tests
             var error = JObject.Parse(r.Body);
             Assert.Equal(403, (int)error["Status"]);
             Assert.Equal("21", (string)error["Exception"]["InnerException"]["ErrorCode"]);
+
+            var headers = new Dictionary<string, string> { { "X-Username", "alice" }, { "X-Password", "wrong" } };
+            var byHeaders = Rest.Call("GET", "/session/sessioninfo", null, new Rest.Session(), headers);
+            Assert.Equal(403, byHeaders.Status);
+            Assert.Equal("21", (string)JObject.Parse(byHeaders.Body)["Exception"]["InnerException"]["ErrorCode"]);
         }
 
         [Fact]

@@ -83,13 +83,21 @@ namespace PRIVITOR.HttpHandlers
                     e = e.InnerException;
                 }
                 var error = new RESTError(Path, context.Request.HttpMethod, e);
-                var logicContext = LogicContext.Acquire(context);
-                error.InitFromContext(logicContext);
-                if (error.Exception.InnerException != null && error.Exception.InnerException.ErrorCode == "(0190)")
+                try
                 {
-					// E_SERVER_SESSIONEXPIRED
-                  logicContext.LogOut(true);
-				}
+                    var logicContext = LogicContext.Acquire(context);
+                    error.InitFromContext(logicContext);
+                    if (error.Exception.InnerException != null && error.Exception.InnerException.ErrorCode == "(0190)")
+                    {
+                        // E_SERVER_SESSIONEXPIRED
+                        logicContext.LogOut(true);
+                    }
+                }
+                catch (Exception)
+                {
+                    // The request's own credentials failed; the error goes out without the login
+                    // state.
+                }
                 outputObject = error;
 
                 // Set the http status code and don't catch the exception here, since we want IIS to play nice.
