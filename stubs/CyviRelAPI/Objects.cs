@@ -259,10 +259,13 @@ namespace CyviRelAPI
                     Guid = Guid.NewGuid().ToString("B").ToUpperInvariant(), Created = DateTime.UtcNow,
                     CheckedOutTo = User.ID, CheckedOutAt = DateTime.UtcNow, CheckedOutHost = computerName,
                 };
-                var v = new VerData { Version = 1, SingleFile = singleFile && files.Count == 1, Acl = acl == null ? V.Acl(cls.DefaultAcl).Copy(true) : ((AccessControlListClass)acl).Copy() };
+                var v = new VerData { Version = 1, SingleFile = singleFile, Acl = acl == null ? V.Acl(cls.DefaultAcl).Copy(true) : ((AccessControlListClass)acl).Copy() };
                 foreach (PropertyValueClass pv in given.L) Put(v, pv);
                 if (cls.WorkflowID != 0 && (cls.ForceWorkflow || v.Props.Find(38) == null)) v.Props.Put(PropertyValueClass.Of(38, MFDataType.MFDatatypeLookup, cls.WorkflowID));
+                var workflow = v.Props.Find(38)?.TV.Lookups.FirstOrDefault()?.Item;
+                if (workflow.HasValue && v.Props.Find(39) == null) v.Props.Put(PropertyValueClass.Of(39, MFDataType.MFDatatypeLookup, V.Workflow(workflow.Value).States[0].ID));
                 foreach (var f in files) v.Files.Add(NewFile(f[0], f[1]));
+                v.SingleFile &= v.Files.Count == 1;
                 V.Stamp(v, User.ID, o.Created, true);
                 o.Versions.Add(v);
                 V.Objects.Add(o);
@@ -389,9 +392,9 @@ namespace CyviRelAPI
         {
             var vault = s.V;
             Title = vault.Title(v);
-            LastModifiedUtc = v.Modified; CheckedOutAtUtc = o.CheckedOutTo != 0 ? o.CheckedOutAt : DateTime.MinValue; CreatedUtc = o.Created;
+            LastModifiedUtc = v.Modified; CheckedOutAtUtc = o.CheckedOutTo != 0 ? o.CheckedOutAt : NoTime; CreatedUtc = o.Created;
             DateTime accessed;
-            AccessedByMeUtc = vault.Accessed.TryGetValue(s.AccessKey(o), out accessed) ? accessed : DateTime.MinValue;
+            AccessedByMeUtc = vault.Accessed.TryGetValue(s.AccessKey(o), out accessed) ? accessed : NoTime;
             Class = v.Props.Find(100)?.TV.Lookups.FirstOrDefault()?.Item ?? 0;
             Deleted = o.Deleted; DisplayID = o.ID.ToString(); ObjVer = ObjVerClass.Of(o.Type, o.ID, v.Version);
             ObjectCheckedOut = o.CheckedOutTo != 0; ObjectCheckedOutToThisUser = o.CheckedOutTo == s.User.ID;
@@ -411,9 +414,14 @@ namespace CyviRelAPI
             Ext = v.SingleFile && v.Files.Count == 1 ? v.Files[0].Ext : "";
         }
 
+        /// <summary>The time that is not set: the start of the file-time scale, which callers can still shift by a time-zone offset.</summary>
+        static readonly DateTime NoTime = new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         readonly string Ext;
         public string Title { get; }
-        public string GetNameForFileSystem(bool flag) => ObjectFileImpl.Safe(Title) + (Ext.Length > 0 ? "." + Ext : "");
+
+        /// <summary>A name for the file system, with the object's ID when asked ("Title (ID 0-12).ext").</summary>
+        public string GetNameForFileSystem(bool flag) =>
+            ObjectFileImpl.Safe(Title) + (flag ? " (ID " + ObjVer.Type + "-" + ObjVer.ID + ")" : "") + (Ext.Length > 0 ? "." + Ext : "");
         public DateTime LastModifiedUtc { get; }
         public DateTime CheckedOutAtUtc { get; }
         public DateTime CreatedUtc { get; }

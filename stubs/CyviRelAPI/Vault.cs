@@ -142,7 +142,16 @@ namespace CyviRelAPI
             {
                 var conds = ((SearchConditionsClass)conditions).L;
                 bool wantDeleted = conds.Any(c => ((ExpressionClass)c.Expression).ItemProperty == MFValueListItemPropertyDef.MFValueListItemPropertyDefDeleted);
-                var found = D.Items(valueListId).Where(i => (wantDeleted || !i.Deleted) && conds.All(c => Search.MatchesItem(i, (SearchConditionClass)c))).ToList();
+                // The items of an object type are its objects: the other conditions are evaluated over the objects.
+                var type = D.Type(valueListId);
+                var other = conds.Where(c => ((ExpressionClass)c.Expression).Type != MFExpressionType.MFExpressionTypeValueListItem).ToList();
+                Func<ValueListItemClass, bool> objectMatches = i =>
+                {
+                    if (!type.RealObjectType) return true;
+                    var o = D.Object(valueListId, i.ID);
+                    return Visible(o) && Search.Score(this, o, LatestFor(o), other) > 0;
+                };
+                var found = D.Items(valueListId).Where(i => (wantDeleted || !i.Deleted) && conds.All(c => Search.MatchesItem(i, (SearchConditionClass)c)) && objectMatches(i)).ToList();
                 return new ValueListItems_(found.Take(limit).Select(i => (ValueListItem)i.Clone()), found.Count > limit);
             }
         }

@@ -169,8 +169,8 @@ namespace CyviRelAPI.Tests
 
             def.SetPropertyFolder(folders[0].PropertyFolder);
             defs.Add(-1, def);
-            var objects = views.GetFolderContents(defs).Cast<FolderContentItem>().Select(i => i.ObjectVersion.Title);
-            Assert.Equal(new[] { "Service agreement" }, objects);
+            var objects = views.GetFolderContents(defs).Cast<FolderContentItem>().Select(i => i.ObjectVersion.Title).OrderBy(t => t);
+            Assert.Equal(new[] { "Contract template", "Service agreement" }, objects);
             Assert.Equal(101, defs[1].View);
 
             def.SetTraditionalFolder(5);
