@@ -59,7 +59,9 @@ namespace CyviRelAPI
         public PluginInfos GetAuthenticationPluginInformation(string userName, string domain, string str3, string hostname, MFLoginAccountType accountType, string str6, string protocolSequence, string serverAddress, string endpoint)
         {
             CheckAddress(serverAddress);
-            return new Plugins_(Srv.Plugins);
+            // With no user, every plug-in of the server; else those for the user's domain (given, or in "DOMAIN\\user").
+            if (string.IsNullOrEmpty(domain) && (userName ?? "").Contains("\\")) domain = userName.Substring(0, userName.IndexOf('\\'));
+            return new Plugins_(Srv.Plugins.Where(p => string.IsNullOrEmpty(userName) || !string.IsNullOrEmpty(domain) && Server.Same(p.Domain, domain)));
         }
 
         public VaultsOnServer GetOnlineVaults() => new VaultsOnServer_(Srv.Vaults.Where(v => v.Users.Any(u => Server.Same(u.Account, Connected.FullName))).Select(v => new OnServer(this, v)));

@@ -63,6 +63,7 @@ namespace CyviRelAPI
     {
         public string Name { get; internal set; }
         public string AssemblyName { get; internal set; }
+        internal string Domain;
         internal readonly Dictionary<string, string> Config = new Dictionary<string, string>();
         public NamedValues Configuration => NamedValuesClass.Of(Config);
     }
@@ -110,7 +111,7 @@ namespace CyviRelAPI
                 });
             foreach (var p in root.Elements("plugin"))
             {
-                var plugin = new Plugin { Name = Str(p, "name"), AssemblyName = Str(p, "assembly") };
+                var plugin = new Plugin { Name = Str(p, "name"), AssemblyName = Str(p, "assembly"), Domain = Str(p, "domain") };
                 foreach (var c in p.Elements("config")) plugin.Config[Str(c, "name")] = Str(c, "value", "");
                 s.Plugins.Add(plugin);
             }
@@ -140,8 +141,9 @@ namespace CyviRelAPI
                 bool windows = type == MFAuthType.MFAuthTypeSpecificWindowsUser;
                 var name = user ?? "";
                 if (windows && name.Contains("\\")) { domain = name.Substring(0, name.IndexOf('\\')); name = name.Substring(name.IndexOf('\\') + 1); }
+                // An account without a password signs in only as the logged-on Windows user or through a plug-in.
                 found = Accounts.FirstOrDefault(a => a.Windows == windows && Same(a.Name, name)
-                    && (!windows || string.IsNullOrEmpty(domain) || Same(a.Domain, domain)) && a.Password == (password ?? ""));
+                    && (!windows || string.IsNullOrEmpty(domain) || Same(a.Domain, domain)) && a.Password.Length > 0 && a.Password == (password ?? ""));
             }
             return found ?? throw Err.E(Err.LoginFailed, "Login failed: the user name or password is incorrect.");
         }

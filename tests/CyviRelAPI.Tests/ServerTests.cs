@@ -42,6 +42,11 @@ namespace CyviRelAPI.Tests
             vault.LogOutSilent();
             Assert.False(vault.LoggedIn);
             Assert.Single(Connect("bob", "bob").GetVaults().Cast<VaultOnServer>());
+
+            // Plug-ins: all of them for the login page, only those of the user's domain for a user.
+            Assert.Equal("ADFS", app.GetAuthenticationPluginInformation("", "", "", "host", MFLoginAccountType.MFLoginAccountTypeCyviRel, "", "", "", "")[1].Name);
+            Assert.Equal(0, app.GetAuthenticationPluginInformation("alice", "", "", "", MFLoginAccountType.MFLoginAccountTypeCyviRel, "", "", "", "").Count);
+            Assert.Equal(1, app.GetAuthenticationPluginInformation("carol", "EXT", "", "", MFLoginAccountType.MFLoginAccountTypeWindows, "", "", "", "").Count);
         }
 
         [Fact]
@@ -53,6 +58,10 @@ namespace CyviRelAPI.Tests
             Assert.Throws<COMException>(() => app.GetOnlineVaults());
             Assert.Throws<COMException>(() => app.Connect(MFAuthType.MFAuthTypeSpecificWindowsUser, "alice", "alice", null, "", "", "", "", true));
             app.Connect(MFAuthType.MFAuthTypeSpecificWindowsUser, "CORP\\winuser", "winuser", null, "", "", "", "", true);
+            app.Connect(MFAuthType.MFAuthTypeLoggedOnWindowsUser, "winuser", null, "CORP", "", "", "", "", true);
+            Assert.Equal("Windows User", app.LogInToVault(SampleVault).ValueListItemOperations.GetValueListItemByID(6, 4).Name);
+            // An account without a password signs in only through single sign-on or a plug-in.
+            Assert.Throws<COMException>(() => app.Connect(MFAuthType.MFAuthTypeSpecificWindowsUser, "EXT\\carol", "", null, "", "", "", "", true));
         }
 
         [Fact]
