@@ -76,6 +76,7 @@ namespace CyviRelAPI
         internal readonly List<Account> Accounts = new List<Account>();
         internal readonly List<Plugin> Plugins = new List<Plugin>();
         internal readonly List<VaultData> Vaults = new List<VaultData>();
+        internal readonly Dictionary<string, byte[]> Icons = new Dictionary<string, byte[]>();
         internal string Version = "1.0.0.0";
 
         internal static Server Instance
@@ -103,6 +104,7 @@ namespace CyviRelAPI
         {
             var root = XDocument.Load(path).Root;
             var s = new Server { Version = Str(root, "version", "1.0.0.0") };
+            foreach (var i in root.Elements("icon")) s.Icons[Str(i, "name")] = Convert.FromBase64String(i.Value.Trim());
             foreach (var a in root.Elements("account"))
                 s.Accounts.Add(new Account
                 {
@@ -115,7 +117,7 @@ namespace CyviRelAPI
                 foreach (var c in p.Elements("config")) plugin.Config[Str(c, "name")] = Str(c, "value", "");
                 s.Plugins.Add(plugin);
             }
-            foreach (var v in root.Elements("vault")) s.Vaults.Add(new VaultData(v));
+            foreach (var v in root.Elements("vault")) s.Vaults.Add(new VaultData(v, s.Icons));
             return s;
         }
 

@@ -69,8 +69,11 @@ namespace CyviRelAPI
         internal readonly Dictionary<int, System.IO.MemoryStream> Uploads = new Dictionary<int, System.IO.MemoryStream>();
         internal ReportCredentials Report = new ReportCredentials();
 
-        internal VaultData(XElement x)
+        internal readonly Dictionary<string, byte[]> Icons;
+
+        internal VaultData(XElement x, Dictionary<string, byte[]> icons)
         {
+            Icons = icons;
             Guid = Server.Str(x, "guid"); Name = Server.Str(x, "name");
             foreach (var e in x.Elements("user"))
                 Users.Add(new UserData

@@ -11,14 +11,14 @@ namespace CyviRelAPI
     {
         readonly VaultData vault;
         internal readonly List<ValueListItemClass> Items = new List<ValueListItemClass>();
-        internal string Builtin;
+        internal string Builtin, IconName;
         internal int Acl;
 
         internal ObjTypeData(VaultData v, XElement e)
         {
             vault = v;
             ID = Server.Int(e, "id"); NameSingular = Server.Str(e, "name"); NamePlural = Server.Str(e, "plural", NameSingular);
-            RealObjectType = e.Name == "objtype"; CanHaveFiles = Server.Bool(e, "files"); Builtin = Server.Str(e, "items");
+            RealObjectType = e.Name == "objtype"; CanHaveFiles = Server.Bool(e, "files"); Builtin = Server.Str(e, "items"); IconName = Server.Str(e, "icon");
             OwnerType = Server.Int(e, "owner"); Hierarchical = Server.Bool(e, "hierarchical"); Acl = Server.Int(e, "acl", 1);
             foreach (var i in e.Elements("item"))
             {
@@ -46,7 +46,7 @@ namespace CyviRelAPI
         public IDs ReadOnlyPropertiesDuringUpdate => new IDsClass();
         public IDs ReadOnlyPropertiesDuringInsert => new IDsClass();
         public ObjectTypeTargetsForBrowsing ObjectTypeTargetsForBrowsing => new Targets();
-        public Array Icon => null;
+        public Array Icon { get { byte[] icon; return vault.Icons.TryGetValue(IconName ?? "", out icon) ? icon : vault.Icons.Values.FirstOrDefault(); } }
         public AccessControlList AccessControlList => vault.Acl(Acl).Copy(false);
         public AccessControlList DefaultAccessControlList => vault.Acl(Acl).Copy(true);
         sealed class Targets : Coll<ObjectTypeTargetForBrowsing>, ObjectTypeTargetsForBrowsing { }

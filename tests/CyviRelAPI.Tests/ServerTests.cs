@@ -74,6 +74,7 @@ namespace CyviRelAPI.Tests
             Assert.Equal("Example Corp", ovp.Properties.SearchForProperty(1001).TypedValue.DisplayValue);
             Assert.Equal(1250.5, ovp.Properties.SearchForProperty(1003).TypedValue.Value);
             Assert.Equal("Draft", vault.ObjectPropertyOperations.GetWorkflowState(Ver(0, 2)).State.GetValueAsUnlocalizedText());
+            Assert.Equal(0, ((byte[])vault.ObjectTypeOperations.GetObjectType(0).Icon)[0]);
             var e = Assert.Throws<COMException>(() => ovp.Properties.SearchForProperty(44));
             Assert.Contains("(0x8004000B)", e.Message);
             // Object 0-3 is for Alice only.
