@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace CyviRelAPI
 {
@@ -39,7 +40,9 @@ namespace CyviRelAPI
         {
             CheckAddress(endpoint_serverAddress);
             var plugin = Srv.Plugins.FirstOrDefault(p => Server.Same(p.Name, pluginInfo?.Name)) ?? throw Err.Missing("Authentication plug-in", pluginInfo?.Name);
-            var answer = PluginBridge.Validate(plugin, ((NamedValuesClass)authenticationData).D);
+            Dictionary<string, string> answer;
+            try { answer = PluginBridge.Validate(plugin, ((NamedValuesClass)authenticationData).D); }
+            catch (Exception e) when (!(e is COMException)) { throw Err.E(Err.LoginFailed, "The authentication plug-in " + plugin.Name + " cannot be used: " + e.Message); }
             string user, claim, authenticated;
             if (!plugin.Config.TryGetValue("AccountClaim", out claim) || !answer.TryGetValue(claim, out user)) answer.TryGetValue("Principal.Identity.Name", out user);
             if (answer.TryGetValue("Principal.Identity.IsAuthenticated", out authenticated) && !Server.Same(authenticated, "true"))
@@ -132,27 +135,41 @@ namespace CyviRelAPI
             Account Find(string name) =>
                 app.Srv.Accounts.FirstOrDefault(a => Server.Same(a.Name, name) || Server.Same(a.FullName, name)) ?? throw Err.Missing("Login account", name);
 
-            /// <summary>Sets the new password when the token is the one the last reset request gave.</summary>
+            /// <summary>Sets the new password when the token and expiry are those of the account's last reset request and not past.</summary>
             public void ResetPassword(string username, string expiration, string resetToken, string newPassword)
             {
                 app.Connected.ToString();
                 lock (Server.Gate)
                 {
                     var a = Find(username);
-                    if (a.ResetToken == null || a.ResetToken != resetToken) throw Err.E(Err.AccessDenied, "The password reset request is not valid.");
-                    a.Password = newPassword; a.ResetToken = null;
+                    if (a.ResetToken == null || a.ResetToken != expiration + ":" + resetToken || string.CompareOrdinal(expiration, DateTime.UtcNow.ToString("yyyyMMddHHmmss")) < 0)
+                        throw Err.E(Err.AccessDenied, "The password reset request is not valid or has expired.");
+                    a.Password = newPassword ?? ""; a.ResetToken = null;
                 }
             }
 
-            /// <summary>Makes a reset token for the account whose e-mail address is given; no mail leaves this machine.</summary>
+            /// <summary>
+            /// Makes a reset token, valid for a day, for the account named by user name or e-mail address, and "mails"
+            /// the link to NewPassword.aspx beside the given page: the message is written to the CyviRelMail folder
+            /// of the temporary folder, as no mail leaves this machine.
+            /// </summary>
             public void CreatePasswordResetRequest(string username, string emailAddress, string url, bool flagAlwaysTrue)
             {
                 app.Connected.ToString();
                 lock (Server.Gate)
                 {
-                    var a = Find(username);
-                    if (!Server.Same(a.Email, emailAddress)) throw Err.E(Err.AccessDenied, "The e-mail address does not match the account.");
-                    a.ResetToken = Guid.NewGuid().ToString("N");
+                    var a = string.IsNullOrEmpty(username) ? app.Srv.Accounts.FirstOrDefault(x => Server.Same(x.Email, emailAddress)) ?? throw Err.Missing("Login account with e-mail address", emailAddress) : Find(username);
+                    if (string.IsNullOrEmpty(a.Email) || !string.IsNullOrEmpty(emailAddress) && !Server.Same(a.Email, emailAddress))
+                        throw Err.E(Err.AccessDenied, "The e-mail address does not match the account.");
+                    var expiration = DateTime.UtcNow.AddDays(1).ToString("yyyyMMddHHmmss");
+                    var token = Guid.NewGuid().ToString("N");
+                    a.ResetToken = expiration + ":" + token;
+                    var page = new Uri(new Uri(url), "NewPassword.aspx");
+                    var link = page + "?username=" + Uri.EscapeDataString(a.FullName) + "&expiration=" + expiration + "&hash=" + token;
+                    var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CyviRelMail");
+                    System.IO.Directory.CreateDirectory(folder);
+                    System.IO.File.WriteAllText(System.IO.Path.Combine(folder, expiration + "-" + a.Name + ".txt"),
+                        "To: " + a.Email + "\nSubject: Password reset\n\nSet a new password for " + a.FullName + " at\n" + link + "\n");
                 }
             }
 

@@ -60,6 +60,13 @@ namespace CyviRelAPI.Tests
             app.Connect(MFAuthType.MFAuthTypeSpecificWindowsUser, "CORP\\winuser", "winuser", null, "", "", "", "", true);
             app.Connect(MFAuthType.MFAuthTypeLoggedOnWindowsUser, "winuser", null, "CORP", "", "", "", "", true);
             Assert.Equal("Windows User", app.LogInToVault(SampleVault).ValueListItemOperations.GetValueListItemByID(6, 4).Name);
+            // A reset request "mails" a link whose token sets the new password once.
+            app.LoginAccountOperations.CreatePasswordResetRequest("", "bob@localhost", "http://localhost/ResetPassword.aspx", true);
+            var mail = System.IO.Directory.GetFiles(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CyviRelMail"), "*-bob.txt").OrderBy(f => f).Last();
+            var link = System.Text.RegularExpressions.Regex.Match(System.IO.File.ReadAllText(mail), @"NewPassword\.aspx\?username=bob&expiration=(\d+)&hash=(\w+)");
+            app.LoginAccountOperations.ResetPassword("bob", link.Groups[1].Value, link.Groups[2].Value, "bob2");
+            Assert.Throws<COMException>(() => app.LoginAccountOperations.ResetPassword("bob", link.Groups[1].Value, link.Groups[2].Value, "bob3"));
+            Connect("bob", "bob2").LogInToVault(SampleVault).ChangePassword("bob2", "bob");
             // An account without a password signs in only through single sign-on or a plug-in.
             Assert.Throws<COMException>(() => app.Connect(MFAuthType.MFAuthTypeSpecificWindowsUser, "EXT\\carol", "", null, "", "", "", "", true));
         }
