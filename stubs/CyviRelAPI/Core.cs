@@ -63,6 +63,7 @@ namespace CyviRelAPI
     {
         public string Name { get; internal set; }
         public string AssemblyName { get; internal set; }
+        internal string Domain;
         internal readonly Dictionary<string, string> Config = new Dictionary<string, string>();
         public NamedValues Configuration => NamedValuesClass.Of(Config);
     }
@@ -75,6 +76,7 @@ namespace CyviRelAPI
         internal readonly List<Account> Accounts = new List<Account>();
         internal readonly List<Plugin> Plugins = new List<Plugin>();
         internal readonly List<VaultData> Vaults = new List<VaultData>();
+        internal readonly Dictionary<string, byte[]> Icons = new Dictionary<string, byte[]>();
         internal string Version = "1.0.0.0";
 
         internal static Server Instance
@@ -102,6 +104,7 @@ namespace CyviRelAPI
         {
             var root = XDocument.Load(path).Root;
             var s = new Server { Version = Str(root, "version", "1.0.0.0") };
+            foreach (var i in root.Elements("icon")) s.Icons[Str(i, "name")] = Convert.FromBase64String(i.Value.Trim());
             foreach (var a in root.Elements("account"))
                 s.Accounts.Add(new Account
                 {
@@ -110,11 +113,11 @@ namespace CyviRelAPI
                 });
             foreach (var p in root.Elements("plugin"))
             {
-                var plugin = new Plugin { Name = Str(p, "name"), AssemblyName = Str(p, "assembly") };
+                var plugin = new Plugin { Name = Str(p, "name"), AssemblyName = Str(p, "assembly"), Domain = Str(p, "domain") };
                 foreach (var c in p.Elements("config")) plugin.Config[Str(c, "name")] = Str(c, "value", "");
                 s.Plugins.Add(plugin);
             }
-            foreach (var v in root.Elements("vault")) s.Vaults.Add(new VaultData(v));
+            foreach (var v in root.Elements("vault")) s.Vaults.Add(new VaultData(v, s.Icons));
             return s;
         }
 
@@ -140,8 +143,9 @@ namespace CyviRelAPI
                 bool windows = type == MFAuthType.MFAuthTypeSpecificWindowsUser;
                 var name = user ?? "";
                 if (windows && name.Contains("\\")) { domain = name.Substring(0, name.IndexOf('\\')); name = name.Substring(name.IndexOf('\\') + 1); }
+                // An account without a password signs in only as the logged-on Windows user or through a plug-in.
                 found = Accounts.FirstOrDefault(a => a.Windows == windows && Same(a.Name, name)
-                    && (!windows || string.IsNullOrEmpty(domain) || Same(a.Domain, domain)) && a.Password == (password ?? ""));
+                    && (!windows || string.IsNullOrEmpty(domain) || Same(a.Domain, domain)) && a.Password.Length > 0 && a.Password == (password ?? ""));
             }
             return found ?? throw Err.E(Err.LoginFailed, "Login failed: the user name or password is incorrect.");
         }
