@@ -165,9 +165,13 @@ namespace CyviRel.Client.MFSSRSReportHost
 			// Create Handle for this control, so it won't get created in wrong thread when it is needed the first time.
 			this.CreateControl(); 
 			// Invoke needs the handle created above. It runs SetParent on the control's own
-			// thread.
-			this.InvokeControl(() =>
-			    SetParent(this.Handle, parentWindowHwnd));
+			// thread. Outside Windows (Mono) there is no user32: the host's control takes this one
+			// as a child instead.
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+			    Control.FromHandle(parentWindowHwnd).Controls.Add(this);
+			else
+			    this.InvokeControl(() =>
+			        SetParent(this.Handle, parentWindowHwnd));
 
 		    // Layout is suspended so the move and resize are applied as a single layout pass.
 		    this.SuspendLayout();
@@ -322,7 +326,7 @@ namespace CyviRel.Client.MFSSRSReportHost
                 Controls.Add(m_reportViewer);
                 
                 bool isDocMap = false;
-                SSRSZoomMode zoomMode = SSRSZoomMode.FitPage;
+                SSRSZoomMode zoomMode = SSRSZoomMode.FullPage;
                 int zoomPercent = 100;
                 // This also writes m_paramsVisible directly. Zoom and prompt settings are applied
                 // only outside document-map mode; in that mode the viewer keeps its designer
@@ -334,10 +338,10 @@ namespace CyviRel.Client.MFSSRSReportHost
                 {
                     switch (zoomMode)
                     {
-                        case SSRSZoomMode.FitPage:
+                        case SSRSZoomMode.FullPage:
                             m_reportViewer.ZoomMode = ZoomMode.FullPage;
                             break;
-                        case SSRSZoomMode.FitWidth:
+                        case SSRSZoomMode.PageWidth:
                             m_reportViewer.ZoomMode = ZoomMode.PageWidth;
                             break;
                         case SSRSZoomMode.Percent:
@@ -825,19 +829,19 @@ namespace CyviRel.Client.MFSSRSReportHost
                 switch (reportParamInfo.DataType)
                 {
                     case ParameterDataType.Boolean:
-                        oneMFParameterInfo.parametertype = SSRSParamType.SSRS_Boolean;
+                        oneMFParameterInfo.parametertype = SSRSParamType.Boolean;
                         break;
                     case ParameterDataType.DateTime:
-                        oneMFParameterInfo.parametertype = SSRSParamType.SSRS_DateTime;
+                        oneMFParameterInfo.parametertype = SSRSParamType.DateTime;
                         break;
                     case ParameterDataType.Float:
-                        oneMFParameterInfo.parametertype = SSRSParamType.SSRS_Float;
+                        oneMFParameterInfo.parametertype = SSRSParamType.Float;
                         break;
                     case ParameterDataType.Integer:
-                        oneMFParameterInfo.parametertype = SSRSParamType.SSRS_Integer;
+                        oneMFParameterInfo.parametertype = SSRSParamType.Integer;
                         break;
                     case ParameterDataType.String:
-                        oneMFParameterInfo.parametertype = SSRSParamType.SSRS_String;
+                        oneMFParameterInfo.parametertype = SSRSParamType.String;
                         break;
                     default:
                         // An unsupported type aborts the whole refresh, and the message is
@@ -1057,14 +1061,14 @@ namespace CyviRel.Client.MFSSRSReportHost
         {
             try
             {
-                SSRSZoomMode zoomMode = SSRSZoomMode.FitPage;
+                SSRSZoomMode zoomMode = SSRSZoomMode.FullPage;
                 switch (reportZoomMode)
                 {
                     case ZoomMode.FullPage:
-                        zoomMode = SSRSZoomMode.FitPage;
+                        zoomMode = SSRSZoomMode.FullPage;
                         break;
                     case ZoomMode.PageWidth:
-                        zoomMode = SSRSZoomMode.FitWidth;
+                        zoomMode = SSRSZoomMode.PageWidth;
                         break;
                     case ZoomMode.Percent:
                         zoomMode = SSRSZoomMode.Percent;
