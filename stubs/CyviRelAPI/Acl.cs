@@ -65,11 +65,11 @@ namespace CyviRelAPI
             sealed class Keys : Coll<AccessControlListComponentKey>, AccessControlListComponentKeys { }
         }
 
-        sealed class Component : AccessControlListComponent, AccessControlEntryContainer
+        sealed class Component : AccessControlListComponent
         {
             readonly AccessControlListClass acl;
             internal Component(AccessControlListClass acl) { this.acl = acl; }
-            public AccessControlEntryContainer AccessControlEntries => this;
+            public AccessControlEntryContainer AccessControlEntries => new EntryContainer(acl);
             public bool CanDeactivate => false;
             public int CurrentUserBinding => 0;
             public bool HasCurrentUser => false;
@@ -78,6 +78,13 @@ namespace CyviRelAPI
             public bool HasPseudoUsers => false;
             public bool IsActive => true;
             public int NamedACLLink => acl.Link;
+        }
+
+        /// <summary>The entries of the custom component (a separate object, so that a serialized ACL has no loop).</summary>
+        sealed class EntryContainer : AccessControlEntryContainer
+        {
+            readonly AccessControlListClass acl;
+            internal EntryContainer(AccessControlListClass acl) { this.acl = acl; }
             public AccessControlEntryKeys GetKeys() => new EntryKeys(acl.Entries.Select(e => new Entry(e)));
             public AccessControlEntryData At(AccessControlEntryKey key) => (Entry)key;
         }
