@@ -88,11 +88,13 @@ namespace CyviRelAPI
 
         static string FindDataFile()
         {
-            var dirs = new List<string> { AppDomain.CurrentDomain.RelativeSearchPath, AppDomain.CurrentDomain.BaseDirectory };
-            if (AppDomain.CurrentDomain.BaseDirectory != null) dirs.Add(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin"));
+            // Under ASP.NET the assembly is shadow-copied: the site's bin (the private path, or BaseDirectory/bin) has the file.
+            var baseDir = AppDomain.CurrentDomain.BaseDirectory ?? "";
+            var dirs = new List<string> { baseDir, Path.Combine(baseDir, "bin") };
+            dirs.AddRange((AppDomain.CurrentDomain.RelativeSearchPath ?? "").Split(';').Where(d => d.Length > 0).Select(d => Path.Combine(baseDir, d)));
             try { dirs.Add(Path.GetDirectoryName(new Uri(typeof(Server).Assembly.CodeBase).LocalPath)); } catch (Exception) { }
             dirs.Add(Path.GetDirectoryName(typeof(Server).Assembly.Location));
-            foreach (var dir in dirs.Where(d => !string.IsNullOrEmpty(d)).SelectMany(d => d.Split(';')))
+            foreach (var dir in dirs.Where(d => !string.IsNullOrEmpty(d)))
             {
                 var path = Path.Combine(dir, DataFileName);
                 if (File.Exists(path)) return path;
