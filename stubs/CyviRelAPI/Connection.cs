@@ -93,7 +93,7 @@ namespace CyviRelAPI
         }
 
         /// <summary>The stand-in holds no licence, so the licence status cannot be read.</summary>
-        public ServerLicenseManagementOperations LicenseManagementOperations { get => new NoLicence(); }
+        public ServerLicenseManagementOperations LicenseManagementOperations { get => new NoLicence(Connected); }
 
         /// <summary>The server runs in this process: only an empty address or one of this machine reaches it.</summary>
         static void CheckAddress(string address)
@@ -112,9 +112,14 @@ namespace CyviRelAPI
         sealed class Round : AuthenticationResultIntermediate { public NamedValues AuthenticationData { get; set; } public string AttemptIdentifier { get; set; } }
         sealed class Final : AuthenticationResultServerFinal { public MFServerConnection ServerConnection => MFServerConnection.MFServerConnectionAuthenticated; }
 
-        sealed class NoLicence : ServerLicenseManagementOperations
+        /// <summary>
+        /// No licence is installed on the server: the status holds none. Only a server administrator may read it.
+        /// </summary>
+        sealed class NoLicence : ServerLicenseManagementOperations, LicenseStatus
         {
-            public LicenseStatus GetLicenseStatus() => throw Err.E(Err.NoLicense, "No licence is installed on the server.");
+            readonly Account account;
+            internal NoLicence(Account account) { this.account = account; }
+            public LicenseStatus GetLicenseStatus() => account.Admin ? this : throw Err.E(Err.AccessDenied, "Only a server administrator may read the licence status.");
         }
 
         sealed class OnServer : VaultOnServer
