@@ -36,7 +36,7 @@ namespace CyviRel.Web.Service.Structs
     /// <param name="ovAndProps">The object version to expand</param>
     /// <param name="forDisplay">Display properties</param>
     /// <param name="lc">Logic Context</param>
-    public ExtendedObjectVersion(ObjectVersionAndProperties ovAndProps, PropertyValuesForDisplay forDisplay, LogicContext lc)
+    public ExtendedObjectVersion(CyviRelAPI.ObjectVersionAndProperties ovAndProps, PropertyValuesForDisplay forDisplay, LogicContext lc)
       : this(ovAndProps.VersionData, ovAndProps.Properties, forDisplay, lc)
     {
 
@@ -118,21 +118,21 @@ namespace CyviRel.Web.Service.Structs
     /// <param name="include">Comma separated list of extensions to include (properties, propertiesfordisplay)</param>
     /// <param name="lc">Active Logic Context</param>
     /// <returns>ExtendedObjectversion</returns>
-    public static ExtendedObjectVersion CreateAndFillMissingExtensionsFromServer(ObjectVersionAndProperties ovAndProps, string include, LogicContext lc)
+    public static ExtendedObjectVersion CreateAndFillMissingExtensionsFromServer(CyviRelAPI.ObjectVersionAndProperties ovAndProps, string include, LogicContext lc)
     {
       // ovAndProps is dereferenced without a null check, so a null argument fails here rather than
       // with an ArgumentNullException.
       return CreateAndFillMissingExtensionsFromServer(ovAndProps.VersionData, ovAndProps.Properties, include, lc);
     }
 
-    private static PropertyValues FetchProperties(ObjVer objver, LogicContext lc)
+    private static PropertyValues FetchProperties(CyviRelAPI.ObjVer objver, LogicContext lc)
     {
       // The false argument is passed through as given to the vault property call.
       var props = lc.Vault.ObjectPropertyOperations.GetProperties(objver, false);
       return props;
     }
 
-    private static PropertyValuesForDisplay FetchPropertiesForDisplay(ObjVer objver, LogicContext lc)
+    private static PropertyValuesForDisplay FetchPropertiesForDisplay(CyviRelAPI.ObjVer objver, LogicContext lc)
     {
       var forDisplay = lc.Vault.ObjectPropertyOperations.GetPropertiesForDisplay(objver, false);
       return forDisplay;

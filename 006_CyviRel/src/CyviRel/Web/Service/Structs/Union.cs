@@ -42,6 +42,16 @@ namespace CyviRel.Web.Service.Structs
 		{
 			SetValue(value, typeof(T2));
 		}
+
+		public static implicit operator Union<T1, T2>(T1 value)
+		{
+			return new Union<T1, T2>(value);
+		}
+
+		public static implicit operator Union<T1, T2>(T2 value)
+		{
+			return new Union<T1, T2>(value);
+		}
 	}
 
 	public class Union<T1, T2, T3> : Union
