@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using CyviRelAPI;
 
 namespace PRIVITOR.Comparers
@@ -5,7 +6,7 @@ namespace PRIVITOR.Comparers
     /// <summary>
     /// Orders object versions by title for ObjectVersions.Sort, using string.CompareTo like INameComparer.
     /// </summary>
-    public class ObjectComparer : IObjectComparer
+    public class ObjectComparer : IObjectComparer, IComparer<ObjectVersion>
     {
         public int Compare(ObjectVersion a, ObjectVersion b)
         {
