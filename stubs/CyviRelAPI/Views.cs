@@ -116,7 +116,27 @@ namespace CyviRelAPI
             SaveUIState(saveAsCommonSettings, resetSettingsOfAllUsers, "L" + locationType, state);
 
         public void SaveFolderUIStateForFolder(bool saveAsCommonSettings, bool resetSettingsOfAllUsers, FolderDefs folderDefs, bool isObjectFolder, FolderUIState state) =>
-            SaveUIState(saveAsCommonSettings, resetSettingsOfAllUsers, "F" + ((FolderDefsClass)folderDefs).Key + (isObjectFolder ? "/o" : ""), state);
+            SaveUIState(saveAsCommonSettings, resetSettingsOfAllUsers, FolderPlace(folderDefs, isObjectFolder), state);
+
+        public FolderUIState GetFolderUIStateForSpecialLocation(bool commonSettings, MFFolderUIStateLocationType locationType) =>
+            GetUIState(commonSettings, "L" + locationType);
+
+        public FolderUIState GetFolderUIStateForFolder(bool commonSettings, FolderDefs folderDefs, bool isObjectFolder) =>
+            GetUIState(commonSettings, FolderPlace(folderDefs, isObjectFolder));
+
+        static string FolderPlace(FolderDefs folderDefs, bool isObjectFolder) => "F" + ((FolderDefsClass)folderDefs).Key + (isObjectFolder ? "/o" : "");
+
+        /// <summary>A copy of the common state of the place, or of this user's own (else the common one); the program default when none is kept.</summary>
+        FolderUIState GetUIState(bool common, string place)
+        {
+            lock (Server.Gate)
+            {
+                FolderUIState state;
+                if ((common || !V.UIStates.TryGetValue(User.ID + "|" + place, out state)) && !V.UIStates.TryGetValue("common|" + place, out state))
+                    return new FolderUIStateClass();
+                return ((FolderUIStateClass)state).Clone();
+            }
+        }
 
         /// <summary>Keeps the state for this user, or as the common one (which can drop every user's own state of that place).</summary>
         void SaveUIState(bool common, bool reset, string place, FolderUIState state)
@@ -218,5 +238,28 @@ namespace CyviRelAPI
 
         sealed class Items : Coll<FolderContentItem>, FolderContentItems { internal Items(IEnumerable<FolderContentItem> i) : base(i) { } public bool MoreResults => false; }
         sealed class Views_ : Coll<View>, Views { internal Views_(IEnumerable<View> v) : base(v) { } }
+    }
+
+    /// <summary>The UI state of a folder: pane layout and the listing's columns (none by default).</summary>
+    public class FolderUIStateClass : FolderUIState
+    {
+        public bool BottomPaneBarMinimized { get; set; }
+        public bool HitHighlightingEnabled { get; set; }
+        public FolderListingUIState ListingUIState { get; } = new ListingState();
+        public bool MetadataEditorInRightPane { get; set; }
+        public int RelativeBottomPaneHeight { get; set; }
+        public int RelativeRightPaneWidth { get; set; }
+        public bool RightPaneBarMinimized { get; set; }
+        public bool ShowBottomPaneBar { get; set; }
+        public bool ShowRightPaneBar { get; set; }
+        internal FolderUIStateClass Clone() => (FolderUIStateClass)MemberwiseClone();
+
+        sealed class ListingState : FolderListingUIState
+        {
+            public FolderListingColumns Columns { get; } = new Columns_();
+            public FolderListingColumnSortings ColumnSortings { get; } = new Sortings();
+        }
+        sealed class Columns_ : Coll<FolderListingColumn>, FolderListingColumns { }
+        sealed class Sortings : Coll<FolderListingColumnSorting>, FolderListingColumnSortings { }
     }
 }
