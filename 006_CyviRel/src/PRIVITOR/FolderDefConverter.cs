@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using ParserTree;
 using CyviRelAPI;
+using MivaLia;
 
 namespace PRIVITOR
 {
@@ -57,7 +58,7 @@ namespace PRIVITOR
                                                 new StackNode<string>("value", "valueSegment", new IParserNode[] {
                                                     new CollectionNode<string>("value", "valueSegment",
                                                         new CharNode('/', new IParserNode[] {
-                                                            new ValueNode("/", (object)"valueSegment",
+                                                            new ValueNode("valueSegment", (object)"/",
                                                                 new StackNode<string>("value", "valueSegment", new IParserNode[] {
                                                                     new FindNode('/', "valueSegment", true, new IParserNode[0])
                                                                 }))

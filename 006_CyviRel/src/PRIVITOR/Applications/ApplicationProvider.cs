@@ -1,0 +1,43 @@
+using System.IO;
+using System.Xml.Serialization;
+using CyviRel.Web.Service.Structs;
+
+namespace PRIVITOR.Applications
+{
+    /// <summary>
+    /// One application folder: its manifest (appdef.xml) and its files.
+    /// </summary>
+    public class ApplicationProvider
+    {
+        public const string ManifestFile = "appdef.xml";
+
+        private string path;
+
+        public Application ApplicationInfo;
+
+        public ApplicationProvider(string path)
+        {
+            this.path = path;
+            using (Stream manifest = GetResource(ManifestFile))
+            {
+                ApplicationInfo = (Application)new XmlSerializer(typeof(Application)).Deserialize(manifest);
+            }
+        }
+
+        /// <summary>
+        /// Opens a file of the application by its path relative to the application folder.
+        /// </summary>
+        public Stream GetResource(string file)
+        {
+            return File.OpenRead(Path.Combine(path, file));
+        }
+
+        public void WriteTo(string file, Stream output)
+        {
+            using (Stream resource = GetResource(file))
+            {
+                resource.CopyTo(output);
+            }
+        }
+    }
+}
