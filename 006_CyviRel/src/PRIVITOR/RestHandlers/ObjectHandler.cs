@@ -30,6 +30,8 @@ using ObjID = CyviRelAPI.ObjID;
 using FileVer = CyviRelAPI.FileVer;
 using ObjectFile = CyviRelAPI.ObjectFile;
 using PropertyDef = CyviRelAPI.PropertyDef;
+using FolderUIState = CyviRel.Web.Service.Structs.FolderUIState;
+using Vault = CyviRelAPI.Vault;
 
 namespace PRIVITOR.RestHandlers
 {
@@ -490,7 +492,7 @@ namespace PRIVITOR.RestHandlers
             if (Int32.TryParse(objtypestring, out objType))
                 hasObjType = true;
 
-            string relationshipstring = this.GetParameter("objtype", "both");
+            string relationshipstring = this.GetParameter("direction", "both");
             MFRelationshipsMode relationshipType = MFRelationshipsMode.MFRelationshipsModeAll;
             switch (relationshipstring)
             {
