@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Web.Tests
+{
+    /// <summary>
+    /// StructureHandler's and ValueListHandler's routes: vault structure, workflows, permissions,
+    /// value lists and the client configuration. Tests that change data change only their own.
+    /// </summary>
+    public class StructureTests
+    {
+        private const string SampleVault = "{476D03A0-E2A0-4441-AE3B-18D992AE4BE4}";
+
+        /// <summary>
+        /// Runs a request as the user, who logs in with the request's own credential headers.
+        /// </summary>
+        private static Rest.Response Call(string user, string verb, string path, string body = null)
+        {
+            var credentials = new Dictionary<string, string> { { "X-Username", user }, { "X-Password", user }, { "X-Vault", SampleVault } };
+            return Rest.Call(verb, path, body, null, credentials);
+        }
+
+        private static JToken Get(string user, string path)
+        {
+            var r = Call(user, "GET", path);
+            Assert.Equal(200, r.Status);
+            return JToken.Parse(r.Body);
+        }
+
+        private static string[] Names(JToken list)
+        {
+            return list.Select(t => (string)t["Name"]).ToArray();
+        }
+
+        [Fact]
+        public void ObjectTypesAndClassesInTheirGroups()
+        {
+            Assert.Equal(new[] { "Document", "Assignment", "Customer" }, Names(Get("alice", "/structure/objecttypes")));
+
+            var groups = Get("alice", "/structure/objecttypes/0/classes?byGroup=true");
+            Assert.Equal("Documents", (string)groups[0]["Name"]);
+            Assert.Equal(new[] { "Document", "Contract" }, Names(groups[0]["Classes"]));
+            Assert.Equal("Contract", (string)Get("alice", "/structure/classes/1")["Name"]);
+        }
+
+        [Fact]
+        public void UnknownClassIsNotFound()
+        {
+            Assert.Equal(404, Call("alice", "GET", "/structure/classes/9999").Status);
+        }
+
+        [Fact]
+        public void PropertyDefinitionsByFilterAndAllForAnEmptyOne()
+        {
+            Assert.Equal(new[] { "Created", "Created by" }, Names(Get("alice", "/structure/properties?filter=cre")));
+            Assert.Equal(Names(Get("alice", "/structure/properties")), Names(Get("alice", "/structure/properties?filter=")));
+            Assert.Contains("Contract", Names(Get("alice", "/structure/objecttypes/0/classes?filter=")));
+        }
+
+        [Fact]
+        public void NamedACLs()
+        {
+            Assert.Equal(new[] { "Full control for all internal users", "Editors edit, others read", "Only Alice" },
+                Names(Get("alice", "/structure/namedaclsws")));
+        }
+
+        [Fact]
+        public void ValueListsAndTheirItemsByFilter()
+        {
+            Assert.Contains("Country", Names(Get("alice", "/valuelists")));
+            Assert.Equal(new[] { "Finland" }, Names(Get("alice", "/valuelists/102/items?filter=fin")["Items"]));
+        }
+    }
+}
