@@ -72,5 +72,23 @@ namespace Web.Tests
             Assert.Contains("Country", Names(Get("alice", "/valuelists")));
             Assert.Equal(new[] { "Finland" }, Names(Get("alice", "/valuelists/102/items?filter=fin")["Items"]));
         }
+
+        [Fact]
+        public void AdministratorSavesTheConfigurationAndAPlainUserIsRefused()
+        {
+            // A save writes the session, so the administrator logs in to a web session of their own.
+            var admin = new Rest.Session();
+            Assert.Equal(200, Rest.Call("PUT", "/session", "{\"Username\":\"admin\",\"Password\":\"admin\"}", admin).Status);
+            Assert.Equal(200, Rest.Call("PUT", "/session/vault", "{\"GUID\":\"" + SampleVault + "\"}", admin).Status);
+            var settings = new JObject { { "Guid", SampleVault }, { "SaveValue", "navigation" }, { "Navigation", Get("admin", "/structure/configuration")["Navigation"] } };
+            settings["Navigation"]["ShowBreadCrumb"] = false;
+            Assert.Equal(403, Call("alice", "PUT", "/structure/setconfigurations", settings.ToString()).Status);
+            Assert.Equal(200, Rest.Call("PUT", "/structure/setconfigurations", settings.ToString(), admin).Status);
+            Assert.Null(Get("admin", "/structure/configuration")["Navigation"]["ShowBreadCrumb"]);
+
+            settings["Navigation"]["ShowBreadCrumb"] = true;
+            Assert.Equal(200, Rest.Call("PUT", "/structure/setconfigurations", settings.ToString(), admin).Status);
+            Assert.True((bool)Get("admin", "/structure/configuration")["Navigation"]["ShowBreadCrumb"]);
+        }
     }
 }

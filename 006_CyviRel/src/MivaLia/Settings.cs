@@ -1692,12 +1692,12 @@ namespace MivaLia
         }
 
         /// <summary>
-        /// An existing key is returned as opened with read access. Only a missing key is created,
+        /// An existing key is returned as opened with AllAccess. Only a missing key is created,
         /// and that one is created with AllAccess.
         /// </summary>
         public static RegKey GetRegKeyForSave(string path)
         {
-            RegKey regKey = RegistryHelper.OpenKey(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryHelper.enumRegistryAccessFlags.eregaccessSystemNative, path, RegistryHelper.RegSAM.Read);
+            RegKey regKey = RegistryHelper.OpenKey(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryHelper.enumRegistryAccessFlags.eregaccessSystemNative, path, RegistryHelper.RegSAM.AllAccess);
             if (regKey == null)
                 regKey = RegistryHelper.CreateKey(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryHelper.enumRegistryAccessFlags.eregaccessSystemNative, path, RegistryHelper.RegSAM.AllAccess);
             return regKey;
