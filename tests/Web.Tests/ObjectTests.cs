@@ -96,6 +96,19 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void RenamingAnObjectCheckedOutToMeLeavesItCheckedOut()
+        {
+            var session = LogIn();
+            int id = Create(session, "Being edited");
+            Rest.Call("PUT", "/objects/0/" + id + "/latest/checkedout", "{\"Value\":2}", session);
+
+            var renamed = Rest.Call("PUT", "/objects/0/" + id + "/latest/title", "{\"Value\":\"Edited\"}", session);
+            Assert.Equal(2, Version(renamed.Body));
+            Assert.Equal(2, (int)Get(session, "/objects/0/" + id + "/latest/checkedout")["Value"]);
+            Assert.Equal("Edited", (string)Get(session, "/objects/0/" + id + "/latest/title"));
+        }
+
+        [Fact]
         public void CheckOutCheckInAndUndoChangeTheCheckOutStatus()
         {
             var session = LogIn();
