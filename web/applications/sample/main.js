@@ -1,0 +1,3 @@
+function OnNewShellUI(shellUI) {
+    console.log("Sample application loaded");
+}
