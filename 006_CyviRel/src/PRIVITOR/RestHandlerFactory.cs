@@ -21,7 +21,7 @@ namespace PRIVITOR
     /// </summary>
     /// <remarks>
     /// Template tokens: (int:x), (ver:x), (bool:x), (id:x), (str:x) and (:x) match one segment of
-    /// their kind; (*x) and (path) match one or more segments; (type), (objectid), (version),
+    /// their kind; (*x) matches one or more segments, (path) none or more; (type), (objectid), (version),
     /// (file) and (id) match what IDParser reads. A "/(version)" may be left out of the URL. Any
     /// other group is a regular expression of its own, and also a capture.
     /// </remarks>
@@ -43,10 +43,10 @@ namespace PRIVITOR
             { "/(version)", @"(/latest|/-?\d+)?" },
             { "(file)", @"(-?\d+|" + Guid + ")" },
             { "(id)", @"([^/]+)" },
-            { "(path)", @"(.+)" },
+            { "/(path)", @"(?:/(.+))?" },
         };
 
-        private static readonly Regex tokenRegex = new Regex(@"/\(version\)|\((type|objectid|file|id|path)\)|\((int|ver|bool|id|str|):[^)]*\)|\(\*[^)]*\)", RegexOptions.Compiled);
+        private static readonly Regex tokenRegex = new Regex(@"/\((?:version|path)\)|\((type|objectid|file|id)\)|\((int|ver|bool|id|str|):[^)]*\)|\(\*[^)]*\)", RegexOptions.Compiled);
 
         private static List<IRestFilter> filters = new List<IRestFilter> { new SecurityFilter() };
 
