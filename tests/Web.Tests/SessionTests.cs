@@ -10,7 +10,7 @@ namespace Web.Tests
     {
         private const string SampleVault = "{476D03A0-E2A0-4441-AE3B-18D992AE4BE4}";
 
-        private static Rest.Session LogIn(string user)
+        internal static Rest.Session LogIn(string user)
         {
             var session = new Rest.Session();
             Assert.Equal(200, Rest.Call("PUT", "/session", "{\"Username\":\"" + user + "\",\"Password\":\"" + user + "\"}", session).Status);
