@@ -15,6 +15,9 @@ if [ "${NO_BUILD:-}" != 1 ]; then
 fi
 
 mkdir -p "$run/logs" "$run/tmp"
+# Enables the sample UI-extension application for the Sample Vault, in the registry key the REST
+# API reads applications from.
+csharp -e 'var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Motive\CyviRel\10.2.3920.101\Server\GARTANO\Data\{476D03A0-E2A0-4441-AE3B-18D992AE4BE4}\Applications\Sample"); k.SetValue("ApplicationPath", "'"$here"'/web/applications/sample"); k.SetValue("Enabled", 1); k.Close();'
 sed -e "s|@ROOT@|$here|g" -e "s|@RUN@|$run|g" -e "s|@PORT@|$PORT|g" -e "s|@FCGI_PORT@|$FCGI_PORT|g" \
     "$here/web/nginx.conf.in" > "$run/nginx.conf"
 
