@@ -93,6 +93,10 @@ namespace Web.Tests
 
             Assert.Null(JObject.Parse(Rest.Call("PUT", "/views/resettoprogramuistate", folder, session).Body)["RelativeRightPaneWidth"]);
             Assert.Null(JObject.Parse(Rest.Call("PUT", "/views/programuistate", folder, session).Body)["RelativeRightPaneWidth"]);
+
+            // The view mode of a view settings ID comes back with the listing.
+            Assert.Equal(200, Rest.Call("PUT", "/viewsettings/V101D/viewmode", "2", session).Status);
+            Assert.Equal(2, (int)Get("/views/V101/items", session)["ViewModeInfo"]["ViewMode"]);
         }
 
         [Fact]
@@ -107,6 +111,16 @@ namespace Web.Tests
 
             Assert.Equal(200, Rest.Call("POST", "/recentlyaccessedbyme", "{\"Type\":0,\"ID\":1}", session).Status);
             Assert.Contains("Welcome", Get("/recentlyaccessedbyme", session).Select(o => (string)o["Title"]));
+        }
+
+        [Fact]
+        public void TemplatesOfAClassAreListedAndTheRecentOneRemembered()
+        {
+            var session = SessionTests.LogIn("alice");
+            Assert.Equal(new[] { "Contract template" }, Get("/structure/classes/1/full", session)["Templates"].Select(t => (string)t["Title"]));
+            Assert.Equal(200, Rest.Call("POST", "/session/recenttemplates/0", "{\"Type\":0,\"ObjectID\":4,\"ClassID\":1}", session).Status);
+            Assert.Equal(4, (int)Get("/session/templates/0/recent", session).Single()["ObjectID"]);
+            Assert.Equal(4, (int)Get("/session/templates/0/default", session)["1"]);
         }
 
         [Fact]
