@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using Newtonsoft.Json;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Web;
 
 namespace SharedLocations
@@ -811,6 +812,18 @@ namespace SharedLocations
         }
 
         /// <summary>
+        /// The appSettings key SkyDriveServiceUrl, when set, takes the place of the scheme and host
+        /// of every address here (drive, token service, link shortener); unset, the addresses stay.
+        /// </summary>
+        private static string ServiceAddress(string uri)
+        {
+            string serviceUrl = ConfigurationManager.AppSettings["SkyDriveServiceUrl"];
+            if (string.IsNullOrEmpty(serviceUrl))
+                return uri;
+            return serviceUrl.TrimEnd('/') + uri.Substring(uri.IndexOf('/', uri.IndexOf("://") + 3));
+        }
+
+        /// <summary>
         /// Streams the body from its current position in 4 KB chunks. Error responses are turned
         /// into exceptions: SkyDriveException when the body parses as a SkyDriveError, otherwise
         /// ApplicationException with the OAuth error text or the WebException message.
@@ -818,7 +831,7 @@ namespace SharedLocations
         internal static HttpWebResponse MakeRequest(
             string verb, string contentType, string uri, System.IO.Stream body)
         {
-            HttpWebRequest request = WebRequest.Create(uri) as HttpWebRequest;
+            HttpWebRequest request = WebRequest.Create(ServiceAddress(uri)) as HttpWebRequest;
             request.Method = verb;
             if (contentType != null)
             {
