@@ -6,7 +6,7 @@ using System.Web.Security;
 using System.Web.UI.HtmlControls;
 using CyviRelAPI;
 using CyviRel.Web.Service;
-using MivaLia.Settings;
+using static MivaLia.Settings;
 using PRIVITOR.Utils;
 using PRIVITOR.RestFilters;
 using MivaLia;
@@ -83,12 +83,12 @@ namespace GARTANO
                 {
                     if (string.IsNullOrEmpty(LogicContext.Options.AutoLoginVault))
                     {
-                        AutoLoginFilter.TryPerformAutoLogin(MethodSecurity.Unauthenticated,
+                        AutoLoginFilter.TryPerformAutoLogin(MethodSecurity.Application,
                             LogicContext);
                     }
                     else
                     {
-                        autologinSucessfull = AutoLoginFilter.TryPerformAutoLogin(MethodSecurity.Authenticated2, LogicContext);
+                        autologinSucessfull = AutoLoginFilter.TryPerformAutoLogin(MethodSecurity.Vault, LogicContext);
                         LogicContext = LogicContext.Acquire(Context);
                     }
                 }
