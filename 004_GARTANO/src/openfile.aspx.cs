@@ -7,6 +7,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Web.UI;
 using PRIVITOR;
+using Utils = PRIVITOR.Utils;
 
 namespace GARTANO {
 	/// <summary>

@@ -19,6 +19,7 @@ using ObjVer = CyviRelAPI.ObjVer;
 using ObjectVersion = CyviRelAPI.ObjectVersion;
 using ObjectFile = CyviRelAPI.ObjectFile;
 using FileVer = CyviRelAPI.FileVer;
+using Vault = CyviRelAPI.Vault;
 
 
 namespace PRIVITOR.RestHandlers
@@ -432,7 +433,7 @@ namespace PRIVITOR.RestHandlers
                 throw new NotFoundException(message);
             }
 
-            DownloadFile(objectVersion, objectVersion.Files[0]);
+            DownloadFile(objectVersion, objectVersion.Files[1]);
         }
 
         [RestMethod("/objects/(int:TypeID)/(int:minID)-(int:maxID)/(int:ID)/([lsc])/([lc]|v\\d+)/(:objectname)/(:filename)", RawOutput = true)]
@@ -516,7 +517,7 @@ namespace PRIVITOR.RestHandlers
                 return;
             }
 
-            throw new CyviRel.Web.Service.NotFoundException(string.Format("Object '{0}' (ID: {1}, Version: {2}) has no file named '{3}'", objVersion.Title, objVersion.ObjVer.ID, objVersion.ObjVer.Version, filename));
+            throw new NotFoundException(string.Format("Object '{0}' (ID: {1}, Version: {2}) has no file named '{3}'", objVersion.Title, objVersion.ObjVer.ID, objVersion.ObjVer.Version, filename));
         }
 
         /// <summary>
