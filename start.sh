@@ -31,6 +31,9 @@ fastcgi-mono-server4 /applications=/:"$here/004_GARTANO/src/",/NORRARIA:"$here/0
 pids+=($!)
 nginx -c "$run/nginx.conf" -p "$run" &
 pids+=($!)
+cloud=$(sed -n 's|.*key="SkyDriveServiceUrl" value="\([^"]*\)".*|\1|p' "$here/004_GARTANO/src/web.config")
+if [ -n "$cloud" ]; then dotnet build "$here/stubs/CloudDrive/CloudDrive.csproj" -v q -nologo >/dev/null
+    mono "$here/stubs/CloudDrive/bin/Debug/net48/CloudDrive.exe" "$cloud/" > "$run/logs/clouddrive.log" 2>&1 & pids+=($!); fi
 
 echo "GARTANO:  http://127.0.0.1:$PORT/Default.aspx"
 echo "NORRARIA: http://127.0.0.1:$PORT/NORRARIA/version.aspx"
