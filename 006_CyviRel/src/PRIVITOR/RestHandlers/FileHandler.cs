@@ -157,7 +157,7 @@ namespace PRIVITOR.RestHandlers
 
                 FileVer fver = null;
 
-                foreach (ObjectFile f in objVersion.Files)
+                foreach (ObjectFile f in scope.ObjectVersion.Files)
                 {
                     if (f.ID == fileID)
                     {
