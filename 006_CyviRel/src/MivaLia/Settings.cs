@@ -26,6 +26,18 @@ namespace MivaLia
         private Settings.AutoFillSettings autofill;
 
         /// <summary>
+        /// Layouts of GARTANO's listing pages, kept as an int in VaultLevel.LayOut and the master
+        /// page. 0 is the default layout; SearchListing uses 5.
+        /// </summary>
+        public enum LayOut
+        {
+            Listing = 1,
+            ListOnly = 2,
+            ManageListing = 3,
+            CustomNavigator = 4
+        }
+
+        /// <summary>
         /// Registry subkey suffixes and value names. Changing any of them makes existing
         /// installations lose their stored values, because these strings are looked up directly in
         /// the registry.
