@@ -42,6 +42,11 @@ namespace CyviRelAPI.Tests
             vault.LogOutSilent();
             Assert.False(vault.LoggedIn);
             Assert.Single(Connect("bob", "bob").GetVaults().Cast<VaultOnServer>());
+
+            // Plug-ins: all of them for the login page, only those of the user's domain for a user.
+            Assert.Equal("ADFS", app.GetAuthenticationPluginInformation("", "", "", "host", MFLoginAccountType.MFLoginAccountTypeCyviRel, "", "", "", "")[1].Name);
+            Assert.Equal(0, app.GetAuthenticationPluginInformation("alice", "", "", "", MFLoginAccountType.MFLoginAccountTypeCyviRel, "", "", "", "").Count);
+            Assert.Equal(1, app.GetAuthenticationPluginInformation("carol", "EXT", "", "", MFLoginAccountType.MFLoginAccountTypeWindows, "", "", "", "").Count);
         }
 
         [Fact]
@@ -53,6 +58,17 @@ namespace CyviRelAPI.Tests
             Assert.Throws<COMException>(() => app.GetOnlineVaults());
             Assert.Throws<COMException>(() => app.Connect(MFAuthType.MFAuthTypeSpecificWindowsUser, "alice", "alice", null, "", "", "", "", true));
             app.Connect(MFAuthType.MFAuthTypeSpecificWindowsUser, "CORP\\winuser", "winuser", null, "", "", "", "", true);
+            app.Connect(MFAuthType.MFAuthTypeLoggedOnWindowsUser, "winuser", null, "CORP", "", "", "", "", true);
+            Assert.Equal("Windows User", app.LogInToVault(SampleVault).ValueListItemOperations.GetValueListItemByID(6, 4).Name);
+            // A reset request "mails" a link whose token sets the new password once.
+            app.LoginAccountOperations.CreatePasswordResetRequest("", "bob@localhost", "http://localhost/ResetPassword.aspx", true);
+            var mail = System.IO.Directory.GetFiles(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CyviRelMail"), "*-bob.txt").OrderBy(f => f).Last();
+            var link = System.Text.RegularExpressions.Regex.Match(System.IO.File.ReadAllText(mail), @"NewPassword\.aspx\?username=bob&expiration=(\d+)&hash=(\w+)");
+            app.LoginAccountOperations.ResetPassword("bob", link.Groups[1].Value, link.Groups[2].Value, "bob2");
+            Assert.Throws<COMException>(() => app.LoginAccountOperations.ResetPassword("bob", link.Groups[1].Value, link.Groups[2].Value, "bob3"));
+            Connect("bob", "bob2").LogInToVault(SampleVault).ChangePassword("bob2", "bob");
+            // An account without a password signs in only through single sign-on or a plug-in.
+            Assert.Throws<COMException>(() => app.Connect(MFAuthType.MFAuthTypeSpecificWindowsUser, "EXT\\carol", "", null, "", "", "", "", true));
         }
 
         [Fact]
@@ -65,6 +81,7 @@ namespace CyviRelAPI.Tests
             Assert.Equal("Example Corp", ovp.Properties.SearchForProperty(1001).TypedValue.DisplayValue);
             Assert.Equal(1250.5, ovp.Properties.SearchForProperty(1003).TypedValue.Value);
             Assert.Equal("Draft", vault.ObjectPropertyOperations.GetWorkflowState(Ver(0, 2)).State.GetValueAsUnlocalizedText());
+            Assert.Equal(0, ((byte[])vault.ObjectTypeOperations.GetObjectType(0).Icon)[0]);
             var e = Assert.Throws<COMException>(() => ovp.Properties.SearchForProperty(44));
             Assert.Contains("(0x8004000B)", e.Message);
             // Object 0-3 is for Alice only.
@@ -169,8 +186,8 @@ namespace CyviRelAPI.Tests
 
             def.SetPropertyFolder(folders[0].PropertyFolder);
             defs.Add(-1, def);
-            var objects = views.GetFolderContents(defs).Cast<FolderContentItem>().Select(i => i.ObjectVersion.Title);
-            Assert.Equal(new[] { "Service agreement" }, objects);
+            var objects = views.GetFolderContents(defs).Cast<FolderContentItem>().Select(i => i.ObjectVersion.Title).OrderBy(t => t);
+            Assert.Equal(new[] { "Contract template", "Service agreement" }, objects);
             Assert.Equal(101, defs[1].View);
 
             def.SetTraditionalFolder(5);
