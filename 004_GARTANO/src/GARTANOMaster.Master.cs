@@ -88,7 +88,7 @@ namespace GARTANO
                     }
                     else
                     {
-                        autologinSucessfull = AutoLoginFilter.TryPerformAutoLogin(MethodSecurity.Vault, LogicContext);
+                        autologinSucessfull |= AutoLoginFilter.TryPerformAutoLogin(MethodSecurity.Vault, LogicContext);
                         LogicContext = LogicContext.Acquire(Context);
                     }
                 }
