@@ -9,9 +9,11 @@ namespace GARTANO
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-            if (Session["error"] != null)
+            // NORRARIA.Global keeps the last error in the logical session, under "LastError".
+            Exception lastError = MivaLia.LogicContext.Acquire(Context).Session["LastError"] as Exception;
+            if (lastError != null)
             {
-                string error = Session["error"].ToString();
+                string error = lastError.GetBaseException().Message;
                 errorDiv.InnerText = error;
             }
             else
