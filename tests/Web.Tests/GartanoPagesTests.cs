@@ -1,0 +1,154 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Web;
+using System.Web.Hosting;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Web.Tests
+{
+    /// <summary>
+    /// GARTANO's pages run in-process from a copy of its root: the master page's cookie sign-in
+    /// and the configuration page's address-range check.
+    /// </summary>
+    public class GartanoPagesTests
+    {
+        private const string VaultCookie = "gartano-vault=%7B476D03A0-E2A0-4441-AE3B-18D992AE4BE4%7D";
+
+        private static readonly Lazy<Pages> pages = new Lazy<Pages>(() =>
+            (Pages)ApplicationHost.CreateApplicationHost(typeof(Pages), "/", Site()));
+
+        [Fact]
+        public void MasterPageSignsInFromTheKeptCookies()
+        {
+            var page = pages.Value.Get("Default.aspx", "gartano-username=bob; gartano-password=bob; " + VaultCookie);
+            Assert.Equal(200, page.Status);
+            Assert.Contains("Bob Jones", page.Body);
+
+            page = pages.Value.Get("Default.aspx", "gartano-username=bob; gartano-password=wrong; " + VaultCookie);
+            Assert.Contains("login.aspx?url=Default.aspx", page.Body);
+        }
+
+        [Fact]
+        public void ConfigurationIsRefusedOutsideTheAddressRange()
+        {
+            var signIn = pages.Value.Get("Default.aspx", "gartano-username=admin; gartano-password=admin; " + VaultCookie);
+            try
+            {
+                pages.Value.SetIpRange("127.0.0.0/8");
+                Assert.Equal(200, pages.Value.Get("Configuration.aspx", signIn.SessionCookie).Status);
+
+                pages.Value.SetIpRange("10.0.0.0/8");
+                var refused = pages.Value.Get("Configuration.aspx", signIn.SessionCookie);
+                Assert.Equal(302, refused.Status);
+                Assert.Equal("/login.aspx?target=config", refused.Location);
+            }
+            finally
+            {
+                pages.Value.SetIpRange("");
+            }
+        }
+
+        /// <summary>
+        /// GARTANO's root (configuration, application, markup) with the built assemblies in its bin.
+        /// </summary>
+        private static string Site()
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "004_GARTANO")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            string source = Path.Combine(root, "004_GARTANO", "src");
+            string site = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gartano-site");
+            if (Directory.Exists(site))
+                Directory.Delete(site, true);
+            Directory.CreateDirectory(Path.Combine(site, "bin"));
+            foreach (string file in Directory.GetFiles(source).Where(f => !f.EndsWith(".cs")))
+                File.Copy(file, Path.Combine(site, Path.GetFileName(file)));
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.*").Where(f => f.EndsWith(".dll") || f.EndsWith(".xml")))
+                File.Copy(file, Path.Combine(site, "bin", Path.GetFileName(file)));
+            return site;
+        }
+
+        [Serializable]
+        public class Page
+        {
+            public int Status;
+            public string Location;
+            public string SessionCookie;
+            public string Body;
+        }
+
+        public class Pages : MarshalByRefObject
+        {
+            public Page Get(string path, string cookie)
+            {
+                var output = new StringWriter();
+                var request = new PageRequest(path, cookie, output);
+                HttpRuntime.ProcessRequest(request);
+                request.Done.WaitOne();
+                request.Page.Body = output.ToString();
+                request.Page.SessionCookie = request.Page.SessionCookie ?? cookie;
+                return request.Page;
+            }
+
+            /// <summary>
+            /// Sets the site's IpRange as an administrator would, in the registry this domain reads.
+            /// </summary>
+            public void SetIpRange(string range)
+            {
+                var request = new HttpContext(new SimpleWorkerRequest("Default.aspx", "", TextWriter.Null)).Request;
+                string key = PRIVITOR.Utils.Helper.GetSiteSpecificKey(System.Configuration.ConfigurationManager.AppSettings["MFVersion"], request);
+                using (RegistryKey site = Registry.LocalMachine.CreateSubKey(key))
+                {
+                    site.SetValue("IpRange", range);
+                }
+            }
+
+            public override object InitializeLifetimeService()
+            {
+                return null;
+            }
+        }
+
+        private class PageRequest : SimpleWorkerRequest
+        {
+            private string cookie;
+
+            public readonly ManualResetEvent Done = new ManualResetEvent(false);
+            public readonly Page Page = new Page();
+
+            public PageRequest(string page, string cookie, TextWriter output)
+                : base(page, "", output)
+            {
+                this.cookie = cookie;
+            }
+
+            public override string GetKnownRequestHeader(int index)
+            {
+                return index == HeaderCookie ? cookie : base.GetKnownRequestHeader(index);
+            }
+
+            public override void SendStatus(int statusCode, string statusDescription) { Page.Status = statusCode; }
+
+            public override void SendKnownResponseHeader(int index, string value)
+            {
+                if (index == HeaderLocation)
+                    Page.Location = value;
+                else if (index == HeaderSetCookie && value.StartsWith("ASP.NET_SessionId"))
+                    Page.SessionCookie = value.Split(';')[0];
+            }
+
+            public override void SendUnknownResponseHeader(string name, string value)
+            {
+                if (name.Equals("Location", StringComparison.OrdinalIgnoreCase))
+                    Page.Location = value;
+                else if (name.Equals("Set-Cookie", StringComparison.OrdinalIgnoreCase) && value.StartsWith("ASP.NET_SessionId"))
+                    Page.SessionCookie = value.Split(';')[0];
+            }
+
+            public override void EndOfRequest() { Done.Set(); }
+        }
+    }
+}
