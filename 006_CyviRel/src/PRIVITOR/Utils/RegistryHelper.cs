@@ -15,7 +15,8 @@ namespace PRIVITOR.Utils
         /// </summary>
         public enum enumRegistryAccessFlags
         {
-            eregaccessSystemNative
+            eregaccessSystemNative,
+            eRA_Read = eregaccessSystemNative
         }
 
         /// <summary>
@@ -24,7 +25,8 @@ namespace PRIVITOR.Utils
         public enum RegSAM
         {
             Read,
-            AllAccess
+            AllAccess,
+            KEY_READ = Read
         }
 
         public static RegKey OpenKey(RegistryHive hive, enumRegistryAccessFlags flags, string path, RegSAM sam)
