@@ -21,12 +21,17 @@ function call(method, path, body, done) {
     };
     request.send(body);
 }
+var vaultGuid;
+call('GET', 'session/vault', null, function (text) {
+    vaultGuid = JSON.parse(text).GUID;
+});
 call('GET', 'structure/configuration', null, function (text) {
     document.getElementById('settings').value = text;
 });
 document.getElementById('save').onclick = function () {
     var settings = JSON.parse(document.getElementById('settings').value);
     settings.SaveValue = document.getElementById('saveValue').value;
+    settings.Guid = vaultGuid;
     call('PUT', 'structure/setconfigurations', JSON.stringify(settings), function () {
         document.getElementById('message').textContent = 'Saved.';
     });
