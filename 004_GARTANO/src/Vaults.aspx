@@ -1,6 +1,6 @@
 <%@ Page Language="C#" AutoEventWireup="true" Inherits="GARTANO.Vaults" %>
 <!DOCTYPE html>
-<html><head><title>CyviRel Web Access</title></head>
+<html><head><title>CyviRel Web Access</title><style>#vaults a { display: block; }</style></head>
 <body><form id="form1" runat="server">
 <asp:Label ID="username" runat="server" />
 <div id="vaults"><asp:PlaceHolder ID="vaultList" runat="server" /></div>
