@@ -225,10 +225,13 @@ namespace CyviRelAPI
     {
         internal static Dictionary<string, string> Validate(Plugin plugin, Dictionary<string, string> data)
         {
-            var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => Server.Same(a.GetName().Name, plugin.AssemblyName)) ?? Assembly.Load(plugin.AssemblyName);
-            var iface = asm.GetTypes().Select(t => t.GetInterface("CyviRel.AuthenticationProviders.IServerAuthentication")).FirstOrDefault(i => i != null)
+            var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => Server.Same(a.GetName().Name, plugin.ServerAssemblyName)) ?? Assembly.Load(plugin.ServerAssemblyName);
+            Type[] types;
+            // The types that load (a plug-in may hold types of framework parts this runtime lacks).
+            try { types = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            var iface = types.Select(t => t.GetInterface("CyviRel.AuthenticationProviders.IServerAuthentication")).FirstOrDefault(i => i != null)
                 ?? throw Err.Missing("Server authentication of the plug-in", plugin.Name);
-            var type = asm.GetTypes().First(t => !t.IsAbstract && !t.IsInterface && iface.IsAssignableFrom(t));
+            var type = types.First(t => !t.IsAbstract && !t.IsInterface && iface.IsAssignableFrom(t));
             var validate = iface.GetMethod("Validate");
             var dictType = validate.ReturnType;
             var dictClass = dictType.Assembly.GetTypes().First(t => !t.IsAbstract && !t.IsInterface && dictType.IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null);

@@ -63,7 +63,7 @@ namespace CyviRelAPI
     {
         public string Name { get; internal set; }
         public string AssemblyName { get; internal set; }
-        internal string Domain;
+        internal string Domain, ServerAssemblyName;
         internal readonly Dictionary<string, string> Config = new Dictionary<string, string>();
         public NamedValues Configuration => NamedValuesClass.Of(Config);
     }
@@ -115,7 +115,7 @@ namespace CyviRelAPI
                 });
             foreach (var p in root.Elements("plugin"))
             {
-                var plugin = new Plugin { Name = Str(p, "name"), AssemblyName = Str(p, "assembly"), Domain = Str(p, "domain") };
+                var plugin = new Plugin { Name = Str(p, "name"), AssemblyName = Str(p, "assembly"), Domain = Str(p, "domain"), ServerAssemblyName = Str(p, "server-assembly", Str(p, "assembly")) };
                 foreach (var c in p.Elements("config")) plugin.Config[Str(c, "name")] = Str(c, "value", "");
                 s.Plugins.Add(plugin);
             }
@@ -136,7 +136,10 @@ namespace CyviRelAPI
             Account found = null;
             if (type == MFAuthType.MFAuthTypeLoggedOnWindowsUser)
             {
-                // The logged-on Windows user: the one named by the caller when given, else the process's user.
+                // The logged-on Windows user: the one named by the caller when given, else the caller's Windows identity
+                // (the thread's principal, as the front server's Windows authentication set it), else the process's user.
+                var caller = System.Threading.Thread.CurrentPrincipal?.Identity as System.Security.Principal.WindowsIdentity;
+                if (string.IsNullOrEmpty(user) && caller != null && caller.Name.Contains("\\")) { domain = caller.Name.Substring(0, caller.Name.IndexOf('\\')); user = caller.Name.Substring(caller.Name.IndexOf('\\') + 1); }
                 if (string.IsNullOrEmpty(user)) user = Environment.UserName;
                 found = Accounts.FirstOrDefault(a => a.Windows && Same(a.Name, user) && (string.IsNullOrEmpty(domain) || Same(a.Domain, domain)));
             }
