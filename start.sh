@@ -11,7 +11,8 @@ run="$here/run"
 export MONO_IOMAP=all
 
 if [ "${NO_BUILD:-}" != 1 ]; then
-    dotnet build "$here/web/Backend.Web.csproj" -v q -nologo
+    # The web assembly, and the ADFS plug-in's server side that is built on it.
+    dotnet build "$here/007_CyviRel/ServerAuthenticationADFS.csproj" -v q -nologo
 fi
 
 mkdir -p "$run/logs" "$run/tmp"
@@ -26,6 +27,15 @@ stop() {
 }
 trap stop INT TERM EXIT
 
+# Sign-in plug-ins (README): the server's install folder (registry InstallDir) holds their assemblies in
+# Bin/anycpu; the identity-provider stand-in runs, its certificate trusted, when the plug-in's setting names it.
+data="$here/stubs/CyviRelAPI/CyviRelData.xml"
+mkdir -p "$run/server/Bin" && ln -sfn "$here/004_GARTANO/src/bin" "$run/server/Bin/anycpu"
+csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\\Software\\Motive\\CyviRel\\$(sed -n 's|^<server version="\([^"]*\)".*|\1|p' "$data")\", \"InstallDir\", \"$run/server\");"
+idp=$(sed -n 's|.*name="SAML2.SingleSignOnServiceUrl" value="\([^"]*\)".*|\1|p' "$data")
+if [ -n "$idp" ]; then dotnet build "$here/stubs/IdentityProvider/IdentityProvider.csproj" -v q -nologo >/dev/null
+    csharp -e "using System.Security.Cryptography.X509Certificates; var s = new X509Store(StoreLocation.LocalMachine); s.Open(OpenFlags.ReadWrite); s.Add(new X509Certificate2(\"$here/stubs/IdentityProvider/idp.cer\"));"
+    mono "$here/stubs/IdentityProvider/bin/Debug/net48/IdentityProvider.exe" "$idp" "${IDP_USER:-EXT\\carol}" "http://schemas.xmlsoap.org/claims/Group=Web users" > "$run/logs/idp.log" 2>&1 & pids+=($!); fi
 fastcgi-mono-server4 /applications=/:"$here/004_GARTANO/src/",/NORRARIA:"$here/009_NORRARIA/src/" \
     /socket=tcp:127.0.0.1:$FCGI_PORT /printlog=false > "$run/logs/fastcgi.log" 2>&1 &
 pids+=($!)

@@ -11,11 +11,14 @@ namespace PRIVITOR.Utils
         public const RegistryHive HKEY_LOCAL_MACHINE = RegistryHive.LocalMachine;
 
         /// <summary>
-        /// Registry view: eregaccessSystemNative is the native view of the system.
+        /// Registry view: eregaccessSystemNative is the native view of the system; WOW64_32KEY (the
+        /// 32-bit view) and eRA_Read open the same one view, the only one Mono has.
         /// </summary>
         public enum enumRegistryAccessFlags
         {
-            eregaccessSystemNative
+            eregaccessSystemNative,
+            WOW64_32KEY,
+            eRA_Read
         }
 
         /// <summary>
@@ -24,7 +27,8 @@ namespace PRIVITOR.Utils
         public enum RegSAM
         {
             Read,
-            AllAccess
+            AllAccess,
+            KEY_READ
         }
 
         public static RegKey OpenKey(RegistryHive hive, enumRegistryAccessFlags flags, string path, RegSAM sam)

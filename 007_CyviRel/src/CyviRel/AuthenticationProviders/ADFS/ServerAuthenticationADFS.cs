@@ -147,6 +147,11 @@ namespace CyviRel.AuthenticationProviders.ADFS
                 }
                 else
                 {
+                    // WIF's token handlers, which Mono lacks, are compiled apart from Validate (in a local
+                    // function), so that the SAML path runs there.
+                    ValidateWSFederationToken();
+                    void ValidateWSFederationToken()
+                    {
                     // WSFederation token is XML
                     string authData = GetFromDictionary(authdata, AUTHDATAKEY_TOKEN);
 
@@ -192,6 +197,7 @@ namespace CyviRel.AuthenticationProviders.ADFS
                         {
                             retval.Add(claim.Type, claim.Value);
                         }
+                    }
                     }
                 }
 
@@ -496,7 +502,7 @@ namespace CyviRel.AuthenticationProviders.ADFS
                         }
                     }
 
-                    if (check)
+                    if (!check)
                     {
                         break;
                     }

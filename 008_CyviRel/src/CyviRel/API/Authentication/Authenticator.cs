@@ -297,7 +297,7 @@ namespace CyviRel.API.Authentication
 			var version = app.GetAPIVersion();
 			string textKey = @"Software\Motive\CyviRel\" + version.Display;
 
-			var v = CyviRel.Common.RegistryHelper.ReadRegValue(CyviRel.Common.RegistryHelper.HKEY_LOCAL_MACHINE, CyviRel.Common.RegistryHelper.enumRegistryAccessFlags.WOW64_32KEY, textKey, "InstallDir");
+			var v = PRIVITOR.Utils.RegistryHelper.ReadRegValue(PRIVITOR.Utils.RegistryHelper.HKEY_LOCAL_MACHINE, PRIVITOR.Utils.RegistryHelper.enumRegistryAccessFlags.WOW64_32KEY, textKey, "InstallDir");
 
 			// The plugin assembly is loaded from the install folder recorded in the 32-bit
 			// registry view for this API version.

@@ -125,7 +125,7 @@ namespace CyviRel.Web.Service.Context
             var asm = Assembly.LoadFrom(path);
             // The assembly must have exactly one type that implements IWebAuthentication and a
             // public parameterless constructor; otherwise Single or the constructor call throws.
-            var plugin = asm.GetTypes().Single(t => typeof(IWebAuthentication).IsAssignableFrom(t));
+            var plugin = asm.GetTypes().Single(t => typeof(IWebAuthentication).IsAssignableFrom(t) && !t.IsInterface);
             var instance = (IWebAuthentication)(plugin.GetConstructor(Type.EmptyTypes).Invoke(null));
             var endpoint = BaseEndpoint + pluginInfo.Name;
             return new PluginInstance(pluginInfo, instance, endpoint);

@@ -83,6 +83,13 @@ namespace CyviRel.Web.Service.Context.Connection
             var winId = (WindowsIdentity)System.Web.HttpContext.Current.User.Identity;
             var hook = this.Token;
 
+            // Mono has no Windows tokens to impersonate: the call runs under the request's principal.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                action();
+                return;
+            }
+
             // A delegation-level token can be passed on to a remote server, so it is always used.
             if (winId.ImpersonationLevel == TokenImpersonationLevel.Delegation)
             {
