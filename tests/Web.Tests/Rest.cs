@@ -16,7 +16,8 @@ namespace Web.Tests
     ///   var session = new Rest.Session();            // the session cookie, kept across calls
     ///   var r = Rest.Call("PUT", "/session", "{\"Username\":\"u\",\"Password\":\"p\"}", session);
     ///   Assert.Equal(200, r.Status); var json = JToken.Parse(r.Body);
-    /// Headers (Accept, X-Authentication, ...) go in the optional dictionary.
+    /// Headers (Accept, X-Authentication, ...) go in the optional dictionary; a path "~/page?query" asks
+    /// for that page instead, and a "LOGON_USER" entry is also that server variable.
     /// </summary>
     public static class Rest
     {
@@ -35,6 +36,13 @@ namespace Web.Tests
             public string Body;
             public string ContentType;
             public string SetCookie;
+            public string Location;
+        }
+
+        /// <summary>Runs the action in the site's application domain.</summary>
+        public static void InSite(CrossAppDomainDelegate action)
+        {
+            host.Value.Domain.DoCallBack(action);
         }
 
         public static Response Call(string verb, string path, string body = null, Session session = null, IDictionary<string, string> headers = null)
@@ -63,7 +71,7 @@ namespace Web.Tests
             if (Directory.Exists(site))
                 Directory.Delete(site, true);
             Directory.CreateDirectory(Path.Combine(site, "bin"));
-            foreach (string file in new[] { "web.config", "Global.asax" })
+            foreach (string file in new[] { "web.config", "Global.asax", "WindowsLogin.aspx", "WebServiceSSO.aspx" })
                 File.Copy(Path.Combine(root, "004_GARTANO", "src", file), Path.Combine(site, file));
             foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith(".xml")))
                 File.Copy(dll, Path.Combine(site, "bin", Path.GetFileName(dll)));
@@ -76,11 +84,17 @@ namespace Web.Tests
             {
                 string[] parts = path.Split(new[] { '?' }, 2);
                 string query = "restPath=" + HttpUtility.UrlEncode(parts[0].TrimStart('/')) + (parts.Length > 1 ? "&" + parts[1] : "");
-                var request = new Request(verb, query, body, headers.ToDictionary(h => h.Key, h => h.Value));
+                bool page = path.StartsWith("~/");
+                var request = new Request(page ? parts[0].Substring(2) : "REST.axd", verb, page ? (parts.Length > 1 ? parts[1] : "") : query, body, headers.ToDictionary(h => h.Key, h => h.Value));
                 HttpRuntime.ProcessRequest(request);
                 request.Done.WaitOne();
                 request.Response.Body = Encoding.UTF8.GetString(request.Output.ToArray());
                 return request.Response;
+            }
+
+            public AppDomain Domain
+            {
+                get { return AppDomain.CurrentDomain; }
             }
 
             public override object InitializeLifetimeService()
@@ -91,6 +105,7 @@ namespace Web.Tests
 
         private class Request : SimpleWorkerRequest
         {
+            private string page;
             private string verb;
             private byte[] body;
             private Dictionary<string, string> headers;
@@ -99,15 +114,23 @@ namespace Web.Tests
             public readonly MemoryStream Output = new MemoryStream();
             public readonly Response Response = new Response();
 
-            public Request(string verb, string query, string body, Dictionary<string, string> headers)
-                : base("REST.axd", query, TextWriter.Null)
+            public Request(string page, string verb, string query, string body, Dictionary<string, string> headers)
+                : base(page, query, TextWriter.Null)
             {
+                this.page = "/" + page;
                 this.verb = verb;
                 this.body = Encoding.UTF8.GetBytes(body);
                 this.headers = headers;
             }
 
             public override string GetHttpVerbName() { return verb; }
+
+            // The whole page path is the file path (SimpleWorkerRequest would take "a/b/c" as "a" and path info "/b/c").
+            public override string GetUriPath() { return page; }
+
+            public override string GetFilePath() { return page; }
+
+            public override string GetPathInfo() { return ""; }
 
             public override string GetKnownRequestHeader(int index)
             {
@@ -130,6 +153,12 @@ namespace Web.Tests
                 return headers.Where(h => GetKnownRequestHeaderIndex(h.Key) < 0).Select(h => new[] { h.Key, h.Value }).ToArray();
             }
 
+            public override string GetServerVariable(string name)
+            {
+                string value;
+                return name == "LOGON_USER" && headers.TryGetValue(name, out value) ? value : base.GetServerVariable(name);
+            }
+
             public override byte[] GetPreloadedEntityBody() { return body; }
 
             public override bool IsEntireEntityBodyIsPreloaded() { return true; }
@@ -142,6 +171,8 @@ namespace Web.Tests
                     Response.ContentType = value;
                 else if (index == HeaderSetCookie)
                     Response.SetCookie = value;
+                else if (index == HeaderLocation)
+                    Response.Location = value;
             }
 
             public override void SendUnknownResponseHeader(string name, string value)
@@ -150,6 +181,8 @@ namespace Web.Tests
                     Response.SetCookie = value;
                 else if (name.Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
                     Response.ContentType = value;
+                else if (name.Equals("Location", StringComparison.OrdinalIgnoreCase))
+                    Response.Location = value;
             }
 
             public override void SendResponseFromMemory(byte[] data, int length) { Output.Write(data, 0, length); }
