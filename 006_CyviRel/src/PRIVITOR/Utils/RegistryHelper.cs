@@ -11,11 +11,13 @@ namespace PRIVITOR.Utils
         public const RegistryHive HKEY_LOCAL_MACHINE = RegistryHive.LocalMachine;
 
         /// <summary>
-        /// Registry view: eregaccessSystemNative is the native view of the system.
+        /// Registry view: eregaccessSystemNative is the native view of the system; WOW64_32KEY (the
+        /// 32-bit view) and eRA_Read open the same one view, the only one Mono has.
         /// </summary>
         public enum enumRegistryAccessFlags
         {
             eregaccessSystemNative,
+            WOW64_32KEY,
             eRA_Read = eregaccessSystemNative
         }
 
