@@ -56,6 +56,20 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void APropertyFolderValueWithASlashRoundTrips()
+        {
+            var session = SessionTests.LogIn("alice");
+            var folders = Get("/views/V101/V103/items", session);
+            string value = (string)folders["Items"].Single(i => (string)i["PropertyFolder"]?["DisplayValue"] == "Support 24/7")["PropertyFolder"]["SerializedValue"];
+            var listing = Get("/views/V101/V103/M" + value + "/items", session);
+            Assert.Equal(new[] { "Service agreement" }, Titles(listing));
+            // The listing's path is escaped once more for a URL; the server decodes it once.
+            Assert.Equal(new[] { "Service agreement" }, Titles(Get("/views" + Uri.UnescapeDataString((string)listing["Path"]) + "/items", session)));
+            // A path may also escape the "/" in a value as "//".
+            Assert.Equal(new[] { "Service agreement" }, Titles(Get("/views/V101/V103/MSupport 24//7/items", session)));
+        }
+
+        [Fact]
         public void AMissingViewIs404AndAnUnreadablePath400()
         {
             var session = SessionTests.LogIn("alice");
