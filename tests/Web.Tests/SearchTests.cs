@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -50,14 +49,6 @@ namespace Web.Tests
         public void AListingIsExportedToAFile()
         {
             var session = SessionTests.LogIn("alice");
-            // The fixture's site gets the application's strings, which name the file.
-            string root = System.AppDomain.CurrentDomain.BaseDirectory;
-            string strings = root;
-            while (!Directory.Exists(Path.Combine(strings, "004_GARTANO")))
-                strings = Path.GetDirectoryName(strings.TrimEnd('/'));
-            Directory.CreateDirectory(Path.Combine(root, "site", "App_Data"));
-            File.Copy(Path.Combine(strings, "004_GARTANO", "src", "App_Data", "Strings.json"), Path.Combine(root, "site", "App_Data", "Strings.json"), true);
-
             var r = Rest.Call("POST", "/views/exportdatatofile",
                 "PropertyDefIds=%5B-1%2C1003%5D&PropertyNames=%5B%22Title%22%2C%22Amount%22%5D&ObjectsDetails=%5B%7B%22Type%22%3A0%2C%22ID%22%3A2%2C%22Version%22%3A1%7D%5D",
                 session, new System.Collections.Generic.Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } });
