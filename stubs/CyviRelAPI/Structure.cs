@@ -147,7 +147,7 @@ namespace CyviRelAPI
         }
     }
 
-    internal sealed class StateData : State { public int ID { get; set; } internal string Name; }
+    internal sealed class StateData : State { public int ID { get; set; } public string Name { get; set; } }
 
     internal sealed class Transition : StateTransitionSignatureSettings
     {
@@ -158,8 +158,8 @@ namespace CyviRelAPI
 
     internal sealed class WorkflowData : Workflow
     {
-        internal int ID;
-        internal string Name;
+        public int ID { get; }
+        public string Name { get; }
         internal readonly List<StateData> States;
         internal readonly List<Transition> Transitions;
 
