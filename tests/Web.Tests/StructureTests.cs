@@ -74,6 +74,14 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void WorkflowsWithTheirStatesAndTransitions()
+        {
+            Assert.Equal(new[] { "Document approval" }, Names(Get("alice", "/structure/workflows")));
+            Assert.Equal(new[] { "Draft", "Waiting for approval", "Approved" }, Names(Get("alice", "/structure/workflows/101/states")));
+            Assert.Equal(new[] { "Draft", "Waiting for approval" }, Names(Get("alice", "/structure/workflows/101/states?currentstate=101")));
+        }
+
+        [Fact]
         public void AdministratorSavesTheConfigurationAndAPlainUserIsRefused()
         {
             // A save writes the session, so the administrator logs in to a web session of their own.

@@ -9,6 +9,9 @@ namespace CyviRel.Web.Service.Structs
     [Serializable]
     public class Workflow
     {
+        public int ID;
+        public string Name;
+
         /// <summary>
         /// The class the workflow is bound to; -3 means any class.
         /// </summary>
@@ -16,6 +19,8 @@ namespace CyviRel.Web.Service.Structs
 
         public Workflow(CyviRelAPI.Workflow workflow)
         {
+            ID = workflow.ID;
+            Name = workflow.Name;
             ObjectClass = workflow.ObjectClass;
         }
 

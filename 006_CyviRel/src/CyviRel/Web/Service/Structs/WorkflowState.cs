@@ -10,10 +10,12 @@ namespace CyviRel.Web.Service.Structs
     public class WorkflowState
     {
         public int ID;
+        public string Name;
 
         public WorkflowState(CyviRelAPI.State state)
         {
             ID = state.ID;
+            Name = state.Name;
         }
 
         public WorkflowState()
