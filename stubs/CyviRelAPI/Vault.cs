@@ -182,6 +182,16 @@ namespace CyviRelAPI
             }
         }
 
+        /// <summary>Stores the item's name on the item of its value list that has its ID.</summary>
+        public void UpdateValueListItem(ValueListItem item)
+        {
+            lock (Server.Gate)
+            {
+                var stored = D.Type(item.ValueListID).Items.FirstOrDefault(i => i.ID == item.ID && !i.Deleted) ?? throw Err.Missing("Value-list item", item.ValueListID + "-" + item.ID);
+                stored.Name = item.Name;
+            }
+        }
+
         // Workflows.
         public StateTransitionSignatureSettings GetStateTransitionSignatureSettings(int fromState, int toState) =>
             D.Workflows.SelectMany(w => w.Transitions).FirstOrDefault(t => t.From == fromState && t.To == toState) ?? throw Err.Missing("State transition", fromState + "-" + toState);
