@@ -82,6 +82,17 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void AddedItemIsRenamedAndDeleted()
+        {
+            var added = Call("alice", "POST", "/valuelists/102/items", "{\"Name\":\"Sweden\"}");
+            string item = "/valuelists/102/items/" + (int)JObject.Parse(added.Body)["ID"];
+            Assert.Equal(200, Call("alice", "PUT", item + "/title", "\"Sverige\"").Status);
+            Assert.Equal("Sverige", (string)Get("alice", item + "/title")["Value"]);
+            Assert.Equal(200, Call("alice", "DELETE", item).Status);
+            Assert.DoesNotContain("Sverige", Names(Get("alice", "/valuelists/102/items")["Items"]));
+        }
+
+        [Fact]
         public void AdministratorSavesTheConfigurationAndAPlainUserIsRefused()
         {
             // A save writes the session, so the administrator logs in to a web session of their own.

@@ -396,6 +396,7 @@ namespace PRIVITOR.RestHandlers
 		{
             CyviRelAPI.ValueListItem itemObj = LogicContext.Vault.ValueListItemOperations.GetValueListItemByID(Convert.ToInt32(listID), Convert.ToInt32(itemID));
             itemObj.Name = renameValue;
+            LogicContext.Vault.ValueListItemOperations.UpdateValueListItem(itemObj);
             return new ValueListItem(itemObj, LogicContext.Vault);
 		}
 
