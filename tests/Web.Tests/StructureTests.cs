@@ -82,6 +82,24 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void SettingAnObjectsACLChangesItsPermissions()
+        {
+            string body = "{\"PropertyValues\":[{\"PropertyDef\":100,\"TypedValue\":{\"DataType\":9,\"Lookup\":{\"Item\":0}}},"
+                + "{\"PropertyDef\":0,\"TypedValue\":{\"DataType\":1,\"Value\":\"Permissions\"}}]}";
+            string obj = "/objects/0/" + (int)JObject.Parse(Call("alice", "POST", "/objects/0", body).Body)["ObjVer"]["ID"];
+            Assert.Equal("Full control for all internal users", (string)Get("alice", obj + "/latest/nacl")["Name"]);
+            Assert.True((bool)Get("alice", obj + "/latest/effectivePermissions")["Delete"]);
+
+            // Alice keeps reading, editing and changing permissions, and is denied deleting.
+            string acl = "{\"Name\":\"Custom\",\"AccessControlList\":{\"CustomComponent\":{\"AccessControlEntries\":[{\"UserOrGroupID\":2,"
+                + "\"ReadPermission\":1,\"EditPermission\":1,\"DeletePermission\":2,\"ChangePermissionsPermission\":1}]}}}";
+            Assert.Equal(200, Call("alice", "PUT", obj + "/1/false/nacl", acl).Status);
+            var permissions = Get("alice", obj + "/latest/effectivePermissions");
+            Assert.True((bool)permissions["Edit"]);
+            Assert.Null(permissions["Delete"]);
+        }
+
+        [Fact]
         public void AddedItemIsRenamedAndDeleted()
         {
             var added = Call("alice", "POST", "/valuelists/102/items", "{\"Name\":\"Sweden\"}");
