@@ -18,7 +18,7 @@ namespace PRIVITOR.Utils
         {
             eregaccessSystemNative,
             WOW64_32KEY,
-            eRA_Read
+            eRA_Read = eregaccessSystemNative
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace PRIVITOR.Utils
         {
             Read,
             AllAccess,
-            KEY_READ
+            KEY_READ = Read
         }
 
         public static RegKey OpenKey(RegistryHive hive, enumRegistryAccessFlags flags, string path, RegSAM sam)
