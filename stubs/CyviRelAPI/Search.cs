@@ -232,7 +232,8 @@ namespace CyviRelAPI
             {
                 var want = wanted.IsLookup ? wanted.Lookups.SelectMany(l => l.Item == Me ? new[] { me } : l.Item == DocumentsAndCollections ? new[] { 0, 9 } : new[] { l.Item }).ToList()
                     : new List<int> { Convert.ToInt32(wanted.V, CultureInfo.InvariantCulture) };
-                return actual.IsLookup ? actual.Lookups.Any(l => want.Contains(l.Item)) : want.Contains(Convert.ToInt32(actual.V, CultureInfo.InvariantCulture));
+                int n;
+                return actual.IsLookup ? actual.Lookups.Any(l => want.Contains(l.Item)) : int.TryParse(Convert.ToString(actual.V, CultureInfo.InvariantCulture), out n) && want.Contains(n);
             }
             if (actual.V is string || wanted.V is string && !(actual.V is IComparable))
                 return Text(actual.DisplayValue, ct, Convert.ToString(wanted.V, CultureInfo.InvariantCulture));

@@ -98,7 +98,7 @@ namespace CyviRelAPI
         public ObjectClasses GetObjectClasses(int objectType) => new ObjectClasses_(D.Classes.Where(c => c.ObjectType == objectType));
         public NamedACL GetNamedACL(int namedACLId) => D.Acl(namedACLId);
         public NamedACLs GetNamedACLs() => new NamedACLs_(D.Acls);
-        public ObjType GetObjectType(int objectTypeId) => D.Types.FirstOrDefault(t => t.ID == objectTypeId && t.RealObjectType) ?? throw Err.Missing("Object type", objectTypeId);
+        public ObjType GetObjectType(int objectTypeId) => D.Type(objectTypeId);
         public ObjTypes GetObjectTypes() => Types(D.Types.Where(t => t.RealObjectType));
         public PropertyDef GetPropertyDef(int propertyDefId) => D.PropDef(propertyDefId);
         public PropertyDefs GetPropertyDefs() => new PropertyDefs_(D.PropDefs);
