@@ -140,7 +140,7 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void RelationshipsAndReferencesComeWithTheirCounts()
+        public void RelationshipsReferencesAndSubobjectsComeWithTheirCounts()
         {
             var session = LogIn();
             int id = Create(session, "Letter to Acme", "," + Property(1001, 9, "\"Lookup\":{\"Item\":2}"));
@@ -152,6 +152,8 @@ namespace Web.Tests
             Assert.Equal(1, (int)Get(session, o + "/relationships/count")["Value"]);
             Assert.Equal(new[] { 2 }, Get(session, o + "/references/101").Select(i => (int)i));
             Assert.Equal(1, (int)Get(session, o + "/references/101/count")["Value"]);
+            Assert.Empty(Get(session, o + "/subobjects"));
+            Assert.Null(Get(session, o + "/subobjects/count")["Value"]);
         }
 
         [Fact]
