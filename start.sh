@@ -11,10 +11,14 @@ run="$here/run"
 export MONO_IOMAP=all
 
 if [ "${NO_BUILD:-}" != 1 ]; then
-    dotnet build "$here/web/Backend.Web.csproj" -v q -nologo
+    # The web assembly, and the ADFS plug-in's server side that is built on it.
+    dotnet build "$here/007_CyviRel/ServerAuthenticationADFS.csproj" -v q -nologo
 fi
 
 mkdir -p "$run/logs" "$run/tmp"
+# Enables the sample UI-extension application for the Sample Vault, in the registry key the REST
+# API reads applications from.
+csharp -e 'var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Motive\CyviRel\10.2.3920.101\Server\GARTANO\Data\{476D03A0-E2A0-4441-AE3B-18D992AE4BE4}\Applications\Sample"); k.SetValue("ApplicationPath", "'"$here"'/web/applications/sample"); k.SetValue("Enabled", 1); k.Close();'
 sed -e "s|@ROOT@|$here|g" -e "s|@RUN@|$run|g" -e "s|@PORT@|$PORT|g" -e "s|@FCGI_PORT@|$FCGI_PORT|g" \
     "$here/web/nginx.conf.in" > "$run/nginx.conf"
 
@@ -26,11 +30,23 @@ stop() {
 }
 trap stop INT TERM EXIT
 
+# Sign-in plug-ins (README): the server's install folder (registry InstallDir) holds their assemblies in
+# Bin/anycpu; the identity-provider stand-in runs, its certificate trusted, when the plug-in's setting names it.
+data="$here/stubs/CyviRelAPI/CyviRelData.xml"
+mkdir -p "$run/server/Bin" && ln -sfn "$here/004_GARTANO/src/bin" "$run/server/Bin/anycpu"
+csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\\Software\\Motive\\CyviRel\\$(sed -n 's|^<server version="\([^"]*\)".*|\1|p' "$data")\", \"InstallDir\", \"$run/server\");"
+idp=$(sed -n 's|.*name="SAML2.SingleSignOnServiceUrl" value="\([^"]*\)".*|\1|p' "$data")
+if [ -n "$idp" ]; then dotnet build "$here/stubs/IdentityProvider/IdentityProvider.csproj" -v q -nologo >/dev/null
+    csharp -e "using System.Security.Cryptography.X509Certificates; var s = new X509Store(StoreLocation.LocalMachine); s.Open(OpenFlags.ReadWrite); s.Add(new X509Certificate2(\"$here/stubs/IdentityProvider/idp.cer\"));"
+    mono "$here/stubs/IdentityProvider/bin/Debug/net48/IdentityProvider.exe" "$idp" "${IDP_USER:-EXT\\carol}" "http://schemas.xmlsoap.org/claims/Group=Web users" > "$run/logs/idp.log" 2>&1 & pids+=($!); fi
 fastcgi-mono-server4 /applications=/:"$here/004_GARTANO/src/",/NORRARIA:"$here/009_NORRARIA/src/" \
     /socket=tcp:127.0.0.1:$FCGI_PORT /printlog=false > "$run/logs/fastcgi.log" 2>&1 &
 pids+=($!)
 nginx -c "$run/nginx.conf" -p "$run" &
 pids+=($!)
+cloud=$(sed -n 's|.*key="SkyDriveServiceUrl" value="\([^"]*\)".*|\1|p' "$here/004_GARTANO/src/web.config")
+if [ -n "$cloud" ]; then dotnet build "$here/stubs/CloudDrive/CloudDrive.csproj" -v q -nologo >/dev/null
+    mono "$here/stubs/CloudDrive/bin/Debug/net48/CloudDrive.exe" "$cloud/" > "$run/logs/clouddrive.log" 2>&1 & pids+=($!); fi
 
 echo "GARTANO:  http://127.0.0.1:$PORT/Default.aspx"
 echo "NORRARIA: http://127.0.0.1:$PORT/NORRARIA/version.aspx"

@@ -26,6 +26,18 @@ namespace MivaLia
         private Settings.AutoFillSettings autofill;
 
         /// <summary>
+        /// Layouts of GARTANO's listing pages, kept as an int in VaultLevel.LayOut and the master
+        /// page. 0 is the default layout; SearchListing uses 5.
+        /// </summary>
+        public enum LayOut
+        {
+            Listing = 1,
+            ListOnly = 2,
+            ManageListing = 3,
+            CustomNavigator = 4
+        }
+
+        /// <summary>
         /// Registry subkey suffixes and value names. Changing any of them makes existing
         /// installations lose their stored values, because these strings are looked up directly in
         /// the registry.
@@ -1692,12 +1704,12 @@ namespace MivaLia
         }
 
         /// <summary>
-        /// An existing key is returned as opened with read access. Only a missing key is created,
+        /// An existing key is returned as opened with AllAccess. Only a missing key is created,
         /// and that one is created with AllAccess.
         /// </summary>
         public static RegKey GetRegKeyForSave(string path)
         {
-            RegKey regKey = RegistryHelper.OpenKey(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryHelper.enumRegistryAccessFlags.eregaccessSystemNative, path, RegistryHelper.RegSAM.Read);
+            RegKey regKey = RegistryHelper.OpenKey(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryHelper.enumRegistryAccessFlags.eregaccessSystemNative, path, RegistryHelper.RegSAM.AllAccess);
             if (regKey == null)
                 regKey = RegistryHelper.CreateKey(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryHelper.enumRegistryAccessFlags.eregaccessSystemNative, path, RegistryHelper.RegSAM.AllAccess);
             return regKey;
