@@ -171,6 +171,18 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void BadPropertyValueAnswers400()
+        {
+            var session = LogIn();
+            int id = Create(session, "Priced");
+            foreach (string value in new[] { "\"Value\":\"abc\"", "\"Value\":\"abc\",\"DisplayValue\":\"abc\"" })
+            {
+                var r = Rest.Call("PUT", "/objects/0/" + id + "/latest/properties", "[" + Property(1003, 3, value) + "]", session);
+                Assert.Equal(400, r.Status);
+            }
+        }
+
+        [Fact]
         public void MissingObjectAnswers404()
         {
             Assert.Equal(404, Rest.Call("GET", "/objects/0/999999/latest", null, LogIn()).Status);

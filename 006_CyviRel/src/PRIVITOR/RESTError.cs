@@ -34,7 +34,7 @@ namespace PRIVITOR
 			else if (e is NotFoundException) this.Status = 404; 
 			else if (e is System.UnauthorizedAccessException 
 			      || e is ForbiddenException) this.Status = 403; 
-			else if (e is System.ArgumentException) this.Status = 400; 
+			else if (e is System.ArgumentException || e is System.FormatException) this.Status = 400; 
 			else if (e is IllegalStateException) this.Status = 409; 
 			else if (e is System.Runtime.InteropServices.COMException)
 			{

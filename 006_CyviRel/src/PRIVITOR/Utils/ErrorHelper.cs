@@ -24,7 +24,7 @@ namespace PRIVITOR.Utils
 
         /// <summary>
         /// The HTTP status of a server error: "not found" (11) gives 404, "access denied" (20) and
-        /// "login failed" (21) give 403, any other error 500.
+        /// "login failed" (21) give 403, "invalid value" (24) 400, any other error 500.
         /// </summary>
         public static int GetHttpStatusCode(Exception e)
         {
@@ -35,6 +35,8 @@ namespace PRIVITOR.Utils
                 case 20:
                 case 21:
                     return 403;
+                case 24:
+                    return 400;
                 default:
                     return 500;
             }
