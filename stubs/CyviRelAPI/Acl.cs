@@ -110,6 +110,8 @@ namespace CyviRelAPI
 
     internal sealed class NamedAclData : NamedACL
     {
+        /// <summary>The empty named ACL (ID 0, no name and no entries) that comes with a custom ACL.</summary>
+        internal static readonly NamedAclData None = new NamedAclData(new XElement("acl", new XAttribute("name", "")));
         readonly AccessControlListClass acl = new AccessControlListClass();
 
         internal NamedAclData(XElement x)

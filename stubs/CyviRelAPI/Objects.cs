@@ -46,21 +46,22 @@ namespace CyviRelAPI
             if (o.CheckedOutTo != 0 && o.CheckedOutTo != User.ID) throw Err.E(Err.CheckedOut, "The object is checked out to another user.");
         }
 
-        VerData NewVersion(ObjData o)
+        /// <summary>A copy of the latest version: the next version (step 1), which starts without a version comment, or the same one (step 0).</summary>
+        VerData NewVersion(ObjData o, int step = 1)
         {
             var last = o.Latest;
             var v = new VerData
             {
-                Version = last.Version + 1, Props = last.Props.Clone(), SingleFile = last.SingleFile, Acl = last.Acl.Copy(),
-                Files = last.Files.Select(f => f.Copy(f.Version + 1)).ToList(), Modified = DateTime.UtcNow,
+                Version = last.Version + step, Props = last.Props.Clone(), SingleFile = last.SingleFile, Acl = last.Acl.Copy(),
+                Files = last.Files.Select(f => f.Copy(f.Version + step)).ToList(), Modified = DateTime.UtcNow,
             };
-            o.Versions.Add(v);
+            if (step > 0) v.Props.L.RemoveAll(p => p.PropertyDef == 33);
             return v;
         }
 
         /// <summary>
         /// Changes the object's latest version: in place when it is checked out to this user, else in a new version
-        /// that is checked in at once. The version asked for must be the latest one.
+        /// that is checked in at once. The version asked for must be the latest one. A refused change leaves the object as it was.
         /// </summary>
         internal ObjectVersionAndProperties Modify(ObjVer ov, Action<VerData> change, MFObjectAccess access = MFObjectAccess.MFObjectAccessEdit)
         {
@@ -70,9 +71,12 @@ namespace CyviRelAPI
                 Require(o, access);
                 // The version the check-out started from still names the checked-out version.
                 if (ov.Version >= 0 && ov.Version != o.Latest.Version && !(o.CheckedOutTo == User.ID && ov.Version == o.Latest.Version - 1)) throw Err.E(Err.Invalid, "Version " + ov.Version + " is not the latest version of the object.");
-                var v = o.CheckedOutTo == User.ID ? o.Latest : NewVersion(o);
+                bool mine = o.CheckedOutTo == User.ID;
+                var v = NewVersion(o, mine ? 0 : 1);
                 change(v);
                 V.Stamp(v, User.ID, DateTime.UtcNow, false);
+                if (mine) o.Versions.RemoveAt(o.Versions.Count - 1);
+                o.Versions.Add(v);
                 return OVP(o, v);
             }
         }
@@ -147,7 +151,7 @@ namespace CyviRelAPI
                 var acl = v.Acl.Copy();
                 return new Permissions
                 {
-                    AccessControlList = acl, CustomACL = acl.Link == 0, NamedACL = acl.Link == 0 ? null : V.Acl(acl.Link),
+                    AccessControlList = acl, CustomACL = acl.Link == 0, NamedACL = acl.Link == 0 ? NamedAclData.None : V.Acl(acl.Link),
                     ObjVer = ObjVerClass.Of(objVer.Type, objVer.ID, v.Version),
                 };
             }
@@ -171,7 +175,7 @@ namespace CyviRelAPI
                 if (o.Deleted) throw Err.E(Err.Invalid, "A deleted object cannot be checked out.");
                 if (o.CheckedOutTo == 0)
                 {
-                    NewVersion(o);
+                    o.Versions.Add(NewVersion(o));
                     o.CheckedOutTo = User.ID; o.CheckedOutAt = DateTime.UtcNow; o.CheckedOutHost = computerName;
                 }
                 return OV(o, o.Latest);
