@@ -65,9 +65,10 @@ namespace CyviRelAPI {
     MFDataFunctionFirstLetter = 5, MFDataFunctionLetterRange = 6, MFDataFunctionInvert = 7, MFDataFunctionDayOfDate = 8,
     MFDataFunctionMonthOfDate = 9, MFDataFunctionValueList = 10,
   }
+  // Fixed by the task pane's go-to paths (TaskPaneGoToItem: /V9, /V5, /V7, /V15, /V14).
   public enum MFBuiltInView {
-    MFBuiltInViewAllObjects = 5, MFBuiltInViewCheckedOutToCurrentUser = 12, MFBuiltInViewRecentlyAccessedByMe = 14,
-    MFBuiltInViewFavorites = 15, MFBuiltInViewDefaultMobiles = 16,
+    MFBuiltInViewAllObjects = 9, MFBuiltInViewCheckedOutToCurrentUser = 5, MFBuiltInViewRecentlyAccessedByMe = 14,
+    MFBuiltInViewFavorites = 15, MFBuiltInViewDefaultMobiles = 7,
   }
   public enum MFBuiltInValueList { MFBuiltInValueListClasses = 1, MFBuiltInValueListUsers = 6, MFBuiltInValueListWorkflows = 7, MFBuiltInValueListStates = 8 }
   public enum MFBuiltInPropertyDef {

@@ -232,8 +232,7 @@ namespace CyviRelAPI
             {
                 var want = wanted.IsLookup ? wanted.Lookups.SelectMany(l => l.Item == Me ? new[] { me } : l.Item == DocumentsAndCollections ? new[] { 0, 9 } : new[] { l.Item }).ToList()
                     : new List<int> { Convert.ToInt32(wanted.V, CultureInfo.InvariantCulture) };
-                int n;
-                return actual.IsLookup ? actual.Lookups.Any(l => want.Contains(l.Item)) : int.TryParse(Convert.ToString(actual.V, CultureInfo.InvariantCulture), out n) && want.Contains(n);
+                return actual.IsLookup ? actual.Lookups.Any(l => want.Contains(l.Item)) : want.Contains(Convert.ToInt32(actual.V, CultureInfo.InvariantCulture));
             }
             if (actual.V is string || wanted.V is string && !(actual.V is IComparable))
                 return Text(actual.DisplayValue, ct, Convert.ToString(wanted.V, CultureInfo.InvariantCulture));
@@ -345,14 +344,14 @@ namespace CyviRelAPI
         public ObjectSearchResults SearchForObjectsByCondition(SearchCondition condition, bool flagAlwaysFalse) =>
             Find(new List<SearchCondition> { condition }, MFSearchFlags.MFSearchFlagNone, int.MaxValue);
 
-        /// <summary>The visible objects (latest version, or every version) that meet all conditions; deleted ones only when asked for.</summary>
+        /// <summary>The visible objects (latest version, or every version) that meet all conditions: deleted and live ones alike, unless a condition names the deleted state.</summary>
         internal ObjectSearchResultsImpl Find(List<SearchCondition> conditions, MFSearchFlags flags, int limit)
         {
             lock (Server.Gate)
             {
-                bool deleted = Search.AsksForDeleted(conditions), all = (flags & MFSearchFlags.MFSearchFlagLookInAllVersions) != 0;
+                bool all = (flags & MFSearchFlags.MFSearchFlagLookInAllVersions) != 0;
                 var found = new List<KeyValuePair<ObjectVersion, int>>();
-                foreach (var o in D.Objects.Where(x => Visible(x) && (deleted || !x.Deleted)))
+                foreach (var o in D.Objects.Where(Visible))
                 {
                     var last = LatestFor(o);
                     foreach (var v in all ? o.Versions.Where(x => x.Version <= last.Version) : new[] { last })

@@ -13,6 +13,8 @@ namespace CyviRelAPI
         internal readonly List<ValueListItemClass> Items = new List<ValueListItemClass>();
         internal string Builtin, IconName;
         internal int Acl;
+        /// <summary>The property through which the objects of this type, when it has an owner, refer to their owner (-1: none).</summary>
+        internal int OwnerProp;
 
         internal ObjTypeData(VaultData v, XElement e)
         {
@@ -20,12 +22,15 @@ namespace CyviRelAPI
             ID = Server.Int(e, "id"); NameSingular = Server.Str(e, "name"); NamePlural = Server.Str(e, "plural", NameSingular);
             RealObjectType = e.Name == "objtype"; CanHaveFiles = Server.Bool(e, "files"); Builtin = Server.Str(e, "items"); IconName = Server.Str(e, "icon");
             OwnerType = Server.Int(e, "owner"); Hierarchical = Server.Bool(e, "hierarchical"); Acl = Server.Int(e, "acl", 1);
+            OwnerProp = Server.Int(e, "ownerprop", -1); External = Server.Bool(e, "external");
             foreach (var i in e.Elements("item"))
             {
                 var item = new ValueListItemClass { ValueListID = ID, ID = Server.Int(i, "id"), Name = Server.Str(i, "name") };
                 item.DisplayID = item.ID.ToString();
                 if (i.Attribute("owner") != null) { item.HasOwner = true; item.OwnerID = Server.Int(i, "owner"); }
                 if (i.Attribute("parent") != null) { item.HasParent = true; item.ParentID = Server.Int(i, "parent"); }
+                byte[] icon;
+                if (v.Icons.TryGetValue(Server.Str(i, "icon", ""), out icon)) item.Icon = icon;
                 Items.Add(item);
             }
         }
@@ -41,8 +46,9 @@ namespace CyviRelAPI
         public bool ShowCreationCommandInTaskPane => RealObjectType;
         public bool AllowAdding => Builtin == null;
         public int DefaultPropertyDef => vault.PropDefs.FirstOrDefault(p => p.ValueList == ID && p.DataType == MFDataType.MFDatatypeLookup)?.ID ?? 0;
-        public int OwnerPropertyDef => HasOwnerType ? vault.PropDefs.FirstOrDefault(p => p.ValueList == OwnerType)?.ID ?? 0 : 0;
-        public bool External => false;
+        /// <summary>The property through which the objects of the type this type owns refer to their owner: what sub-objects are found by (-1: none).</summary>
+        public int OwnerPropertyDef => vault.Types.FirstOrDefault(t => t.HasOwnerType && t.OwnerType == ID)?.OwnerProp ?? -1;
+        public bool External { get; }
         public IDs ReadOnlyPropertiesDuringUpdate => new IDsClass();
         public IDs ReadOnlyPropertiesDuringInsert => new IDsClass();
         public ObjectTypeTargetsForBrowsing ObjectTypeTargetsForBrowsing => new Targets();
@@ -134,7 +140,7 @@ namespace CyviRelAPI
         public SearchConditions StaticFilter => new SearchConditionsClass();
         public bool ThisIsConflictPD => false;
         public bool ThisIsDefaultPD => BasedOnValueList && vault.Types.Any(t => t.ID == ValueList && t.DefaultPropertyDef == ID);
-        public bool ThisIsOwnerPD => BasedOnValueList && vault.Types.Any(t => t.OwnerType == ValueList);
+        public bool ThisIsOwnerPD => vault.Types.Any(t => t.HasOwnerType && t.OwnerProp == ID);
         public MFUpdateType UpdateType => MFUpdateType.MFUpdateTypeNormal;
         public int ValueList { get; }
         public MFValueListSortingType ValueListSortingType => MFValueListSortingType.MFValueListSortingTypeByName;

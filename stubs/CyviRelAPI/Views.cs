@@ -151,7 +151,8 @@ namespace CyviRelAPI
 
         /// <summary>
         /// Lists a folder: the vault's top views for no definitions; else walks the path (views, property folders,
-        /// searches) and lists the next level's property folders, or the matching objects and sub-views.
+        /// searches) and lists the next level's property folders, or the matching objects (deleted ones only when a
+        /// condition names them) and sub-views.
         /// </summary>
         public FolderContentItems GetFolderContents(FolderDefs folderDefs)
         {
@@ -192,7 +193,7 @@ namespace CyviRelAPI
                 var last = defs[defs.Count - 1];
                 if (last.FolderDefType == MFFolderDefType.MFFolderDefTypeViewFolder)
                     items.AddRange(MyViews.Where(v => v.HasParent && v.Parent == view.ID).Select(v => new Item { FolderContentItemType = MFFolderContentItemType.MFFolderContentItemTypeViewFolder, View = v.Clone() }));
-                var found = Find(conds, flags, int.MaxValue).Found.L.Where(ov => Listed(view, ov)).ToList();
+                var found = Find(conds, flags, int.MaxValue).Found.L.Where(ov => (!ov.Deleted || Search.AsksForDeleted(conds)) && Listed(view, ov)).ToList();
                 if (view != null && level < view.Levels.Count)
                     items.AddRange(Folders((ExpressionClass)view.Levels[level + 1].Expression, found));
                 else

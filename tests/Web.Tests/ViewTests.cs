@@ -37,7 +37,7 @@ namespace Web.Tests
         {
             var session = SessionTests.LogIn("alice");
             var root = Get("/views/items", session);
-            Assert.Equal(new[] { 12, 14, 15, 101 }, root["Items"].Select(i => (int)i["View"]["ID"]));
+            Assert.Equal(new[] { 5, 14, 15, 101 }, root["Items"].Select(i => (int)i["View"]["ID"]));
             Assert.Equal(4, Count("/views/items/count", session));
 
             var byClass = Get("/views/V101/items", session);
