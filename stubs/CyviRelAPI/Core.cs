@@ -14,7 +14,7 @@ namespace CyviRelAPI
     internal static class Err
     {
         internal const int NotFound = 11, AccessDenied = 20, LoginFailed = 21, CheckedOut = 22, NotCheckedOut = 23,
-            Invalid = 24, NoLicense = 30, Duplicate = 38, SessionExpired = 190;
+            Invalid = 24, Duplicate = 38, SessionExpired = 190;
 
         /// <summary>The HRESULT is 0x80040000 plus the code, so "not found" reads "(0x8004000B)".</summary>
         internal static COMException E(int code, string text)

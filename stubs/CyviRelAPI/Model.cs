@@ -10,7 +10,7 @@ using System.Xml.Linq;
 namespace CyviRelAPI
 {
     internal sealed class UserData { internal int ID; internal string Account, Name; internal bool FullControl; internal List<int> Substitutes; }
-    internal sealed class GroupData { internal int ID; internal string Name; internal List<int> Members; }
+    internal sealed class GroupData { internal int ID; internal List<int> Members; }
 
     internal sealed class FileData
     {
@@ -84,7 +84,7 @@ namespace CyviRelAPI
             foreach (var e in x.Elements("reportcredentials"))
                 Report = new ReportCredentials { ExtAccount = Server.Bool(e, "external"), UserName = Server.Str(e, "user", ""), Password = Server.Str(e, "password", ""), Domain = Server.Str(e, "domain", "") };
             foreach (var e in x.Elements("group"))
-                Groups.Add(new GroupData { ID = Server.Int(e, "id"), Name = Server.Str(e, "name"), Members = Ids(Server.Str(e, "members", "")) });
+                Groups.Add(new GroupData { ID = Server.Int(e, "id"), Members = Ids(Server.Str(e, "members", "")) });
             foreach (var e in x.Elements("acl")) Acls.Add(new NamedAclData(e));
             foreach (var e in x.Elements("objtype").Concat(x.Elements("valuelist"))) Types.Add(new ObjTypeData(this, e));
             foreach (var e in x.Elements("propertydef")) PropDefs.Add(new PropDefData(this, e));
@@ -104,7 +104,6 @@ namespace CyviRelAPI
         internal PropDefData PropDef(int id) => PropDefs.FirstOrDefault(p => p.ID == id) ?? throw Err.Missing("Property definition", id);
         internal WorkflowData Workflow(int id) => Workflows.FirstOrDefault(w => w.ID == id) ?? throw Err.Missing("Workflow", id);
         internal NamedAclData Acl(int id) => Acls.FirstOrDefault(a => a.ID == id) ?? throw Err.Missing("Named access control list", id);
-        internal StateData State(int id) => Workflows.SelectMany(w => w.States).FirstOrDefault(s => s.ID == id) ?? throw Err.Missing("State", id);
 
         internal ObjData Object(int type, int id) =>
             Objects.FirstOrDefault(o => o.Type == type && o.ID == id) ?? throw Err.Missing("Object", type + "-" + id);

@@ -13,7 +13,6 @@ namespace CyviRelAPI
     public class ExpressionClass : Expression
     {
         internal int PropertyDef, ValueList;
-        internal MFDataType DataType;
         internal MFValueListItemPropertyDef ItemProperty;
         internal MFFullTextSearchFlags FullText;
 
@@ -39,7 +38,7 @@ namespace CyviRelAPI
 
         public void SetTypedValueExpression(MFDataType dataType, int valueListOrObjType, MFParentChildBehavior behavior, DataFunctionCall dataFunctionCallAlwaysNull = null)
         {
-            Type = MFExpressionType.MFExpressionTypeTypedValue; DataType = dataType; ValueList = valueListOrObjType;
+            Type = MFExpressionType.MFExpressionTypeTypedValue; ValueList = valueListOrObjType;
         }
 
         public void SetPropertyValueExpression(int propertyDefId, MFParentChildBehavior behavior, DataFunctionCall dataFunctionCallAlwaysNull = null)

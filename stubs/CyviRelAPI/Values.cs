@@ -226,13 +226,12 @@ namespace CyviRelAPI
     {
         internal ObjVer ObjVer;
         internal PropertyValues Values;
-        internal bool AllProperties;
         internal IDs Keep;
 
         public void SetWithPermissions(ObjVer objVer, bool flagTrue2, bool flagTrue3, PropertyValues values, bool flagFalse5, IDs propertyIdsNotInRequest, MFObjectOperationFlags flags, MFACLEnforcingMode aclMode, AccessControlList aclAlwaysNull)
         {
             // Every value is set; the server's properties that the request lacks are kept when listed.
-            ObjVer = objVer; Values = values; AllProperties = flagTrue3; Keep = propertyIdsNotInRequest;
+            ObjVer = objVer; Values = values; Keep = propertyIdsNotInRequest;
         }
     }
 

@@ -67,7 +67,7 @@ namespace CyviRelAPI
 
     internal sealed partial class VaultImpl : VaultViewOperations
     {
-        const int CheckedOutToMe = 12, RecentlyAccessed = 14, Favorites = 15;
+        const int RecentlyAccessed = 14, Favorites = 15;
 
         IEnumerable<ViewClass> MyViews => D.Views.Where(v => v.Common || !V.ViewOwner.ContainsKey(v.ID) || V.ViewOwner[v.ID] == User.ID);
         ViewClass ViewData(int id) => MyViews.FirstOrDefault(v => v.ID == id) ?? throw Err.Missing("View", id);
