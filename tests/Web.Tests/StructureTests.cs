@@ -37,7 +37,7 @@ namespace Web.Tests
         [Fact]
         public void ObjectTypesAndClassesInTheirGroups()
         {
-            Assert.Equal(new[] { "Document", "Assignment", "Customer", "Contact" }, Names(Get("alice", "/structure/objecttypes")));
+            Assert.Equal(new[] { "Document", "Assignment", "Customer" }, Names(Get("alice", "/structure/objecttypes")));
 
             var groups = Get("alice", "/structure/objecttypes/0/classes?byGroup=true");
             Assert.Equal("Documents", (string)groups[0]["Name"]);
