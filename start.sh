@@ -38,7 +38,7 @@ csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\\Software\\Mo
 idp=$(sed -n 's|.*name="SAML2.SingleSignOnServiceUrl" value="\([^"]*\)".*|\1|p' "$data")
 if [ -n "$idp" ]; then dotnet build "$here/stubs/IdentityProvider/IdentityProvider.csproj" -v q -nologo >/dev/null
     csharp -e "var s = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine); s.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite); s.Add(new System.Security.Cryptography.X509Certificates.X509Certificate2(\"$here/stubs/IdentityProvider/idp.cer\"));"
-    mono "$here/stubs/IdentityProvider/bin/Debug/net48/IdentityProvider.exe" "$idp" "${IDP_USER:-EXT\\carol}" "http://schemas.xmlsoap.org/claims/Group=Web users" > "$run/logs/idp.log" 2>&1 & pids+=($!); fi
+    mono "$here/stubs/IdentityProvider/bin/Debug/net48/IdentityProvider.exe" "$idp" "${IDP_USER:-EXT\\carol}" "${IDP_PASSWORD:-carol}" "http://schemas.xmlsoap.org/claims/Group=Web users" > "$run/logs/idp.log" 2>&1 & pids+=($!); fi
 fastcgi-mono-server4 /applications=/:"$here/004_GARTANO/src/",/NORRARIA:"$here/009_NORRARIA/src/" \
     /socket=tcp:127.0.0.1:$FCGI_PORT /printlog=false > "$run/logs/fastcgi.log" 2>&1 &
 pids+=($!)

@@ -2,8 +2,10 @@
 // takes a SAML 2.0 AuthnRequest (HTTP-Redirect binding: ?SAMLRequest=...&RelayState=...), signs the
 // configured user in without asking, and posts a SAML Response with an assertion for that user (its
 // NameID and the configured claims as attributes), signed with idp.pfx, back to the request's
-// AssertionConsumerServiceURL (HTTP-POST binding). idp.cer is the certificate to trust.
-// Run: mono IdentityProvider.exe [prefix [user [claim=value ...]]]; the plug-in setting
+// AssertionConsumerServiceURL (HTTP-POST binding). idp.cer is the certificate to trust. Beside it, at
+// ../services/trust/13/usernamemixed (as AD FS), a WS-Trust 1.3 endpoint answers a RequestSecurityToken
+// whose UsernameToken gives the configured user and password with that assertion, and refuses others.
+// Run: mono IdentityProvider.exe [prefix [user [password [claim=value ...]]]]; the plug-in setting
 // SAML2.SingleSignOnServiceUrl in stubs/CyviRelAPI/CyviRelData.xml points at it.
 using System;
 using System.IO;
@@ -25,6 +27,10 @@ namespace IdentityProvider
         public const string Issuer = "urn:cyvirel:identity-provider-stand-in";
         private static readonly XNamespace Protocol = "urn:oasis:names:tc:SAML:2.0:protocol";
         private static readonly XNamespace Saml = "urn:oasis:names:tc:SAML:2.0:assertion";
+        private static readonly XNamespace Soap = "http://www.w3.org/2003/05/soap-envelope";
+        private static readonly XNamespace Trust = "http://docs.oasis-open.org/ws-sx/ws-trust/200512";
+        private static readonly XNamespace Security = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
+        private static readonly XNamespace Addressing = "http://www.w3.org/2005/08/addressing";
 
         private readonly HttpListener listener = new HttpListener();
         private readonly X509Certificate2 certificate;
@@ -36,19 +42,22 @@ namespace IdentityProvider
             string folder = Path.GetDirectoryName(new Uri(typeof(IdentityProviderServer).Assembly.CodeBase).LocalPath);
             this.certificate = new X509Certificate2(Path.Combine(folder, "idp.pfx"), "", X509KeyStorageFlags.Exportable);
             this.listener.Prefixes.Add(prefix);
+            this.listener.Prefixes.Add(new Uri(new Uri(prefix), "../services/trust/13/usernamemixed/").ToString());
             this.listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
-        /// <summary>The user signed in, and the claims ("type=value") of the assertion.</summary>
+        /// <summary>The user signed in, its password (WS-Trust), and the claims ("type=value") of the assertion.</summary>
         public string User { get; set; }
+
+        public string Password { get; set; }
 
         public string[] Claims { get; set; }
 
         public static void Main(string[] args)
         {
             string prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:8182/adfs/ls/";
-            using (new IdentityProviderServer(prefix, args.Length > 1 ? args[1] : @"EXT\carol", args.Skip(2).ToArray()))
+            using (new IdentityProviderServer(prefix, args.Length > 1 ? args[1] : @"EXT\carol", args.Skip(3).ToArray()) { Password = args.Length > 2 ? args[2] : "carol" })
             {
                 Console.WriteLine("Identity provider stand-in: " + prefix);
                 Thread.Sleep(Timeout.Infinite);
@@ -70,8 +79,10 @@ namespace IdentityProvider
                 catch (ObjectDisposedException) { return; }
                 try
                 {
-                    byte[] page = Encoding.UTF8.GetBytes(SignIn(context.Request.QueryString["SAMLRequest"], context.Request.QueryString["RelayState"]));
-                    context.Response.ContentType = "text/html; charset=utf-8";
+                    bool trust = context.Request.Url.AbsolutePath.EndsWith("/usernamemixed");
+                    byte[] page = Encoding.UTF8.GetBytes(trust ? Issue(new StreamReader(context.Request.InputStream).ReadToEnd())
+                        : SignIn(context.Request.QueryString["SAMLRequest"], context.Request.QueryString["RelayState"]));
+                    context.Response.ContentType = trust ? "application/soap+xml; charset=utf-8" : "text/html; charset=utf-8";
                     context.Response.OutputStream.Write(page, 0, page.Length);
                 }
                 catch (Exception e)
@@ -98,7 +109,33 @@ namespace IdentityProvider
                 + "<noscript><input type=\"submit\" value=\"Continue\"/></noscript></form></body></html>";
         }
 
+        /// <summary>The RequestSecurityTokenResponse with the assertion for the request's AppliesTo address.</summary>
+        public string Issue(string request)
+        {
+            XElement envelope = XElement.Parse(request);
+            XElement token = envelope.Descendants(Security + "UsernameToken").Single();
+            if ((string)token.Element(Security + "Username") != User || (string)token.Element(Security + "Password") != Password)
+                throw new UnauthorizedAccessException("The user name or password is incorrect.");
+            return new XElement(Soap + "Envelope", new XElement(Soap + "Body", new XElement(Trust + "RequestSecurityTokenResponseCollection",
+                new XElement(Trust + "RequestSecurityTokenResponse", new XElement(Trust + "RequestedSecurityToken",
+                    CreateAssertion((string)envelope.Descendants(Addressing + "Address").Single()))))))
+                .ToString(SaveOptions.DisableFormatting);
+        }
+
         public string CreateResponse(string inResponseTo, string audience, string consumer)
+        {
+            DateTime now = DateTime.UtcNow;
+            var response = new XElement(Protocol + "Response", new XAttribute(XNamespace.Xmlns + "samlp", Protocol),
+                new XAttribute("ID", "_" + Guid.NewGuid().ToString("N")), new XAttribute("InResponseTo", inResponseTo ?? ""), new XAttribute("Version", "2.0"),
+                new XAttribute("IssueInstant", now), new XAttribute("Destination", consumer ?? ""),
+                new XElement(Saml + "Issuer", new XAttribute(XNamespace.Xmlns + "saml", Saml), Issuer),
+                new XElement(Protocol + "Status", new XElement(Protocol + "StatusCode", new XAttribute("Value", "urn:oasis:names:tc:SAML:2.0:status:Success"))),
+                CreateAssertion(audience));
+            return response.ToString(SaveOptions.DisableFormatting);
+        }
+
+        /// <summary>The signed assertion for the user and its claims, for the audience.</summary>
+        private XElement CreateAssertion(string audience)
         {
             DateTime now = DateTime.UtcNow;
             var assertion = new XElement(Saml + "Assertion", new XAttribute(XNamespace.Xmlns + "saml", Saml),
@@ -109,13 +146,7 @@ namespace IdentityProvider
                     new XElement(Saml + "AudienceRestriction", new XElement(Saml + "Audience", audience))),
                 new XElement(Saml + "AttributeStatement", Claims.Select(c => new XElement(Saml + "Attribute", new XAttribute("Name", c.Substring(0, c.IndexOf('='))),
                     new XElement(Saml + "AttributeValue", c.Substring(c.IndexOf('=') + 1))))));
-            var response = new XElement(Protocol + "Response", new XAttribute(XNamespace.Xmlns + "samlp", Protocol),
-                new XAttribute("ID", "_" + Guid.NewGuid().ToString("N")), new XAttribute("InResponseTo", inResponseTo ?? ""), new XAttribute("Version", "2.0"),
-                new XAttribute("IssueInstant", now), new XAttribute("Destination", consumer ?? ""),
-                new XElement(Saml + "Issuer", new XAttribute(XNamespace.Xmlns + "saml", Saml), Issuer),
-                new XElement(Protocol + "Status", new XElement(Protocol + "StatusCode", new XAttribute("Value", "urn:oasis:names:tc:SAML:2.0:status:Success"))),
-                XElement.Parse(Sign(assertion)));
-            return response.ToString(SaveOptions.DisableFormatting);
+            return XElement.Parse(Sign(assertion));
         }
 
         /// <summary>The assertion with an enveloped RSA-SHA256 signature after its Issuer.</summary>
