@@ -87,6 +87,22 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void PluginSignIn_WithAUserNameAndPassword_TheIdentityProviderIssuesTheAssertionThatSignsTheSessionIn()
+        {
+            var session = new Rest.Session();
+            System.Collections.Generic.Dictionary<string, string> Basic(string credentials) =>
+                new System.Collections.Generic.Dictionary<string, string> { { "Authorization", "Basic " + Base64(credentials) } };
+            using (new IdentityProviderServer("http://127.0.0.1:8182/adfs/ls/", @"EXT\carol", GroupClaim) { Password = "secret" })
+            {
+                Assert.Equal(401, Rest.Call("GET", "~/Authentication/ADFS/username", null, session, Basic(@"EXT\carol:wrong")).Status);
+                Assert.EndsWith("/PluginAuthentication.aspx", Rest.Call("GET", "~/Authentication/ADFS/username", null, session, Basic(@"EXT\carol:secret")).Location);
+            }
+
+            Assert.Equal(200, Rest.Call("PUT", "/session/vault", "{\"GUID\":\"" + SampleVault + "\"}", session).Status);
+            Assert.Contains("6", Rest.Call("GET", "/session/userid", null, session).Body);
+        }
+
+        [Fact]
         public void RequiredClaims_EveryRequiredClaimMustBeInTheAssertion()
         {
             var configuration = new StringDictionary();
