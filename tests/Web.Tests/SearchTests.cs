@@ -21,6 +21,8 @@ namespace Web.Tests
             var session = SessionTests.LogIn("alice");
             Assert.Contains("Service agreement", Search("?q=agreement", session));
             Assert.Equal(new[] { "Meeting notes" }, Search("?q=kickoff", session));
+            // Keys outside the grammar (a cache-busting "_", a property without its ID) are left out.
+            Assert.Equal(new[] { "Meeting notes" }, Search("?q=kickoff&_=1&pzz=1", session));
             Assert.Equal(new[] { "Example Corp", "Service agreement" }, Search("?q=example", session).OrderBy(t => t));
             Assert.Equal(new[] { "Service agreement" }, Search("?q=example&p1001=1", session));
             Assert.Equal(new[] { "Example Corp" }, Search("?vl102=1", session));

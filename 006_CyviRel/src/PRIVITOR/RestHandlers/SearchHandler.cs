@@ -543,7 +543,8 @@ namespace PRIVITOR.RestHandlers
                 {
                     // A key that does not fully match the grammar throws, and the parameter is
                     // then skipped.
-                    operatorParser.Parse(lowerKey, options);
+                    if (operatorParser.Parse(lowerKey, options).Length > 0 || !options.ContainsKey("search"))
+                        continue;
                 }
                 catch
                 {
