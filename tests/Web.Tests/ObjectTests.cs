@@ -140,6 +140,16 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void DeleteWithoutAVersionDeletesTheObject()
+        {
+            var session = LogIn();
+            int id = Create(session, "Deleted by its route");
+
+            Assert.Equal(200, Rest.Call("DELETE", "/objects/0/" + id, null, session).Status);
+            Assert.True((bool)Get(session, "/objects/0/" + id + "/deleted")["Value"]);
+        }
+
+        [Fact]
         public void RelationshipsReferencesAndSubobjectsComeWithTheirCounts()
         {
             var session = LogIn();

@@ -151,9 +151,12 @@ namespace PRIVITOR
         private static RestHandlerDelegate CreateDelegate(string path, string httpMethod, HttpContext ctx, bool extensions, SerializedType inputType)
         {
             bool pathFound = false;
-            foreach (RestUrlInfo url in Routes)
+            // A route that matches the path with no optional group left out wins over one that needs it left out.
+            foreach (var route in Routes.Select(u => new { Url = u, Match = u.Pattern.Match(path) })
+                .OrderBy(r => r.Match.Groups.Cast<Group>().Any(g => !g.Success)))
             {
-                Match match = url.Pattern.Match(path);
+                RestUrlInfo url = route.Url;
+                Match match = route.Match;
                 if (!match.Success)
                 {
                     continue;
