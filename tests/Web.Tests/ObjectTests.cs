@@ -150,6 +150,17 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void NamedACLIsSetOnTheLatestVersion()
+        {
+            var session = LogIn();
+            int id = Create(session, "Only for Alice");
+            var nacl = Get(session, "/structure/namedaclsws").Single(n => (int)n["ID"] == 3);
+
+            Assert.Equal(200, Rest.Call("PUT", "/objects/0/" + id + "/latest/false/nacl", nacl.ToString(), session).Status);
+            Assert.Equal("Only Alice", (string)Get(session, "/objects/0/" + id + "/latest/nacl")["Name"]);
+        }
+
+        [Fact]
         public void RelationshipsReferencesAndSubobjectsComeWithTheirCounts()
         {
             var session = LogIn();

@@ -2014,7 +2014,7 @@ namespace PRIVITOR.RestHandlers
 		}
 
 		[RestMethod("/objects/(int:typeID)/(int:objID)/(int:version)/(bool:changeAllVersions)/nacl", Method = "PUT")]
-		[RestMethod("/objects/(int:typeID)/(int:objID)/(latest)/(changeAllVersions)/nacl", Method = "PUT")]
+		[RestMethod("/objects/(int:typeID)/(int:objID)/(latest)/(bool:changeAllVersions)/nacl", Method = "PUT")]
 		public ObjectVersion SetNACL(string typeID, string objectID, string version, string changeAllVersions, NamedACL nacl) {
 			// parse input parameters
 			CyviRelAPI.ObjVer parsedObjVer = Parser.GetObjVer(typeID, objectID, version);
