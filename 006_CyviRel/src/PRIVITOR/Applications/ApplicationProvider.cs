@@ -25,11 +25,15 @@ namespace PRIVITOR.Applications
         }
 
         /// <summary>
-        /// Opens a file of the application by its path relative to the application folder.
+        /// Opens a file of the application by its path relative to the application folder. A path
+        /// that is no file under the folder gives NotFoundException.
         /// </summary>
         public Stream GetResource(string file)
         {
-            return File.OpenRead(Path.Combine(path, file));
+            string fullPath = Path.GetFullPath(Path.Combine(path, file));
+            if (!fullPath.StartsWith(Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar) || !File.Exists(fullPath))
+                throw new NotFoundException("No resource " + file);
+            return File.OpenRead(fullPath);
         }
 
         public void WriteTo(string file, Stream output)
