@@ -18,7 +18,8 @@ namespace CyviRel.Web.Service.Utils
 
         /// <summary>
         /// Gets the full path of the icon for the extension: a file named after the extension and
-        /// the size (as "doc48") when there is one, else after the extension alone.
+        /// the size (as "doc48") when there is one, else after the extension alone, else the generic
+        /// icon.
         /// </summary>
         public string GetFileIconPath(string extension, int size)
         {
@@ -28,7 +29,7 @@ namespace CyviRel.Web.Service.Utils
                 string path;
                 if (!paths.TryGetValue(key, out path))
                 {
-                    path = FindIcon(key) ?? FindIcon(extension.ToLowerInvariant());
+                    path = FindIcon(key) ?? FindIcon(extension.ToLowerInvariant()) ?? FindIcon("generic");
                     paths[key] = path;
                 }
                 return path;
