@@ -36,7 +36,7 @@ namespace Web.Tests
                 File.Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
             File.Copy(Path.Combine(source, "Global.asax"), Path.Combine(root, "Global.asax"));
             File.WriteAllText(Path.Combine(root, "web.config"), File.ReadAllText(Path.Combine(source, "web.config"))
-                .Replace("key=\"SkyDriveServiceUrl\" value=\"\"", "key=\"SkyDriveServiceUrl\" value=\"" + drive + "\""));
+                .Replace("key=\"SkyDriveServiceUrl\" value=\"http://127.0.0.1:8161\"", "key=\"SkyDriveServiceUrl\" value=\"" + drive + "\""));
             return Tuple.Create(server, (Rest.Host)ApplicationHost.CreateApplicationHost(typeof(Rest.Host), "/", root));
         });
 
