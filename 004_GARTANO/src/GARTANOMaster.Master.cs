@@ -71,6 +71,7 @@ namespace GARTANO
                             AuthenticationType = "automatic"
                         });
                         LogicContext.LogInToVault(HttpUtility.UrlDecode(Request.Cookies["gartano-vault"].Value));
+                        LogicContext = LogicContext.Acquire(Context);
                         autologinSucessfull = true;
                     }
                     catch
