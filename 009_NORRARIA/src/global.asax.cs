@@ -75,6 +75,16 @@ namespace NORRARIA
         }
 
 
+        public void Application_PostRequestHandlerExecute(Object sender, EventArgs e)
+        {
+            // A page's auto-login (AutoLoginFilter) ends holding the session's read lock, which
+            // RestHandlerDelegate releases only for REST requests. This is the last step that still
+            // has the session (it is gone by EndRequest), on the page's thread.
+            PRIVITORSession session = Context.Session?["defaultSession"] as PRIVITORSession;
+            if (session != null && session.Lock.IsReadLockHeld)
+                session.Lock.ExitReadLock();
+        }
+
         public void Application_EndRequest(Object sender, EventArgs e)
         {
             NotifyEndRequest(sender, e);
