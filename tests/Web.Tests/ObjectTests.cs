@@ -140,6 +140,27 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void DeleteWithoutAVersionDeletesTheObject()
+        {
+            var session = LogIn();
+            int id = Create(session, "Deleted by its route");
+
+            Assert.Equal(200, Rest.Call("DELETE", "/objects/0/" + id, null, session).Status);
+            Assert.True((bool)Get(session, "/objects/0/" + id + "/deleted")["Value"]);
+        }
+
+        [Fact]
+        public void NamedACLIsSetOnTheLatestVersion()
+        {
+            var session = LogIn();
+            int id = Create(session, "Only for Alice");
+            var nacl = Get(session, "/structure/namedaclsws").Single(n => (int)n["ID"] == 3);
+
+            Assert.Equal(200, Rest.Call("PUT", "/objects/0/" + id + "/latest/false/nacl", nacl.ToString(), session).Status);
+            Assert.Equal("Only Alice", (string)Get(session, "/objects/0/" + id + "/latest/nacl")["Name"]);
+        }
+
+        [Fact]
         public void RelationshipsReferencesAndSubobjectsComeWithTheirCounts()
         {
             var session = LogIn();
