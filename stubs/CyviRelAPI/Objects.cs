@@ -157,13 +157,17 @@ namespace CyviRelAPI
             }
         }
 
+        /// <summary>Sets the flag on the version asked for (the latest) itself, as the callers read that version back.</summary>
         public void SetSingleFileObject(ObjVer objVer, bool singleFile)
         {
-            Modify(objVer, v =>
+            lock (Server.Gate)
             {
-                if (singleFile && v.Files.Count != 1) throw Err.E(Err.Invalid, "Only an object with exactly one file can be a single-file object.");
-                v.SingleFile = singleFile;
-            });
+                var o = Find(objVer);
+                Require(o, MFObjectAccess.MFObjectAccessEdit);
+                if (objVer.Version >= 0 && objVer.Version != o.Latest.Version) throw Err.E(Err.Invalid, "Version " + objVer.Version + " is not the latest version of the object.");
+                if (singleFile && o.Latest.Files.Count != 1) throw Err.E(Err.Invalid, "Only an object with exactly one file can be a single-file object.");
+                o.Latest.SingleFile = singleFile;
+            }
         }
 
         public ObjectVersion CheckOut(ObjID objID)
