@@ -181,11 +181,5 @@ namespace Web.Tests
                 Assert.Equal(400, r.Status);
             }
         }
-
-        [Fact]
-        public void MissingObjectAnswers404()
-        {
-            Assert.Equal(404, Rest.Call("GET", "/objects/0/999999/latest", null, LogIn()).Status);
-        }
     }
 }

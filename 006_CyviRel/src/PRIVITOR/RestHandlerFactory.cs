@@ -55,7 +55,7 @@ namespace PRIVITOR
         /// <summary>
         /// Turns a URL template into the regular expression of a whole path.
         /// </summary>
-        public static string CompileTemplate(string template)
+        private static string CompileTemplate(string template)
         {
             string pattern = tokenRegex.Replace(template, m =>
                 m.Value.StartsWith("(*") ? tokens["*"]
