@@ -15,7 +15,7 @@ namespace CyviRelAPI
         public MFPermission ReadPermission { get; set; }
         public bool IsGroup { get; set; }
         public int UserOrGroupID { get; set; }
-        public MFPermission DeletePermission { get; set; }
+        internal MFPermission DeletePermission;
         internal AccessControlEntryClass Clone() => (AccessControlEntryClass)MemberwiseClone();
         internal string Key => (IsGroup ? "g" : "u") + UserOrGroupID + ":" + ReadPermission + EditPermission + DeletePermission + ChangePermissionsPermission;
     }

@@ -88,15 +88,15 @@ namespace Web.Tests
                 + "{\"PropertyDef\":0,\"TypedValue\":{\"DataType\":1,\"Value\":\"Permissions\"}}]}";
             string obj = "/objects/0/" + (int)JObject.Parse(Call("alice", "POST", "/objects/0", body).Body)["ObjVer"]["ID"];
             Assert.Equal("Full control for all internal users", (string)Get("alice", obj + "/latest/nacl")["Name"]);
-            Assert.True((bool)Get("alice", obj + "/latest/effectivePermissions")["Delete"]);
+            Assert.True((bool)Get("alice", obj + "/latest/effectivePermissions")["Edit"]);
 
-            // Alice keeps reading, editing and changing permissions, and is denied deleting.
+            // Alice keeps reading and changing permissions, and is denied editing.
             string acl = "{\"Name\":\"Custom\",\"AccessControlList\":{\"CustomComponent\":{\"AccessControlEntries\":[{\"UserOrGroupID\":2,"
-                + "\"ReadPermission\":1,\"EditPermission\":1,\"DeletePermission\":2,\"ChangePermissionsPermission\":1}]}}}";
+                + "\"ReadPermission\":1,\"EditPermission\":2,\"ChangePermissionsPermission\":1}]}}}";
             Assert.Equal(200, Call("alice", "PUT", obj + "/1/false/nacl", acl).Status);
             var permissions = Get("alice", obj + "/latest/effectivePermissions");
-            Assert.True((bool)permissions["Edit"]);
-            Assert.Null(permissions["Delete"]);
+            Assert.True((bool)permissions["Read"]);
+            Assert.Null(permissions["Edit"]);
         }
 
         [Fact]

@@ -57,7 +57,7 @@ namespace CyviRel.Web.Service.Structs
         }
 
         /// <summary>
-        /// Only change, edit, read and delete permissions, the group flag and, for non-pseudo entries, the
+        /// Only change, edit and read permissions, the group flag and, for non-pseudo entries, the
         /// ID are copied back; other fields are not carried over.
         /// </summary>
         public CyviRelAPI.AccessControlEntry ToMFType()
@@ -66,7 +66,6 @@ namespace CyviRel.Web.Service.Structs
             ace.ChangePermissionsPermission = ChangePermissionsPermission;
             ace.EditPermission = EditPermission;
             ace.ReadPermission = ReadPermission;
-            ace.DeletePermission = DeletePermission;
             ace.IsGroup = IsGroup;
             if (!IsPsudoUser)
                 ace.UserOrGroupID = UserOrGroupID;
