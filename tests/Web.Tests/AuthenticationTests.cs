@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -18,7 +17,7 @@ namespace Web.Tests
     /// Sign-in without a plain password: the ADFS plug-in against the identity-provider stand-in, its
     /// required claims, Windows sign-on with the user the front server passes, and 008's Authenticator.
     /// </summary>
-    public class AuthenticationTests
+    public class AuthenticationTests : IDisposable
     {
         private const string SiteKey = @"SOFTWARE\Motive\CyviRel\10.2.3920.101\Server\GARTANO\Sites\";
         private const string GroupClaim = "http://schemas.xmlsoap.org/claims/Group=Web users";
@@ -32,7 +31,18 @@ namespace Web.Tests
             store.Open(OpenFlags.ReadWrite);
             store.Add(new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "idp.cer")));
             store.Close();
+        }
+
+        private readonly Rest.Kept installDir = new Rest.Kept(@"Software\Motive\CyviRel\1.0.0.0", "InstallDir");
+
+        public AuthenticationTests()
+        {
             Rest.InSite(Site.InstallPlugins);
+        }
+
+        public void Dispose()
+        {
+            installDir.Dispose();
         }
 
         /// <summary>What runs in the site's application domain (apart from the class's initializer).</summary>
@@ -62,9 +72,11 @@ namespace Web.Tests
             Assert.Equal(302, toProvider.Status);
             Assert.StartsWith("http://127.0.0.1:8182/adfs/ls/?SAMLRequest=", toProvider.Location);
 
+            // The browser's round at the identity provider, on a port of its own (a running ./start.sh has the one named).
             string page;
-            using (new IdentityProviderServer("http://127.0.0.1:8182/adfs/ls/", @"EXT\carol", GroupClaim))
-                page = new WebClient().DownloadString(toProvider.Location);
+            var query = HttpUtility.ParseQueryString(new Uri(toProvider.Location).Query);
+            using (var provider = new IdentityProviderServer("http://127.0.0.1:8183/", @"EXT\carol", GroupClaim))
+                page = provider.SignIn(query["SAMLRequest"], query["RelayState"]);
             Rest.Response back = Rest.Call("POST", "~/authentication/ADFS/sso", "SAMLResponse=" + HttpUtility.UrlEncode(Field(page, "SAMLResponse"))
                 + "&RelayState=" + Field(page, "RelayState"), session, Form);
             Assert.Equal(302, back.Status);
@@ -102,36 +114,28 @@ namespace Web.Tests
         [Fact]
         public void WindowsLogin_SignsInTheUserThatTheFrontServerPasses()
         {
-            Rest.InSite(() => Site.SetValue(SiteKey, "WindowsSSO", "UseAutomatically"));
-            try
+            using (new Rest.Kept(SiteKey, "WindowsSSO"))
             {
+                Rest.InSite(() => Site.SetValue(SiteKey, "WindowsSSO", "UseAutomatically"));
                 var session = new Rest.Session();
                 Rest.Response login = Rest.Call("GET", "~/WindowsLogin.aspx", null, session, User(@"CORP\winuser"));
                 Assert.True(login.Location == "/Default.aspx", login.Body);
                 Assert.Contains("4", Rest.Call("GET", "/session/userid", null, session).Body);
                 Assert.Contains("Login failed", Rest.Call("GET", "~/WindowsLogin.aspx", null, new Rest.Session(), User(@"CORP\nobody")).Body);
             }
-            finally
-            {
-                Rest.InSite(() => Site.SetValue(SiteKey, "WindowsSSO", "DefaultLogin"));
-            }
         }
 
         [Fact]
         public void WebServiceSSO_RedirectsOnlyToItsAllowedAddresses()
         {
-            Rest.InSite(() => Site.SetValue(SiteKey + @"\REST_SSO_Urls", "AllowedRedirectUrls", new[] { "http://app.localhost/" }));
-            try
+            using (new Rest.Kept(SiteKey + "REST_SSO_Urls", "AllowedRedirectUrls"))
             {
+                Rest.InSite(() => Site.SetValue(SiteKey + "REST_SSO_Urls", "AllowedRedirectUrls", new[] { "http://app.localhost/" }));
                 Rest.Response allowed = Rest.Call("GET", "~/WebServiceSSO.aspx?success=" + Base64("http://app.localhost/done"), null, new Rest.Session(), User(@"CORP\winuser"));
                 Assert.Equal("http://app.localhost/done", allowed.Location);
                 Rest.Response refused = Rest.Call("GET", "~/WebServiceSSO.aspx?success=" + Base64("http://other.localhost/"), null, new Rest.Session(), User(@"CORP\winuser"));
                 Assert.Null(refused.Location);
                 Assert.Contains("Redirect not allowed", refused.Body);
-            }
-            finally
-            {
-                Rest.InSite(() => Site.SetValue(SiteKey + @"\REST_SSO_Urls", "AllowedRedirectUrls", new string[0]));
             }
         }
 

@@ -18,7 +18,7 @@ namespace Web.Tests
         private const string VaultCookie = "gartano-vault=%7B476D03A0-E2A0-4441-AE3B-18D992AE4BE4%7D";
 
         private static readonly Lazy<Pages> pages = new Lazy<Pages>(() =>
-            (Pages)ApplicationHost.CreateApplicationHost(typeof(Pages), "/", Site()));
+            (Pages)Rest.CreateHost(typeof(Pages), Site()));
 
         [Fact]
         public void MasterPageSignsInFromTheKeptCookies()
@@ -35,7 +35,7 @@ namespace Web.Tests
         public void ConfigurationIsRefusedOutsideTheAddressRange()
         {
             var signIn = pages.Value.Get("Default.aspx", "gartano-username=admin; gartano-password=admin; " + VaultCookie);
-            try
+            using (new Rest.Kept(pages.Value.SiteKey(), "IpRange"))
             {
                 pages.Value.SetIpRange("127.0.0.0/8");
                 Assert.Equal(200, pages.Value.Get("Configuration.aspx", signIn.SessionCookie).Status);
@@ -44,10 +44,6 @@ namespace Web.Tests
                 var refused = pages.Value.Get("Configuration.aspx", signIn.SessionCookie);
                 Assert.Equal(302, refused.Status);
                 Assert.Equal("/login.aspx?target=config", refused.Location);
-            }
-            finally
-            {
-                pages.Value.SetIpRange("");
             }
         }
 
@@ -93,14 +89,19 @@ namespace Web.Tests
                 return request.Page;
             }
 
+            /// <summary>The site's key in HKLM, as this domain reads it.</summary>
+            public string SiteKey()
+            {
+                var request = new HttpContext(new SimpleWorkerRequest("Default.aspx", "", TextWriter.Null)).Request;
+                return PRIVITOR.Utils.Helper.GetSiteSpecificKey(System.Configuration.ConfigurationManager.AppSettings["MFVersion"], request);
+            }
+
             /// <summary>
             /// Sets the site's IpRange as an administrator would, in the registry this domain reads.
             /// </summary>
             public void SetIpRange(string range)
             {
-                var request = new HttpContext(new SimpleWorkerRequest("Default.aspx", "", TextWriter.Null)).Request;
-                string key = PRIVITOR.Utils.Helper.GetSiteSpecificKey(System.Configuration.ConfigurationManager.AppSettings["MFVersion"], request);
-                using (RegistryKey site = Registry.LocalMachine.CreateSubKey(key))
+                using (RegistryKey site = Registry.LocalMachine.CreateSubKey(SiteKey()))
                 {
                     site.SetValue("IpRange", range);
                 }

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
+using Microsoft.Win32;
 
 namespace Web.Tests
 {
@@ -21,8 +22,19 @@ namespace Web.Tests
     /// </summary>
     public static class Rest
     {
-        private static readonly Lazy<Host> host = new Lazy<Host>(() =>
-            (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", PrepareSite()));
+        private static readonly Lazy<Host> host = new Lazy<Host>(() => (Host)CreateHost(typeof(Host), PrepareSite()));
+
+        private static readonly object hostLock = new object();
+
+        /// <summary>
+        /// Hosts a site in an application domain of its own, one at a time: Mono's first look-up of the
+        /// default domain from this domain (in CreateDomain) is not thread-safe, and test classes run at once.
+        /// </summary>
+        public static object CreateHost(Type type, string site)
+        {
+            lock (hostLock)
+                return ApplicationHost.CreateApplicationHost(type, "/", site);
+        }
 
         public class Session
         {
@@ -76,6 +88,64 @@ namespace Web.Tests
             foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith(".xml")))
                 File.Copy(dll, Path.Combine(site, "bin", Path.GetFileName(dll)));
             return site;
+        }
+
+        /// <summary>
+        /// Named values of an HKLM key as they were, put back when disposed (one that was missing is removed,
+        /// and the key with it when it was missing and is left empty): the tests share the machine's
+        /// registry with a running ./start.sh.
+        /// </summary>
+        public class Kept : IDisposable
+        {
+            private readonly string path;
+            private readonly string missing;
+            private readonly Dictionary<string, Tuple<object, RegistryValueKind>> values = new Dictionary<string, Tuple<object, RegistryValueKind>>();
+
+            public Kept(string path, params string[] names)
+            {
+                this.path = path;
+                for (string up = path; up != "" && !Exists(up); up = up.Substring(0, Math.Max(0, up.LastIndexOf('\\'))))
+                    missing = up;
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    foreach (string name in names)
+                    {
+                        object value = key == null ? null : key.GetValue(name);
+                        values[name] = Tuple.Create(value, value == null ? RegistryValueKind.Unknown : key.GetValueKind(name));
+                    }
+                }
+            }
+
+            public void Dispose()
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path, true))
+                {
+                    if (key == null)
+                        return;
+                    foreach (var value in values)
+                    {
+                        if (value.Value.Item1 == null)
+                            key.DeleteValue(value.Key, false);
+                        else
+                            key.SetValue(value.Key, value.Value.Item1, value.Value.Item2);
+                    }
+                }
+                // The keys made since, when they are left empty.
+                for (string up = path; missing != null && up.Length >= missing.Length && Empty(up); up = up.Substring(0, up.LastIndexOf('\\')))
+                    Registry.LocalMachine.DeleteSubKey(up);
+            }
+
+            private static bool Exists(string path)
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
+                    return key != null;
+            }
+
+            private static bool Empty(string path)
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
+                    return key != null && key.ValueCount == 0 && key.SubKeyCount == 0;
+            }
         }
 
         public class Host : MarshalByRefObject

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Web.Hosting;
 using CloudDrive;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -37,7 +36,7 @@ namespace Web.Tests
             File.Copy(Path.Combine(source, "Global.asax"), Path.Combine(root, "Global.asax"));
             File.WriteAllText(Path.Combine(root, "web.config"), File.ReadAllText(Path.Combine(source, "web.config"))
                 .Replace("key=\"SkyDriveServiceUrl\" value=\"\"", "key=\"SkyDriveServiceUrl\" value=\"" + drive + "\""));
-            return Tuple.Create(server, (Rest.Host)ApplicationHost.CreateApplicationHost(typeof(Rest.Host), "/", root));
+            return Tuple.Create(server, (Rest.Host)Rest.CreateHost(typeof(Rest.Host), root));
         });
 
         private string cookie;

@@ -14,6 +14,7 @@ namespace Web.Tests
     public class ViewTests
     {
         private const string SampleVault = "{476D03A0-E2A0-4441-AE3B-18D992AE4BE4}";
+        private const string DataKey = @"SOFTWARE\Motive\CyviRel\10.2.3920.101\Server\GARTANO\Data\" + SampleVault;
 
         internal static JToken Get(string path, Rest.Session session)
         {
@@ -108,9 +109,12 @@ namespace Web.Tests
             Assert.Null(JObject.Parse(Rest.Call("PUT", "/views/resettoprogramuistate", folder, session).Body)["RelativeRightPaneWidth"]);
             Assert.Null(JObject.Parse(Rest.Call("PUT", "/views/programuistate", folder, session).Body)["RelativeRightPaneWidth"]);
 
-            // The view mode of a view settings ID comes back with the listing.
-            Assert.Equal(200, Rest.Call("PUT", "/viewsettings/V101D/viewmode", "2", session).Status);
-            Assert.Equal(2, (int)Get("/views/V101/items", session)["ViewModeInfo"]["ViewMode"]);
+            // The view mode of a view settings ID comes back with the listing (bob is user 3).
+            using (new Rest.Kept(DataKey + @"\ViewSettings\3\V101D", "ViewMode"))
+            {
+                Assert.Equal(200, Rest.Call("PUT", "/viewsettings/V101D/viewmode", "2", session).Status);
+                Assert.Equal(2, (int)Get("/views/V101/items", session)["ViewModeInfo"]["ViewMode"]);
+            }
         }
 
         [Fact]
@@ -132,9 +136,16 @@ namespace Web.Tests
         {
             var session = SessionTests.LogIn("alice");
             Assert.Equal(new[] { "Contract template" }, Get("/structure/classes/1/full", session)["Templates"].Select(t => (string)t["Title"]));
-            Assert.Equal(200, Rest.Call("POST", "/session/recenttemplates/0", "{\"Type\":0,\"ObjectID\":4,\"ClassID\":1}", session).Status);
-            Assert.Equal(4, (int)Get("/session/templates/0/recent", session).Single()["ObjectID"]);
-            Assert.Equal(4, (int)Get("/session/templates/0/default", session)["1"]);
+            // Alice's (user 2) templates start with none used.
+            string templates = DataKey + @"\Users\2\TemplateDialog\OT0";
+            using (new Rest.Kept(templates + @"\RecentTemplates", "Templates"))
+            using (new Rest.Kept(templates + @"\DefaultTemplates", "OT0"))
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(templates, false);
+                Assert.Equal(200, Rest.Call("POST", "/session/recenttemplates/0", "{\"Type\":0,\"ObjectID\":4,\"ClassID\":1}", session).Status);
+                Assert.Equal(4, (int)Get("/session/templates/0/recent", session).Single()["ObjectID"]);
+                Assert.Equal(4, (int)Get("/session/templates/0/default", session)["1"]);
+            }
         }
 
         [Fact]
@@ -143,20 +154,23 @@ namespace Web.Tests
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "web", "applications")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
-            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Motive\CyviRel\10.2.3920.101\Server\GARTANO\Data\" + SampleVault + @"\Applications\Sample"))
+            using (new Rest.Kept(DataKey + @"\Applications\Sample", "ApplicationPath", "Enabled"))
             {
-                key.SetValue("ApplicationPath", Path.Combine(root, "web", "applications", "sample"));
-                key.SetValue("Enabled", 1);
+                using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(DataKey + @"\Applications\Sample"))
+                {
+                    key.SetValue("ApplicationPath", Path.Combine(root, "web", "applications", "sample"));
+                    key.SetValue("Enabled", 1);
+                }
+                var session = SessionTests.LogIn("alice");
+                var apps = Get("/applications", session);
+                Assert.True(apps.Count() == 1, apps.ToString());
+                var app = apps.Single();
+                string guid = (string)app["Guid"];
+                Assert.Equal("Sample application", (string)Get("/applications/" + guid, session)["Name"]);
+                var script = Rest.Call("GET", "/applications/" + guid + "/scripts/webclient", null, session);
+                Assert.Contains("functions.OnNewShellUI = OnNewShellUI", script.Body);
+                Assert.Equal(404, Rest.Call("GET", "/applications/none", null, session).Status);
             }
-            var session = SessionTests.LogIn("alice");
-            var apps = Get("/applications", session);
-            Assert.True(apps.Count() == 1, apps.ToString());
-            var app = apps.Single();
-            string guid = (string)app["Guid"];
-            Assert.Equal("Sample application", (string)Get("/applications/" + guid, session)["Name"]);
-            var script = Rest.Call("GET", "/applications/" + guid + "/scripts/webclient", null, session);
-            Assert.Contains("functions.OnNewShellUI = OnNewShellUI", script.Body);
-            Assert.Equal(404, Rest.Call("GET", "/applications/none", null, session).Status);
         }
     }
 }
