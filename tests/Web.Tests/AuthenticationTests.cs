@@ -33,7 +33,7 @@ namespace Web.Tests
             store.Close();
         }
 
-        private readonly Rest.Kept installDir = new Rest.Kept(@"Software\Motive\CyviRel\1.0.0.0", "InstallDir");
+        private readonly IDisposable installDir = Rest.Keep(@"Software\Motive\CyviRel\1.0.0.0", "InstallDir");
 
         public AuthenticationTests()
         {
@@ -114,7 +114,7 @@ namespace Web.Tests
         [Fact]
         public void WindowsLogin_SignsInTheUserThatTheFrontServerPasses()
         {
-            using (new Rest.Kept(SiteKey, "WindowsSSO"))
+            using (Rest.Keep(SiteKey, "WindowsSSO"))
             {
                 Rest.InSite(() => Site.SetValue(SiteKey, "WindowsSSO", "UseAutomatically"));
                 var session = new Rest.Session();
@@ -128,7 +128,7 @@ namespace Web.Tests
         [Fact]
         public void WebServiceSSO_RedirectsOnlyToItsAllowedAddresses()
         {
-            using (new Rest.Kept(SiteKey + "REST_SSO_Urls", "AllowedRedirectUrls"))
+            using (Rest.Keep(SiteKey + "REST_SSO_Urls", "AllowedRedirectUrls"))
             {
                 Rest.InSite(() => Site.SetValue(SiteKey + "REST_SSO_Urls", "AllowedRedirectUrls", new[] { "http://app.localhost/" }));
                 Rest.Response allowed = Rest.Call("GET", "~/WebServiceSSO.aspx?success=" + Base64("http://app.localhost/done"), null, new Rest.Session(), User(@"CORP\winuser"));

@@ -35,7 +35,7 @@ namespace Web.Tests
         public void ConfigurationIsRefusedOutsideTheAddressRange()
         {
             var signIn = pages.Value.Get("Default.aspx", "gartano-username=admin; gartano-password=admin; " + VaultCookie);
-            using (new Rest.Kept(pages.Value.SiteKey(), "IpRange"))
+            using (pages.Value.KeepIpRange())
             {
                 pages.Value.SetIpRange("127.0.0.0/8");
                 Assert.Equal(200, pages.Value.Get("Configuration.aspx", signIn.SessionCookie).Status);
@@ -89,8 +89,14 @@ namespace Web.Tests
                 return request.Page;
             }
 
+            /// <summary>Keeps the site's IpRange, in this domain, to put it back when disposed.</summary>
+            public IDisposable KeepIpRange()
+            {
+                return new Rest.Kept(SiteKey(), "IpRange");
+            }
+
             /// <summary>The site's key in HKLM, as this domain reads it.</summary>
-            public string SiteKey()
+            private static string SiteKey()
             {
                 var request = new HttpContext(new SimpleWorkerRequest("Default.aspx", "", TextWriter.Null)).Request;
                 return PRIVITOR.Utils.Helper.GetSiteSpecificKey(System.Configuration.ConfigurationManager.AppSettings["MFVersion"], request);

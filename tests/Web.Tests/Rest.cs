@@ -91,11 +91,20 @@ namespace Web.Tests
         }
 
         /// <summary>
+        /// Keeps named values of an HKLM key, in the site's domain (whose open keys it reads unchanged by
+        /// other domains), to put them back when disposed.
+        /// </summary>
+        public static IDisposable Keep(string path, params string[] names)
+        {
+            return (IDisposable)host.Value.Domain.CreateInstanceAndUnwrap(typeof(Kept).Assembly.FullName, typeof(Kept).FullName, false, 0, null, new object[] { path, names }, null, null);
+        }
+
+        /// <summary>
         /// Named values of an HKLM key as they were, put back when disposed (one that was missing is removed,
         /// and the key with it when it was missing and is left empty): the tests share the machine's
         /// registry with a running ./start.sh.
         /// </summary>
-        public class Kept : IDisposable
+        public class Kept : MarshalByRefObject, IDisposable
         {
             private readonly string path;
             private readonly string missing;

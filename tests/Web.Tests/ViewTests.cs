@@ -110,7 +110,7 @@ namespace Web.Tests
             Assert.Null(JObject.Parse(Rest.Call("PUT", "/views/programuistate", folder, session).Body)["RelativeRightPaneWidth"]);
 
             // The view mode of a view settings ID comes back with the listing (bob is user 3).
-            using (new Rest.Kept(DataKey + @"\ViewSettings\3\V101D", "ViewMode"))
+            using (Rest.Keep(DataKey + @"\ViewSettings\3\V101D", "ViewMode"))
             {
                 Assert.Equal(200, Rest.Call("PUT", "/viewsettings/V101D/viewmode", "2", session).Status);
                 Assert.Equal(2, (int)Get("/views/V101/items", session)["ViewModeInfo"]["ViewMode"]);
@@ -138,8 +138,8 @@ namespace Web.Tests
             Assert.Equal(new[] { "Contract template" }, Get("/structure/classes/1/full", session)["Templates"].Select(t => (string)t["Title"]));
             // Alice's (user 2) templates start with none used.
             string templates = DataKey + @"\Users\2\TemplateDialog\OT0";
-            using (new Rest.Kept(templates + @"\RecentTemplates", "Templates"))
-            using (new Rest.Kept(templates + @"\DefaultTemplates", "OT0"))
+            using (Rest.Keep(templates + @"\RecentTemplates", "Templates"))
+            using (Rest.Keep(templates + @"\DefaultTemplates", "OT0"))
             {
                 Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(templates, false);
                 Assert.Equal(200, Rest.Call("POST", "/session/recenttemplates/0", "{\"Type\":0,\"ObjectID\":4,\"ClassID\":1}", session).Status);
@@ -154,7 +154,7 @@ namespace Web.Tests
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "web", "applications")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
-            using (new Rest.Kept(DataKey + @"\Applications\Sample", "ApplicationPath", "Enabled"))
+            using (Rest.Keep(DataKey + @"\Applications\Sample", "ApplicationPath", "Enabled"))
             {
                 using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(DataKey + @"\Applications\Sample"))
                 {
