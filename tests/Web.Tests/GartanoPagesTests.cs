@@ -82,8 +82,7 @@ namespace Web.Tests
             {
                 var output = new StringWriter();
                 var request = new PageRequest(path, cookie, output);
-                HttpRuntime.ProcessRequest(request);
-                request.Done.WaitOne();
+                Rest.Process(request, request.Done);
                 request.Page.Body = output.ToString();
                 request.Page.SessionCookie = request.Page.SessionCookie ?? cookie;
                 return request.Page;

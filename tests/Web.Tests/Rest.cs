@@ -91,6 +91,17 @@ namespace Web.Tests
         }
 
         /// <summary>
+        /// Runs a request on a thread of its own, as a web server would: Response.End (a redirect) aborts the
+        /// thread it runs on, and under Mono that abort is still pending when a test's thread gets back from
+        /// the site's domain; the next exception there ends the test runner's work and its results are lost.
+        /// </summary>
+        public static void Process(HttpWorkerRequest request, WaitHandle done)
+        {
+            new Thread(() => HttpRuntime.ProcessRequest(request)).Start();
+            done.WaitOne();
+        }
+
+        /// <summary>
         /// Keeps named values of an HKLM key, in the site's domain (whose open keys it reads unchanged by
         /// other domains), to put them back when disposed.
         /// </summary>
@@ -165,8 +176,7 @@ namespace Web.Tests
                 string query = "restPath=" + HttpUtility.UrlEncode(parts[0].TrimStart('/')) + (parts.Length > 1 ? "&" + parts[1] : "");
                 bool page = path.StartsWith("~/");
                 var request = new Request(page ? parts[0].Substring(2) : "REST.axd", verb, page ? (parts.Length > 1 ? parts[1] : "") : query, body, headers.ToDictionary(h => h.Key, h => h.Value));
-                HttpRuntime.ProcessRequest(request);
-                request.Done.WaitOne();
+                Process(request, request.Done);
                 request.Response.Body = Encoding.UTF8.GetString(request.Output.ToArray());
                 return request.Response;
             }
