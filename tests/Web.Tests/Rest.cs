@@ -94,11 +94,17 @@ namespace Web.Tests
         /// Runs a request on a thread of its own, as a web server would: Response.End (a redirect) aborts the
         /// thread it runs on, and under Mono that abort is still pending when a test's thread gets back from
         /// the site's domain; the next exception there ends the test runner's work and its results are lost.
+        /// The thread ends when the request has ended, or when it is cut short.
         /// </summary>
         public static void Process(HttpWorkerRequest request, WaitHandle done)
         {
-            new Thread(() => HttpRuntime.ProcessRequest(request)).Start();
-            done.WaitOne();
+            var thread = new Thread(() =>
+            {
+                HttpRuntime.ProcessRequest(request);
+                done.WaitOne();
+            });
+            thread.Start();
+            thread.Join();
         }
 
         /// <summary>
