@@ -18,7 +18,7 @@ namespace Web.Tests
         private const string VaultCookie = "gartano-vault=%7B476D03A0-E2A0-4441-AE3B-18D992AE4BE4%7D";
 
         private static readonly Lazy<Pages> pages = new Lazy<Pages>(() =>
-            (Pages)ApplicationHost.CreateApplicationHost(typeof(Pages), "/", Site()));
+            (Pages)Rest.CreateHost(typeof(Pages), Site()));
 
         [Fact]
         public void MasterPageSignsInFromTheKeptCookies()
@@ -35,7 +35,7 @@ namespace Web.Tests
         public void ConfigurationIsRefusedOutsideTheAddressRange()
         {
             var signIn = pages.Value.Get("Default.aspx", "gartano-username=admin; gartano-password=admin; " + VaultCookie);
-            try
+            using (pages.Value.KeepIpRange())
             {
                 pages.Value.SetIpRange("127.0.0.0/8");
                 Assert.Equal(200, pages.Value.Get("Configuration.aspx", signIn.SessionCookie).Status);
@@ -44,10 +44,6 @@ namespace Web.Tests
                 var refused = pages.Value.Get("Configuration.aspx", signIn.SessionCookie);
                 Assert.Equal(302, refused.Status);
                 Assert.Equal("/login.aspx?target=config", refused.Location);
-            }
-            finally
-            {
-                pages.Value.SetIpRange("");
             }
         }
 
@@ -86,11 +82,23 @@ namespace Web.Tests
             {
                 var output = new StringWriter();
                 var request = new PageRequest(path, cookie, output);
-                HttpRuntime.ProcessRequest(request);
-                request.Done.WaitOne();
+                Rest.Process(request, request.Done);
                 request.Page.Body = output.ToString();
                 request.Page.SessionCookie = request.Page.SessionCookie ?? cookie;
                 return request.Page;
+            }
+
+            /// <summary>Keeps the site's IpRange, in this domain, to put it back when disposed.</summary>
+            public IDisposable KeepIpRange()
+            {
+                return new Rest.Kept(SiteKey(), "IpRange");
+            }
+
+            /// <summary>The site's key in HKLM, as this domain reads it.</summary>
+            private static string SiteKey()
+            {
+                var request = new HttpContext(new SimpleWorkerRequest("Default.aspx", "", TextWriter.Null)).Request;
+                return PRIVITOR.Utils.Helper.GetSiteSpecificKey(System.Configuration.ConfigurationManager.AppSettings["MFVersion"], request);
             }
 
             /// <summary>
@@ -98,9 +106,7 @@ namespace Web.Tests
             /// </summary>
             public void SetIpRange(string range)
             {
-                var request = new HttpContext(new SimpleWorkerRequest("Default.aspx", "", TextWriter.Null)).Request;
-                string key = PRIVITOR.Utils.Helper.GetSiteSpecificKey(System.Configuration.ConfigurationManager.AppSettings["MFVersion"], request);
-                using (RegistryKey site = Registry.LocalMachine.CreateSubKey(key))
+                using (RegistryKey site = Registry.LocalMachine.CreateSubKey(SiteKey()))
                 {
                     site.SetValue("IpRange", range);
                 }

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
+using Microsoft.Win32;
 
 namespace Web.Tests
 {
@@ -21,8 +22,19 @@ namespace Web.Tests
     /// </summary>
     public static class Rest
     {
-        private static readonly Lazy<Host> host = new Lazy<Host>(() =>
-            (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", PrepareSite()));
+        private static readonly Lazy<Host> host = new Lazy<Host>(() => (Host)CreateHost(typeof(Host), PrepareSite()));
+
+        private static readonly object hostLock = new object();
+
+        /// <summary>
+        /// Hosts a site in an application domain of its own, one at a time: Mono's first look-up of the
+        /// default domain from this domain (in CreateDomain) is not thread-safe, and test classes run at once.
+        /// </summary>
+        public static object CreateHost(Type type, string site)
+        {
+            lock (hostLock)
+                return ApplicationHost.CreateApplicationHost(type, "/", site);
+        }
 
         public class Session
         {
@@ -78,6 +90,90 @@ namespace Web.Tests
             return site;
         }
 
+        /// <summary>
+        /// Runs a request on a thread of its own, as a web server would: Response.End (a redirect) aborts the
+        /// thread it runs on, and under Mono that abort is still pending when a test's thread gets back from
+        /// the site's domain; the next exception there ends the test runner's work and its results are lost.
+        /// The thread ends when the request has ended, or when it is cut short.
+        /// </summary>
+        public static void Process(HttpWorkerRequest request, WaitHandle done)
+        {
+            var thread = new Thread(() =>
+            {
+                HttpRuntime.ProcessRequest(request);
+                done.WaitOne();
+            });
+            thread.Start();
+            thread.Join();
+        }
+
+        /// <summary>
+        /// Keeps named values of an HKLM key, in the site's domain (whose open keys it reads unchanged by
+        /// other domains), to put them back when disposed.
+        /// </summary>
+        public static IDisposable Keep(string path, params string[] names)
+        {
+            return (IDisposable)host.Value.Domain.CreateInstanceAndUnwrap(typeof(Kept).Assembly.FullName, typeof(Kept).FullName, false, 0, null, new object[] { path, names }, null, null);
+        }
+
+        /// <summary>
+        /// Named values of an HKLM key as they were, put back when disposed (one that was missing is removed,
+        /// and the key with it when it was missing and is left empty): the tests share the machine's
+        /// registry with a running ./start.sh.
+        /// </summary>
+        public class Kept : MarshalByRefObject, IDisposable
+        {
+            private readonly string path;
+            private readonly string missing;
+            private readonly Dictionary<string, Tuple<object, RegistryValueKind>> values = new Dictionary<string, Tuple<object, RegistryValueKind>>();
+
+            public Kept(string path, params string[] names)
+            {
+                this.path = path;
+                for (string up = path; up != "" && !Exists(up); up = up.Substring(0, Math.Max(0, up.LastIndexOf('\\'))))
+                    missing = up;
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    foreach (string name in names)
+                    {
+                        object value = key == null ? null : key.GetValue(name);
+                        values[name] = Tuple.Create(value, value == null ? RegistryValueKind.Unknown : key.GetValueKind(name));
+                    }
+                }
+            }
+
+            public void Dispose()
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path, true))
+                {
+                    if (key == null)
+                        return;
+                    foreach (var value in values)
+                    {
+                        if (value.Value.Item1 == null)
+                            key.DeleteValue(value.Key, false);
+                        else
+                            key.SetValue(value.Key, value.Value.Item1, value.Value.Item2);
+                    }
+                }
+                // The keys made since, when they are left empty.
+                for (string up = path; missing != null && up.Length >= missing.Length && Empty(up); up = up.Substring(0, up.LastIndexOf('\\')))
+                    Registry.LocalMachine.DeleteSubKey(up);
+            }
+
+            private static bool Exists(string path)
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
+                    return key != null;
+            }
+
+            private static bool Empty(string path)
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
+                    return key != null && key.ValueCount == 0 && key.SubKeyCount == 0;
+            }
+        }
+
         public class Host : MarshalByRefObject
         {
             public Response Call(string verb, string path, string body, KeyValuePair<string, string>[] headers)
@@ -86,8 +182,7 @@ namespace Web.Tests
                 string query = "restPath=" + HttpUtility.UrlEncode(parts[0].TrimStart('/')) + (parts.Length > 1 ? "&" + parts[1] : "");
                 bool page = path.StartsWith("~/");
                 var request = new Request(page ? parts[0].Substring(2) : "REST.axd", verb, page ? (parts.Length > 1 ? parts[1] : "") : query, body, headers.ToDictionary(h => h.Key, h => h.Value));
-                HttpRuntime.ProcessRequest(request);
-                request.Done.WaitOne();
+                Process(request, request.Done);
                 request.Response.Body = Encoding.UTF8.GetString(request.Output.ToArray());
                 return request.Response;
             }
