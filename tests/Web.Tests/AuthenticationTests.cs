@@ -70,9 +70,9 @@ namespace Web.Tests
             var session = new Rest.Session();
             Rest.Response toProvider = Rest.Call("GET", "~/Authentication/ADFS/sso", null, session);
             Assert.Equal(302, toProvider.Status);
-            Assert.StartsWith("http://127.0.0.1:8182/adfs/ls/?SAMLRequest=", toProvider.Location);
+            Assert.StartsWith("http://127.0.0.1:8183/adfs/ls/?SAMLRequest=", toProvider.Location);
 
-            // The browser's round at the identity provider, on a port of its own (a running ./start.sh has the one named).
+            // The browser's round at the identity provider.
             string page;
             var query = HttpUtility.ParseQueryString(new Uri(toProvider.Location).Query);
             using (var provider = new IdentityProviderServer("http://127.0.0.1:8183/", @"EXT\carol", GroupClaim))
@@ -104,7 +104,7 @@ namespace Web.Tests
             var session = new Rest.Session();
             System.Collections.Generic.Dictionary<string, string> Basic(string credentials) =>
                 new System.Collections.Generic.Dictionary<string, string> { { "Authorization", "Basic " + Base64(credentials) } };
-            using (new IdentityProviderServer("http://127.0.0.1:8182/adfs/ls/", @"EXT\carol", GroupClaim) { Password = "secret" })
+            using (new IdentityProviderServer("http://127.0.0.1:8183/adfs/ls/", @"EXT\carol", GroupClaim) { Password = "secret" })
             {
                 Assert.Equal(401, Rest.Call("GET", "~/Authentication/ADFS/username", null, session, Basic(@"EXT\carol:wrong")).Status);
                 Assert.EndsWith("/PluginAuthentication.aspx", Rest.Call("GET", "~/Authentication/ADFS/username", null, session, Basic(@"EXT\carol:secret")).Location);

@@ -87,6 +87,9 @@ namespace Web.Tests
                 File.Copy(Path.Combine(root, "004_GARTANO", "src", file), Path.Combine(site, file));
             foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith(".xml")))
                 File.Copy(dll, Path.Combine(site, "bin", Path.GetFileName(dll)));
+            // The identity provider that a test starts answers on a port of its own: a running ./start.sh has the data file's.
+            string data = Path.Combine(site, "bin", "CyviRelData.xml");
+            File.WriteAllText(data, File.ReadAllText(data).Replace("127.0.0.1:8182/", "127.0.0.1:8183/"));
             return site;
         }
 
