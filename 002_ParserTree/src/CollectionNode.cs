@@ -34,12 +34,13 @@ namespace ParserTree
                 // The child must set the item token on every pass, or the indexer throws
                 // KeyNotFoundException.
                 object newValue = tokens[item];
+                tokens.Remove(item);
                 if (!tokens.ContainsKey(name))
                 {
                     tokens[name] = new List<TItem>();
                 }
                 var list = (List<TItem>)tokens[name];
-                // The item token is left in place, so the next pass overwrites it.
+                // The item token was removed above, so the next pass can store it again.
                 list.Add((TItem)newValue);
             }
             return str;

@@ -47,6 +47,14 @@ namespace ParserTree.Tests
         }
 
         [Fact]
+        public void CollectionGathersAnItemThatMatchesSeveralTimesInARow()
+        {
+            // CharNode stores its token with Add, as the view-path grammar's value segments do.
+            Tree tree = new Tree(new CollectionNode<string>("letters", "letter", new CharNode('a', "letter", "A")));
+            Assert.Equal(new List<string> { "A", "A" }, tree.Parse("aa")["letters"]);
+        }
+
+        [Fact]
         public void InputThatNoChildMatchesIsAnError()
         {
             Tree tree = new Tree(new CharNode('v', new CharNode('x')));
