@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ParserTree
 {
@@ -13,8 +14,10 @@ namespace ParserTree
         }
         public override bool Match(string str)
         {
-            // Only a leading digit is checked, so signs are not accepted.
-            return str.Length > 0 && char.IsDigit(str[0]);
+            // Only a leading digit run that fits an int is accepted, so signs are not accepted.
+            int value;
+            return str.Length > 0 && char.IsDigit(str[0])
+                && int.TryParse(new string(str.TakeWhile(char.IsDigit).ToArray()), out value);
         }
 
         public override string Process(string str, IDictionary<string, object> tokens)
@@ -25,8 +28,7 @@ namespace ParserTree
                 i++;
             }
             string op = str.Substring(0, i);
-            // int.Parse throws OverflowException on digit runs beyond int range, e.g.
-            // "99999999999".
+            // Match has already refused digit runs beyond int range, e.g. "99999999999".
             tokens[name] = int.Parse(op);
             return str.Substring(i);
         }
