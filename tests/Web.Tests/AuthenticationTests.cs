@@ -117,14 +117,23 @@ namespace Web.Tests
         [Fact]
         public void RequiredClaims_EveryRequiredClaimMustBeInTheAssertion()
         {
-            var configuration = new StringDictionary();
-            configuration.Add("AuthenticationService", "SAML");
-            configuration.Add("SAML2.PartnerIdentityProvider", IdentityProviderServer.Issuer);
-            configuration.Add("SamlConfigurationPath", "SamlConfiguration.xml");
-            configuration.Add("RequiredClaims", "http://schemas.xmlsoap.org/claims/Group\nWeb users\nrole\nEditors");
+            IStringDictionary configuration = SamlConfiguration("http://schemas.xmlsoap.org/claims/Group\nWeb users\nrole\nEditors");
 
             Assert.Throws<Exception>(() => new ServerAuthenticationADFS().Validate(Assertion(GroupClaim), configuration));
             Assert.Equal(@"EXT\carol", new ServerAuthenticationADFS().Validate(Assertion(GroupClaim, "role=Editors"), configuration)["Principal.Identity.Name"]);
+        }
+
+        [Fact]
+        public void Issuer_OnlyAnAssertionForThisRelayingParty_AndOnlyTheConfiguredSubjectExactly_AreTrusted()
+        {
+            IStringDictionary configuration = SamlConfiguration("http://schemas.xmlsoap.org/claims/Group\nWeb users");
+            Exception refused = Assert.Throws<Exception>(() => new ServerAuthenticationADFS().Validate(AssertionFor("urn:cyvirel:other", GroupClaim), configuration));
+            Assert.Contains("not valid", refused.Message);
+
+            // The WS-Federation handlers ask the issuer name registry about the token's signing certificate.
+            var signer = new System.IdentityModel.Tokens.X509SecurityToken(new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "idp.cer")));
+            Assert.Equal("CN=Identity provider stand-in", new TrustedIssuerNameRegistry("CN=Identity provider stand-in", "").GetIssuerName(signer));
+            Assert.Throws<System.IdentityModel.Tokens.SecurityTokenException>(() => new TrustedIssuerNameRegistry("CN=Identity provider", "").GetIssuerName(signer));
         }
 
         [Fact]
@@ -181,11 +190,28 @@ namespace Web.Tests
             return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text));
         }
 
+        /// <summary>The plug-in's SAML configuration (as in the stand-in's data file) with these required claims.</summary>
+        private static IStringDictionary SamlConfiguration(string requiredClaims)
+        {
+            var configuration = new StringDictionary();
+            configuration.Add("RPID", "urn:cyvirel:backend");
+            configuration.Add("AuthenticationService", "SAML");
+            configuration.Add("SAML2.PartnerIdentityProvider", IdentityProviderServer.Issuer);
+            configuration.Add("SamlConfigurationPath", "SamlConfiguration.xml");
+            configuration.Add("RequiredClaims", requiredClaims);
+            return configuration;
+        }
+
         private static IStringDictionary Assertion(params string[] claims)
+        {
+            return AssertionFor("urn:cyvirel:backend", claims);
+        }
+
+        private static IStringDictionary AssertionFor(string audience, params string[] claims)
         {
             var response = new System.Xml.XmlDocument();
             using (var provider = new IdentityProviderServer("http://127.0.0.1:8183/", @"EXT\carol", claims))
-                response.LoadXml(provider.CreateResponse("_1", "urn:cyvirel:backend", "http://localhost/"));
+                response.LoadXml(provider.CreateResponse("_1", audience, "http://localhost/"));
             var authdata = new StringDictionary();
             authdata.Add("Token", response.GetElementsByTagName("Assertion", "urn:oasis:names:tc:SAML:2.0:assertion")[0].OuterXml);
             authdata.Add("AuthenticationType", "SAMLv20");

@@ -258,7 +258,7 @@ namespace CyviRel.AuthenticationProviders.ADFS
             }
 
             // Verify the assertion
-            if (! IsValidSaml11Assertion(assertionElement, certificateThumbprint))
+            if (! IsValidSaml11Assertion(assertionElement, certificateThumbprint) || !IsCurrentForRelayingParty(assertionElement, configuration))
             {
                 throw new Exception("Received assertion is not valid");
             }
@@ -327,6 +327,25 @@ namespace CyviRel.AuthenticationProviders.ADFS
             return isValid;
         }
 
+        /// <summary>
+        /// True when the assertion's conditions hold now and name the relaying party among their audiences
+        /// (SAML 1.1 and 2.0 alike).
+        /// </summary>
+        bool IsCurrentForRelayingParty(XmlElement assertionElement, IStringDictionary configuration)
+        {
+            string relayingPartyId = configuration.Contains(CONFIGKEY_RPID) ? GetFromDictionary(configuration, CONFIGKEY_RPID) : RELAYING_PARTY_ID_DEFAULT;
+            XmlElement conditions = assertionElement["Conditions", assertionElement.NamespaceURI];
+            if (conditions == null)
+                return false;
+
+            DateTime now = DateTime.UtcNow;
+            if ((conditions.HasAttribute("NotBefore") && now < XmlConvert.ToDateTime(conditions.GetAttribute("NotBefore"), XmlDateTimeSerializationMode.Utc))
+                || (conditions.HasAttribute("NotOnOrAfter") && now >= XmlConvert.ToDateTime(conditions.GetAttribute("NotOnOrAfter"), XmlDateTimeSerializationMode.Utc)))
+                return false;
+
+            return conditions.GetElementsByTagName("Audience", assertionElement.NamespaceURI).Cast<XmlElement>().Any(audience => audience.InnerText.Trim() == relayingPartyId);
+        }
+
         X509Certificate2 GetCertificate(string certificateThumbprint)
         {
             X509Certificate2 cert = null;
@@ -372,7 +391,7 @@ namespace CyviRel.AuthenticationProviders.ADFS
             }
 
             // Verify the assertion
-            if (!IsValidSaml20Assertion(xml.DocumentElement, certificateThumbprint))
+            if (!IsValidSaml20Assertion(xml.DocumentElement, certificateThumbprint) || !IsCurrentForRelayingParty(xml.DocumentElement, configuration))
             {
                 throw new Exception("Received assertion is not valid");
             }
@@ -570,7 +589,7 @@ namespace CyviRel.AuthenticationProviders.ADFS
             X509SecurityToken certToken = securityToken as X509SecurityToken;
 
             // No subject is supplied, or no certificate is supplied or there are no subject, or subject has incorrect 
-            if (m_certSubject.Length == 0 || certToken == null || certToken.Certificate.SubjectName.Name == null || !certToken.Certificate.SubjectName.Name.Contains(m_certSubject))
+            if (m_certSubject.Length == 0 || certToken == null || certToken.Certificate.SubjectName.Name == null || certToken.Certificate.SubjectName.Name != m_certSubject)
             {
                 string subjectName = certToken != null ? certToken.Certificate.SubjectName.Name : null;
                 throw new SecurityTokenException("Untrusted issuer / subject: " + subjectName);
@@ -579,7 +598,7 @@ namespace CyviRel.AuthenticationProviders.ADFS
             // Thumbprint is also set
             if (m_certThumbprint.Length > 0)
             {
-                if (certToken == null || certToken.Certificate.Thumbprint == null || !certToken.Certificate.Thumbprint.Contains(m_certThumbprint))
+                if (certToken == null || certToken.Certificate.Thumbprint == null || certToken.Certificate.Thumbprint != m_certThumbprint)
                 {
                     throw new SecurityTokenException("Untrusted issuer / thumbprint: " + certToken.Certificate.Thumbprint);
                 }
