@@ -174,9 +174,9 @@ class CM_ACL
             long oldPosition = memStream.Position;
             for (;;)
             {
-              // The check subtracts i64Offset from the remaining length, so for a nonzero offset
-              // the scan stops i64Offset bytes early.
-              if (memStream.Length - i64Offset - memStream.Position <= 0)
+              // The position is absolute in the buffer, so the scan runs to the buffer's end
+              // whatever the offset.
+              if (memStream.Length - memStream.Position <= 0)
                 break;
 
               uint magicNumberIndicator = reader.ReadUInt32();
@@ -266,21 +266,22 @@ class CM_ACL
           }
         }
 
-      // Trailing upgrade tags may follow any format; an unknown word ends the loop after having
-      // been consumed.
-      while (memStream.Length - i64Offset - memStream.Position > 0)
+      // Trailing upgrade tags may follow any format; an unknown word ends the loop and is left
+      // unread for whatever follows this ACL.
+      while (memStream.Length - memStream.Position > 0)
       {
 
+        long tagPosition = memStream.Position;
         uint magicNumberIndicator = 0;
         // Fewer than 4 bytes left leaves the indicator at 0, which falls to break.
-        if (memStream.Length - i64Offset - memStream.Position >= sizeof (uint))
+        if (memStream.Length - memStream.Position >= sizeof (uint))
         {
           magicNumberIndicator = reader.ReadUInt32();
         }
 
         if (magicNumberIndicator == MAGIC_NUMBER_IN_UNSERIALIZED_DATA_FOR_UPGRADE_NACL_LINKAGE)
         {
-          if (memStream.Length - i64Offset - memStream.Position < sizeof (int))
+          if (memStream.Length - memStream.Position < sizeof (int))
             throw new System.ArgumentException("Additional data 0x9BD37657 too short.", "pbyteACL");
           int lockingNACLID = reader.ReadInt32 ();
           m_aclcompoCustom.SetNamedACL (lockingNACLID);
@@ -292,6 +293,7 @@ class CM_ACL
         }
         else
         {
+          memStream.Position = tagPosition;
           break;  
         }
       }
@@ -299,7 +301,7 @@ class CM_ACL
       if (!IsValid ())
         throw new System.ArgumentException ("Byte array is too short.", "pbyteACL");
 
-      // The count includes any consumed trailing word, even one that was not a recognised tag.
+      // The count includes the recognised trailing tags only.
       i64BytesRead		= memStream.Position - i64Offset;
     }
     finally
