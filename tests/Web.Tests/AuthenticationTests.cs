@@ -170,6 +170,7 @@ namespace Web.Tests
             CombinedAuthenticationResult result = new Authenticator("localhost", "2266", "ncacn_ip_tcp", AuthenticatorSide.Client).Connect("alice", "alice");
             CyviRelAPI.Vault vault = result.LogIn(SampleVault);
             Assert.Equal(2, vault.SessionInfo.UserID);
+            Assert.Equal("Sample Vault", result.GetVault(SampleVault.ToLowerInvariant()).Name);
         }
 
         private static readonly System.Collections.Generic.Dictionary<string, string> Form =

@@ -24,8 +24,9 @@ namespace CyviRel.API.Authentication
         public Assembly AssemblyResolve(object sender, ResolveEventArgs args)
         {
             // installDir is joined by plain concatenation, so it must end with a path separator,
-            // otherwise "bin" is glued onto the last folder name.
-            string assemblyPath = Path.Combine(installDir + "bin\\anycpu", args.Name);
+            // otherwise "bin" is glued onto the last folder name. args.Name is the full display
+            // name; the file is named by its simple name.
+            string assemblyPath = Path.Combine(installDir + "bin\\anycpu", new AssemblyName(args.Name).Name + ".dll");
             if (File.Exists(assemblyPath))
             {
                 return Assembly.LoadFrom(assemblyPath);

@@ -143,9 +143,8 @@ namespace CyviRel.API.Authentication
         /// <returns></returns>
         public CyviRelAPI.VaultOnServer GetVault(string guid)
         {
-            // Unlike LogIn, the GUID is not upper-cased here, so a lower-case GUID throws
-            // KeyNotFoundException.
-            return vaultsByGuid[guid][0].Value; // fetch the first one just as we do for the vaults list
+            // ensure uppercase, as in LogIn
+            return vaultsByGuid[guid.ToUpperInvariant()][0].Value; // fetch the first one just as we do for the vaults list
         }
 
         /// <summary>
