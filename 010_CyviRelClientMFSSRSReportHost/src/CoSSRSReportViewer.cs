@@ -363,11 +363,16 @@ namespace CyviRel.Client.MFSSRSReportHost
                 // The viewer's own interface strings are supplied by the data source from here on.
                 m_reportViewer.Messages = new ReportLocalization(m_reportDataSource);
                 // Handlers are attached only after the zoom and prompt settings above have been
-                // applied.
+                // applied. Each is detached first, so new content does not attach it twice.
+                m_reportViewer.Hyperlink -= this.OnHyperlinkNavigate;
                 m_reportViewer.Hyperlink += this.OnHyperlinkNavigate;
+                m_reportViewer.ZoomChange -= OnZoomModeChange;
                 m_reportViewer.ZoomChange += OnZoomModeChange;
+                m_reportViewer.RenderingComplete -= OnRenderingComplete;
                 m_reportViewer.RenderingComplete += OnRenderingComplete;
+                m_reportViewer.StatusChanged -= OnStatusChanged;
                 m_reportViewer.StatusChanged += OnStatusChanged;
+                m_timer.Tick -= this.OnRefreshTimerTick;
                 m_timer.Tick += this.OnRefreshTimerTick;
 
                 // The banner text is fetched once from the data source's localized strings.
@@ -680,9 +685,10 @@ namespace CyviRel.Client.MFSSRSReportHost
             // it'll try to load in default parameter values.
             if (parameterCompleteReset)
             {
-                // Reset returns the viewer to its defaults, so the server URL, report path and
-                // credentials are applied again before the parameters are sent.
+                // Reset returns the viewer to its defaults, so the remote processing mode, server
+                // URL, report path and credentials are applied again before the parameters are sent.
                 m_reportViewer.Reset();
+                m_reportViewer.ProcessingMode = Microsoft.Reporting.WinForms.ProcessingMode.Remote;
                 SetReportUrl();
             }
 

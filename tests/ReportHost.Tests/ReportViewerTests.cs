@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using CyviRel.Client.MFDashboardItf;
@@ -48,6 +49,7 @@ namespace ReportHost.Tests
         public List<SSRSParameterInfo> Asked = new List<SSRSParameterInfo>();
         public List<string> Errors = new List<string>();
         public bool Ready;
+        public int Refreshes;
 
         public void GetParameterValues(int parameterInfoCount, SSRSParameterInfo[] parameterInfos, out int parameterValueCount, out SSRSParameterValue[] parameterValues)
         {
@@ -64,7 +66,7 @@ namespace ReportHost.Tests
         public void NotifyReportReady() { Ready = true; }
         public void NotifyError(string error) { Errors.Add(error); }
         public void NotifyErrorHR(int error) { Errors.Add("HRESULT " + error); }
-        public void TriggerDatasetRefreshBasedOnURL(string url, out bool refreshStartedOrOngoing) { refreshStartedOrOngoing = false; }
+        public void TriggerDatasetRefreshBasedOnURL(string url, out bool refreshStartedOrOngoing) { Refreshes++; refreshStartedOrOngoing = false; }
         public void QueryRefreshState(string url, out bool isFinished) { isFinished = true; }
     }
 
@@ -128,6 +130,19 @@ namespace ReportHost.Tests
             WaitReady();
             Assert.Equal(new[] { "East", "West" }, Shown(viewer, "Region"));
             Assert.Empty(m_source.Errors);
+            m_control.Uninitialize();
+        }
+
+        [Fact]
+        public void ALinkClickedAfterNewContentIsHandledOnce()
+        {
+            ReportViewer viewer = Show("http://localhost/ReportServer?%2fSales%2fByYear");
+            m_control.SetSSRSContent("http://localhost/ReportServer?%2fSales%2fByYear");
+            WaitReady();
+            // The viewer raises Hyperlink when the user clicks a link in the report.
+            var click = (EventHandler<HyperlinkEventArgs>)typeof(ReportViewer).GetField("Hyperlink", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(viewer);
+            click(viewer, new HyperlinkEventArgs { Hyperlink = "cyvirel://refreshdataset/Sales" });
+            Assert.Equal(1, m_source.Refreshes);
             m_control.Uninitialize();
         }
 
