@@ -254,7 +254,10 @@ namespace MivaLia
                 return;
             Action action = this.AcquireWriterLock();
             if ((bool)(this.Session.GetOrAdd("isInitialized", (Func<string, object>)(s => (object)false))))
+            {
+                action();
                 return;
+            }
             bool readOnlySession = this.ReadOnlySession;
             this.ReadOnlySession = false;
             object obj1 = new object();
