@@ -186,15 +186,19 @@ namespace CyviRel.Web.Service
                 CyviRelAPI.VaultObjectPropertyOperations propertyOperations = vault.ObjectPropertyOperations;
 
                 CyviRelAPI.ObjectVersionAndProperties propAndVersion;
-                // The call runs on the session vault's operations, with the newly logged-in vault
-                // passed in as an argument.
-                propAndVersion = logic.Vault.ObjectPropertyOperations.SetWorkflowStateEx(objVerData, workflowStateData, vault);
-
-                if (vault != null)
+                try
                 {
-                    // Logged out only after the change completes. If SetWorkflowStateEx throws,
-                    // this line is never reached.
-                    vault.LogOutSilent();
+                    // The call runs on the session vault's operations, with the newly logged-in vault
+                    // passed in as an argument.
+                    propAndVersion = logic.Vault.ObjectPropertyOperations.SetWorkflowStateEx(objVerData, workflowStateData, vault);
+                }
+                finally
+                {
+                    if (vault != null)
+                    {
+                        // Logged out after the change, also when SetWorkflowStateEx throws.
+                        vault.LogOutSilent();
+                    }
                 }
 
                 return propAndVersion;
