@@ -19,6 +19,9 @@ namespace CyviRel.Web.Service.Context.Connection
         [DllImport("advapi32.dll", EntryPoint = "DuplicateToken", SetLastError = true)]
         public extern static bool DuplicateToken(System.IntPtr existingTokenHandle, int securityImpersonationLevel, out System.IntPtr duplicateTokenHandle);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        public extern static bool CloseHandle(System.IntPtr handle);
+
         public WindowsConnection(string hostname, MivaLia.Options options)
         {
             this.options = options;
@@ -126,11 +129,14 @@ namespace CyviRel.Web.Service.Context.Connection
                 action();
 
                 // The stored copy lets later requests reach a remote server without a delegating
-                // identity; level 2 is the impersonation level passed to DuplicateToken.
+                // identity; level 2 is the impersonation level passed to DuplicateToken. The copy it
+                // replaces is closed.
                 if (Token != hook)
                 {
                     System.IntPtr tkn;
                     WindowsConnection.DuplicateToken(hook, 2, out tkn);
+                    if (this.Token != IntPtr.Zero)
+                        WindowsConnection.CloseHandle(this.Token);
                     this.Token = tkn;
                 }
 
@@ -138,8 +144,9 @@ namespace CyviRel.Web.Service.Context.Connection
             finally
             {
                 // Undo runs even if the action throws, so the worker thread does not keep the
-                // user's identity.
-                context.Undo();
+                // user's identity; there is nothing to undo when Impersonate itself failed.
+                if (context != null)
+                    context.Undo();
             }
         }
 
