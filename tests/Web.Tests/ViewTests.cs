@@ -129,6 +129,14 @@ namespace Web.Tests
 
             Assert.Equal(200, Rest.Call("POST", "/recentlyaccessedbyme", "{\"Type\":0,\"ID\":1}", session).Status);
             Assert.Contains("Welcome", Get("/recentlyaccessedbyme", session).Select(o => (string)o["Title"]));
+
+            // The recent view comes a page at a time, also to a read-only session (credentials in the headers).
+            Assert.Equal(200, Rest.Call("POST", "/recentlyaccessedbyme", "{\"Type\":0,\"ID\":2}", session).Status);
+            var headers = new Dictionary<string, string> { { "X-Username", "bob" }, { "X-Password", "bob" }, { "X-Vault", SampleVault } };
+            var pages = new[] { 1, 2 }.Select(n => Rest.Call("GET", "/views/V14/items?currentPageNumber=" + n + "&maximumRows=1", null, new Rest.Session(), headers))
+                .Select(r => Titles(JToken.Parse(r.Body))).ToArray();
+            Assert.True(pages.All(p => p.Length == 1), string.Join(" | ", pages.Select(p => string.Join(", ", p))));
+            Assert.NotEqual(pages[0][0], pages[1][0]);
         }
 
         [Fact]

@@ -220,10 +220,10 @@ namespace CyviRel.Web.Service.Structs
         {
           var a = first.ObjectVersion;
           var b = second.ObjectVersion;
-          // Items without an object version compare as greater, so they drift toward the end. The
-          // comparer is inconsistent, though, because it returns 1 for both argument orders.
+          // Items without an object version compare as greater, so they drift toward the end; two
+          // such items compare as equal.
           if (a == null || b == null)
-            return 1;
+            return a == b ? 0 : (a == null ? 1 : -1);
           try
           {
             // Swapping the operands sorts newest first.
@@ -232,20 +232,17 @@ namespace CyviRel.Web.Service.Structs
           catch { }
           return 0;
         });
-        // In a read-only session this branch fills only items and never pages them; the fallback
-        // below then returns the whole sorted list unpaged.
+        // Only a stateful session caches the sorted list; every session gets its page.
         if (isStateful)
-        {
           logicContext.SessionMaintainer[path] = items;
-          foreach (var item in items)
+        foreach (var item in items)
+        {
+          count++;
+          if (count >= startIndex)
           {
-            count++;
-            if (count >= startIndex)
-            {
-              itemsSorted.Add(item);
-              if (itemsSorted.Count == maximumRows)
-                break;
-            }
+            itemsSorted.Add(item);
+            if (itemsSorted.Count == maximumRows)
+              break;
           }
         }
       }
