@@ -140,6 +140,24 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void AnEnabledGoToItemOfTheRegistryIsShown()
+        {
+            // Alice's (user 2) go-to items: one entry for a view that is not built in.
+            string item = DataKey + @"\TaskPaneGoToItems\2\Documents by class";
+            using (Rest.Keep(item, "TargetPath", "Title", "Enabled"))
+            {
+                using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(item))
+                {
+                    key.SetValue("TargetPath", "/V101");
+                    key.SetValue("Title", "Documents by class");
+                    key.SetValue("Enabled", 1);
+                }
+                var goTo = Get("/views/taskpanegotoitems", SessionTests.LogIn("alice")).Single(i => (string)i["TargetPath"] == "/V101");
+                Assert.True((bool?)goTo["Visible"] == true, goTo.ToString());
+            }
+        }
+
+        [Fact]
         public void TemplatesOfAClassAreListedAndTheRecentOneRemembered()
         {
             var session = SessionTests.LogIn("alice");

@@ -90,10 +90,10 @@ namespace CyviRel.Web.Service.Structs
                         if ((int)subKey.GetValue("Enabled", 1) != 0) //if is enabled - show it
                         {
                             // An enabled entry whose path matches no built-in view is appended as
-                            // a new item.
+                            // a new, visible item.
                             if (goToItem == null) //smart folder that does not exist in defaultViews (smartfolder from registry)
                             {
-                                goToItem = new TaskPaneGoToItem();
+                                goToItem = new TaskPaneGoToItem { Visible = true };
                                 unsortedItems.Add(goToItem);
                             }
 
