@@ -58,6 +58,18 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void TokenKeepsItsAuthenticationType()
+        {
+            foreach (var type in new[] { "cyvirel", "windows" })
+            {
+                var token = Rest.Call("POST", "/server/authenticationtokens", "{\"Username\":\"bob\",\"Password\":\"bob\",\"AuthenticationType\":\"" + type + "\",\"VaultGuid\":\"" + SampleVault + "\"}");
+                var header = new Dictionary<string, string> { { "X-Authentication", (string)JObject.Parse(token.Body)["Value"] } };
+                // bob is a vault user: a token made for Windows sign-in does not sign him in.
+                Assert.Equal(type == "cyvirel" ? 200 : 403, Rest.Call("GET", "/session/sessioninfo", null, new Rest.Session(), header).Status);
+            }
+        }
+
+        [Fact]
         public void VaultCallAfterLogOutIsRefused()
         {
             var session = LogIn("alice");

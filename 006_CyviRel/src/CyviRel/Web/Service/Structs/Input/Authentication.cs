@@ -296,7 +296,7 @@ namespace CyviRel.Web.Service.Structs.Input
 				String.Format("u={0}&p={1}", ToBase64(Username), ToBase64(Password));
 
 			// Always non-empty because the enum name is never empty, so "t" is always written;
-			// Decode does not read it, so the decoded object is Automatic.
+			// Decode restores the type from it.
 			if (!String.IsNullOrEmpty(this.AuthenticationType))
 				unencrypted += "&t=" + this.AuthenticationType;
 			if (!String.IsNullOrEmpty(Domain))
@@ -355,6 +355,8 @@ namespace CyviRel.Web.Service.Structs.Input
 			auth.Username = FromBase64(keyValuePairs["u"]);
 			auth.Password = FromBase64(keyValuePairs["p"]);
 
+			if (keyValuePairs.ContainsKey("t"))
+				auth.AuthenticationType = keyValuePairs["t"];
 			if (keyValuePairs.ContainsKey("d"))
 				auth.Domain = FromBase64(keyValuePairs["d"]);
 			if (keyValuePairs.ContainsKey("c"))
