@@ -96,6 +96,19 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void ATimestampSentAsTextIsSaved()
+        {
+            var session = LogIn();
+            int id = Create(session, "Stamped");
+            var properties = (JArray)Get(session, "/objects/0/" + id + "/latest/properties");
+            // Text that the JSON reader does not take for a date stays a string, as for a date property.
+            properties.Single(p => (int?)p["PropertyDef"] == 21)["TypedValue"]["Value"] = "2026-01-05 09:00:00";
+
+            var set = Rest.Call("PUT", "/objects/0/" + id + "/latest/properties", properties.ToString(), session);
+            Assert.True(200 == set.Status, set.Body);
+        }
+
+        [Fact]
         public void RenamingAnObjectCheckedOutToMeLeavesItCheckedOut()
         {
             var session = LogIn();

@@ -282,7 +282,10 @@ namespace CyviRel.Web.Service.Structs
                     if (Value != null)
                     {
                         DateTime retVal2 = DateTime.Now;
-                        retVal2 = (DateTime)Value;
+                        if (Value is DateTime)
+                            retVal2 = (DateTime)Value;
+                        else
+                            retVal2 = DateTime.Parse((string)Value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
                         value = retVal2;
                     }
                     else
