@@ -70,6 +70,7 @@ namespace CyviRel.Web.Service.Structs
                         int month = Int32.Parse(this.Value.ToString());
                         DisplayValue = System.Threading.Thread.CurrentThread.CurrentCulture.DateTimeFormat.MonthNames[month - 1];
                         SortingKey = Value.ToString();
+                        IsNumberSorting = true;
                     }
                 }
                 else if (datafunc == MFDataFunction.MFDataFunctionYearMonth)
