@@ -160,7 +160,7 @@ namespace CyviRel.Web.Service.Structs
 
             // calculate the arranged path for IDView
             // for first, some general data needed
-            int objtype = (int)Math.Floor((decimal)ObjVer.ID / 1000);
+            int objtype = (int)Math.Floor((decimal)ObjVer.ID / 1000) * 1000;
             int objtypeDouble = objtype + 999;
             string objtypeRange = objtype.ToString() + "-" + objtypeDouble.ToString();
             string pathForObject = this.ObjVer.Type + "\\" + objtypeRange + "\\" + this.ObjVer.ID + "\\";
