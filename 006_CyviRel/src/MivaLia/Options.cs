@@ -88,7 +88,7 @@ namespace MivaLia
 			// Returns the path of whichever registry key last supplied "Server", so it is only
 			// filled after Server has been read in this session; otherwise the global key path is
 			// used.
-			get { return GetRegistrykeyPath( "Server", Helper.GetGlobalKey(m_logicContext.CyviRelVersion) ); }
+			get { return GetRegistrykeyPath( "Server", Helper.GetGlobalKey(LogicContext.GetCyviRelVersion(HttpContext.Current.Application)) ); }
 		}
 		
 		public string Version
