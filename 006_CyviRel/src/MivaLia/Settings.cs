@@ -1423,6 +1423,8 @@ namespace MivaLia
                     // else-branch below.
                     this.DefaultSearchSortPropertyID = -15;
                     this.DefaultSearchSortOrder = 2;
+                    this.DefaultObjectCriteria = string.Empty;
+                    this.DefaultSearchSetting = string.Empty;
                     regKey.SetValue("EnableVaultAccess", flag.ToString(), RegistryValueKind.String);
                     regKey.SetValue("PreventDefaultView", flag.ToString(), RegistryValueKind.String);
                     regKey.SetValue("DefaultView", "/", RegistryValueKind.String);
