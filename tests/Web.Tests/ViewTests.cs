@@ -129,6 +129,32 @@ namespace Web.Tests
 
             Assert.Equal(200, Rest.Call("POST", "/recentlyaccessedbyme", "{\"Type\":0,\"ID\":1}", session).Status);
             Assert.Contains("Welcome", Get("/recentlyaccessedbyme", session).Select(o => (string)o["Title"]));
+
+            // The recent view comes a page at a time, also to a read-only session (credentials in the headers).
+            Assert.Equal(200, Rest.Call("POST", "/recentlyaccessedbyme", "{\"Type\":0,\"ID\":2}", session).Status);
+            var headers = new Dictionary<string, string> { { "X-Username", "bob" }, { "X-Password", "bob" }, { "X-Vault", SampleVault } };
+            var pages = new[] { 1, 2 }.Select(n => Rest.Call("GET", "/views/V14/items?currentPageNumber=" + n + "&maximumRows=1", null, new Rest.Session(), headers))
+                .Select(r => Titles(JToken.Parse(r.Body))).ToArray();
+            Assert.True(pages.All(p => p.Length == 1), string.Join(" | ", pages.Select(p => string.Join(", ", p))));
+            Assert.NotEqual(pages[0][0], pages[1][0]);
+        }
+
+        [Fact]
+        public void AnEnabledGoToItemOfTheRegistryIsShown()
+        {
+            // Alice's (user 2) go-to items: one entry for a view that is not built in.
+            string item = DataKey + @"\TaskPaneGoToItems\2\Documents by class";
+            using (Rest.Keep(item, "TargetPath", "Title", "Enabled"))
+            {
+                using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(item))
+                {
+                    key.SetValue("TargetPath", "/V101");
+                    key.SetValue("Title", "Documents by class");
+                    key.SetValue("Enabled", 1);
+                }
+                var goTo = Get("/views/taskpanegotoitems", SessionTests.LogIn("alice")).Single(i => (string)i["TargetPath"] == "/V101");
+                Assert.True((bool?)goTo["Visible"] == true, goTo.ToString());
+            }
         }
 
         [Fact]

@@ -70,6 +70,7 @@ namespace CyviRel.Web.Service.Structs
                         int month = Int32.Parse(this.Value.ToString());
                         DisplayValue = System.Threading.Thread.CurrentThread.CurrentCulture.DateTimeFormat.MonthNames[month - 1];
                         SortingKey = Value.ToString();
+                        IsNumberSorting = true;
                     }
                 }
                 else if (datafunc == MFDataFunction.MFDataFunctionYearMonth)
@@ -282,7 +283,10 @@ namespace CyviRel.Web.Service.Structs
                     if (Value != null)
                     {
                         DateTime retVal2 = DateTime.Now;
-                        retVal2 = (DateTime)Value;
+                        if (Value is DateTime)
+                            retVal2 = (DateTime)Value;
+                        else
+                            retVal2 = DateTime.Parse((string)Value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
                         value = retVal2;
                     }
                     else
