@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -9,6 +10,7 @@ namespace Web.Tests
     public class SessionTests
     {
         private const string SampleVault = "{476D03A0-E2A0-4441-AE3B-18D992AE4BE4}";
+        private const string SiteKey = @"SOFTWARE\Motive\CyviRel\10.2.3920.101\Server\GARTANO\Sites\";
 
         internal static Rest.Session LogIn(string user)
         {
@@ -64,6 +66,22 @@ namespace Web.Tests
             Assert.Equal(200, Rest.Call("GET", "/session/sessioninfo", null, session).Status);
             Assert.Equal(200, Rest.Call("DELETE", "/session", null, session).Status);
             Assert.Equal(403, Rest.Call("GET", "/session/sessioninfo", null, session).Status);
+        }
+
+        [Fact]
+        public void CrossSiteRequestsAreRefusedFromAnotherHostThanTheSitesOwnLoginPage()
+        {
+            using (Rest.Keep(SiteKey, "PreventCSRF"))
+            {
+                Rest.InSite(() => { using (var key = Registry.LocalMachine.CreateSubKey(SiteKey)) key.SetValue("PreventCSRF", "True"); });
+                var session = new Rest.Session();
+                var from = new Dictionary<string, string> { { "Referer", "http://outside.localhost/login.aspx" } };
+                Assert.Equal(200, Rest.Call("PUT", "/session", "{\"Username\":\"alice\",\"Password\":\"alice\"}", session, from).Status);
+                from["Referer"] = "http://127.0.0.1/login.aspx";
+                Assert.Equal(200, Rest.Call("GET", "/session/vaults", null, session, from).Status);
+                from["Referer"] = "http://outside.localhost/page.html";
+                Assert.Contains("Cross-site requests are disabled", Rest.Call("GET", "/session/vaults", null, session, from).Body);
+            }
         }
     }
 }

@@ -38,7 +38,8 @@ namespace PRIVITOR.HttpHandlers
                 {
                     var loginUrl = System.Web.HttpContext.Current.Request.UrlReferrer.ToString().ToLower();
                     var localUrl = System.Web.HttpContext.Current.Request.UrlReferrer.Host;
-                    if (loginUrl.Contains("login.aspx"))
+                    // Only the site's own login page names the trusted host.
+                    if (loginUrl.Contains("login.aspx") && localUrl == System.Web.HttpContext.Current.Request.Url.Host)
                     {
                         System.Web.HttpContext.Current.Session["Host"] = localUrl;
                     }
