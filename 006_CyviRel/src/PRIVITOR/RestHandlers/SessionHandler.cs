@@ -92,7 +92,10 @@ namespace PRIVITOR.RestHandlers
             filteredVaults = FilterAccessableVaults(retObj);
 
             if (filteredVaults.Count == 0)
+            {
+                LogicContext.LogOut(true);
                 throw new AuthenticationFailedException();
+            }
 
             return filteredVaults.ToArray();
         }
