@@ -26,6 +26,8 @@ namespace Web.Tests
             Assert.Equal(new[] { "Example Corp", "Service agreement" }, Search("?q=example", session).OrderBy(t => t));
             Assert.Equal(new[] { "Service agreement" }, Search("?q=example&p1001=1", session));
             Assert.Equal(new[] { "Example Corp" }, Search("?vl102=1", session));
+            // Numeric ids and an external id ("e" and the item's external ID) in one list.
+            Assert.Equal(new[] { "Acme Ltd", "Example Corp" }, Search("?vl102=e1,3", session).OrderBy(t => t));
             Assert.Equal(new[] { "Service agreement" }, Search("?q=example", session, "/0"));
         }
 

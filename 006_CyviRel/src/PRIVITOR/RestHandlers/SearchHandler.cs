@@ -635,10 +635,9 @@ namespace PRIVITOR.RestHandlers
                             }
                             else
                             {
-                                // This branch parses the whole decoded value again rather than
-                                // just the current entry, so every numeric entry adds the full
-                                // list once more.
-                                String encodedVl = TypedValueConverter.DecodeURIPart(decodedValues);
+                                // The entry itself is decoded; an encoded ',' in it splits it
+                                // into further ids.
+                                String encodedVl = TypedValueConverter.DecodeURIPart(valueId);
                                 string[] vetrSplit = encodedVl.Split(',');
                                 foreach (var vlItem in vetrSplit)
                                 {
