@@ -92,9 +92,7 @@ namespace PRIVITOR.HttpHandlers
                         // Simply add the raw input stream as a parameter
                         Parameters.Add(input);
                     }
-                    
-
-                    if (Method.Body != null && InputType == SerializedType.JSON)
+                    else if (Method.Body != null && InputType == SerializedType.JSON)
                     {
                         var serializer = RestHandlerFactory.GetJsonSerializer();
                         // Rewinds the stream, since filters may already have read it.
