@@ -103,6 +103,8 @@ namespace PRIVITOR.HttpHandlers
                     else if (Method.Body != null && InputType == SerializedType.XML)
                     {
                         var serializer = new XmlSerializer(Method.Body);
+                        // Rewound as for JSON.
+                        context.Request.InputStream.Position = 0;
                         Parameters.Add(serializer.Deserialize(context.Request.InputStream));
                     }
                 }
