@@ -94,8 +94,6 @@ namespace PRIVITOR
         public static FolderDefs ToFolderDefs(string path)
         {
             FolderDefs result = new FolderDefsClass();
-            //Create folder def
-            FolderDef folderDef = new FolderDefClass();
 
             //Add leading '/', strip duplicates
             while (path.StartsWith("/"))
@@ -128,6 +126,8 @@ namespace PRIVITOR
             //Ok, add the levels sequentially to foldersDefs
             foreach (Dictionary<string, object> level in pathLevels)
             {
+                //Create folder def
+                FolderDef folderDef = new FolderDefClass();
                 FolderDefType folderType = (FolderDefType)level["type"];
                 switch (folderType)
                 {
@@ -154,8 +154,7 @@ namespace PRIVITOR
                         folderDef.SetPropertyFolder(TypedValueConverter.ToValue(value, dataType));
                         break;
                 }
-                // The same folderDef instance is updated and added for every level, so each entry
-                // refers to one shared object.
+                // Each level adds a folderDef of its own.
                 result.Add(-1, folderDef);
             }
 
