@@ -134,8 +134,10 @@ namespace CloudDrive
             }
             else if (verb == "PUT" && filesAt > 0)
             {
-                // The caller escapes the name twice.
-                string name = Uri.UnescapeDataString(Uri.UnescapeDataString(path.Substring(filesAt + 7)));
+                // The name is unescaped once from the address as sent (the listener's Url has already
+                // unescaped its path), as the drive's API does.
+                string sent = request.RawUrl.Split('?')[0];
+                string name = Uri.UnescapeDataString(sent.Substring(sent.IndexOf("/files/") + 7));
                 string parent = path.Substring(0, filesAt);
                 Item file = this.items.FirstOrDefault(i => i.parent_id == parent && i.name == name);
                 if (file != null && request.QueryString["overwrite"] != "true")

@@ -76,6 +76,11 @@ namespace Web.Tests
             Assert.Equal(content, Get(shortLink));
 
             Assert.Equal(404, Call("PUT", "/share/skydrive", share.Replace("FILE", "99")).Status);
+
+            // The drive stores a name with a space as it is (object 2's file is "Service agreement.txt").
+            Assert.Equal(200, Call("PUT", "/share/skydrive", share.Replace("\"ID\":1", "\"ID\":2").Replace("FILE", "2")).Status);
+            string files = Get(link.Remove(link.IndexOf("/links/")) + "/v5.0/me/skydrive/files?access_token=token");
+            Assert.Contains("\"name\":\"Service agreement.txt\"", files);
         }
     }
 }

@@ -200,8 +200,7 @@ namespace SharedLocations
         public string UploadFile(Stream file, string filename, string folderName,
             string accessToken, LinkType linkType, out string fileId)
         {
-            // The name is escaped here and escaped again when the URI is built, so "a b" is sent
-            // as "a%2520b".
+            // The name is escaped once, here, so "a b" is sent as "a%20b".
             string escaped_filename = Uri.EscapeDataString(filename);
 
             fileId = null;
@@ -239,7 +238,7 @@ namespace SharedLocations
             uri = string.Format(
                   "https://apis.live.net/v5.0/{0}/files/{1}?access_token={2}&overwrite=true",
                   Uri.EscapeDataString(folderId ?? ""),
-                  Uri.EscapeDataString(escaped_filename),
+                  escaped_filename,
                   Uri.EscapeDataString(accessToken)
                   );
 
@@ -248,7 +247,7 @@ namespace SharedLocations
             {
                 uri = string.Format(
                   "https://apis.live.net/v5.0/me/skydrive/files/{0}?access_token={1}&overwrite=true",
-                  Uri.EscapeDataString(escaped_filename),
+                  escaped_filename,
                   Uri.EscapeDataString(accessToken)
                   );
             }
