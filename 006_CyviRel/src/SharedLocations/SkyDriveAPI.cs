@@ -356,7 +356,7 @@ namespace SharedLocations
             string uri = string.Format(
                   "https://apis.live.net/v5.0/{0}/files/{1}?access_token={2}&overwrite=false",
                   Uri.EscapeDataString(folderId),
-                  Uri.EscapeDataString(escaped_filename),
+                  escaped_filename,
                   Uri.EscapeDataString(accessToken)
                   );
 
@@ -367,7 +367,7 @@ namespace SharedLocations
                 // this branch throws FormatException.
                 uri = string.Format(
                   "https://apis.live.net/v5.0/files/{1}?access_token={2}&overwrite=false",
-                  Uri.EscapeDataString(escaped_filename),
+                  escaped_filename,
                   Uri.EscapeDataString(accessToken)
                   );
             }
