@@ -189,6 +189,12 @@ namespace Web.Tests
             var taken = Rest.Call("PUT", state, "{\"WorkflowID\":101,\"StateID\":102,\"VersionComment\":\"Please approve\"}", session);
             Assert.Equal(200, taken.Status);
             Assert.Equal("Waiting for approval", (string)Get(session, state)["StateName"]);
+
+            // The state of several objects at once: objects without a workflow have neither workflow nor state.
+            var one = JObject.Parse(Rest.Call("POST", "/objects/workflowstates", "[{\"Type\":0,\"ID\":" + id + ",\"Version\":-1}]", session).Body);
+            Assert.True((bool)one["HasWorkflow"] && (bool)one["HasState"]);
+            var none = JObject.Parse(Rest.Call("POST", "/objects/workflowstates", "[{\"Type\":0,\"ID\":1,\"Version\":-1},{\"Type\":101,\"ID\":1,\"Version\":-1}]", session).Body);
+            Assert.False((bool)none["HasWorkflow"] || (bool)none["HasState"], none.ToString());
         }
 
         [Fact]

@@ -1709,9 +1709,9 @@ namespace PRIVITOR.RestHandlers
             }
             else
             {
-                // Same object and Same State
-                differentValue.HasWorkflow = true;
-                differentValue.HasState = true;
+                // Same workflow and same state, or no workflow at all: the objects' own flags
+                differentValue.HasWorkflow = lastWfInfo.HasWorkflow;
+                differentValue.HasState = lastWfInfo.HasState;
                 differentValue.Workflow = lastWfInfo.Workflow;
                 differentValue.State = lastWfInfo.State;
             }
