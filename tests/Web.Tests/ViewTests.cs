@@ -48,6 +48,8 @@ namespace Web.Tests
             Assert.Contains("Contracts by customer", byClass["Items"].Where(i => i["View"] != null).Select(i => (string)i["View"]["Name"]));
             var contract = byClass["Items"].Single(i => (string)i["PropertyFolder"]?["DisplayValue"] == "Contract");
             Assert.Equal(byClass["Items"].Count(), Count("/views/V101/items/count", session));
+            // The count is the folder's total, whatever limit the listing takes.
+            Assert.Equal(byClass["Items"].Count(), Count("/views/V101/items/count?limit=1", session));
 
             var contracts = Get("/views/V101/L" + (string)contract["PropertyFolder"]["SerializedValue"] + "/items", session);
             Assert.Contains("Service agreement", Titles(contracts));

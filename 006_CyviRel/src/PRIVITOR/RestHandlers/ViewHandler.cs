@@ -173,9 +173,10 @@ namespace PRIVITOR.RestHandlers
         [RestMethod("/views/(path)/items/count", CaseSensitiveParameters = true)]
         public CyviRel.Web.Service.Structs.PrimitiveType<int> GetViewItemsCount(string path)
         {
-            // This builds the full folder response and counts its items. It costs as much as the
-            // listing itself and follows the same paging and mobile rules.
-            return GetViewItems(path).Items.Length;
+            // Counts the folder's items as the listing shows them (hidden views left out), but
+            // without the listing's limit, so the count is the true total.
+            var items = LogicContext.Vault.ViewOperations.GetFolderContents(FolderDefConverter.ToFolderDefs(path));
+            return CyviRel.Web.Service.Structs.FolderContentItem.ParseCollection(items, null, int.MaxValue).Length;
         }
         #endregion
         #region levelDefinition
