@@ -112,6 +112,17 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void DownloadAsAPdfThatTheServerCannotMakeAnswersItsError()
+        {
+            string document = NewDocument("Not a PDF", Upload("plain text", "plain"));
+
+            var r = Call("GET", document + "/files/" + (int)Files(document).Single()["ID"] + "/content?format=pdf");
+
+            Assert.Equal(400, r.Status);
+            Assert.Equal(400, (int)JObject.Parse(r.Body)["Status"]);
+        }
+
+        [Fact]
         public void FriendlyPathDownloadsTheFileOfASingleFileDocument()
         {
             string document = NewDocument("Friendly", Upload("the only file", "friendly"));

@@ -858,14 +858,13 @@ namespace PRIVITOR.RestHandlers
             FileDownloadSession fileDownloadSession;
             try
             {
-                // If the download session cannot be opened, the response is ended and whatever
-                // headers were set are sent. No exception reaches the caller.
+                // If the download session cannot be opened, the server's error reaches the caller,
+                // which answers with the error instead of the file.
                 fileDownloadSession = LogicContext.Vault.ObjectFileOperations.DownloadFileInBlocks_BeginEx(objectFile.ID, objectFile.Version, fileFormat);
             }
             catch (System.Runtime.InteropServices.COMException)
             {
-                System.Web.HttpContext.Current.Response.End();
-                return;
+                throw;
             }
 
 
