@@ -186,8 +186,11 @@ namespace Web.Tests
             string document = NewDocument("Replace", Upload("old content", "replace"));
             int file = (int)Files(document).Single()["ID"];
 
-            Assert.Equal(200, Call("PUT", document + "/files/" + file + "/content", "new content", Raw).Status);
+            var replaced = Call("PUT", document + "/files/" + file + "/content", "new content", Raw);
+            Assert.Equal(200, replaced.Status);
             Assert.Equal("new content", Content(document, file));
+            // The check-in that the replacement makes is the one new version.
+            Assert.Equal(2, (int)JObject.Parse(replaced.Body)["ObjVer"]["Version"]);
 
             Assert.Equal(200, Call("PUT", document + "/files/" + file + "/content", Multipart("replace.md", "from a form"), Form).Status);
             Assert.Equal("from a form", Content(document, file));

@@ -203,6 +203,10 @@ namespace PRIVITOR.RestHandlers
 
                 var uploadID = UploadFileToCyviRel(inputStream, size);
 
+                // Renaming happens inside the check-out, before the content is committed, so the
+                // new extension from the uploaded name is applied to the version the check-in makes.
+                LogicContext.Vault.ObjectFileOperations.RenameFile(scope.ObjectVersion.ObjVer, fver, title, format, true);
+
                 // The upload is committed onto the existing file ID and version inside the
                 // check-out, replacing its content.
                 LogicContext.Vault.ObjectFileOperations.UploadFileCommit(uploadID, fver.ID, fver.Version, size);
@@ -214,10 +218,6 @@ namespace PRIVITOR.RestHandlers
                     objectVersion = LogicContext.Vault.ObjectOperations.GetObjectInfo(scope.ObjectVersion.ObjVer, false, false);
                 else
                     objectVersion = scope.ObjectVersion;
-
-                // Renaming happens after Commit on the resulting version, so the new extension
-                // from the uploaded name is applied to that version.
-                objectVersion = LogicContext.Vault.ObjectFileOperations.RenameFile(objectVersion.ObjVer, fver, title, format, true);
 
                 return new CyviRel.Web.Service.Structs.ObjectVersion(objectVersion);
             }
