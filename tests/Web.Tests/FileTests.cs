@@ -123,6 +123,23 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void CacheHeadersGetA304OnlyWhileTheDocumentIsCheckedIn()
+        {
+            string document = NewDocument("Cached", Upload("cached content", "cached"));
+            var file = Files(document).Single();
+            var cached = new Dictionary<string, string> { { "If-None-Match", (string)file["Version"] } };
+            Assert.Equal(304, Call("GET", document + "/files/" + file["ID"] + "/content", null, cached).Status);
+
+            Assert.Equal(200, Call("PUT", document + "/checkedout", "{\"Value\":2}").Status);
+            file = Files(document).Single();
+            cached["If-None-Match"] = (string)file["Version"];
+            var r = Call("GET", document + "/files/" + file["ID"] + "/content", null, cached);
+
+            Assert.Equal(200, r.Status);
+            Assert.Equal("cached content", r.Body);
+        }
+
+        [Fact]
         public void FriendlyPathDownloadsTheFileOfASingleFileDocument()
         {
             string document = NewDocument("Friendly", Upload("the only file", "friendly"));

@@ -800,7 +800,7 @@ namespace PRIVITOR.RestHandlers
             var ifNoneMatch = HttpContext.Request.Headers["If-None-Match"];
             // Either header can trigger a 304. A header that is missing or unparsable does not
             // count as a change, so only a parsed mismatch forces a full download.
-            if (!string.IsNullOrEmpty(ifModifiedSinceStr) || !string.IsNullOrEmpty(ifNoneMatch))
+            if (!objectVersion.ObjectCheckedOut && (!string.IsNullOrEmpty(ifModifiedSinceStr) || !string.IsNullOrEmpty(ifNoneMatch)))
             {
                 bool noChange = true;
                 DateTime ifModifiedSince;
