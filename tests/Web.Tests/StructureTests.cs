@@ -100,6 +100,16 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void HierarchicalListHasEachItemUnderItsParentInNameOrder()
+        {
+            var archive = new Dictionary<string, string> { { "X-Username", "alice" }, { "X-Password", "alice" }, { "X-Vault", "{8A169B37-BF13-4E36-B2E5-8FEC4560F07D}" } };
+            var tree = new[] { "Europe", "Western Europe", "Benelux", "Netherlands", "France" };
+
+            Assert.Equal(tree, Names(JToken.Parse(Rest.Call("GET", "/valuelists/105/items", null, null, archive).Body)["Items"]));
+            Assert.Equal(tree, Names(JToken.Parse(Rest.Call("GET", "/structure/properties/1007/valuelist/items", null, null, archive).Body)));
+        }
+
+        [Fact]
         public void AddedItemIsRenamedAndDeleted()
         {
             var added = Call("alice", "POST", "/valuelists/102/items", "{\"Name\":\"Sweden\"}");

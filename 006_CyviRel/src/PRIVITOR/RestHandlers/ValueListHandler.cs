@@ -67,7 +67,7 @@ namespace PRIVITOR.RestHandlers
 			else
 				items = GetValueListItems(propertyDef.ValueList.ToString()).Items.ToList();
 
-			SortValueListItems(items, propertyDef.ValueList, reverse, byExternalID);
+			items = SortValueListItems(items, propertyDef.ValueList, reverse, byExternalID);
 
 			// Each item's automatic-permission flag is evaluated against this property definition.
 			UpdateAutomaticPermissionFlagForItems(items, propertyDef);
@@ -134,14 +134,14 @@ namespace PRIVITOR.RestHandlers
 
 							// Removing a block that lies before the parent shifts the parent left
 							// by count.
-							if (i < parent)
+							if (index < parent)
 								parent -= count;
 
 							int orderedParent = parent + 1;
 
 							// Skips siblings with the same parent whose names do not sort after
 							// this item, so the block lands in name order.
-							for (; orderedParent < orderedItems.Count - 1; orderedParent++)
+							for (; orderedParent < orderedItems.Count; orderedParent++)
 							{
 								if (orderedItems[orderedParent].ParentID != item.ParentID || orderedItems[orderedParent].Name.CompareTo(item.Name) > 0)
 									break;
@@ -362,7 +362,7 @@ namespace PRIVITOR.RestHandlers
 			}
 
 			// This endpoint always sorts ascending by name, regardless of any property settings.
-			SortValueListItems(items2, listID, false, false);
+			items2 = SortValueListItems(items2, listID, false, false);
 
 			return new Results<ValueListItem>(items2, moreResults);
 		}
