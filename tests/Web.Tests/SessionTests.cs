@@ -55,6 +55,12 @@ namespace Web.Tests
             var info = Rest.Call("GET", "/session/sessioninfo", null, new Rest.Session(), header);
             Assert.Equal(200, info.Status);
             Assert.Equal("bob", (string)JObject.Parse(info.Body)["AccountName"]);
+
+            // The same token with its padding, URL-encoded.
+            string value = header["X-Authentication"];
+            header["X-Authentication"] = value + string.Concat(Enumerable.Repeat("%3D", (4 - value.Length % 4) % 4));
+            Assert.NotEqual(value, header["X-Authentication"]);
+            Assert.Equal(200, Rest.Call("GET", "/session/sessioninfo", null, new Rest.Session(), header).Status);
         }
 
         [Fact]

@@ -746,7 +746,7 @@ namespace PRIVITOR.Utils
             // The padding brings the length up to a multiple of 4. For example, "a-b_" (length 4)
             // gets no padding, and "YQ" (length 2) becomes "YQ==".
             string b64 = b64uri.Replace('-', '+').Replace('_', '/').Replace("%3D", "");
-            int numPads = 4 - (b64uri.Length % 4);
+            int numPads = 4 - (b64.Length % 4);
             if (numPads < 4) {
                 b64 += new string('=', numPads);
             }
