@@ -121,6 +121,13 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void SiteConfigurationHasAutoFillOnByDefault()
+        {
+            var root = JToken.Parse(Call("alice", "PUT", "/structure/getconfigurations", "{\"Value\":\"_root\"}").Body);
+            Assert.Equal(1, (int?)root.SelectToken("AutoFill.Enabled"));
+        }
+
+        [Fact]
         public void AdministratorSavesTheConfigurationAndAPlainUserIsRefused()
         {
             // A save writes the session, so the administrator logs in to a web session of their own.

@@ -1691,7 +1691,7 @@ namespace MivaLia
             this.controls.LoadDefault();
             this.navigation.LoadDefault();
             this.taskPane.LoadDefault();
-            this.AutoFill.LoadDefault();
+            this.autofill.LoadDefault();
         }
 
         /// <summary>
