@@ -62,6 +62,7 @@ namespace MivaLia.RelatedObjectsRules
 
 				list.Add(rule);
 			}
+			CanShowRelatedObjectsForMainObject.Close();
 
 			return list;
 		}

@@ -54,6 +54,7 @@ namespace MivaLia.RelatedObjectsRules
                 }
                 list.Add(rule);
             }
+			CanShowRelatedObjectsForMainObject.Close();
 
 			return list;
 		}

@@ -14,6 +14,8 @@ namespace PRIVITOR.RestHandlers
         public void GetApplicationScripts(string guid, string environment)
         {
             var provider = ApplicationCache.Default.GetApplication(guid, LogicContext);
+            if (provider == null)
+                throw new NotFoundException(String.Format("Application {0} not found", guid));
             var app = provider.ApplicationInfo;
             // SingleOrDefault throws when two modules share an environment. When none matches, the
             // response stays empty.
@@ -82,8 +84,7 @@ namespace PRIVITOR.RestHandlers
         public Application GetApplication(string guid)
         {
             var app = ApplicationCache.Default.GetApplication(guid, LogicContext);
-            // Only this endpoint checks for an unknown application. The scripts and resources
-            // endpoints use the provider directly.
+            // An unknown application is not found, here as in the scripts and resources endpoints.
             if (app == null)
                 throw new NotFoundException(String.Format("Application {0} not found", guid));
             return app.ApplicationInfo;
@@ -93,6 +94,8 @@ namespace PRIVITOR.RestHandlers
         public void GetResource(string guid, string path)
         {
             var app = ApplicationCache.Default.GetApplication(guid, LogicContext);
+            if (app == null)
+                throw new NotFoundException(String.Format("Application {0} not found", guid));
             HttpContext.Response.ContentType = ApplicationContentType(path);
             app.WriteTo(path, HttpContext.Response.OutputStream);
         }

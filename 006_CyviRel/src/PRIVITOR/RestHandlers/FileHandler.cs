@@ -1221,7 +1221,7 @@ namespace PRIVITOR.RestHandlers
             // Chunk numbers are treated as 1-based, so chunk N starts at (N - 1) * chunkSize. For
             // example, chunk 3 with a chunk size of 1048576 starts at offset 2097152. If either
             // parameter is absent, the block is written at offset 0.
-            if (chunkNumber >= 0 && chunkSize > 0)
+            if (chunkNumber > 0 && chunkSize > 0)
                 startingPoint = chunkNumber * chunkSize - chunkSize;
 
             Stream inputStream = null;

@@ -494,7 +494,7 @@ namespace PRIVITOR.RestHandlers
                 if (Helper.GARTANOCompatibility)
                 {
                     IDictionary<string, object> items = valueParser.Parse(paramValue);
-                    decodedValues = "";
+                    decodedValues = items.ContainsKey("null") ? null : "";
                     if (items.ContainsKey("value"))
                     {
                         decodedValues = items["value"].ToString();

@@ -103,6 +103,8 @@ namespace PRIVITOR.RestHandlers
             int iSize = Parser.ParseInteger(this.GetParameter("size", "16"), "size");
 
             byte[] icon = (byte[])LogicContext.Vault.ObjectTypeOperations.GetObjectType(iTypeID).Icon;
+            if (icon == null)
+                throw new NotFoundException();
 
             StreamIconAsPng(icon, iSize);
         }
@@ -1086,8 +1088,9 @@ namespace PRIVITOR.RestHandlers
                 M_Files.ObjType objType = LogicContext.Vault.ObjectTypeOperations.GetObjectType(objectTypeId.Value);
                 icon = (byte[])objType.Icon;
             }
-            // If the object type has no icon either, icon is still null here and StreamIconAsPng
-            // receives it.
+            // If the object type has no icon either, the icon is not found.
+            if (icon == null)
+                throw new NotFoundException();
             StreamIconAsPng(icon, iSize);
         }
 

@@ -225,6 +225,9 @@ namespace PRIVITOR.Utils
 						arrApps.Add(szAppPath);
 					}
 				}
+				if (oKeySub != null)
+					oKeySub.Close();
+				oKeyParent.Close();
 			}
 
 			return arrApps;

@@ -35,7 +35,7 @@ namespace CyviRel.Web.Service.Structs
 			if (!String.IsNullOrEmpty(timeZoneOffset) && Int32.TryParse(timeZoneOffset, out minutes))
 			{
 				modTime = modTime.AddMinutes(minutes);
-				ChangeTime = ChangeTime.AddMinutes(minutes);
+				ChangeTime = DateTime.SpecifyKind(ChangeTime.AddMinutes(minutes), DateTimeKind.Unspecified);
 			}
 
 			// The date is formatted with the server culture, not the client's.

@@ -115,11 +115,12 @@ namespace CyviRel.Web.Service.Structs
 								searchConditionInfo.CheckboxValues = RetriveCheckboxValues(rkProperty);
 
 								// This second read runs after the checkbox values and replaces
-								// DefaultValues set above, even with an empty string.
+								// DefaultValues set above, but not with an empty string.
 								if (rkProperty.GetValue("DefaultValue") != null)
 								{
 									string defaultValue = rkProperty.GetValue("DefaultValue").ToString();
-									searchConditionInfo.DefaultValues = defaultValue.Split('\0');
+									if (!string.IsNullOrEmpty(defaultValue))
+										searchConditionInfo.DefaultValues = defaultValue.Split('\0');
 								}
 
 								lstSearchConditionInfo.Add(searchConditionInfo);
@@ -226,9 +227,9 @@ namespace CyviRel.Web.Service.Structs
 					bool labelMatch = false;
 					Func<string, bool> match = (translationLabel) =>
 					{
-						// Prefix match, so a culture name that prefixes another (e.g. "en" before
-						// "en-US") also matches; the last match wins.
-						return translationLabel.StartsWith(cultureInfo);
+						// Only an entry for exactly this culture matches, e.g. "fi-FI=" for fi-FI;
+						// the last match wins.
+						return translationLabel.StartsWith(cultureInfo + "=");
 					};
 					foreach (string translationLabel in labels.Where(match))
 					{
