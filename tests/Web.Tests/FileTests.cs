@@ -112,6 +112,34 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void DownloadAsAPdfThatTheServerCannotMakeAnswersItsError()
+        {
+            string document = NewDocument("Not a PDF", Upload("plain text", "plain"));
+
+            var r = Call("GET", document + "/files/" + (int)Files(document).Single()["ID"] + "/content?format=pdf");
+
+            Assert.Equal(400, r.Status);
+            Assert.Equal(400, (int)JObject.Parse(r.Body)["Status"]);
+        }
+
+        [Fact]
+        public void CacheHeadersGetA304OnlyWhileTheDocumentIsCheckedIn()
+        {
+            string document = NewDocument("Cached", Upload("cached content", "cached"));
+            var file = Files(document).Single();
+            var cached = new Dictionary<string, string> { { "If-None-Match", (string)file["Version"] } };
+            Assert.Equal(304, Call("GET", document + "/files/" + file["ID"] + "/content", null, cached).Status);
+
+            Assert.Equal(200, Call("PUT", document + "/checkedout", "{\"Value\":2}").Status);
+            file = Files(document).Single();
+            cached["If-None-Match"] = (string)file["Version"];
+            var r = Call("GET", document + "/files/" + file["ID"] + "/content", null, cached);
+
+            Assert.Equal(200, r.Status);
+            Assert.Equal("cached content", r.Body);
+        }
+
+        [Fact]
         public void FriendlyPathDownloadsTheFileOfASingleFileDocument()
         {
             string document = NewDocument("Friendly", Upload("the only file", "friendly"));
@@ -175,8 +203,11 @@ namespace Web.Tests
             string document = NewDocument("Replace", Upload("old content", "replace"));
             int file = (int)Files(document).Single()["ID"];
 
-            Assert.Equal(200, Call("PUT", document + "/files/" + file + "/content", "new content", Raw).Status);
+            var replaced = Call("PUT", document + "/files/" + file + "/content", "new content", Raw);
+            Assert.Equal(200, replaced.Status);
             Assert.Equal("new content", Content(document, file));
+            // The check-in that the replacement makes is the one new version.
+            Assert.Equal(2, (int)JObject.Parse(replaced.Body)["ObjVer"]["Version"]);
 
             Assert.Equal(200, Call("PUT", document + "/files/" + file + "/content", Multipart("replace.md", "from a form"), Form).Status);
             Assert.Equal("from a form", Content(document, file));

@@ -1693,7 +1693,7 @@ namespace MivaLia
             this.controls.LoadDefault();
             this.navigation.LoadDefault();
             this.taskPane.LoadDefault();
-            this.AutoFill.LoadDefault();
+            this.autofill.LoadDefault();
         }
 
         /// <summary>

@@ -203,6 +203,10 @@ namespace PRIVITOR.RestHandlers
 
                 var uploadID = UploadFileToCyviRel(inputStream, size);
 
+                // Renaming happens inside the check-out, before the content is committed, so the
+                // new extension from the uploaded name is applied to the version the check-in makes.
+                LogicContext.Vault.ObjectFileOperations.RenameFile(scope.ObjectVersion.ObjVer, fver, title, format, true);
+
                 // The upload is committed onto the existing file ID and version inside the
                 // check-out, replacing its content.
                 LogicContext.Vault.ObjectFileOperations.UploadFileCommit(uploadID, fver.ID, fver.Version, size);
@@ -214,10 +218,6 @@ namespace PRIVITOR.RestHandlers
                     objectVersion = LogicContext.Vault.ObjectOperations.GetObjectInfo(scope.ObjectVersion.ObjVer, false, false);
                 else
                     objectVersion = scope.ObjectVersion;
-
-                // Renaming happens after Commit on the resulting version, so the new extension
-                // from the uploaded name is applied to that version.
-                objectVersion = LogicContext.Vault.ObjectFileOperations.RenameFile(objectVersion.ObjVer, fver, title, format, true);
 
                 return new CyviRel.Web.Service.Structs.ObjectVersion(objectVersion);
             }
@@ -800,7 +800,7 @@ namespace PRIVITOR.RestHandlers
             var ifNoneMatch = HttpContext.Request.Headers["If-None-Match"];
             // Either header can trigger a 304. A header that is missing or unparsable does not
             // count as a change, so only a parsed mismatch forces a full download.
-            if (!string.IsNullOrEmpty(ifModifiedSinceStr) || !string.IsNullOrEmpty(ifNoneMatch))
+            if (!objectVersion.ObjectCheckedOut && (!string.IsNullOrEmpty(ifModifiedSinceStr) || !string.IsNullOrEmpty(ifNoneMatch)))
             {
                 bool noChange = true;
                 DateTime ifModifiedSince;
@@ -858,14 +858,13 @@ namespace PRIVITOR.RestHandlers
             FileDownloadSession fileDownloadSession;
             try
             {
-                // If the download session cannot be opened, the response is ended and whatever
-                // headers were set are sent. No exception reaches the caller.
+                // If the download session cannot be opened, the server's error reaches the caller,
+                // which answers with the error instead of the file.
                 fileDownloadSession = LogicContext.Vault.ObjectFileOperations.DownloadFileInBlocks_BeginEx(objectFile.ID, objectFile.Version, fileFormat);
             }
             catch (System.Runtime.InteropServices.COMException)
             {
-                System.Web.HttpContext.Current.Response.End();
-                return;
+                throw;
             }
 
 
@@ -1222,7 +1221,7 @@ namespace PRIVITOR.RestHandlers
             // Chunk numbers are treated as 1-based, so chunk N starts at (N - 1) * chunkSize. For
             // example, chunk 3 with a chunk size of 1048576 starts at offset 2097152. If either
             // parameter is absent, the block is written at offset 0.
-            if (chunkNumber >= 0 && chunkSize > 0)
+            if (chunkNumber > 0 && chunkSize > 0)
                 startingPoint = chunkNumber * chunkSize - chunkSize;
 
             Stream inputStream = null;
