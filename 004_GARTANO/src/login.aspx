@@ -12,7 +12,8 @@
 </form>
 <script type="text/javascript">
 // Signs in through the REST session call, then lets the user pick a vault on Vaults.aspx, which
-// goes on to "url" (or Default.aspx). Kept cookies are what GARTANOMaster signs in with later.
+// goes on to "url" (or Default.aspx). Kept cookies (the user name and the session's authentication token,
+// never the password) are what GARTANOMaster signs in with later.
 var query = location.search.replace(/^\?/, '');
 if (/(^|&)error=true(&|$)/.test(query))
     location.replace('Error.aspx');
@@ -32,9 +33,13 @@ document.getElementById('loginForm').onsubmit = function () {
             document.getElementById('error').textContent = error.Message || request.statusText;
             return;
         }
+        document.cookie = 'gartano-password=; path=/; max-age=0';
         if (document.getElementById('remember').checked) {
+            var token = new XMLHttpRequest();
+            token.open('GET', 'REST/session/authenticationtoken', false);
+            token.send();
             document.cookie = 'gartano-username=' + encodeURIComponent(username) + '; path=/; max-age=31536000';
-            document.cookie = 'gartano-password=' + encodeURIComponent(password) + '; path=/; max-age=31536000';
+            document.cookie = 'gartano-token=' + encodeURIComponent(JSON.parse(token.responseText).Value) + '; path=/; max-age=31536000';
         }
         location.href = 'Vaults.aspx' + (query ? '?' + query : '');
     };

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Web.Tests
@@ -20,21 +21,29 @@ namespace Web.Tests
         private static readonly Lazy<Pages> pages = new Lazy<Pages>(() =>
             (Pages)Rest.CreateHost(typeof(Pages), Site()));
 
+        /// <summary>The cookies that login.aspx keeps: the user name and the session's authentication token.</summary>
+        private static string KeptCookies(string user)
+        {
+            var token = pages.Value.Get("REST.axd", null, "restPath=session/authenticationtoken&username=" + user + "&password=" + user);
+            return "gartano-username=" + user + "; gartano-token=" + JToken.Parse(token.Body)["Value"] + "; " + VaultCookie;
+        }
+
         [Fact]
         public void MasterPageSignsInFromTheKeptCookies()
         {
-            var page = pages.Value.Get("Default.aspx", "gartano-username=bob; gartano-password=bob; " + VaultCookie);
+            var page = pages.Value.Get("Default.aspx", KeptCookies("bob"));
             Assert.Equal(200, page.Status);
             Assert.Contains("Bob Jones", page.Body);
 
-            page = pages.Value.Get("Default.aspx", "gartano-username=bob; gartano-password=wrong; " + VaultCookie);
+            // A password kept in a cookie signs no one in.
+            page = pages.Value.Get("Default.aspx", "gartano-username=bob; gartano-password=bob; " + VaultCookie);
             Assert.Contains("login.aspx?url=Default.aspx", page.Body);
         }
 
         [Fact]
         public void ConfigurationIsRefusedOutsideTheAddressRange()
         {
-            var signIn = pages.Value.Get("Default.aspx", "gartano-username=admin; gartano-password=admin; " + VaultCookie);
+            var signIn = pages.Value.Get("Default.aspx", KeptCookies("admin"));
             using (pages.Value.KeepIpRange())
             {
                 pages.Value.SetIpRange("127.0.0.0/8");
@@ -78,10 +87,10 @@ namespace Web.Tests
 
         public class Pages : MarshalByRefObject
         {
-            public Page Get(string path, string cookie)
+            public Page Get(string path, string cookie, string query = "")
             {
                 var output = new StringWriter();
-                var request = new PageRequest(path, cookie, output);
+                var request = new PageRequest(path, query, cookie, output);
                 Rest.Process(request, request.Done);
                 request.Page.Body = output.ToString();
                 request.Page.SessionCookie = request.Page.SessionCookie ?? cookie;
@@ -125,8 +134,8 @@ namespace Web.Tests
             public readonly ManualResetEvent Done = new ManualResetEvent(false);
             public readonly Page Page = new Page();
 
-            public PageRequest(string page, string cookie, TextWriter output)
-                : base(page, "", output)
+            public PageRequest(string page, string query, string cookie, TextWriter output)
+                : base(page, query, output)
             {
                 this.cookie = cookie;
             }
