@@ -26,7 +26,7 @@ namespace GARTANO
             if (Context.Request["vault"] != null)
             {
                 LogicContext.LogInToVault(Context.Request["vault"]);
-                if (!string.IsNullOrEmpty(Context.Request.QueryString["url"]))
+                if (!string.IsNullOrEmpty(Context.Request.QueryString["url"]) && PRIVITOR.Utils.Helper.IsLocalUrl(Context.Request, Context.Request.QueryString["url"]))
                 {
                     Context.Response.Redirect(Context.Request.QueryString["url"]);
                     return;

@@ -91,7 +91,7 @@ namespace GARTANO
                 string openFileNoType = Request.QueryString["openfile"];
                 if (string.IsNullOrEmpty(openFileNoType))
                 {
-                    if (Request.QueryString["url"] != null && Request.QueryString["url"] != "default.aspx")
+                    if (Request.QueryString["url"] != null && Request.QueryString["url"] != "default.aspx" && Helper.IsLocalUrl(Request, Request.QueryString["url"]))
                     {
                         Response.Redirect(Request.QueryString["url"] + "#" + Request["v"]);
                     }

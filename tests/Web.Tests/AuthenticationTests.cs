@@ -137,6 +137,9 @@ namespace Web.Tests
                 Rest.Response login = Rest.Call("GET", "~/WindowsLogin.aspx", null, session, User(@"CORP\winuser"));
                 Assert.True(login.Location == "/Default.aspx", login.Body);
                 Assert.Contains("4", Rest.Call("GET", "/session/userid", null, session).Body);
+                // A page to go on to after the sign-on is one of this site's.
+                Assert.Equal("/Listing.aspx#", Rest.Call("GET", "~/WindowsLogin.aspx?url=/Listing.aspx&vault=" + SampleVault, null, new Rest.Session(), User(@"CORP\winuser")).Location);
+                Assert.Equal("/Default.aspx", Rest.Call("GET", "~/WindowsLogin.aspx?url=http://www.example.com/&vault=" + SampleVault, null, new Rest.Session(), User(@"CORP\winuser")).Location);
                 Assert.Contains("Login failed", Rest.Call("GET", "~/WindowsLogin.aspx", null, new Rest.Session(), User(@"CORP\nobody")).Body);
             }
         }

@@ -41,6 +41,14 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void VaultChoiceGoesOnToAPageOfThisSiteOnly()
+        {
+            var signIn = pages.Value.Get("Default.aspx", KeptCookies("bob"));
+            Assert.Equal("/Listing.aspx", pages.Value.Get("Vaults.aspx", signIn.SessionCookie, "url=Listing.aspx&vault=" + VaultCookie.Split('=')[1]).Location);
+            Assert.Equal("/Default.aspx", pages.Value.Get("Vaults.aspx", signIn.SessionCookie, "url=http://www.example.com/&vault=" + VaultCookie.Split('=')[1]).Location);
+        }
+
+        [Fact]
         public void ConfigurationIsRefusedOutsideTheAddressRange()
         {
             var signIn = pages.Value.Get("Default.aspx", KeptCookies("admin"));

@@ -661,6 +661,18 @@ namespace PRIVITOR.Utils
 			// caller.
 			Response.Redirect(redirectURL, true);
 		}
+
+		/// <summary>
+		/// Whether a redirect address given with a request stays on this site: resolved against the
+		/// request's address, it keeps the request's scheme and host. Browsers read '\' as '/' and drop
+		/// tabs and line breaks, so an address holding them is not taken as local.
+		/// </summary>
+		public static bool IsLocalUrl(HttpRequest Request, string url)
+		{
+			Uri target;
+			return url.All(c => c >= ' ' && c != '\\') && Uri.TryCreate(Request.Url, url, out target)
+				&& target.Scheme == Request.Url.Scheme && target.Authority == Request.Url.Authority;
+		}
         
         /// <summary>
         /// Maps a property data type to the one-letter code used in view paths. Types not listed,
