@@ -57,7 +57,7 @@ namespace GARTANO
             }
             catch (ArgumentException ae)
             {
-                litError.Text = ae.Message;
+                litError.Text = HttpUtility.HtmlEncode(ae.Message);
                 litError.Visible = true;
             }
             catch
@@ -81,7 +81,7 @@ namespace GARTANO
 
             if (!string.IsNullOrEmpty(configuredUrls))
             {
-                string[] urls = configuredUrls.Split('\0');
+                string[] urls = configuredUrls.Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (string url in urls)
                     allowedRedirectUrls.Add(url);
@@ -100,7 +100,7 @@ namespace GARTANO
             if (!String.IsNullOrEmpty(successUrl))
             {
                 var matched = from s in allowedRedirectUrls
-                              where successUrl.StartsWith(s)
+                              where IsBelow(successUrl, s)
                               select s;
 
                 if (matched.Count() == 0)
@@ -114,7 +114,7 @@ namespace GARTANO
             if (!String.IsNullOrEmpty(errorUrl))
             {
                 var matched = from s in allowedRedirectUrls
-                              where errorUrl.StartsWith(s)
+                              where IsBelow(errorUrl, s)
                               select s;
 
                 if (matched.Count() == 0)
@@ -126,6 +126,16 @@ namespace GARTANO
             }
            
 
+        }
+
+        /// <summary>
+        /// Whether the address is the allowed one or one below it: the allowed address ends in '/',
+        /// or the rest of the address begins with '/', '?' or '#' (not another host or port).
+        /// </summary>
+        protected static bool IsBelow(string url, string allowed)
+        {
+            return url.StartsWith(allowed, StringComparison.Ordinal)
+                && (url.Length == allowed.Length || allowed.EndsWith("/") || "/?#".IndexOf(url[allowed.Length]) >= 0);
         }
 
         protected void Finalize(bool loginSuccessful)

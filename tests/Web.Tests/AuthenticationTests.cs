@@ -155,6 +155,17 @@ namespace Web.Tests
                 Rest.Response refused = Rest.Call("GET", "~/WebServiceSSO.aspx?success=" + Base64("http://other.localhost/"), null, new Rest.Session(), User(@"CORP\winuser"));
                 Assert.Null(refused.Location);
                 Assert.Contains("Redirect not allowed", refused.Body);
+                Rest.Response SignOn(string success) =>
+                    Rest.Call("GET", "~/WebServiceSSO.aspx?success=" + Base64(success), null, new Rest.Session(), User(@"CORP\winuser"));
+                // The refused address is shown as text.
+                Assert.Contains("Redirect not allowed to http://other.localhost/?a=1&amp;b=2", SignOn("http://other.localhost/?a=1&b=2").Body);
+
+                // An allowed address without its last '/' allows the addresses below it, not a longer host name;
+                // an empty entry in the list allows nothing.
+                Rest.InSite(() => Site.SetValue(SiteKey + "REST_SSO_Urls", "AllowedRedirectUrls", new[] { "http://app.localhost", "" }));
+                Assert.Equal("http://app.localhost/done", SignOn("http://app.localhost/done").Location);
+                Assert.Null(SignOn("http://app.localhost.example.com/").Location);
+                Assert.Null(SignOn("http://other.localhost/").Location);
             }
         }
 
