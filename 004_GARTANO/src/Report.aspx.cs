@@ -43,6 +43,11 @@ namespace GARTANO
                     {
                         error.InnerHtml = "Invalid Server or ReportURL";
                     }
+                    else if (Array.IndexOf((System.Configuration.ConfigurationManager.AppSettings["ReportServerUrls"] ?? "").Split(' '), server) < 0)
+                    {
+                        // The viewer hands the report credentials to the server: only to one that web.config names.
+                        error.InnerHtml = "Report server not allowed";
+                    }
                     else
                     {
                         ReportViewer1_ServerReport.ReportServerUrl = new Uri(server);

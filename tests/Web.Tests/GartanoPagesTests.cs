@@ -49,6 +49,13 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void ReportPageConnectsOnlyToTheReportServersOfItsConfiguration()
+        {
+            var page = pages.Value.Get("Report.aspx", null, "username=alice&password=alice&vault=" + VaultCookie.Split('=')[1] + "&server=http://www.example.com/ReportServer&path=/Sales/ByYear");
+            Assert.Contains("<div id=\"error\">Report server not allowed</div>", page.Body);
+        }
+
+        [Fact]
         public void ConfigurationIsRefusedOutsideTheAddressRange()
         {
             var signIn = pages.Value.Get("Default.aspx", KeptCookies("admin"));
