@@ -26,7 +26,7 @@ namespace GARTANO
                 username = "";
             }
 
-            litInstructions.Text = string.Format(I18n.GetString("NewPassword.Instructions"), username);
+            litInstructions.Text = string.Format(I18n.GetString("NewPassword.Instructions"), HttpUtility.HtmlEncode(username));
             litTitle.Text = I18n.GetString("NewPassword.Title");
             lblNewPassword.Text = I18n.GetString("NewPassword.NewPassword");
             lblConfirmPassword.Text = I18n.GetString("NewPassword.ConfirmPassword");
@@ -80,7 +80,7 @@ namespace GARTANO
             catch(Exception errorSeen)
             {
                 RESTError logError = new RESTError("Path", "GET", errorSeen);
-                String errorText = logError.Message.Replace("\n", "<br />");
+                String errorText = HttpUtility.HtmlEncode(logError.Message).Replace("\n", "<br />");
                 litError.Text = errorText;
             }
 

@@ -57,7 +57,8 @@ namespace GARTANO
             litError.Visible = false;
             rowRequestSent.Visible = false;
 
-            string url = Request.Url.ToString();
+            // The mailed link names this site by web.config's SiteHostName, not by the request's Host header.
+            string url = new UriBuilder(Request.Url) { Host = System.Configuration.ConfigurationManager.AppSettings["SiteHostName"] }.Uri.ToString();
             string username = txtUsername.Text;
             string emailAddress = txtEmailAddress.Text;
 
@@ -82,7 +83,7 @@ namespace GARTANO
             catch (Exception ex)
             {
                 var errorResponse = new PRIVITOR.RESTError("Path", "GET", ex);
-                var errorMessage = errorResponse.Message.Replace("\n", "<br />");
+                var errorMessage = System.Web.HttpUtility.HtmlEncode(errorResponse.Message).Replace("\n", "<br />");
                 litError.Text = errorMessage;
                 litError.Visible = true;
             }
@@ -100,12 +101,12 @@ namespace GARTANO
                 btnResetPassword.Visible = false;
                 if (!String.IsNullOrEmpty(username))
                 {
-                    litEnteredUsername.Text = username;
+                    litEnteredUsername.Text = System.Web.HttpUtility.HtmlEncode(username);
                     rowEmail.Visible = false;
                 }
                 else
                 {
-                    litEnteredEmailAddress.Text = emailAddress;
+                    litEnteredEmailAddress.Text = System.Web.HttpUtility.HtmlEncode(emailAddress);
                     rowUsername.Visible = false;
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
@@ -11,8 +12,8 @@ using Xunit;
 namespace Web.Tests
 {
     /// <summary>
-    /// GARTANO's pages run in-process from a copy of its root: the master page's cookie sign-in
-    /// and the configuration page's address-range check.
+    /// GARTANO's pages run in-process from a copy of its root: the master page's cookie sign-in,
+    /// the vault choice, the password pages, the report page and the configuration page's address-range check.
     /// </summary>
     public class GartanoPagesTests
     {
@@ -46,6 +47,33 @@ namespace Web.Tests
             var signIn = pages.Value.Get("Default.aspx", KeptCookies("bob"));
             Assert.Equal("/Listing.aspx", pages.Value.Get("Vaults.aspx", signIn.SessionCookie, "url=Listing.aspx&vault=" + VaultCookie.Split('=')[1]).Location);
             Assert.Equal("/Default.aspx", pages.Value.Get("Vaults.aspx", signIn.SessionCookie, "url=http://www.example.com/&vault=" + VaultCookie.Split('=')[1]).Location);
+        }
+
+        /// <summary>Gets the page's form, then posts it back with the given fields, as a browser would.</summary>
+        private static Page PostBack(string path, string query, string fields, string host = null)
+        {
+            var form = pages.Value.Get(path, null, query);
+            string Hidden(string name) => HttpUtility.UrlEncode(Regex.Match(form.Body, "id=\"" + name + "\" value=\"([^\"]*)\"").Groups[1].Value);
+            return pages.Value.Get(path, form.SessionCookie, query, "__VIEWSTATE=" + Hidden("__VIEWSTATE") + "&__EVENTVALIDATION=" + Hidden("__EVENTVALIDATION") + "&" + fields, host);
+        }
+
+        [Fact]
+        public void PasswordPagesShowTheUserNameAsText()
+        {
+            var page = PostBack("NewPassword.aspx", "username=" + HttpUtility.UrlEncode("Smith & Jones") + "&expiration=1&hash=1",
+                "txtNewPassword=a1&txtConfirmPassword=a1&btnNewPassword=Change+password");
+            Assert.Contains("Login account Smith &amp; Jones not found.", page.Body);
+        }
+
+        [Fact]
+        public void PasswordResetMailsALinkToThisSiteWhateverHostTheRequestNames()
+        {
+            DateTime before = DateTime.Now.AddSeconds(-1);
+            var sent = PostBack("ResetPassword.aspx", "", "txtUsername=admin&btnResetPassword=Reset+password", "www.example.com");
+            Assert.Contains("The password reset request has been sent.", sent.Body);
+            string mail = new DirectoryInfo(Path.Combine(Path.GetTempPath(), "CyviRelMail")).GetFiles("*-admin.txt")
+                .Where(f => f.LastWriteTime >= before).OrderBy(f => f.LastWriteTime).Last().FullName;
+            Assert.Contains("http://127.0.0.1/NewPassword.aspx?username=admin", File.ReadAllText(mail));
         }
 
         [Fact]
@@ -102,10 +130,11 @@ namespace Web.Tests
 
         public class Pages : MarshalByRefObject
         {
-            public Page Get(string path, string cookie, string query = "")
+            /// <summary>Asks for a page, or posts a form to it, under the given host name.</summary>
+            public Page Get(string path, string cookie, string query = "", string form = null, string host = null)
             {
                 var output = new StringWriter();
-                var request = new PageRequest(path, query, cookie, output);
+                var request = new PageRequest(path, query, cookie, output) { Form = form, Host = host };
                 Rest.Process(request, request.Done);
                 request.Page.Body = output.ToString();
                 request.Page.SessionCookie = request.Page.SessionCookie ?? cookie;
@@ -145,6 +174,8 @@ namespace Web.Tests
         private class PageRequest : SimpleWorkerRequest
         {
             private string cookie;
+            public string Form;
+            public string Host;
 
             public readonly ManualResetEvent Done = new ManualResetEvent(false);
             public readonly Page Page = new Page();
@@ -157,8 +188,23 @@ namespace Web.Tests
 
             public override string GetKnownRequestHeader(int index)
             {
+                if (Form != null && index == HeaderContentType)
+                    return "application/x-www-form-urlencoded";
+                if (Form != null && index == HeaderContentLength)
+                    return Form.Length.ToString();
+                if (Host != null && index == HeaderHost)
+                    return Host;
                 return index == HeaderCookie ? cookie : base.GetKnownRequestHeader(index);
             }
+
+            // As the front server passes it: the host name that the request names.
+            public override string GetServerName() { return Host ?? base.GetServerName(); }
+
+            public override string GetHttpVerbName() { return Form == null ? "GET" : "POST"; }
+
+            public override byte[] GetPreloadedEntityBody() { return Form == null ? null : System.Text.Encoding.ASCII.GetBytes(Form); }
+
+            public override bool IsEntireEntityBodyIsPreloaded() { return Form != null; }
 
             public override void SendStatus(int statusCode, string statusDescription) { Page.Status = statusCode; }
 
