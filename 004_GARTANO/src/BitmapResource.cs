@@ -19,11 +19,15 @@ namespace GARTANO
             }
             m_resourceID = resourceID;
             // Read the binary image file and store it in buffer. 
-            FileStream fs = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Read);
-            long bytes = fs.Length;
-            byte[] buffer = new byte[bytes];
-            int read = fs.Read(buffer, 0, (int)bytes);
-            fs.Close();
+            long bytes;
+            byte[] buffer;
+            int read;
+            using (FileStream fs = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Read))
+            {
+                bytes = fs.Length;
+                buffer = new byte[bytes];
+                read = fs.Read(buffer, 0, (int)bytes);
+            }
             if (read == 0)
             {
                 throw new System.SystemException("Could not read the file.");
@@ -33,7 +37,9 @@ namespace GARTANO
             // In the original structure from MS, it the alignment is set to 1 byte (pack=1).
             // Therefore, we can NOT marshal the managed struct to unmanaged. 
 
-            // Marshall the header from the buffer to m_bmpHeader
+            // Marshall the header from the buffer to m_bmpHeader; the buffer is pinned so that the garbage
+            // collector cannot move it while it is read through its address.
+            GCHandle pinned = GCHandle.Alloc(buffer, GCHandleType.Pinned);
             IntPtr pinnedBuffer = Marshal.UnsafeAddrOfPinnedArrayElement(buffer, 0); // C equiv: pinnedBuffer = &buffer[0]
             int offset = 0; // Position in buffer. 
             BITMAPFILEHEADER bof = new BITMAPFILEHEADER();
@@ -42,6 +48,7 @@ namespace GARTANO
             bof.bfReserved1 = (UInt16)Marshal.ReadInt16(pinnedBuffer, offset); offset += 2;
             bof.bfReserved2 = (UInt16)Marshal.ReadInt16(pinnedBuffer, offset); offset += 2;
             bof.bfOffset = (UInt32)Marshal.ReadInt32(pinnedBuffer, offset); offset += 4;
+            pinned.Free();
             m_bmpHeader = bof;
 
             // Copy everything behind the header into the m_buffer

@@ -107,13 +107,21 @@ namespace GARTANO
 			// cannot be written.
 			byte[] buffer = new byte[1048576];
 			int iOffset = 0;
-			// The address is taken without pinning the array, so the buffer can be moved by the
-			// garbage collector while bytes are written through it.
-			IntPtr pResource = Marshal.UnsafeAddrOfPinnedArrayElement(buffer, 0);
-			SerializeDialogTemplateEx(m_dlgex, pResource, ref iOffset);
-			foreach (var item in m_listDlgItems)
+			// The array is pinned, so the garbage collector cannot move the buffer while bytes are
+			// written through its address.
+			GCHandle pinned = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+			try
 			{
-				SerializeDialogTemplateItemEx(item, pResource, ref iOffset);
+				IntPtr pResource = Marshal.UnsafeAddrOfPinnedArrayElement(buffer, 0);
+				SerializeDialogTemplateEx(m_dlgex, pResource, ref iOffset);
+				foreach (var item in m_listDlgItems)
+				{
+					SerializeDialogTemplateItemEx(item, pResource, ref iOffset);
+				}
+			}
+			finally
+			{
+				pinned.Free();
 			}
 			byte[] result = new byte[iOffset];
 			Array.Copy(buffer, result, iOffset);
@@ -205,15 +213,14 @@ namespace GARTANO
 
 		public void RemoveDialogItem(short x, short y)
 		{
-			// After RemoveAt the loop index still advances, so of two adjacent items at the same
-			// position the second is skipped; the count in the header drops once per removal to
-			// keep it equal to the list length.
+			// After RemoveAt the index steps back, so the item that moved into its place is checked
+			// too; the count in the header drops once per removal to keep it equal to the list length.
 			for (int i = 0; i < m_listDlgItems.Count; i++)
 			{
 				var item = m_listDlgItems[i];
 				if (item.x == x && item.y == y)
 				{
-					m_listDlgItems.RemoveAt(i);
+					m_listDlgItems.RemoveAt(i--);
 					m_dlgex.cDlgItems--;
 				}
 			}
