@@ -95,18 +95,22 @@ namespace GARTANO
 
         public void UpdateIcon(uint iResourceID, string iconFile)
         {
-            System.IO.FileStream fs = new FileStream(iconFile, FileMode.OpenOrCreate);
+            System.IO.FileStream fs = new FileStream(iconFile, FileMode.Open);
 
             int size = (int)fs.Length;
             byte[] m_data = new byte[size];
 
             fs.Read(m_data, 0, size);
+            fs.Close();
+
+            // An .ico file begins with its directory (6 bytes, then a 16-byte entry per image), but an
+            // RT_ICON resource holds one image: the first entry's dwBytesInRes bytes at its dwImageOffset.
+            int offset = BitConverter.ToInt32(m_data, 18);
+            size = BitConverter.ToInt32(m_data, 14);
 
             short langID = GetLanguageID(enumReseourceType.eRT_ICON, iResourceID);
 
-            IntPtr pData = Marshal.UnsafeAddrOfPinnedArrayElement(m_data, 0);
-
-            UpdateResource(m_hUpdate, enumReseourceType.eRT_ICON, iResourceID, langID, pData, size);
+            UpdateResource(m_hUpdate, enumReseourceType.eRT_ICON, iResourceID, langID, m_data, offset, size);
         }
 
         public string LoadString(uint iResourceID)
@@ -116,14 +120,23 @@ namespace GARTANO
             // buffer size = 256
             int bufferSize = 256;
             byte[] buffer = new byte[bufferSize];
-            IntPtr handle = Marshal.UnsafeAddrOfPinnedArrayElement(buffer, 0);
+            GCHandle pinned = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            string retString;
+            try
+            {
+                IntPtr handle = Marshal.UnsafeAddrOfPinnedArrayElement(buffer, 0);
 
-            int charLen = LoadStringWin32(m_hLoadLibrary, iResourceID, handle, bufferSize / 2);
+                int charLen = LoadStringWin32(m_hLoadLibrary, iResourceID, handle, bufferSize / 2);
 
-            if (charLen == 0)
-                throw new Win32Exception(Marshal.GetLastWin32Error());
+                if (charLen == 0)
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
 
-            string retString = Marshal.PtrToStringUni(handle, charLen);
+                retString = Marshal.PtrToStringUni(handle, charLen);
+            }
+            finally
+            {
+                pinned.Free();
+            }
             bool retX = FreeLibraryWin32(m_hLoadLibrary);
             m_hLoadLibrary = IntPtr.Zero;
             if (!retX)
@@ -166,11 +179,9 @@ namespace GARTANO
         {
             byte[] resourceData = dl.Serialize();
 
-            IntPtr pData = Marshal.UnsafeAddrOfPinnedArrayElement(resourceData, 0);
-
             short langID = GetLanguageID(enumReseourceType.eRT_DIALOG, dl.ResourceId);
 
-            UpdateResource(m_hUpdate, enumReseourceType.eRT_DIALOG, dl.ResourceId, langID, pData, resourceData.GetLength(0));
+            UpdateResource(m_hUpdate, enumReseourceType.eRT_DIALOG, dl.ResourceId, langID, resourceData, 0, resourceData.GetLength(0));
 
         }
 
@@ -210,15 +221,23 @@ namespace GARTANO
             byte[] newResourceBuffer = CreateResourceBuffer(blocks, ref updatedResourceSizeInBytes);
 
 
-            IntPtr pData = Marshal.UnsafeAddrOfPinnedArrayElement(newResourceBuffer, 0);
+            GCHandle pinned = GCHandle.Alloc(newResourceBuffer, GCHandleType.Pinned);
+            try
+            {
+                IntPtr pData = Marshal.UnsafeAddrOfPinnedArrayElement(newResourceBuffer, 0);
 
-            blocks = ParseStringBlocks(pData);
+                blocks = ParseStringBlocks(pData);
 
 
-            // Get the language of the string block
-            short langID = GetLanguageID(enumReseourceType.eRT_STRING, iBlock);
+                // Get the language of the string block
+                short langID = GetLanguageID(enumReseourceType.eRT_STRING, iBlock);
 
-            UpdateResource(m_hUpdate, enumReseourceType.eRT_STRING, iBlock, langID, pData, updatedResourceSizeInBytes);
+                UpdateResource(m_hUpdate, enumReseourceType.eRT_STRING, iBlock, langID, pData, updatedResourceSizeInBytes);
+            }
+            finally
+            {
+                pinned.Free();
+            }
 
             FreeResourceWin32(resHandle);
 
@@ -233,11 +252,9 @@ namespace GARTANO
         {
             byte[] resourceData = br.SerializeForResourceDLL();
 
-            IntPtr pData = Marshal.UnsafeAddrOfPinnedArrayElement(resourceData, 0);
-
             short langID = GetLanguageID(enumReseourceType.eRT_BITMAP, br.ResourceID);
 
-            UpdateResource(m_hUpdate, enumReseourceType.eRT_BITMAP, br.ResourceID, langID, pData, resourceData.GetLength(0));
+            UpdateResource(m_hUpdate, enumReseourceType.eRT_BITMAP, br.ResourceID, langID, resourceData, 0, resourceData.GetLength(0));
         }
 
 
@@ -288,17 +305,25 @@ namespace GARTANO
 
             updatedResourceSizeInBytes = retBuffer.GetLength(0);
 
-            IntPtr pData = Marshal.UnsafeAddrOfPinnedArrayElement(retBuffer, 0);
-            int iOffset = 0;
-            foreach (StringBlock sb in blocks)
+            GCHandle pinned = GCHandle.Alloc(retBuffer, GCHandleType.Pinned);
+            try
             {
-                Marshal.WriteInt16(pData, iOffset, sb.length);
-                iOffset += 2;
-                for (int j = 0; j < sb.length * 2; j++)
+                IntPtr pData = Marshal.UnsafeAddrOfPinnedArrayElement(retBuffer, 0);
+                int iOffset = 0;
+                foreach (StringBlock sb in blocks)
                 {
-                    Marshal.WriteByte(pData, iOffset, sb.buffer[j]);
-                    iOffset++;
+                    Marshal.WriteInt16(pData, iOffset, sb.length);
+                    iOffset += 2;
+                    for (int j = 0; j < sb.length * 2; j++)
+                    {
+                        Marshal.WriteByte(pData, iOffset, sb.buffer[j]);
+                        iOffset++;
+                    }
                 }
+            }
+            finally
+            {
+                pinned.Free();
             }
 
             return retBuffer;
@@ -345,7 +370,15 @@ namespace GARTANO
 
             byte[] data = unicodeEncoding.GetBytes(resource);
 
-            return (FindResourceWin32(handle, Marshal.UnsafeAddrOfPinnedArrayElement(data, 0), (IntPtr)(int)type));
+            GCHandle pinned = GCHandle.Alloc(data, GCHandleType.Pinned);
+            try
+            {
+                return (FindResourceWin32(handle, Marshal.UnsafeAddrOfPinnedArrayElement(data, 0), (IntPtr)(int)type));
+            }
+            finally
+            {
+                pinned.Free();
+            }
         }
 
         private static void UpdateResource(IntPtr handle, enumReseourceType type, uint resource, short language, IntPtr pData, int dataSize)
@@ -353,6 +386,23 @@ namespace GARTANO
             bool ret = UpdateResourceWin32(handle, (IntPtr)(int)type, (IntPtr)resource, language, pData, dataSize);
             if (!ret)
                 throw new Win32Exception(Marshal.GetLastWin32Error());
+        }
+
+        /// <summary>
+        /// Updates the resource with the data from the offset on; the array is pinned, so that the garbage
+        /// collector cannot move it while native code reads it.
+        /// </summary>
+        private static void UpdateResource(IntPtr handle, enumReseourceType type, uint resource, short language, byte[] data, int offset, int dataSize)
+        {
+            GCHandle pinned = GCHandle.Alloc(data, GCHandleType.Pinned);
+            try
+            {
+                UpdateResource(handle, type, resource, language, Marshal.UnsafeAddrOfPinnedArrayElement(data, offset), dataSize);
+            }
+            finally
+            {
+                pinned.Free();
+            }
         }
 
         private bool EnumResourceLanguagesProc(IntPtr handle, IntPtr type, IntPtr name, UInt16 wIDLanguage, IntPtr lParam)
