@@ -25,6 +25,7 @@ namespace GARTANO
 		public WebAccessException() : base() {}
 		public WebAccessException(string message) : base(message) {}
 		public WebAccessException(string message, Exception innerException) : base(message, innerException) { }
+		public WebAccessException(int httpCode, string message, Exception innerException) : base(httpCode, message, innerException) { }
 
 		public WebAccessException(SerializationInfo sInfo, StreamingContext sContext)
 			: base(sInfo, sContext)
@@ -46,7 +47,7 @@ namespace GARTANO
 				string s = lastException.Message.Substring(0, m.Index);
 
 				// Convert COMException to a .NET Exception based on a true HTTP sttaus code
-				throw new WebAccessException(s, lastException);
+				throw new WebAccessException(x, s, lastException);
 			}
 			else
 			{
