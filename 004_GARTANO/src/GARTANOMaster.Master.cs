@@ -105,7 +105,7 @@ namespace GARTANO
                             string val = "";
                             string keystr = key.ToLower();
                             val = this.Request.QueryString[keystr];
-                            remainParameter += "&" + keystr + "=" + val;
+                            remainParameter += "&" + HttpUtility.UrlEncode(keystr) + "=" + HttpUtility.UrlEncode(val);
                         }
                         this.Server.Transfer("RedirectLogin.aspx?url=" + this.Request.Url.Segments[endIndex - 1] + remainParameter);
                     }
