@@ -58,15 +58,16 @@ namespace GARTANO
             {
                 bool autologinSucessfull = false;
                 //Auth cookies to see if and login details and vault are in cookies
-                if ((Request.Cookies["gartano-username"] != null) && (Request.Cookies["gartano-token"] != null) && (Request.Cookies["gartano-vault"] != null))
+                if ((Request.Cookies["gartano-username"] != null) && (Request.Cookies["gartano-token"] != null || Request.Cookies["gartano-password"] != null) && (Request.Cookies["gartano-vault"] != null))
                 {
                     try
                     {
-                        //Log in with cookies: the password comes from the authentication token that the server encrypted
+                        //Log in with cookies: the password comes from the authentication token that the server encrypted,
+                        //or from a password cookie that was kept before login.aspx kept the token instead
                         LogicContext.LogIn(new CyviRel.Web.Service.Structs.Input.Authentication
                         {
                             Username = HttpUtility.UrlDecode(Request.Cookies["gartano-username"].Value),
-                            Password = CyviRel.Web.Service.Structs.Input.Authentication.Decode(HttpUtility.UrlDecode(Request.Cookies["gartano-token"].Value)).Password,
+                            Password = Request.Cookies["gartano-token"] != null ? CyviRel.Web.Service.Structs.Input.Authentication.Decode(HttpUtility.UrlDecode(Request.Cookies["gartano-token"].Value)).Password : HttpUtility.UrlDecode(Request.Cookies["gartano-password"].Value),
                             Domain = null,
                             AuthenticationType = "automatic"
                         });

@@ -36,8 +36,7 @@ namespace Web.Tests
             Assert.Equal(200, page.Status);
             Assert.Contains("Bob Jones", page.Body);
 
-            // A password kept in a cookie signs no one in.
-            page = pages.Value.Get("Default.aspx", "gartano-username=bob; gartano-password=bob; " + VaultCookie);
+            page = pages.Value.Get("Default.aspx", "gartano-username=bob; gartano-password=wrong; " + VaultCookie);
             Assert.Contains("login.aspx?url=Default.aspx", page.Body);
         }
 
