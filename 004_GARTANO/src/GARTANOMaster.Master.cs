@@ -58,15 +58,16 @@ namespace GARTANO
             {
                 bool autologinSucessfull = false;
                 //Auth cookies to see if and login details and vault are in cookies
-                if ((Request.Cookies["gartano-username"] != null) && (Request.Cookies["gartano-password"] != null) && (Request.Cookies["gartano-vault"] != null))
+                if ((Request.Cookies["gartano-username"] != null) && (Request.Cookies["gartano-token"] != null || Request.Cookies["gartano-password"] != null) && (Request.Cookies["gartano-vault"] != null))
                 {
                     try
                     {
-                        //Log in with cookies
+                        //Log in with cookies: the password comes from the authentication token that the server encrypted,
+                        //or from a password cookie that was kept before login.aspx kept the token instead
                         LogicContext.LogIn(new CyviRel.Web.Service.Structs.Input.Authentication
                         {
                             Username = HttpUtility.UrlDecode(Request.Cookies["gartano-username"].Value),
-                            Password = HttpUtility.UrlDecode(Request.Cookies["gartano-password"].Value),
+                            Password = Request.Cookies["gartano-token"] != null ? CyviRel.Web.Service.Structs.Input.Authentication.Decode(HttpUtility.UrlDecode(Request.Cookies["gartano-token"].Value)).Password : HttpUtility.UrlDecode(Request.Cookies["gartano-password"].Value),
                             Domain = null,
                             AuthenticationType = "automatic"
                         });
@@ -105,7 +106,7 @@ namespace GARTANO
                             string val = "";
                             string keystr = key.ToLower();
                             val = this.Request.QueryString[keystr];
-                            remainParameter += "&" + keystr + "=" + val;
+                            remainParameter += "&" + HttpUtility.UrlEncode(keystr) + "=" + HttpUtility.UrlEncode(val);
                         }
                         this.Server.Transfer("RedirectLogin.aspx?url=" + this.Request.Url.Segments[endIndex - 1] + remainParameter);
                     }

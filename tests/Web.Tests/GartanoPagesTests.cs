@@ -1,17 +1,19 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Web.Tests
 {
     /// <summary>
-    /// GARTANO's pages run in-process from a copy of its root: the master page's cookie sign-in
-    /// and the configuration page's address-range check.
+    /// GARTANO's pages run in-process from a copy of its root: the master page's cookie sign-in,
+    /// the vault choice, the password pages, the report page and the configuration page's address-range check.
     /// </summary>
     public class GartanoPagesTests
     {
@@ -20,10 +22,17 @@ namespace Web.Tests
         private static readonly Lazy<Pages> pages = new Lazy<Pages>(() =>
             (Pages)Rest.CreateHost(typeof(Pages), Site()));
 
+        /// <summary>The cookies that login.aspx keeps: the user name and the session's authentication token.</summary>
+        private static string KeptCookies(string user)
+        {
+            var token = pages.Value.Get("REST.axd", null, "restPath=session/authenticationtoken&username=" + user + "&password=" + user);
+            return "gartano-username=" + user + "; gartano-token=" + JToken.Parse(token.Body)["Value"] + "; " + VaultCookie;
+        }
+
         [Fact]
         public void MasterPageSignsInFromTheKeptCookies()
         {
-            var page = pages.Value.Get("Default.aspx", "gartano-username=bob; gartano-password=bob; " + VaultCookie);
+            var page = pages.Value.Get("Default.aspx", KeptCookies("bob"));
             Assert.Equal(200, page.Status);
             Assert.Contains("Bob Jones", page.Body);
 
@@ -32,9 +41,51 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void VaultChoiceGoesOnToAPageOfThisSiteOnly()
+        {
+            var signIn = pages.Value.Get("Default.aspx", KeptCookies("bob"));
+            Assert.Equal("/Listing.aspx", pages.Value.Get("Vaults.aspx", signIn.SessionCookie, "url=Listing.aspx&vault=" + VaultCookie.Split('=')[1]).Location);
+            Assert.Equal("/Default.aspx", pages.Value.Get("Vaults.aspx", signIn.SessionCookie, "url=http://www.example.com/&vault=" + VaultCookie.Split('=')[1]).Location);
+        }
+
+        /// <summary>Gets the page's form, then posts it back with the given fields, as a browser would.</summary>
+        private static Page PostBack(string path, string query, string fields, string host = null)
+        {
+            var form = pages.Value.Get(path, null, query);
+            string Hidden(string name) => HttpUtility.UrlEncode(Regex.Match(form.Body, "id=\"" + name + "\" value=\"([^\"]*)\"").Groups[1].Value);
+            return pages.Value.Get(path, form.SessionCookie, query, "__VIEWSTATE=" + Hidden("__VIEWSTATE") + "&__EVENTVALIDATION=" + Hidden("__EVENTVALIDATION") + "&" + fields, host);
+        }
+
+        [Fact]
+        public void PasswordPagesShowTheUserNameAsText()
+        {
+            var page = PostBack("NewPassword.aspx", "username=" + HttpUtility.UrlEncode("Smith & Jones") + "&expiration=1&hash=1",
+                "txtNewPassword=a1&txtConfirmPassword=a1&btnNewPassword=Change+password");
+            Assert.Contains("Login account Smith &amp; Jones not found.", page.Body);
+        }
+
+        [Fact]
+        public void PasswordResetMailsALinkToThisSiteWhateverHostTheRequestNames()
+        {
+            DateTime before = DateTime.Now.AddSeconds(-1);
+            var sent = PostBack("ResetPassword.aspx", "", "txtUsername=admin&btnResetPassword=Reset+password", "www.example.com");
+            Assert.Contains("The password reset request has been sent.", sent.Body);
+            string mail = new DirectoryInfo(Path.Combine(Path.GetTempPath(), "CyviRelMail")).GetFiles("*-admin.txt")
+                .Where(f => f.LastWriteTime >= before).OrderBy(f => f.LastWriteTime).Last().FullName;
+            Assert.Contains("http://127.0.0.1/NewPassword.aspx?username=admin", File.ReadAllText(mail));
+        }
+
+        [Fact]
+        public void ReportPageConnectsOnlyToTheReportServersOfItsConfiguration()
+        {
+            var page = pages.Value.Get("Report.aspx", null, "username=alice&password=alice&vault=" + VaultCookie.Split('=')[1] + "&server=http://www.example.com/ReportServer&path=/Sales/ByYear");
+            Assert.Contains("<div id=\"error\">Report server not allowed</div>", page.Body);
+        }
+
+        [Fact]
         public void ConfigurationIsRefusedOutsideTheAddressRange()
         {
-            var signIn = pages.Value.Get("Default.aspx", "gartano-username=admin; gartano-password=admin; " + VaultCookie);
+            var signIn = pages.Value.Get("Default.aspx", KeptCookies("admin"));
             using (pages.Value.KeepIpRange())
             {
                 pages.Value.SetIpRange("127.0.0.0/8");
@@ -78,10 +129,11 @@ namespace Web.Tests
 
         public class Pages : MarshalByRefObject
         {
-            public Page Get(string path, string cookie)
+            /// <summary>Asks for a page, or posts a form to it, under the given host name.</summary>
+            public Page Get(string path, string cookie, string query = "", string form = null, string host = null)
             {
                 var output = new StringWriter();
-                var request = new PageRequest(path, cookie, output);
+                var request = new PageRequest(path, query, cookie, output) { Form = form, Host = host };
                 Rest.Process(request, request.Done);
                 request.Page.Body = output.ToString();
                 request.Page.SessionCookie = request.Page.SessionCookie ?? cookie;
@@ -121,20 +173,37 @@ namespace Web.Tests
         private class PageRequest : SimpleWorkerRequest
         {
             private string cookie;
+            public string Form;
+            public string Host;
 
             public readonly ManualResetEvent Done = new ManualResetEvent(false);
             public readonly Page Page = new Page();
 
-            public PageRequest(string page, string cookie, TextWriter output)
-                : base(page, "", output)
+            public PageRequest(string page, string query, string cookie, TextWriter output)
+                : base(page, query, output)
             {
                 this.cookie = cookie;
             }
 
             public override string GetKnownRequestHeader(int index)
             {
+                if (Form != null && index == HeaderContentType)
+                    return "application/x-www-form-urlencoded";
+                if (Form != null && index == HeaderContentLength)
+                    return Form.Length.ToString();
+                if (Host != null && index == HeaderHost)
+                    return Host;
                 return index == HeaderCookie ? cookie : base.GetKnownRequestHeader(index);
             }
+
+            // As the front server passes it: the host name that the request names.
+            public override string GetServerName() { return Host ?? base.GetServerName(); }
+
+            public override string GetHttpVerbName() { return Form == null ? "GET" : "POST"; }
+
+            public override byte[] GetPreloadedEntityBody() { return Form == null ? null : System.Text.Encoding.ASCII.GetBytes(Form); }
+
+            public override bool IsEntireEntityBodyIsPreloaded() { return Form != null; }
 
             public override void SendStatus(int statusCode, string statusDescription) { Page.Status = statusCode; }
 
