@@ -421,8 +421,8 @@ namespace MivaLia
                     releaseMethod = (Action)(() => this.DowngradeToReader());
                 return releaseMethod;
             }
-            this.Session.Lock.EnterReadLock();
-            return (Action)(() => this.Session.Lock.ExitReadLock());
+            this.Session.Lock.EnterWriteLock();
+            return (Action)(() => this.Session.Lock.ExitWriteLock());
         }
 
         public void WithImpersonation(Action action)
