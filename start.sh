@@ -12,7 +12,7 @@ export MONO_IOMAP=all
 
 if [ "${NO_BUILD:-}" != 1 ]; then
     # The web assembly, and the ADFS plug-in's server side that is built on it.
-    dotnet build "$here/007_CyviRel/ServerAuthenticationADFS.csproj" -v q -nologo
+    dotnet build "$here/CyviRel/AuthenticationProviders/ADFS/ServerAuthenticationADFS.csproj" -v q -nologo
 fi
 
 mkdir -p "$run/logs" "$run/tmp"
