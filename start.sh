@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds the solution, then serves both web applications on 127.0.0.1:
-#   GARTANO  at http://127.0.0.1:$PORT/            (004_GARTANO/src)
+#   GARTANO  at http://127.0.0.1:$PORT/            (GARTANO)
 #   NORRARIA at http://127.0.0.1:$PORT/NORRARIA/   (009_NORRARIA/src)
 # through fastcgi-mono-server4 behind nginx. Ctrl-C (or SIGTERM) stops both.
 set -euo pipefail
@@ -33,18 +33,18 @@ trap stop INT TERM EXIT
 # Sign-in plug-ins (README): the server's install folder (registry InstallDir) holds their assemblies in
 # Bin/anycpu; the identity-provider stand-in runs, its certificate trusted, when the plug-in's setting names it.
 data="$here/stubs/CyviRelAPI/CyviRelData.xml"
-mkdir -p "$run/server/Bin" && ln -sfn "$here/004_GARTANO/src/bin" "$run/server/Bin/anycpu"
+mkdir -p "$run/server/Bin" && ln -sfn "$here/GARTANO/bin" "$run/server/Bin/anycpu"
 csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\\Software\\Motive\\CyviRel\\$(sed -n 's|^<server version="\([^"]*\)".*|\1|p' "$data")\", \"InstallDir\", \"$run/server\");"
 idp=$(sed -n 's|.*name="SAML2.SingleSignOnServiceUrl" value="\([^"]*\)".*|\1|p' "$data")
 if [ -n "$idp" ]; then dotnet build "$here/stubs/IdentityProvider/IdentityProvider.csproj" -v q -nologo >/dev/null
     csharp -e "var s = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine); s.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite); s.Add(new System.Security.Cryptography.X509Certificates.X509Certificate2(\"$here/stubs/IdentityProvider/idp.cer\"));"
     mono "$here/stubs/IdentityProvider/bin/Debug/net48/IdentityProvider.exe" "$idp" "${IDP_USER:-EXT\\carol}" "${IDP_PASSWORD:-carol}" "http://schemas.xmlsoap.org/claims/Group=Web users" > "$run/logs/idp.log" 2>&1 & pids+=($!); fi
-fastcgi-mono-server4 /applications=/:"$here/004_GARTANO/src/",/NORRARIA:"$here/009_NORRARIA/src/" \
+fastcgi-mono-server4 /applications=/:"$here/GARTANO/",/NORRARIA:"$here/009_NORRARIA/src/" \
     /socket=tcp:127.0.0.1:$FCGI_PORT /printlog=false > "$run/logs/fastcgi.log" 2>&1 &
 pids+=($!)
 nginx -c "$run/nginx.conf" -p "$run" &
 pids+=($!)
-cloud=$(sed -n 's|.*key="SkyDriveServiceUrl" value="\([^"]*\)".*|\1|p' "$here/004_GARTANO/src/web.config")
+cloud=$(sed -n 's|.*key="SkyDriveServiceUrl" value="\([^"]*\)".*|\1|p' "$here/GARTANO/web.config")
 if [ -n "$cloud" ]; then dotnet build "$here/stubs/CloudDrive/CloudDrive.csproj" -v q -nologo >/dev/null
     mono "$here/stubs/CloudDrive/bin/Debug/net48/CloudDrive.exe" "$cloud/" > "$run/logs/clouddrive.log" 2>&1 & pids+=($!); fi
 

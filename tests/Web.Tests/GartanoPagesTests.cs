@@ -104,9 +104,9 @@ namespace Web.Tests
         private static string Site()
         {
             string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "004_GARTANO")))
+            while (!Directory.Exists(Path.Combine(root, "GARTANO")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
-            string source = Path.Combine(root, "004_GARTANO", "src");
+            string source = Path.Combine(root, "GARTANO");
             string site = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gartano-site");
             if (Directory.Exists(site))
                 Directory.Delete(site, true);

@@ -77,14 +77,14 @@ namespace Web.Tests
         private static string PrepareSite()
         {
             string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "004_GARTANO")))
+            while (!Directory.Exists(Path.Combine(root, "GARTANO")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             string site = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site");
             if (Directory.Exists(site))
                 Directory.Delete(site, true);
             Directory.CreateDirectory(Path.Combine(site, "bin"));
             foreach (string file in new[] { "web.config", "Global.asax", "WindowsLogin.aspx", "WebServiceSSO.aspx" })
-                File.Copy(Path.Combine(root, "004_GARTANO", "src", file), Path.Combine(site, file));
+                File.Copy(Path.Combine(root, "GARTANO", file), Path.Combine(site, file));
             foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith(".xml")))
                 File.Copy(dll, Path.Combine(site, "bin", Path.GetFileName(dll)));
             // The identity provider that a test starts answers on a port of its own: a running ./start.sh has the data file's.
