@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds the solution, then serves both web applications on 127.0.0.1:
 #   GARTANO  at http://127.0.0.1:$PORT/            (GARTANO)
-#   NORRARIA at http://127.0.0.1:$PORT/NORRARIA/   (009_NORRARIA/src)
+#   NORRARIA at http://127.0.0.1:$PORT/NORRARIA/   (NORRARIA)
 # through fastcgi-mono-server4 behind nginx. Ctrl-C (or SIGTERM) stops both.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -39,7 +39,7 @@ idp=$(sed -n 's|.*name="SAML2.SingleSignOnServiceUrl" value="\([^"]*\)".*|\1|p' 
 if [ -n "$idp" ]; then dotnet build "$here/stubs/IdentityProvider/IdentityProvider.csproj" -v q -nologo >/dev/null
     csharp -e "var s = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine); s.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite); s.Add(new System.Security.Cryptography.X509Certificates.X509Certificate2(\"$here/stubs/IdentityProvider/idp.cer\"));"
     mono "$here/stubs/IdentityProvider/bin/Debug/net48/IdentityProvider.exe" "$idp" "${IDP_USER:-EXT\\carol}" "${IDP_PASSWORD:-carol}" "http://schemas.xmlsoap.org/claims/Group=Web users" > "$run/logs/idp.log" 2>&1 & pids+=($!); fi
-fastcgi-mono-server4 /applications=/:"$here/GARTANO/",/NORRARIA:"$here/009_NORRARIA/src/" \
+fastcgi-mono-server4 /applications=/:"$here/GARTANO/",/NORRARIA:"$here/NORRARIA/" \
     /socket=tcp:127.0.0.1:$FCGI_PORT /printlog=false > "$run/logs/fastcgi.log" 2>&1 &
 pids+=($!)
 nginx -c "$run/nginx.conf" -p "$run" &
