@@ -128,7 +128,7 @@ namespace CyviRel.API.Authentication
 			var result = new CombinedAuthenticationResult();
 			var exceptions = new List<Exception>();
 
-			AuthenticationResult maf;
+			AuthenticationResult authenticationResult;
 
 			// Keeps the full name for the domain split below, while the sign-in calls get the name
 			// without the domain prefix.
@@ -147,11 +147,11 @@ namespace CyviRel.API.Authentication
 			{
 				// The host plugin is tried first, so its result comes ahead of the other results
 				// of the same connection type.
-				maf = TryHostConnect(winUsername, password, domain, hostname);
-				if (maf != null)
+				authenticationResult = TryHostConnect(winUsername, password, domain, hostname);
+				if (authenticationResult != null)
 				{
-					maf.LoadVaults();
-					result.AddResult(maf);
+					authenticationResult.LoadVaults();
+					result.AddResult(authenticationResult);
 				}
 			}
 			catch (Exception e)
@@ -183,9 +183,9 @@ namespace CyviRel.API.Authentication
 				{
 					// Each failure is collected rather than thrown, so one failed method never
 					// stops the next from being tried.
-					maf = method();
-					maf.LoadVaults();
-					result.AddResult(maf);
+					authenticationResult = method();
+					authenticationResult.LoadVaults();
+					result.AddResult(authenticationResult);
 				}
 				catch (Exception e)
 				{
@@ -202,7 +202,7 @@ namespace CyviRel.API.Authentication
 			// results at all, Anonymous is true, so an empty outcome throws with every collected
 			// error.
 			if (result.Anonymous && !result.Vaults.Any())
-				throw new CombinedAuthenticationException((IEnumerable<Exception>)exceptions);
+				throw new CombinedAuthenticationException(exceptions);
 
 			return result;
 		}
@@ -327,47 +327,45 @@ namespace CyviRel.API.Authentication
 
 			// authenticate user (dictionary is plugin specific)
 			IStringDictionary inputDict = GetDictionary(credentials);
-			object resultObj = null;
+			CyviRelAPI.AuthenticationResult serverResult = null;
 			IStringDictionary dictionaryObj;
 
 			// Caps the challenge-response exchange at 100 rounds; each round feeds the server's
 			// intermediate data back into the plugin.
-			int maxIterations = 100; ;
+			int maxIterations = 100;
 			int numberOfIterations = 0;
 			// continue until authenticated (otherwise ConnectWithAuthenticationData will throw) or max iterations reached
 			do
 			{
 				// skip on first iteration
-				if (resultObj != null)
+				if (serverResult != null)
 				{
 					// update inputs to initial intermediate result
-					var origResult = (CyviRelAPI.AuthenticationResult)resultObj;
 					// Later rounds replace the user's credentials with the server's intermediate
 					// data and attempt identifier.
-					inputDict = GetDictionary(origResult.Intermediate.AuthenticationData);
-					attemptIdentifier = origResult.Intermediate.AttemptIdentifier;
+					inputDict = GetDictionary(serverResult.Intermediate.AuthenticationData);
+					attemptIdentifier = serverResult.Intermediate.AttemptIdentifier;
 				}
 
 				dictionaryObj = plugin.Authenticate(inputDict, configDict);
 
 				var vaultDict = GetValues(dictionaryObj);
 
-				resultObj = app.ConnectWithAuthenticationData(pluginInfo, vaultDict, attemptIdentifier,
+				serverResult = app.ConnectWithAuthenticationData(pluginInfo, vaultDict, attemptIdentifier,
 								  TimeZoneInformation, ProtocolSequence, ServerAddress, Endpoint, ComputerName, true);
 
 				numberOfIterations++;
 
-			} while (((CyviRelAPI.AuthenticationResult)resultObj).Intermediate != null && numberOfIterations < maxIterations);
+			} while (serverResult.Intermediate != null && numberOfIterations < maxIterations);
 
-			var finalResult = (CyviRelAPI.AuthenticationResult)resultObj;
 			// A missing final result means the loop stopped on the step limit while the exchange
 			// was still intermediate.
-			if (finalResult.ServerFinal == null)
+			if (serverResult.ServerFinal == null)
 			{
 				throw new Exception("Step limit exceeded");
 			}
 
-			var result = new AuthenticationResult(app, finalResult.ServerFinal.ServerConnection);
+			var result = new AuthenticationResult(app, serverResult.ServerFinal.ServerConnection);
 			// Credentials recorded here are the caller's originals, not the intermediate data from
 			// later rounds.
 			result.StoreCredentials(pluginInfo.AssemblyName, credentials);
