@@ -21,11 +21,8 @@ namespace ParserTree
             count = 0;
         }
 
-        /// <summary>
-        /// The (string) cast picks the string constructor instead of recursing into this one.
-        /// </summary>
         public StringBuilderNode(string name, int count, params IParserNode[] parsers)
-            : this(name, (string)null, parsers)
+            : this(name, null, parsers)
         {
             this.name = name;
             value = null;
