@@ -27,9 +27,8 @@ namespace ParserTree
             {
                 i++;
             }
-            string op = str.Substring(0, i);
             // Match has already refused digit runs beyond int range, e.g. "99999999999".
-            tokens[name] = int.Parse(op);
+            tokens[name] = int.Parse(str.Substring(0, i));
             return str.Substring(i);
         }
     }
