@@ -109,12 +109,12 @@ namespace ParserTree
             }
             // Char mode consumes one character; string mode consumes the literal's length, e.g.
             // "abc" on "abcdef" leaves "def".
-            int l = 1;
+            int length = 1;
             if (s != null)
             {
-                l = s.Length;
+                length = s.Length;
             }
-            return str.Substring(l);
+            return str.Substring(length);
 
         }
     }
