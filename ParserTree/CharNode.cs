@@ -40,33 +40,33 @@ namespace ParserTree
             }
         }
 
-        public CharNode(char m, string name, object value, params IParserNode[] parsers)
-            : this(m, name, value, false, parsers)
+        public CharNode(char c, string name, object value, params IParserNode[] parsers)
+            : this(c, name, value, false, parsers)
         {
         }
 
-        public CharNode(char m, bool insensitive, params IParserNode[] parsers)
-            : this(m, null, null, insensitive, parsers)
+        public CharNode(char c, bool insensitive, params IParserNode[] parsers)
+            : this(c, null, null, insensitive, parsers)
         {
         }
 
-        public CharNode(char m, params IParserNode[] parsers)
-            : this(m, null, null, parsers)
+        public CharNode(char c, params IParserNode[] parsers)
+            : this(c, null, null, parsers)
         {
         }
 
-        public CharNode(string m, string name, object value, params IParserNode[] parsers)
-            : this(m, name, value, false, parsers)
+        public CharNode(string s, string name, object value, params IParserNode[] parsers)
+            : this(s, name, value, false, parsers)
         {
         }
 
-        public CharNode(string m, bool insensitive, params IParserNode[] parsers)
-            : this(m, null, null, insensitive, parsers)
+        public CharNode(string s, bool insensitive, params IParserNode[] parsers)
+            : this(s, null, null, insensitive, parsers)
         {
         }
 
-        public CharNode(string m, params IParserNode[] parsers)
-            : this(m, null, null, parsers)
+        public CharNode(string s, params IParserNode[] parsers)
+            : this(s, null, null, parsers)
         {
         }
 
