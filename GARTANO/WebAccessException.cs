@@ -42,12 +42,12 @@ namespace GARTANO
 			if(m.Success)
 			{
 				// Trim away the code so client does not see it
-				int x = int.Parse(m.Groups[1].Value);
+				int httpCode = int.Parse(m.Groups[1].Value);
 				// The message is cut before the parenthesis, so any space before it remains.
-				string s = lastException.Message.Substring(0, m.Index);
+				string message = lastException.Message.Substring(0, m.Index);
 
 				// Convert COMException to a .NET Exception based on a true HTTP sttaus code
-				throw new WebAccessException(x, s, lastException);
+				throw new WebAccessException(httpCode, message, lastException);
 			}
 			else
 			{
