@@ -54,7 +54,7 @@ namespace GARTANO
                 else
                 {
 
-                    getVaultAndLogin(vaults);
+                    ListVaults(vaults);
                 }
             }
             catch (Exception err)
@@ -74,22 +74,22 @@ namespace GARTANO
             if (vaultGuid[vaultGuid.Length - 1] != '}')
                 vaultGuid = vaultGuid + '}';
 
-            bool vaultNotFound = false;
+            bool loggedInToVault = false;
 
             try
             {
                 LogicContext.LogInToVault(vaultGuid);
-                vaultNotFound = true;
+                loggedInToVault = true;
             }
             catch (Exception)
             {
                 InvalidVaultError.InnerText = I18n.GetString("Login.NoLoginAccount");
             }
 
-            if (vaultNotFound)
+            if (loggedInToVault)
             {
-                string openFileNoType = Request.QueryString["openfile"];
-                if (string.IsNullOrEmpty(openFileNoType))
+                string openFile = Request.QueryString["openfile"];
+                if (string.IsNullOrEmpty(openFile))
                 {
                     if (Request.QueryString["url"] != null && Request.QueryString["url"] != "default.aspx" && Helper.IsLocalUrl(Request, Request.QueryString["url"]))
                     {
@@ -100,13 +100,13 @@ namespace GARTANO
                 }
                 else
                 {
-                    string paramsX = Helper.GetRedirectableParamsForURL(Request, false);
-                    Response.Redirect("openfile.aspx?allowwindowslogin=false&" + paramsX);
+                    string redirectParams = Helper.GetRedirectableParamsForURL(Request, false);
+                    Response.Redirect("openfile.aspx?allowwindowslogin=false&" + redirectParams);
                 }
             }
         }
 
-        private void getVaultAndLogin(IEnumerable<CyviRelAPI.VaultOnServer> vaults)
+        private void ListVaults(IEnumerable<CyviRelAPI.VaultOnServer> vaults)
         {
 
             // load vaults in a list
