@@ -30,14 +30,14 @@ namespace GARTANO
 
                     string reportPath = Request.QueryString["path"];
 
-                    ServerReport ReportViewer1_ServerReport = ReportViewer1.ServerReport;
+                    ServerReport serverReport = ReportViewer1.ServerReport;
 
                     LogicContext curContext = null;
                     curContext = LogicContext.Acquire(System.Web.HttpContext.Current);
                     ReportAccessCredentials raCredentials = curContext.Vault.DataSetOperations.GetReportAccessCredentials();
 
-                    MFReportServerCredentials MRSC = new MFReportServerCredentials();
-                    ReportViewer1.ServerReport.ReportServerCredentials = (GARTANO.ReportAuthentication.MFReportServerCredentials)MRSC;
+                    MFReportServerCredentials credentials = new MFReportServerCredentials();
+                    ReportViewer1.ServerReport.ReportServerCredentials = credentials;
 
                     if (string.IsNullOrEmpty(reportPath) || string.IsNullOrEmpty(server))
                     {
@@ -50,8 +50,8 @@ namespace GARTANO
                     }
                     else
                     {
-                        ReportViewer1_ServerReport.ReportServerUrl = new Uri(server);
-                        ReportViewer1_ServerReport.ReportPath = reportPath;
+                        serverReport.ReportServerUrl = new Uri(server);
+                        serverReport.ReportPath = reportPath;
                     }
 
                 }
