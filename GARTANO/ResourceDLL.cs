@@ -85,9 +85,9 @@ namespace GARTANO
             if (m_hUpdate == IntPtr.Zero)
                 throw new System.SystemException("Update handle is empty.");
 
-            bool retX = EndUpdateResourceWin32(m_hUpdate, bDiscardChanges);
+            bool succeeded = EndUpdateResourceWin32(m_hUpdate, bDiscardChanges);
 
-            if (!retX)
+            if (!succeeded)
                 throw new Win32Exception(Marshal.GetLastWin32Error());
 
             m_hUpdate = IntPtr.Zero;
@@ -98,19 +98,19 @@ namespace GARTANO
             System.IO.FileStream fs = new FileStream(iconFile, FileMode.Open);
 
             int size = (int)fs.Length;
-            byte[] m_data = new byte[size];
+            byte[] data = new byte[size];
 
-            fs.Read(m_data, 0, size);
+            fs.Read(data, 0, size);
             fs.Close();
 
             // An .ico file begins with its directory (6 bytes, then a 16-byte entry per image), but an
             // RT_ICON resource holds one image: the first entry's dwBytesInRes bytes at its dwImageOffset.
-            int offset = BitConverter.ToInt32(m_data, 18);
-            size = BitConverter.ToInt32(m_data, 14);
+            int offset = BitConverter.ToInt32(data, 18);
+            size = BitConverter.ToInt32(data, 14);
 
             short langID = GetLanguageID(enumReseourceType.eRT_ICON, iResourceID);
 
-            UpdateResource(m_hUpdate, enumReseourceType.eRT_ICON, iResourceID, langID, m_data, offset, size);
+            UpdateResource(m_hUpdate, enumReseourceType.eRT_ICON, iResourceID, langID, data, offset, size);
         }
 
         public string LoadString(uint iResourceID)
@@ -137,9 +137,9 @@ namespace GARTANO
             {
                 pinned.Free();
             }
-            bool retX = FreeLibraryWin32(m_hLoadLibrary);
+            bool succeeded = FreeLibraryWin32(m_hLoadLibrary);
             m_hLoadLibrary = IntPtr.Zero;
-            if (!retX)
+            if (!succeeded)
                 throw new Win32Exception(Marshal.GetLastWin32Error());
 
             return retString;
@@ -166,9 +166,9 @@ namespace GARTANO
             }
             finally
             {
-                bool retX = FreeLibraryWin32(m_hLoadLibrary);
+                bool succeeded = FreeLibraryWin32(m_hLoadLibrary);
                 m_hLoadLibrary = IntPtr.Zero;
-                if (!retX)
+                if (!succeeded)
                     throw new Win32Exception(Marshal.GetLastWin32Error());
             }
 
@@ -241,9 +241,9 @@ namespace GARTANO
 
             FreeResourceWin32(resHandle);
 
-            bool retX = FreeLibraryWin32(m_hLoadLibrary);
+            bool succeeded = FreeLibraryWin32(m_hLoadLibrary);
             m_hLoadLibrary = IntPtr.Zero;
-            if (!retX)
+            if (!succeeded)
                 throw new Win32Exception(Marshal.GetLastWin32Error());
 
         }
@@ -345,9 +345,9 @@ namespace GARTANO
             {
                 if (handle != IntPtr.Zero)
                 {
-                    bool retX = FreeLibraryWin32(handle);
+                    bool succeeded = FreeLibraryWin32(handle);
                     handle = IntPtr.Zero;
-                    if (!retX)
+                    if (!succeeded)
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
             }
