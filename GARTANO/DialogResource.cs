@@ -75,16 +75,16 @@ namespace GARTANO
 		{
 			m_resourceId = resourceId;
 
-			bool bdeviceDependentExt = false;
+			bool isExtendedTemplate = false;
 			// Check signature == -1
-			ushort dlgVer = (ushort)Marshal.ReadInt16(pResource, 2);
-			if (dlgVer == 0xFFFF)
+			ushort signature = (ushort)Marshal.ReadInt16(pResource, 2);
+			if (signature == 0xFFFF)
 			{
-				bdeviceDependentExt = true;
+				isExtendedTemplate = true;
 			}
 			int iOffset = 0;
 
-			if (bdeviceDependentExt)
+			if (isExtendedTemplate)
 			{
 				// This is a DLGTEMPLATEEX, so read the header
 				m_dlgex = ParseDialogTemplateEx(pResource, ref iOffset);
@@ -496,12 +496,12 @@ namespace GARTANO
 			// write menu
 			AlignWriteWordBoundary(pResource, ref iOffset);
 			// All temlates shoudl have these 3 empty fields as WORDs
-			Marshal.WriteInt16(pResource, iOffset, (short)0);
+			Marshal.WriteInt16(pResource, iOffset, 0);
 			iOffset += 2;
 
 			// write class
 			AlignWriteWordBoundary(pResource, ref iOffset);
-			Marshal.WriteInt16(pResource, iOffset, (short)0);
+			Marshal.WriteInt16(pResource, iOffset, 0);
 			iOffset += 2;
 
 			// write title
@@ -600,8 +600,7 @@ namespace GARTANO
 				}
 			}
 
-			string res = Encoding.Unicode.GetString(buffer.ToArray(), 0, buffer.ToArray().GetLength(0));
-			return res;
+			return Encoding.Unicode.GetString(buffer.ToArray(), 0, buffer.ToArray().GetLength(0));
 		}
 
 		/// <summary>
@@ -719,7 +718,7 @@ namespace GARTANO
 		}
         #endregion
 
-		#region NONE
+		#region Writing
 
 		public static void WriteUnicodeStringToResource(string unicodeString, IntPtr pTargetResource, ref int iOffset)
 		{
