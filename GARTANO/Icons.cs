@@ -33,8 +33,7 @@ namespace GARTANO
         /// </summary>
         private static string GetLeftpartURL()
         {
-            string res = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority);
-            return res;
+            return HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority);
         }
 
         /// <summary>
@@ -73,8 +72,7 @@ namespace GARTANO
                 {
                     // The result is relative to the site root with forward slashes, e.g.
                     // "C:\site\Icons\Standard\a.png" gives "Icons/Standard/a.png".
-                    var res = files[0].Substring(sitePath.Length).Replace('\\', '/');
-                    return res;
+                    return files[0].Substring(sitePath.Length).Replace('\\', '/');
                 }
             }
             return "### NOT FOUND! ###";

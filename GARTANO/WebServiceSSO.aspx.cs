@@ -173,8 +173,7 @@ namespace GARTANO
 
             byte[] data = Convert.FromBase64String(Helper.Base64UriToBase64(value));
             try{
-                string redirectUrl = System.Text.Encoding.UTF8.GetString(data);
-                return redirectUrl;
+                return System.Text.Encoding.UTF8.GetString(data);
             }
             catch (ArgumentException)
             {
