@@ -470,8 +470,8 @@ namespace CyviRel.Client.MFSSRSReportHost
 
 		    // Initial values are captured only on the first pass after SetSSRSContent, which nulls
 		    // them. Later passes reuse them to restore a parameter whose value has been cleared.
-		    bool shoulSetInitialValues = m_initialValues == null;
-            if (shoulSetInitialValues)
+		    bool shouldSetInitialValues = m_initialValues == null;
+            if (shouldSetInitialValues)
 		        m_initialValues = new List<IList<string>>();
 
 
@@ -496,7 +496,7 @@ namespace CyviRel.Client.MFSSRSReportHost
                     // name appears only once. So parameterInfos follows dependency order, while
                     // the initial values are appended in the report's own order.
                     AppendParameterInfo(reportParamInfo, ref parameterInfos, ref handledParameters);
-                    if (shoulSetInitialValues)
+                    if (shouldSetInitialValues)
                         m_initialValues.Add(reportParamInfo.Values);
                 }
             }
