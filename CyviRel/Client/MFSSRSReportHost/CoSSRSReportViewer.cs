@@ -727,23 +727,23 @@ namespace CyviRel.Client.MFSSRSReportHost
                 // Check report URL
                 serverName = Uri.UnescapeDataString(uri.GetLeftPart(UriPartial.Path));
 
-                string param = uri.Query;
+                string query = uri.Query;
                 // Uri.Query includes the leading question mark when there is a query and is empty
                 // otherwise.
-                if (param.Length > 0 && param.Substring(0, 1) == "?")
+                if (query.Length > 0 && query.Substring(0, 1) == "?")
                 {
-                    param = param.Substring(1);
+                    query = query.Substring(1);
                 }
 
                 // get report name from first parm
-                string[] tmp=param.Split('&');
-                if (tmp.Length > 0)
+                string[] queryItems=query.Split('&');
+                if (queryItems.Length > 0)
                 {
                     // The report path is the first query item, unescaped. For a query of
                     // ?%2FFolder%2FSales&x=1 the path becomes /Folder/Sales. The server part is
                     // everything before the query. Without a query the path stays empty and the
                     // report is cleared below.
-                    reportPath = Uri.UnescapeDataString(tmp[0]);
+                    reportPath = Uri.UnescapeDataString(queryItems[0]);
                 }
             }
 
