@@ -47,13 +47,11 @@ namespace NORRARIA.js
 
             foreach (object flag in Enum.GetValues(enumType))
             {
-                // Every value is cast through MFDataType before being named and written as an int.
-                var v = (MFDataType)flag;
                 // Substring assumes each member name starts with the type name; a shorter member
                 // name would throw here.
-                var name = Enum.GetName(enumType, v).Substring(prefix.Length);
+                var name = Enum.GetName(enumType, flag).Substring(prefix.Length);
                 writer.WritePropertyName(name);
-                writer.WriteValue((int)v);
+                writer.WriteValue((int)flag);
             }
 
             writer.WriteEndObject();
