@@ -39,9 +39,7 @@ namespace NORRARIA
             // take effect without a restart.
             SystemLevelSettings SysSettings = new SystemLevelSettings();
 
-            var Request = ctx.Request;
-
-            SysSettings.KeyPath = Helper.GetSiteSpecificKey(LogicContext.GetCyviRelVersion(ctx.Application), Request);
+            SysSettings.KeyPath = Helper.GetSiteSpecificKey(LogicContext.GetCyviRelVersion(ctx.Application), ctx.Request);
             SysSettings.Load();
 
             string sLanguage = SysSettings.Language;
@@ -56,7 +54,7 @@ namespace NORRARIA
             else
             {
                 // In auto mode the culture comes from the browser's Accept-Language list.
-                CyviRel.Web.Service.I18n.SetCurrentUICulture(Request.UserLanguages);
+                CyviRel.Web.Service.I18n.SetCurrentUICulture(ctx.Request.UserLanguages);
             }
         }
 
