@@ -153,7 +153,7 @@ namespace NORRARIA.js
                     sb.Append(",    ");
                     sb.Append(cat.Key);
                     sb.AppendLine(": {");
-                    w.BasePath = (cat.Key);
+                    w.BasePath = cat.Key;
                     for (int i = 0; i < cat.Value.Count; ++i)
                         w.WriteIcon(cat.Value[i], i + 1 == cat.Value.Count);
                     sb.AppendLine("    }");
