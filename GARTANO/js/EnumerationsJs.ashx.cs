@@ -60,14 +60,11 @@ namespace GARTANO.js
 			writer.WriteStartObject();
 			foreach (var value in Enum.GetValues(enumType))
 			{
-				// Every value is cast to the same enum type before the name lookup; GetName still
-				// resolves by the underlying number within enumType.
-				var v = (CyviRelAPI.MFDataType)value;
 				// Each member name loses the enum type name as prefix, so a member must start with
 				// its type's name or Substring yields a wrong key or throws.
-				string name = Enum.GetName(enumType, v).Substring(propertyName.Length);
+				string name = Enum.GetName(enumType, value).Substring(propertyName.Length);
 				writer.WritePropertyName(name);
-				writer.WriteValue((int)v);
+				writer.WriteValue((int)value);
 			}
 			writer.WriteEndObject();
 		}
