@@ -19,11 +19,11 @@ namespace CyviRel.AuthenticationProviders.ADFS
             yield return new AuthenticationMethod(configuration.Contains("SAML2.HyperlinkString") ? configuration["SAML2.HyperlinkString"] : "Active Directory Federation Services (AD FS)", AuthenticationMethodType.FormsLogin, endpoint + "/sso", true);
 
             // Contains is checked before indexing so a missing key is never read.
-            var specificUserOptin = configuration.Contains("ShowSpecificUserOption");
+            var hasSpecificUserOption = configuration.Contains("ShowSpecificUserOption");
 
             // The username option appears only when the key holds "true" in any letter case. A
             // missing key, an empty value or any other text hides it. It reuses the SSO link text.
-            if (specificUserOptin && string.Equals(configuration["ShowSpecificUserOption"], "true", StringComparison.InvariantCultureIgnoreCase))
+            if (hasSpecificUserOption && string.Equals(configuration["ShowSpecificUserOption"], "true", StringComparison.InvariantCultureIgnoreCase))
                 yield return new AuthenticationMethod(configuration.Contains("SAML2.HyperlinkString") ? configuration["SAML2.HyperlinkString"] : "Active Directory Federation Services (AD FS)", AuthenticationMethodType.BasicAuthentication, endpoint + "/username", false);
 
         }
