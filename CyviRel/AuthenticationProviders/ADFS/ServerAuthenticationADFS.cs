@@ -107,18 +107,18 @@ namespace CyviRel.AuthenticationProviders.ADFS
                 if (authenticationService.Equals(SAML_AUTHENTICATION))
                 {
                     // SAML token
-                    string authData = GetFromDictionary(authdata, AUTHDATAKEY_TOKEN);
+                    string tokenText = GetFromDictionary(authdata, AUTHDATAKEY_TOKEN);
 
                     // SAMLv1.1 token case
                     if (authdata.Contains("AuthenticationType") && authdata["AuthenticationType"] == AUTHTYPE_SAMLv11)
                     { 
-                        authData = Encoding.UTF8.GetString(Convert.FromBase64String(authData));
+                        tokenText = Encoding.UTF8.GetString(Convert.FromBase64String(tokenText));
                     }
 
                     XmlDocument samlToken = new XmlDocument();
                     samlToken.PreserveWhitespace = true;
                     samlToken.XmlResolver = null;
-                    samlToken.LoadXml(authData);
+                    samlToken.LoadXml(tokenText);
 
                     //
                     // Parse out the claims from SAML token
@@ -153,7 +153,7 @@ namespace CyviRel.AuthenticationProviders.ADFS
                     void ValidateWSFederationToken()
                     {
                     // WSFederation token is XML
-                    string authData = GetFromDictionary(authdata, AUTHDATAKEY_TOKEN);
+                    string tokenText = GetFromDictionary(authdata, AUTHDATAKEY_TOKEN);
 
                     SecurityTokenHandlerCollection securityTokenHandlerCollection = new SecurityTokenHandlerCollection(new SecurityTokenHandler[]
                        {
@@ -172,7 +172,7 @@ namespace CyviRel.AuthenticationProviders.ADFS
                     TrustedIssuerNameRegistry issuerNameRegistry = new TrustedIssuerNameRegistry(certSubject, certThumbprint);
                     securityTokenHandlerCollection.Configuration.IssuerNameRegistry = issuerNameRegistry;
 
-                    XmlTextReader tokenReader = new XmlTextReader(new StringReader(authData));
+                    XmlTextReader tokenReader = new XmlTextReader(new StringReader(tokenText));
                     tokenReader.DtdProcessing = DtdProcessing.Prohibit;
                     SecurityToken token = securityTokenHandlerCollection.ReadToken(tokenReader);
                     ClaimsPrincipal principal = new ClaimsPrincipal(securityTokenHandlerCollection.ValidateToken(token).First());
