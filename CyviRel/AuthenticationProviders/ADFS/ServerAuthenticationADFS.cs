@@ -404,8 +404,8 @@ namespace CyviRel.AuthenticationProviders.ADFS
             
             foreach (ComponentSpace.SAML2.Assertions.AttributeStatement statement in assertion.GetAttributeStatements())
             {
-                IList<ComponentSpace.SAML2.Assertions.SAMLAttribute> Attributes = statement.GetUnencryptedAttributes();
-                foreach (ComponentSpace.SAML2.Assertions.SAMLAttribute attribute in Attributes)
+                IList<ComponentSpace.SAML2.Assertions.SAMLAttribute> attributes = statement.GetUnencryptedAttributes();
+                foreach (ComponentSpace.SAML2.Assertions.SAMLAttribute attribute in attributes)
                 {
                     foreach (ComponentSpace.SAML2.Assertions.AttributeValue value in attribute.Values)
                     {
