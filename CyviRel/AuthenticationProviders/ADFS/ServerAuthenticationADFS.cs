@@ -512,9 +512,9 @@ namespace CyviRel.AuthenticationProviders.ADFS
 
                     // We might have multiple arguments for one key
                     string[] claimDataResults = claimDataResult.Split('\n');
-                    foreach(string oldValue in claimDataResults)
+                    foreach(string claimValue in claimDataResults)
                     {
-                        if (oldValue.CompareTo(value) == 0)
+                        if (claimValue.CompareTo(value) == 0)
                         {
                             check = true;
                             break;
