@@ -554,9 +554,7 @@ namespace CyviRel.AuthenticationProviders.ADFS
             string dllPath = Path.Combine(fullLocalPath, assemblyName + ".dll"); 
             if (File.Exists(dllPath))
             {           
-                Assembly assembly = Assembly.LoadFrom(dllPath);
-
-                return assembly;
+                return Assembly.LoadFrom(dllPath);
             }
             if (Assembly.GetExecutingAssembly().FullName != args.Name)
                 return null;
