@@ -107,18 +107,18 @@ namespace CyviRel.AuthenticationProviders.ADFS
                 if (authenticationService.Equals(SAML_AUTHENTICATION))
                 {
                     // SAML token
-                    string authData = GetFromDictionary(authdata, AUTHDATAKEY_TOKEN);
+                    string tokenText = GetFromDictionary(authdata, AUTHDATAKEY_TOKEN);
 
                     // SAMLv1.1 token case
                     if (authdata.Contains("AuthenticationType") && authdata["AuthenticationType"] == AUTHTYPE_SAMLv11)
                     { 
-                        authData = Encoding.UTF8.GetString(Convert.FromBase64String(authData));
+                        tokenText = Encoding.UTF8.GetString(Convert.FromBase64String(tokenText));
                     }
 
                     XmlDocument samlToken = new XmlDocument();
                     samlToken.PreserveWhitespace = true;
                     samlToken.XmlResolver = null;
-                    samlToken.LoadXml(authData);
+                    samlToken.LoadXml(tokenText);
 
                     //
                     // Parse out the claims from SAML token
@@ -153,7 +153,7 @@ namespace CyviRel.AuthenticationProviders.ADFS
                     void ValidateWSFederationToken()
                     {
                     // WSFederation token is XML
-                    string authData = GetFromDictionary(authdata, AUTHDATAKEY_TOKEN);
+                    string tokenText = GetFromDictionary(authdata, AUTHDATAKEY_TOKEN);
 
                     SecurityTokenHandlerCollection securityTokenHandlerCollection = new SecurityTokenHandlerCollection(new SecurityTokenHandler[]
                        {
@@ -172,7 +172,7 @@ namespace CyviRel.AuthenticationProviders.ADFS
                     TrustedIssuerNameRegistry issuerNameRegistry = new TrustedIssuerNameRegistry(certSubject, certThumbprint);
                     securityTokenHandlerCollection.Configuration.IssuerNameRegistry = issuerNameRegistry;
 
-                    XmlTextReader tokenReader = new XmlTextReader(new StringReader(authData));
+                    XmlTextReader tokenReader = new XmlTextReader(new StringReader(tokenText));
                     tokenReader.DtdProcessing = DtdProcessing.Prohibit;
                     SecurityToken token = securityTokenHandlerCollection.ReadToken(tokenReader);
                     ClaimsPrincipal principal = new ClaimsPrincipal(securityTokenHandlerCollection.ValidateToken(token).First());
@@ -404,8 +404,8 @@ namespace CyviRel.AuthenticationProviders.ADFS
             
             foreach (ComponentSpace.SAML2.Assertions.AttributeStatement statement in assertion.GetAttributeStatements())
             {
-                IList<ComponentSpace.SAML2.Assertions.SAMLAttribute> Attributes = statement.GetUnencryptedAttributes();
-                foreach (ComponentSpace.SAML2.Assertions.SAMLAttribute attribute in Attributes)
+                IList<ComponentSpace.SAML2.Assertions.SAMLAttribute> attributes = statement.GetUnencryptedAttributes();
+                foreach (ComponentSpace.SAML2.Assertions.SAMLAttribute attribute in attributes)
                 {
                     foreach (ComponentSpace.SAML2.Assertions.AttributeValue value in attribute.Values)
                     {
@@ -512,9 +512,9 @@ namespace CyviRel.AuthenticationProviders.ADFS
 
                     // We might have multiple arguments for one key
                     string[] claimDataResults = claimDataResult.Split('\n');
-                    foreach(string oldValue in claimDataResults)
+                    foreach(string claimValue in claimDataResults)
                     {
-                        if (oldValue.CompareTo(value) == 0)
+                        if (claimValue.CompareTo(value) == 0)
                         {
                             check = true;
                             break;
@@ -554,9 +554,7 @@ namespace CyviRel.AuthenticationProviders.ADFS
             string dllPath = Path.Combine(fullLocalPath, assemblyName + ".dll"); 
             if (File.Exists(dllPath))
             {           
-                Assembly assembly = Assembly.LoadFrom(dllPath);
-
-                return assembly;
+                return Assembly.LoadFrom(dllPath);
             }
             if (Assembly.GetExecutingAssembly().FullName != args.Name)
                 return null;
