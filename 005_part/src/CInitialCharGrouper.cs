@@ -45,7 +45,7 @@ class CInitialCharGroups
  
   public static CInitialGroupSpec GetDeducerGroup ()
   {
-    return m_parrInitialGroupSpecs [(int) IDX_GROUP_DEDUCER];
+    return m_parrInitialGroupSpecs [IDX_GROUP_DEDUCER];
   }
 };
 

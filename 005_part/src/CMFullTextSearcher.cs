@@ -122,11 +122,11 @@ partial class CFullTextSearcher : System.Collections.IEnumerator
 
     for (uint ulFetched = 0; ulFetched < ulCountFetched; ++ ulFetched)
     {
-      m_arrResults [(int) ulFetched]	= new CFullTextSearchResult	(arrObjTypes [(int) ulFetched],
-                                                                    arrObjIDs [(int) ulFetched],
-                                                                    arrObjVers [(int) ulFetched],
-                                                                    arrIndexIDs [(int) ulFetched],
-                                                                    arrScores [(int) ulFetched]);
+      m_arrResults [ulFetched]	= new CFullTextSearchResult	(arrObjTypes [ulFetched],
+                                                                    arrObjIDs [ulFetched],
+                                                                    arrObjVers [ulFetched],
+                                                                    arrIndexIDs [ulFetched],
+                                                                    arrScores [ulFetched]);
     }
 
     m_lCurResult			= -1;

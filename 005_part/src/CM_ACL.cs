@@ -43,8 +43,6 @@ class CM_ACL
     // Only the exact same type compares, and a secondary ACL never takes part in equality.
     if (px != null && GetType () == px.GetType ())
     {
-      p	= px as CM_ACL;
-
       if (m_vecAutomaticComponents.Count == p.m_vecAutomaticComponents.Count)
       {
         b	= true;
@@ -98,7 +96,7 @@ class CM_ACL
 
       for (int i = 0; i < m_vecAutomaticComponents.Count; i++)
       {
-        CM_ACLComponent aclcompo = (CM_ACLComponent) m_vecAutomaticComponents.Values [i];
+        CM_ACLComponent aclcompo = m_vecAutomaticComponents.Values [i];
 
         // Deleted automatic components are skipped and therefore neither grant nor restrict
         // anything.
@@ -116,7 +114,7 @@ class CM_ACL
       objaccessActual = (byte)(~tAccessDeniedSum & tAccessAllowedSum);
     }
 
-    if ((byte)(objaccessActual & objaccessDesired) == objaccessDesired)
+    if ((objaccessActual & objaccessDesired) == objaccessDesired)
       return true;
 
     return false;
@@ -320,7 +318,7 @@ class CM_ACL
   [return:MarshalAs(UnmanagedType.U1)]
   public bool					HasCheckedOutToUser	()
   {
-    return (byte)(m_lCheckedOutToUser == int.MinValue ? 0 : 1) != 0;
+    return m_lCheckedOutToUser != int.MinValue;
   }
 
   [return:MarshalAs(UnmanagedType.U1)]
@@ -338,7 +336,7 @@ class CM_ACL
     bool		fRetVal	= m_aclcompoCustom.IsValid ();
 
     for (int i = 0; fRetVal && i < m_vecAutomaticComponents.Count; i++ )
-      fRetVal	= ((CM_ACLComponent) m_vecAutomaticComponents.Values [i]).IsValid ();
+      fRetVal	= m_vecAutomaticComponents.Values [i].IsValid ();
 
     return fRetVal;
   }

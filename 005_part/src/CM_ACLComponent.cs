@@ -43,8 +43,6 @@ class CM_ACLComponent
 
     if (px != null && GetType () == px.GetType ())
     {
-      p	= px as CM_ACLComponent;
-
       // Both lists are sorted by key, so equal counts plus pairwise equality at each index means
       // identical contents in identical order.
       if (m_vecACEs.Count == p.m_vecACEs.Count && m_vecOverridabilityACEs.Count == p.m_vecOverridabilityACEs.Count)
@@ -163,7 +161,7 @@ class CM_ACLComponent
     uint uiRetVal = 0;
     for (int i = 0; i < m_vecACEs.Count; i++)
     {
-      CM_ACEKey	ACEkey	= (CM_ACEKey) m_vecACEs.Keys [i];
+      CM_ACEKey	ACEkey	= m_vecACEs.Keys [i];
       CM_ACEData ACEdata = (CM_ACEData) m_vecACEs.Values [i];
 
       if (0 < ulStructVersion || false == ACEkey.IsPseudoUserACE ())
@@ -177,7 +175,7 @@ class CM_ACLComponent
     uint uiRetVal2 = 0;
     for (int i = 0; i < m_vecOverridabilityACEs.Count; i++)
     {
-      CM_ACEKey ACEkey = (CM_ACEKey)m_vecOverridabilityACEs.Keys[i];
+      CM_ACEKey ACEkey = m_vecOverridabilityACEs.Keys[i];
       CM_ACEData ACEdata = (CM_ACEData)m_vecOverridabilityACEs.Values[i];
 
       uiRetVal2 += ACEkey.GetSize(ulStructVersion) + CM_ACEData.GetSize(ulStructVersion);
@@ -305,7 +303,7 @@ class CM_ACLComponent
     bool		fRetVal	= true;
 
     for (int i = 0; fRetVal && i < m_vecACEs.Count; i++)
-      fRetVal				= ((CM_ACEData) m_vecACEs.Values [i]).IsValid ();
+      fRetVal				= m_vecACEs.Values [i].IsValid ();
 
     return fRetVal;
   }
@@ -313,7 +311,7 @@ class CM_ACLComponent
   [return:MarshalAs(UnmanagedType.U1)]
   public bool				IsDeleted			()
   {
-    return (byte)((m_mas & M_ACLCOMPONENT_STATUS_DELETED) == 0 ? 0 : 1) != 0;
+    return (m_mas & M_ACLCOMPONENT_STATUS_DELETED) != 0;
   }
 
   public int				GetModificationStatus			()
@@ -335,7 +333,7 @@ class CM_ACLComponent
   {
     for (int i = 0; i < m_vecACEs.Count; i++)
     {
-      ((CM_ACEData)m_vecACEs.Values [i]).UpgradeAccessRights (rightsDefinedBitSrc, rightsAllowedBitSrc, rightsDefinedBitsToUpdate);
+      m_vecACEs.Values [i].UpgradeAccessRights (rightsDefinedBitSrc, rightsAllowedBitSrc, rightsDefinedBitsToUpdate);
     }
   }
 }
