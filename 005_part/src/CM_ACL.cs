@@ -82,8 +82,7 @@ class CM_ACL
     // refused read, edit or change-security.
     if (m_lCheckedOutToUser != int.MinValue && parrUserAndGroups.Length > 0 && parrUserAndGroups[0] == m_lCheckedOutToUser)
     {
-      uint t = CM_ACEData.OBJECTACCESS_CHANGE_SECURITY;
-      objaccessDesired &= (byte)~(CM_ACEData.OBJECTACCESS_READ | CM_ACEData.OBJECTACCESS_EDIT | t);
+      objaccessDesired &= (byte)~(CM_ACEData.OBJECTACCESS_READ | CM_ACEData.OBJECTACCESS_EDIT | CM_ACEData.OBJECTACCESS_CHANGE_SECURITY);
     }
 
     // If nothing is left to check, objaccessActual stays 0 and the final test still passes,

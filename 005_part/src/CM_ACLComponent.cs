@@ -162,7 +162,6 @@ class CM_ACLComponent
     for (int i = 0; i < m_vecACEs.Count; i++)
     {
       CM_ACEKey	ACEkey	= m_vecACEs.Keys [i];
-      CM_ACEData ACEdata = (CM_ACEData) m_vecACEs.Values [i];
 
       if (0 < ulStructVersion || false == ACEkey.IsPseudoUserACE ())
         uiRetVal += ACEkey.GetSize (ulStructVersion) + CM_ACEData.GetSize (ulStructVersion);
@@ -176,7 +175,6 @@ class CM_ACLComponent
     for (int i = 0; i < m_vecOverridabilityACEs.Count; i++)
     {
       CM_ACEKey ACEkey = m_vecOverridabilityACEs.Keys[i];
-      CM_ACEData ACEdata = (CM_ACEData)m_vecOverridabilityACEs.Values[i];
 
       uiRetVal2 += ACEkey.GetSize(ulStructVersion) + CM_ACEData.GetSize(ulStructVersion);
     }
@@ -191,8 +189,7 @@ class CM_ACLComponent
   public bool				IsEmpty				()
   {
     // Only the regular ACEs count; an ACL holding just overridability ACEs reports empty.
-    bool bRetVal = m_vecACEs.Count > 0 ? false : true;
-    return bRetVal;
+    return m_vecACEs.Count == 0;
   }
 
   /// <summary>De-serialisiert die ACL.</summary>
