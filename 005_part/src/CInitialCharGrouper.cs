@@ -91,17 +91,17 @@ class CInitialCharGrouper
       ulGroupSetLen			= (uint)CInitialCharGroups.m_parrGroupSet2.Length;
     }
 
-    uint idxFallback = 0;
+    uint idxGroup = 0;
     uint idxLast = ulGroupSetLen - 1;
     // The last entry is never tested, so any value matching no earlier group, including an empty
     // string, lands in "other".
-    for (idxFallback = 0; idxFallback < idxLast; idxFallback++)
+    for (idxGroup = 0; idxGroup < idxLast; idxGroup++)
     {
-      if (BelongToGroup(lcidLocale, pszValue, CInitialCharGroups.m_parrInitialGroupSpecs[parrGroupSet[idxFallback]]))
+      if (BelongToGroup(lcidLocale, pszValue, CInitialCharGroups.m_parrInitialGroupSpecs[parrGroupSet[idxGroup]]))
         break;
     }
 
-    return CInitialCharGroups.m_parrInitialGroupSpecs [parrGroupSet [idxFallback]].m_pszGroupName;
+    return CInitialCharGroups.m_parrInitialGroupSpecs [parrGroupSet [idxGroup]].m_pszGroupName;
   }
 
   [return:MarshalAs(UnmanagedType.U1)]
