@@ -43,8 +43,6 @@ class CM_ACL
     // Only the exact same type compares, and a secondary ACL never takes part in equality.
     if (px != null && GetType () == px.GetType ())
     {
-      p	= px as CM_ACL;
-
       if (m_vecAutomaticComponents.Count == p.m_vecAutomaticComponents.Count)
       {
         b	= true;
@@ -84,8 +82,7 @@ class CM_ACL
     // refused read, edit or change-security.
     if (m_lCheckedOutToUser != int.MinValue && parrUserAndGroups.Length > 0 && parrUserAndGroups[0] == m_lCheckedOutToUser)
     {
-      uint t = CM_ACEData.OBJECTACCESS_CHANGE_SECURITY;
-      objaccessDesired &= (byte)~(CM_ACEData.OBJECTACCESS_READ | CM_ACEData.OBJECTACCESS_EDIT | t);
+      objaccessDesired &= (byte)~(CM_ACEData.OBJECTACCESS_READ | CM_ACEData.OBJECTACCESS_EDIT | CM_ACEData.OBJECTACCESS_CHANGE_SECURITY);
     }
 
     // If nothing is left to check, objaccessActual stays 0 and the final test still passes,
@@ -98,7 +95,7 @@ class CM_ACL
 
       for (int i = 0; i < m_vecAutomaticComponents.Count; i++)
       {
-        CM_ACLComponent aclcompo = (CM_ACLComponent) m_vecAutomaticComponents.Values [i];
+        CM_ACLComponent aclcompo = m_vecAutomaticComponents.Values [i];
 
         // Deleted automatic components are skipped and therefore neither grant nor restrict
         // anything.
@@ -116,7 +113,7 @@ class CM_ACL
       objaccessActual = (byte)(~tAccessDeniedSum & tAccessAllowedSum);
     }
 
-    if ((byte)(objaccessActual & objaccessDesired) == objaccessDesired)
+    if ((objaccessActual & objaccessDesired) == objaccessDesired)
       return true;
 
     return false;
@@ -320,7 +317,7 @@ class CM_ACL
   [return:MarshalAs(UnmanagedType.U1)]
   public bool					HasCheckedOutToUser	()
   {
-    return (byte)(m_lCheckedOutToUser == int.MinValue ? 0 : 1) != 0;
+    return m_lCheckedOutToUser != int.MinValue;
   }
 
   [return:MarshalAs(UnmanagedType.U1)]
@@ -338,7 +335,7 @@ class CM_ACL
     bool		fRetVal	= m_aclcompoCustom.IsValid ();
 
     for (int i = 0; fRetVal && i < m_vecAutomaticComponents.Count; i++ )
-      fRetVal	= ((CM_ACLComponent) m_vecAutomaticComponents.Values [i]).IsValid ();
+      fRetVal	= m_vecAutomaticComponents.Values [i].IsValid ();
 
     return fRetVal;
   }
