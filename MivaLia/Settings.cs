@@ -134,8 +134,8 @@ namespace MivaLia
                 }
                 else
                 {
-                    object obj = regKey.GetValue("Enabled");
-                    if (obj != null)
+                    object enabledValue = regKey.GetValue("Enabled");
+                    if (enabledValue != null)
                         this.Enabled = int.Parse(regKey.GetValue("Enabled").ToString()) == 1 ? 1 : 0;
                     else
                         this.Enabled = 1;
@@ -209,7 +209,7 @@ namespace MivaLia
             {
                 get
                 {
-                    bool flag = false;
+                    bool anyShown = false;
                     // Throws NullReferenceException if ViewAndModifyOptions has not yet been
                     // created by Load or LoadDefault. An empty dictionary gives false.
                     using (Dictionary<string, bool>.KeyCollection.Enumerator enumerator = this.ViewAndModifyOptions.Keys.GetEnumerator())
@@ -218,12 +218,12 @@ namespace MivaLia
                         {
                             if (this.ViewAndModifyOptions[enumerator.Current])
                             {
-                                flag = true;
+                                anyShown = true;
                                 break;
                             }
                         }
                     }
-                    return flag;
+                    return anyShown;
                 }
                 set
                 {
@@ -240,19 +240,19 @@ namespace MivaLia
             {
                 get
                 {
-                    bool flag = false;
+                    bool anyShown = false;
                     using (Dictionary<string, bool>.KeyCollection.Enumerator enumerator = this.GotoOptions.Keys.GetEnumerator())
                     {
                         while (enumerator.MoveNext())
                         {
                             if (this.GotoOptions[enumerator.Current])
                             {
-                                flag = true;
+                                anyShown = true;
                                 break;
                             }
                         }
                     }
-                    return flag;
+                    return anyShown;
                 }
                 set
                 {
@@ -372,7 +372,7 @@ namespace MivaLia
                     // The go-to item list is fetched before the context check below, so
                     // GetGoToItems receives the context even when it is null.
                     TaskPaneGoToItem[] goToItems = TaskPaneGoToItem.GetGoToItems(context, guid);
-                    bool flag = true;
+                    bool defaultValue = true;
                     // Go-to defaults are written only when a context exists. Without one,
                     // GotoOptions stays empty and ShowGoTo reads false.
                     if (context != null)
@@ -381,7 +381,7 @@ namespace MivaLia
                         {
                             // Each go-to item's TargetPath becomes a registry value name, stored
                             // as "True".
-                            regKey.SetValue(taskPaneGoToItem.TargetPath, flag.ToString(), RegistryValueKind.String);
+                            regKey.SetValue(taskPaneGoToItem.TargetPath, defaultValue.ToString(), RegistryValueKind.String);
                             // Dictionary.Add throws ArgumentException if two items share a
                             // TargetPath.
                             this.GotoOptions.Add(taskPaneGoToItem.TargetPath, true);
@@ -389,25 +389,25 @@ namespace MivaLia
                     }
                     foreach (string str in Settings.viewKeys)
                     {
-                        regKey.SetValue(str, flag.ToString(), RegistryValueKind.String);
+                        regKey.SetValue(str, defaultValue.ToString(), RegistryValueKind.String);
                         this.ViewAndModifyOptions.Add(str, true);
                     }
                 }
                 else
                 {
-                    object obj1 = regKey.GetValue("ShowNew");
-                    object obj2 = regKey.GetValue("ShowWorkFlow");
-                    object obj3 = regKey.GetValue("ShowLogout");
-                    object obj4 = regKey.GetValue(Settings.MODIFIEDDATE);
+                    object showNewValue = regKey.GetValue("ShowNew");
+                    object showWorkFlowValue = regKey.GetValue("ShowWorkFlow");
+                    object showLogoutValue = regKey.GetValue("ShowLogout");
+                    object modifiedDateValue = regKey.GetValue(Settings.MODIFIEDDATE);
                     // When no timestamp is stored, the current time is shown, but it is not
                     // written back.
-                    this.ModifiedDate = obj4 == null ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : obj4.ToString();
+                    this.ModifiedDate = modifiedDateValue == null ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : modifiedDateValue.ToString();
                     // A missing or empty value means true. Any text other than "True" or "False"
                     // (case-insensitive, surrounding spaces allowed) makes bool.Parse throw
                     // FormatException and aborts the whole load.
-                    this.ShowNew = obj1 == null || string.IsNullOrEmpty(obj1.ToString()) || bool.Parse(obj1.ToString());
-                    this.ShowWorkFlow = obj2 == null || string.IsNullOrEmpty(obj2.ToString()) || bool.Parse(obj2.ToString());
-                    this.ShowLogout = obj3 == null || string.IsNullOrEmpty(obj3.ToString()) || bool.Parse(obj3.ToString());
+                    this.ShowNew = showNewValue == null || string.IsNullOrEmpty(showNewValue.ToString()) || bool.Parse(showNewValue.ToString());
+                    this.ShowWorkFlow = showWorkFlowValue == null || string.IsNullOrEmpty(showWorkFlowValue.ToString()) || bool.Parse(showWorkFlowValue.ToString());
+                    this.ShowLogout = showLogoutValue == null || string.IsNullOrEmpty(showLogoutValue.ToString()) || bool.Parse(showLogoutValue.ToString());
                     TaskPaneGoToItem[] goToItems = TaskPaneGoToItem.GetGoToItems(context, guid);
                     // Unlike the first-run branch, this path checks the result for null. A null
                     // list leaves GotoOptions empty.
@@ -415,20 +415,20 @@ namespace MivaLia
                     {
                         foreach (TaskPaneGoToItem taskPaneGoToItem in goToItems)
                         {
-                            object obj5 = regKey.GetValue(taskPaneGoToItem.TargetPath);
+                            object storedValue = regKey.GetValue(taskPaneGoToItem.TargetPath);
                             // Go-to items with no stored value default to shown, so newly added
                             // vault items appear until someone turns them off.
-                            bool flag = obj5 == null || string.IsNullOrEmpty(obj5.ToString()) || bool.Parse(obj5.ToString());
-                            this.GotoOptions.Add(taskPaneGoToItem.TargetPath, flag);
+                            bool shown = storedValue == null || string.IsNullOrEmpty(storedValue.ToString()) || bool.Parse(storedValue.ToString());
+                            this.GotoOptions.Add(taskPaneGoToItem.TargetPath, shown);
                         }
                     }
                     foreach (string key in Settings.viewKeys)
                     {
                         if (!string.IsNullOrEmpty(key))
                         {
-                            object obj5 = regKey.GetValue(key);
-                            bool flag = obj5 == null || string.IsNullOrEmpty(obj5.ToString()) || bool.Parse(obj5.ToString());
-                            this.ViewAndModifyOptions.Add(key, flag);
+                            object storedValue = regKey.GetValue(key);
+                            bool shown = storedValue == null || string.IsNullOrEmpty(storedValue.ToString()) || bool.Parse(storedValue.ToString());
+                            this.ViewAndModifyOptions.Add(key, shown);
                         }
                     }
                 }
@@ -621,15 +621,15 @@ namespace MivaLia
             /// </summary>
             public void LoadDefault()
             {
-                bool flag = true;
-                this.ShowAdvancedSearch = flag;
-                this.ShowCheckoutDialog = flag;
-                this.ShowContextMenu = flag;
-                this.ShowDocumentCard = flag;
-                this.ShowHiddenProperties = flag;
-                this.ShowStateTransitionDialog = flag;
-                this.ShowWorkFlowLinkInPropPane = flag;
-                this.CanSaveColumnSettings = flag;
+                bool defaultValue = true;
+                this.ShowAdvancedSearch = defaultValue;
+                this.ShowCheckoutDialog = defaultValue;
+                this.ShowContextMenu = defaultValue;
+                this.ShowDocumentCard = defaultValue;
+                this.ShowHiddenProperties = defaultValue;
+                this.ShowStateTransitionDialog = defaultValue;
+                this.ShowWorkFlowLinkInPropPane = defaultValue;
+                this.CanSaveColumnSettings = defaultValue;
                 // ShowSearchInRightPane is the one control that is off by default. It also decides
                 // whether the Settings constructor loads search criteria.
                 this.ShowSearchInRightPane = false;
@@ -646,56 +646,56 @@ namespace MivaLia
                 if (regKey == null)
                 {
                     regKey = Settings.GetRegKeyForSave(this.KeyPath);
-                    bool flag = true;
-                    this.ShowAdvancedSearch = flag;
-                    this.ShowCheckoutDialog = flag;
-                    this.ShowContextMenu = flag;
-                    this.ShowDocumentCard = flag;
-                    this.ShowHiddenProperties = flag;
+                    bool defaultValue = true;
+                    this.ShowAdvancedSearch = defaultValue;
+                    this.ShowCheckoutDialog = defaultValue;
+                    this.ShowContextMenu = defaultValue;
+                    this.ShowDocumentCard = defaultValue;
+                    this.ShowHiddenProperties = defaultValue;
                     this.ShowSearchInRightPane = false;
-                    this.ShowStateTransitionDialog = flag;
-                    this.ShowHiddenProperties = flag;
-                    this.ShowWorkFlowLinkInPropPane = flag;
-                    this.CanSaveColumnSettings = flag;
-                    regKey.SetValue("ShowAdvancedSearch", flag.ToString(), RegistryValueKind.String);
-                    regKey.SetValue("ShowCheckoutDialog", flag.ToString(), RegistryValueKind.String);
-                    regKey.SetValue("ShowContextMenu", flag.ToString(), RegistryValueKind.String);
-                    regKey.SetValue("ShowDocumentCard", flag.ToString(), RegistryValueKind.String);
-                    regKey.SetValue("ShowHiddenProperties", flag.ToString(), RegistryValueKind.String);
-                    regKey.SetValue("ShowStateTransitionDialog", flag.ToString(), RegistryValueKind.String);
-                    regKey.SetValue("ShowWorkFlowLinkInPropPane", flag.ToString(), RegistryValueKind.String);
-                    regKey.SetValue("CanSaveColumnSettings", flag.ToString(), RegistryValueKind.String);
+                    this.ShowStateTransitionDialog = defaultValue;
+                    this.ShowHiddenProperties = defaultValue;
+                    this.ShowWorkFlowLinkInPropPane = defaultValue;
+                    this.CanSaveColumnSettings = defaultValue;
+                    regKey.SetValue("ShowAdvancedSearch", defaultValue.ToString(), RegistryValueKind.String);
+                    regKey.SetValue("ShowCheckoutDialog", defaultValue.ToString(), RegistryValueKind.String);
+                    regKey.SetValue("ShowContextMenu", defaultValue.ToString(), RegistryValueKind.String);
+                    regKey.SetValue("ShowDocumentCard", defaultValue.ToString(), RegistryValueKind.String);
+                    regKey.SetValue("ShowHiddenProperties", defaultValue.ToString(), RegistryValueKind.String);
+                    regKey.SetValue("ShowStateTransitionDialog", defaultValue.ToString(), RegistryValueKind.String);
+                    regKey.SetValue("ShowWorkFlowLinkInPropPane", defaultValue.ToString(), RegistryValueKind.String);
+                    regKey.SetValue("CanSaveColumnSettings", defaultValue.ToString(), RegistryValueKind.String);
                     regKey.SetValue("ShowSearchInRightPane", this.ShowSearchInRightPane.ToString(), RegistryValueKind.String);
                     regKey.SetValue(Settings.MODIFIEDDATE, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), RegistryValueKind.String);
                 }
                 else
                 {
-                    object obj1 = regKey.GetValue("ShowAdvancedSearch");
-                    object obj2 = regKey.GetValue("ShowCheckoutDialog");
-                    object obj3 = regKey.GetValue("ShowContextMenu");
-                    object obj4 = regKey.GetValue("ShowDocumentCard");
-                    object obj5 = regKey.GetValue("ShowHiddenProperties");
-                    object obj6 = regKey.GetValue("ShowWorkFlowLinkInPropPane");
-                    object obj7 = regKey.GetValue("CanSaveColumnSettings");
+                    object showAdvancedSearchValue = regKey.GetValue("ShowAdvancedSearch");
+                    object showCheckoutDialogValue = regKey.GetValue("ShowCheckoutDialog");
+                    object showContextMenuValue = regKey.GetValue("ShowContextMenu");
+                    object showDocumentCardValue = regKey.GetValue("ShowDocumentCard");
+                    object showHiddenPropertiesValue = regKey.GetValue("ShowHiddenProperties");
+                    object showWorkFlowLinkInPropPaneValue = regKey.GetValue("ShowWorkFlowLinkInPropPane");
+                    object canSaveColumnSettingsValue = regKey.GetValue("CanSaveColumnSettings");
                     // CanChangeObjectCriteria is read but never assigned to a property.
-                    object obj8 = regKey.GetValue("CanChangeObjectCriteria");
-                    object obj9 = regKey.GetValue("ShowSearchInRightPane");
-                    object obj10 = regKey.GetValue(Settings.MODIFIEDDATE);
-                    object obj11 = regKey.GetValue("ShowStateTransitionDialog");
-                    this.ModifiedDate = obj10 == null ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : obj10.ToString();
-                    this.ShowAdvancedSearch = obj1 == null || string.IsNullOrEmpty(obj1.ToString()) || bool.Parse(obj1.ToString());
-                    this.ShowCheckoutDialog = obj2 == null || string.IsNullOrEmpty(obj2.ToString()) || bool.Parse(obj2.ToString());
-                    this.ShowContextMenu = obj3 == null || string.IsNullOrEmpty(obj3.ToString()) || bool.Parse(obj3.ToString());
-                    this.ShowDocumentCard = obj4 == null || string.IsNullOrEmpty(obj4.ToString()) || bool.Parse(obj4.ToString());
-                    this.ShowHiddenProperties = obj5 == null || string.IsNullOrEmpty(obj5.ToString()) || bool.Parse(obj5.ToString());
+                    object canChangeObjectCriteriaValue = regKey.GetValue("CanChangeObjectCriteria");
+                    object showSearchInRightPaneValue = regKey.GetValue("ShowSearchInRightPane");
+                    object modifiedDateValue = regKey.GetValue(Settings.MODIFIEDDATE);
+                    object showStateTransitionDialogValue = regKey.GetValue("ShowStateTransitionDialog");
+                    this.ModifiedDate = modifiedDateValue == null ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : modifiedDateValue.ToString();
+                    this.ShowAdvancedSearch = showAdvancedSearchValue == null || string.IsNullOrEmpty(showAdvancedSearchValue.ToString()) || bool.Parse(showAdvancedSearchValue.ToString());
+                    this.ShowCheckoutDialog = showCheckoutDialogValue == null || string.IsNullOrEmpty(showCheckoutDialogValue.ToString()) || bool.Parse(showCheckoutDialogValue.ToString());
+                    this.ShowContextMenu = showContextMenuValue == null || string.IsNullOrEmpty(showContextMenuValue.ToString()) || bool.Parse(showContextMenuValue.ToString());
+                    this.ShowDocumentCard = showDocumentCardValue == null || string.IsNullOrEmpty(showDocumentCardValue.ToString()) || bool.Parse(showDocumentCardValue.ToString());
+                    this.ShowHiddenProperties = showHiddenPropertiesValue == null || string.IsNullOrEmpty(showHiddenPropertiesValue.ToString()) || bool.Parse(showHiddenPropertiesValue.ToString());
                     // Assigned through the field rather than the property. The result is the same,
                     // because the property has no extra logic.
-                    this.showStateTransitionDialog = obj11 == null || string.IsNullOrEmpty(obj11.ToString()) || bool.Parse(obj11.ToString());
-                    this.ShowWorkFlowLinkInPropPane = obj6 == null || string.IsNullOrEmpty(obj6.ToString()) || bool.Parse(obj6.ToString());
-                    this.CanSaveColumnSettings = obj7 == null || string.IsNullOrEmpty(obj7.ToString()) || bool.Parse(obj7.ToString());
+                    this.showStateTransitionDialog = showStateTransitionDialogValue == null || string.IsNullOrEmpty(showStateTransitionDialogValue.ToString()) || bool.Parse(showStateTransitionDialogValue.ToString());
+                    this.ShowWorkFlowLinkInPropPane = showWorkFlowLinkInPropPaneValue == null || string.IsNullOrEmpty(showWorkFlowLinkInPropPaneValue.ToString()) || bool.Parse(showWorkFlowLinkInPropPaneValue.ToString());
+                    this.CanSaveColumnSettings = canSaveColumnSettingsValue == null || string.IsNullOrEmpty(canSaveColumnSettingsValue.ToString()) || bool.Parse(canSaveColumnSettingsValue.ToString());
                     // The opposite default from the other controls: missing or empty means false.
                     // It is true only for a parseable "True".
-                    this.ShowSearchInRightPane = obj9 != null && !string.IsNullOrEmpty(obj9.ToString()) && bool.Parse(obj9.ToString());
+                    this.ShowSearchInRightPane = showSearchInRightPaneValue != null && !string.IsNullOrEmpty(showSearchInRightPaneValue.ToString()) && bool.Parse(showSearchInRightPaneValue.ToString());
                 }
             }
         }
@@ -793,12 +793,12 @@ namespace MivaLia
                 }
                 else
                 {
-                    object obj1 = regKey.GetValue("ShowBreadCrumb");
-                    object obj2 = regKey.GetValue("ShowTopMenu");
-                    object obj3 = regKey.GetValue(Settings.MODIFIEDDATE);
-                    this.ModifiedDate = obj3 == null ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : obj3.ToString();
-                    this.ShowBreadCrumb = obj1 == null || string.IsNullOrEmpty(obj1.ToString()) || bool.Parse(obj1.ToString());
-                    this.ShowTopMenu = obj2 == null || string.IsNullOrEmpty(obj2.ToString()) || bool.Parse(obj2.ToString());
+                    object showBreadCrumbValue = regKey.GetValue("ShowBreadCrumb");
+                    object showTopMenuValue = regKey.GetValue("ShowTopMenu");
+                    object modifiedDateValue = regKey.GetValue(Settings.MODIFIEDDATE);
+                    this.ModifiedDate = modifiedDateValue == null ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : modifiedDateValue.ToString();
+                    this.ShowBreadCrumb = showBreadCrumbValue == null || string.IsNullOrEmpty(showBreadCrumbValue.ToString()) || bool.Parse(showBreadCrumbValue.ToString());
+                    this.ShowTopMenu = showTopMenuValue == null || string.IsNullOrEmpty(showTopMenuValue.ToString()) || bool.Parse(showTopMenuValue.ToString());
                 }
             }
         }
@@ -1112,56 +1112,56 @@ namespace MivaLia
                 }
                 else
                 {
-                    object obj1 = regKey.GetValue("AutoLoginEnabled");
-                    object obj2 = regKey.GetValue("WindowsUser");
-                    object obj3 = regKey.GetValue("Username");
-                    object obj4 = regKey.GetValue("Password");
-                    object obj5 = regKey.GetValue("EncryptedPassword");
-                    object obj6 = regKey.GetValue("Domain");
-                    object obj7 = regKey.GetValue("Vault");
-                    object obj8 = regKey.GetValue("ForceCyviRelUserLogin");
-                    object obj9 = regKey.GetValue("PageTitle");
-                    object obj10 = regKey.GetValue("Language");
-                    object obj11 = regKey.GetValue("IpRange");
-                    object obj12 = regKey.GetValue(Settings.MODIFIEDDATE);
-                    object obj13 = regKey.GetValue("WindowsSSO");
-                    object obj14 = regKey.GetValue("ElectronicSignatureMethod");
-                    object obj15 = regKey.GetValue("CheckVaultAccess");
-                    object obj16 = regKey.GetValue(Settings.JAVAWARNINGTIMEOUT);
-                    this.AutoLogin = obj1 == null || string.IsNullOrEmpty(obj1.ToString()) || bool.Parse(obj1.ToString());
-                    this.LoginMode = obj2 == null || string.IsNullOrEmpty(obj2.ToString()) || bool.Parse(obj2.ToString());
-                    this.UserName = obj3 == null ? "" : obj3.ToString();
+                    object autoLoginValue = regKey.GetValue("AutoLoginEnabled");
+                    object windowsUserValue = regKey.GetValue("WindowsUser");
+                    object usernameValue = regKey.GetValue("Username");
+                    object passwordValue = regKey.GetValue("Password");
+                    object encryptedPasswordValue = regKey.GetValue("EncryptedPassword");
+                    object domainValue = regKey.GetValue("Domain");
+                    object vaultValue = regKey.GetValue("Vault");
+                    object forceCyviRelUserLoginValue = regKey.GetValue("ForceCyviRelUserLogin");
+                    object pageTitleValue = regKey.GetValue("PageTitle");
+                    object languageValue = regKey.GetValue("Language");
+                    object ipRangeValue = regKey.GetValue("IpRange");
+                    object modifiedDateValue = regKey.GetValue(Settings.MODIFIEDDATE);
+                    object windowsSSOValue = regKey.GetValue("WindowsSSO");
+                    object electronicSignatureMethodValue = regKey.GetValue("ElectronicSignatureMethod");
+                    object checkVaultAccessValue = regKey.GetValue("CheckVaultAccess");
+                    object javaWarningTimeoutValue = regKey.GetValue(Settings.JAVAWARNINGTIMEOUT);
+                    this.AutoLogin = autoLoginValue == null || string.IsNullOrEmpty(autoLoginValue.ToString()) || bool.Parse(autoLoginValue.ToString());
+                    this.LoginMode = windowsUserValue == null || string.IsNullOrEmpty(windowsUserValue.ToString()) || bool.Parse(windowsUserValue.ToString());
+                    this.UserName = usernameValue == null ? "" : usernameValue.ToString();
                     // EncryptedPassword takes priority. The plain Password value is read only when
                     // no encrypted value is stored, and EncryptedPassword is then left empty.
-                    if (string.IsNullOrEmpty(Convert.ToString(obj5)))
+                    if (string.IsNullOrEmpty(Convert.ToString(encryptedPasswordValue)))
                     {
-                        this.Password = string.IsNullOrEmpty(Convert.ToString(obj4)) ? "" : obj4.ToString();
+                        this.Password = string.IsNullOrEmpty(Convert.ToString(passwordValue)) ? "" : passwordValue.ToString();
                         this.EncryptedPassword = string.Empty;
                     }
                     else
                     {
                         // Decryption runs on every load that finds an encrypted value. Any
                         // exception from Security.Decrypt ends the load.
-                        this.Password = Security.Decrypt(obj5.ToString());
-                        this.EncryptedPassword = obj5.ToString();
+                        this.Password = Security.Decrypt(encryptedPasswordValue.ToString());
+                        this.EncryptedPassword = encryptedPasswordValue.ToString();
                     }
-                    this.Domain = obj6 == null ? "" : obj6.ToString();
-                    this.PageTitle = obj9 == null ? "" : obj9.ToString();
+                    this.Domain = domainValue == null ? "" : domainValue.ToString();
+                    this.PageTitle = pageTitleValue == null ? "" : pageTitleValue.ToString();
                     // A missing Language falls back to "auto", but an empty stored value stays
                     // empty.
-                    this.Language = obj10 == null ? "auto" : obj10.ToString();
-                    this.VaultGUID = obj7 == null ? "" : obj7.ToString();
+                    this.Language = languageValue == null ? "auto" : languageValue.ToString();
+                    this.VaultGUID = vaultValue == null ? "" : vaultValue.ToString();
                     // ForceCyviRelUserLogin defaults to false when it is missing or empty, unlike
                     // AutoLogin and WindowsUser, which default to true.
-                    this.ForceCyviRelUserLogin = obj8 != null && !string.IsNullOrEmpty(obj8.ToString()) && bool.Parse(obj8.ToString());
-                    this.IpRange = obj11 == null ? "" : obj11.ToString();
-                    this.ModifiedDate = obj12 == null ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : obj12.ToString();
-                    this.WindowsSSO = obj13 == null ? "DefaultLogin" : obj13.ToString();
-                    this.ElectronicSignatureMethod = obj14 == null ? "" : obj14.ToString();
+                    this.ForceCyviRelUserLogin = forceCyviRelUserLoginValue != null && !string.IsNullOrEmpty(forceCyviRelUserLoginValue.ToString()) && bool.Parse(forceCyviRelUserLoginValue.ToString());
+                    this.IpRange = ipRangeValue == null ? "" : ipRangeValue.ToString();
+                    this.ModifiedDate = modifiedDateValue == null ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : modifiedDateValue.ToString();
+                    this.WindowsSSO = windowsSSOValue == null ? "DefaultLogin" : windowsSSOValue.ToString();
+                    this.ElectronicSignatureMethod = electronicSignatureMethodValue == null ? "" : electronicSignatureMethodValue.ToString();
                     // Missing or empty CheckVaultAccess means true, which matches its
                     // DefaultValue(true).
-                    this.CheckVaultAccess = obj15 == null || string.IsNullOrEmpty(obj15.ToString()) || bool.Parse(obj15.ToString());
-                    this.JavaWarningTimeout = obj16 == null ? Settings.DEFAULTVALUEJAVAWARNINGTIMEOUT : obj16.ToString();
+                    this.CheckVaultAccess = checkVaultAccessValue == null || string.IsNullOrEmpty(checkVaultAccessValue.ToString()) || bool.Parse(checkVaultAccessValue.ToString());
+                    this.JavaWarningTimeout = javaWarningTimeoutValue == null ? Settings.DEFAULTVALUEJAVAWARNINGTIMEOUT : javaWarningTimeoutValue.ToString();
                 }
             }
         }
@@ -1413,8 +1413,8 @@ namespace MivaLia
                 if (regKey == null)
                 {
                     regKey = Settings.GetRegKeyForSave(this.KeyPath);
-                    bool flag = true;
-                    this.EnableVaultAccess = flag;
+                    bool defaultValue = true;
+                    this.EnableVaultAccess = defaultValue;
                     this.DefaultView = "/";
                     this.LayOut = 0;
                     this.ShowBreadCrumb = true;
@@ -1425,8 +1425,8 @@ namespace MivaLia
                     this.DefaultSearchSortOrder = 2;
                     this.DefaultObjectCriteria = string.Empty;
                     this.DefaultSearchSetting = string.Empty;
-                    regKey.SetValue("EnableVaultAccess", flag.ToString(), RegistryValueKind.String);
-                    regKey.SetValue("PreventDefaultView", flag.ToString(), RegistryValueKind.String);
+                    regKey.SetValue("EnableVaultAccess", defaultValue.ToString(), RegistryValueKind.String);
+                    regKey.SetValue("PreventDefaultView", defaultValue.ToString(), RegistryValueKind.String);
                     regKey.SetValue("DefaultView", "/", RegistryValueKind.String);
                     // The boxed 0 is stored as the string "0".
                     regKey.SetValue("LayOut", (object)0, RegistryValueKind.String);
@@ -1447,54 +1447,54 @@ namespace MivaLia
                 }
                 else
                 {
-                    object obj1 = regKey.GetValue("EnableVaultAccess");
-                    object obj2 = regKey.GetValue("PreventDefaultView");
-                    object obj3 = regKey.GetValue("DefaultView");
-                    object obj4 = regKey.GetValue(Settings.MODIFIEDDATE);
-                    object obj5 = regKey.GetValue("LayOut");
-                    object obj6 = regKey.GetValue("ShowBreadCrumb");
-                    object obj7 = regKey.GetValue("ShowTopMenu");
-                    object obj8 = regKey.GetValue("DefaultObjectCriteria");
-                    object obj9 = regKey.GetValue("DefaultSearchSetting");
-                    object obj10 = regKey.GetValue("ForceObjectCriteria");
-                    object obj11 = regKey.GetValue(Settings.USEUTCDATE);
-                    object obj12 = regKey.GetValue(Settings.EMBEDAUTHTOKEN);
-                    object obj13 = regKey.GetValue("ExportViewMaxLimit");
-                    object obj14 = regKey.GetValue("SearchResultMaxLimit");
-                    object obj15 = regKey.GetValue("DefaultSearchSortPropertyID");
-                    object obj16 = regKey.GetValue("DefaultSearchSortOrder");
+                    object enableVaultAccessValue = regKey.GetValue("EnableVaultAccess");
+                    object preventDefaultViewValue = regKey.GetValue("PreventDefaultView");
+                    object defaultViewValue = regKey.GetValue("DefaultView");
+                    object modifiedDateValue = regKey.GetValue(Settings.MODIFIEDDATE);
+                    object layOutValue = regKey.GetValue("LayOut");
+                    object showBreadCrumbValue = regKey.GetValue("ShowBreadCrumb");
+                    object showTopMenuValue = regKey.GetValue("ShowTopMenu");
+                    object defaultObjectCriteriaValue = regKey.GetValue("DefaultObjectCriteria");
+                    object defaultSearchSettingValue = regKey.GetValue("DefaultSearchSetting");
+                    object forceObjectCriteriaValue = regKey.GetValue("ForceObjectCriteria");
+                    object useUTCDateTimeValue = regKey.GetValue(Settings.USEUTCDATE);
+                    object embedAuthenticationTokenValue = regKey.GetValue(Settings.EMBEDAUTHTOKEN);
+                    object exportViewMaxLimitValue = regKey.GetValue("ExportViewMaxLimit");
+                    object searchResultMaxLimitValue = regKey.GetValue("SearchResultMaxLimit");
+                    object defaultSearchSortPropertyIDValue = regKey.GetValue("DefaultSearchSortPropertyID");
+                    object defaultSearchSortOrderValue = regKey.GetValue("DefaultSearchSortOrder");
                     // Missing or empty gives 0. Non-numeric text makes int.Parse throw.
-                    this.LayOut = obj5 == null || string.IsNullOrEmpty(obj5.ToString()) ? 0 : int.Parse(obj5.ToString());
-                    this.ModifiedDate = obj4 == null ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : obj4.ToString();
-                    this.EnableVaultAccess = obj1 == null || string.IsNullOrEmpty(obj1.ToString()) || bool.Parse(obj1.ToString());
+                    this.LayOut = layOutValue == null || string.IsNullOrEmpty(layOutValue.ToString()) ? 0 : int.Parse(layOutValue.ToString());
+                    this.ModifiedDate = modifiedDateValue == null ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : modifiedDateValue.ToString();
+                    this.EnableVaultAccess = enableVaultAccessValue == null || string.IsNullOrEmpty(enableVaultAccessValue.ToString()) || bool.Parse(enableVaultAccessValue.ToString());
                     // PreventDefaultView is false unless a parseable "True" is stored.
-                    this.PreventDefaultView = obj2 != null && !string.IsNullOrEmpty(obj2.ToString()) && bool.Parse(obj2.ToString());
+                    this.PreventDefaultView = preventDefaultViewValue != null && !string.IsNullOrEmpty(preventDefaultViewValue.ToString()) && bool.Parse(preventDefaultViewValue.ToString());
                     // A missing DefaultView becomes empty here, while first run writes "/".
-                    this.DefaultView = obj3 == null ? string.Empty : obj3.ToString();
-                    this.ModifiedDate = obj4 == null ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : obj4.ToString();
-                    this.ShowBreadCrumb = obj6 == null || string.IsNullOrEmpty(obj6.ToString()) || bool.Parse(obj6.ToString());
-                    this.ShowTopMenu = obj7 == null || string.IsNullOrEmpty(obj7.ToString()) || bool.Parse(obj7.ToString());
-                    this.DefaultObjectCriteria = obj8 == null || string.IsNullOrEmpty(obj8.ToString()) ? string.Empty : obj8.ToString();
-                    this.DefaultSearchSetting = obj9 == null || string.IsNullOrEmpty(obj9.ToString()) ? string.Empty : obj9.ToString();
-                    this.ForceObjectCriteria = obj10 != null && !string.IsNullOrEmpty(obj10.ToString()) && bool.Parse(obj10.ToString());
-                    this.UseUTCDateTime = obj11 != null && !string.IsNullOrEmpty(obj11.ToString()) && bool.Parse(obj11.ToString());
-                    this.EmbedAuthenticationToken = obj12 != null && !string.IsNullOrEmpty(obj12.ToString()) && bool.Parse(obj12.ToString());
+                    this.DefaultView = defaultViewValue == null ? string.Empty : defaultViewValue.ToString();
+                    this.ModifiedDate = modifiedDateValue == null ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : modifiedDateValue.ToString();
+                    this.ShowBreadCrumb = showBreadCrumbValue == null || string.IsNullOrEmpty(showBreadCrumbValue.ToString()) || bool.Parse(showBreadCrumbValue.ToString());
+                    this.ShowTopMenu = showTopMenuValue == null || string.IsNullOrEmpty(showTopMenuValue.ToString()) || bool.Parse(showTopMenuValue.ToString());
+                    this.DefaultObjectCriteria = defaultObjectCriteriaValue == null || string.IsNullOrEmpty(defaultObjectCriteriaValue.ToString()) ? string.Empty : defaultObjectCriteriaValue.ToString();
+                    this.DefaultSearchSetting = defaultSearchSettingValue == null || string.IsNullOrEmpty(defaultSearchSettingValue.ToString()) ? string.Empty : defaultSearchSettingValue.ToString();
+                    this.ForceObjectCriteria = forceObjectCriteriaValue != null && !string.IsNullOrEmpty(forceObjectCriteriaValue.ToString()) && bool.Parse(forceObjectCriteriaValue.ToString());
+                    this.UseUTCDateTime = useUTCDateTimeValue != null && !string.IsNullOrEmpty(useUTCDateTimeValue.ToString()) && bool.Parse(useUTCDateTimeValue.ToString());
+                    this.EmbedAuthenticationToken = embedAuthenticationTokenValue != null && !string.IsNullOrEmpty(embedAuthenticationTokenValue.ToString()) && bool.Parse(embedAuthenticationTokenValue.ToString());
                     int result;
                     // Only positive integers are kept. For example, "500" gives 500, while "0",
                     // "-3", "abc" or a missing value give 0.
-                    this.searchResultMaxLimit = obj14 == null || string.IsNullOrEmpty(obj14.ToString()) || !int.TryParse(obj14.ToString(), out result) || result <= 0 ? 0 : int.Parse(obj14.ToString());
-                    this.exportViewMaxLimit = obj13 == null || string.IsNullOrEmpty(obj13.ToString()) || !int.TryParse(obj13.ToString(), out result) || result <= 0 ? 0 : int.Parse(obj13.ToString());
+                    this.searchResultMaxLimit = searchResultMaxLimitValue == null || string.IsNullOrEmpty(searchResultMaxLimitValue.ToString()) || !int.TryParse(searchResultMaxLimitValue.ToString(), out result) || result <= 0 ? 0 : int.Parse(searchResultMaxLimitValue.ToString());
+                    this.exportViewMaxLimit = exportViewMaxLimitValue == null || string.IsNullOrEmpty(exportViewMaxLimitValue.ToString()) || !int.TryParse(exportViewMaxLimitValue.ToString(), out result) || result <= 0 ? 0 : int.Parse(exportViewMaxLimitValue.ToString());
                     // Missing, empty or non-numeric values fall back to -15. Any integer, negative
                     // ones included, is kept.
-                    this.DefaultSearchSortPropertyID = obj15 == null || string.IsNullOrEmpty(obj15.ToString()) || !int.TryParse(obj15.ToString(), out result) ? -15 : int.Parse(obj15.ToString());
+                    this.DefaultSearchSortPropertyID = defaultSearchSortPropertyIDValue == null || string.IsNullOrEmpty(defaultSearchSortPropertyIDValue.ToString()) || !int.TryParse(defaultSearchSortPropertyIDValue.ToString(), out result) ? -15 : int.Parse(defaultSearchSortPropertyIDValue.ToString());
                     // Order 2 is kept only when it is stored as 2, or when nothing is stored and
                     // the property is the -15 default. Any other stored value, or a missing value
                     // with another property, gives 1. For example, property 7 with no order gives
                     // 1, and property -15 with "3" gives 1.
-                    if (this.DefaultSearchSortPropertyID == -15 && obj16 == null)
+                    if (this.DefaultSearchSortPropertyID == -15 && defaultSearchSortOrderValue == null)
                         this.DefaultSearchSortOrder = 2;
                     else
-                        this.DefaultSearchSortOrder = obj16 == null || string.IsNullOrEmpty(obj16.ToString()) || (!int.TryParse(obj16.ToString(), out result) || result != 2) ? 1 : int.Parse(obj16.ToString());
+                        this.DefaultSearchSortOrder = defaultSearchSortOrderValue == null || string.IsNullOrEmpty(defaultSearchSortOrderValue.ToString()) || (!int.TryParse(defaultSearchSortOrderValue.ToString(), out result) || result != 2) ? 1 : int.Parse(defaultSearchSortOrderValue.ToString());
                 }
             }
         }
