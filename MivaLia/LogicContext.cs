@@ -11,7 +11,6 @@ using System.Web.Configuration;
 using System.Runtime.InteropServices;
 using System.Threading;
 
-using COMAPI = CyviRel.Web.Service.Structs.Input;
 using CyviRel.Web.Service.Context;
 using System.Security.AccessControl;
 using Authentication = CyviRel.Web.Service.Structs.Input.Authentication;
@@ -38,7 +37,7 @@ namespace MivaLia
         public static LogicContext Acquire(HttpContext context)
         {
             object authorizationLock = null;
-            COMAPI.Authentication authentication = LogicContext.GetAuthenticationFromToken(context) ?? LogicContext.GetAuthenticationFromRequest(context) ?? LogicContext.GetAuthorizationFromToken(context);
+            Authentication authentication = LogicContext.GetAuthenticationFromToken(context) ?? LogicContext.GetAuthenticationFromRequest(context) ?? LogicContext.GetAuthorizationFromToken(context);
             if (authentication == null)
                 return new LogicContext(context);
             if (!string.IsNullOrEmpty(authentication.VaultGuid))
@@ -57,26 +56,26 @@ namespace MivaLia
             }
             string key = string.Format("u={0}&p={1}&d={2}&t={3}&v={4}&c={5}&url={6}&e={7}&m={8}&id={9}", new object[]
       {
-        (object) authentication.Username,
-        (object) authentication.Password,
-        (object) authentication.Domain,
-        (object) authentication.AuthenticationType,
-        (object) authentication.VaultGuid,
-        (object) authentication.ComputerName,
-        (object) authentication.URL,
-        (object) authentication.Expiration,
-        (object) authentication.Method,
-        (object) authentication.SessionID
+        authentication.Username,
+        authentication.Password,
+        authentication.Domain,
+        authentication.AuthenticationType,
+        authentication.VaultGuid,
+        authentication.ComputerName,
+        authentication.URL,
+        authentication.Expiration,
+        authentication.Method,
+        authentication.SessionID
       });
             bool authorizationTaken = false;
             LogicContext result;
             try
             {
                 Monitor.Enter(authorizationLock = PRIVITORSession.GlobalSessionLock, ref authorizationTaken);
-                PRIVITORSession obj = (PRIVITORSession)context.Cache.Get(key);
-                if (obj != null)
+                PRIVITORSession cachedSession = (PRIVITORSession)context.Cache.Get(key);
+                if (cachedSession != null)
                 {
-                    result = new LogicContext(context, obj);
+                    result = new LogicContext(context, cachedSession);
                 }
                 else
                 {
@@ -93,13 +92,13 @@ namespace MivaLia
                     {
                         return logicContext;
                     }
-                    int num = 0;
+                    int timeout = 0;
                     if (context != null && context.Session != null)
-                        num = context.Session.Timeout;
-                    if (num > 0)
-                        context.Cache.Insert(key, (object)privitorSession, (CacheDependency)null, Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes((double)num), CacheItemPriority.High, new CacheItemRemovedCallback(LogicContext.SessionRemovedCallback));
+                        timeout = context.Session.Timeout;
+                    if (timeout > 0)
+                        context.Cache.Insert(key, privitorSession, null, Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(timeout), CacheItemPriority.High, LogicContext.SessionRemovedCallback);
                     else
-                        context.Cache[key] = (object)privitorSession;
+                        context.Cache[key] = privitorSession;
                     result = logicContext;
                 }
             }
@@ -116,13 +115,13 @@ namespace MivaLia
 
         private static Authentication GetAuthenticationFromRequest(HttpContext context)
         {
-            string requestParameter1 = Helper.GetRequestParameter(context, "X-Username", "username");
-            string requestParameter2 = Helper.GetRequestParameter(context, "X-Password", "password");
-            if (string.IsNullOrEmpty(requestParameter1) || requestParameter2 == null)
-                return (Authentication)null;
+            string username = Helper.GetRequestParameter(context, "X-Username", "username");
+            string password = Helper.GetRequestParameter(context, "X-Password", "password");
+            if (string.IsNullOrEmpty(username) || password == null)
+                return null;
             Authentication authentication = new Authentication();
-            authentication.Username = requestParameter1;
-            authentication.Password = requestParameter2;
+            authentication.Username = username;
+            authentication.Password = password;
             bool result;
             if (bool.TryParse(Helper.GetRequestParameter(context, "X-WindowsUser", "windowsUser"), out result))
             {
@@ -152,16 +151,16 @@ namespace MivaLia
         {
             string requestParameter = Helper.GetRequestParameter(context, "X-Authentication", "auth");
             if (string.IsNullOrEmpty(requestParameter))
-                return (Authentication)null;
+                return null;
             Authentication authentication = Authentication.Decode(requestParameter);
             if (string.IsNullOrEmpty(authentication.VaultGuid))
                 authentication.VaultGuid = Helper.GetRequestParameter(context, "X-Vault", "vault");
-            string requestParameter1 = Helper.GetRequestParameter(context, "X-ComputerName", "computername");
-            if (!string.IsNullOrEmpty(requestParameter1))
-                authentication.ComputerName = requestParameter1;
-            string requestParameter2 = Helper.GetRequestParameter(context, "X-SessionID", "sessionID");
-            if (!string.IsNullOrEmpty(requestParameter2))
-                authentication.SessionID = requestParameter2;
+            string computerName = Helper.GetRequestParameter(context, "X-ComputerName", "computername");
+            if (!string.IsNullOrEmpty(computerName))
+                authentication.ComputerName = computerName;
+            string sessionID = Helper.GetRequestParameter(context, "X-SessionID", "sessionID");
+            if (!string.IsNullOrEmpty(sessionID))
+                authentication.SessionID = sessionID;
             return authentication;
         }
 
@@ -194,7 +193,7 @@ namespace MivaLia
         }
 
         private LogicContext(HttpContext context)
-          : this(context, (PRIVITORSession)null)
+          : this(context, null)
         {
         }
 
@@ -207,7 +206,7 @@ namespace MivaLia
                 return;
             if (this.m_Session == null)
             {
-                object defaultSessionLock = (object)null;
+                object defaultSessionLock = null;
                 bool defaultSessionLockTaken = false;
                 try
                 {
@@ -216,14 +215,14 @@ namespace MivaLia
                     if (this.m_Session == null)
                     {
                         this.m_Session = new PRIVITORSession();
-                        this.m_Session["IsDefaultContext"] = (object)true;
-                        System.Web.HttpContext.Current.Session["defaultSession"] = (object)this.m_Session;
+                        this.m_Session["IsDefaultContext"] = true;
+                        System.Web.HttpContext.Current.Session["defaultSession"] = this.m_Session;
                     }
                 }
                 finally
                 {
                     if (defaultSessionLockTaken)
-                        Monitor.Exit((object)defaultSessionLock);
+                        Monitor.Exit(defaultSessionLock);
                 }
             }
             this.InitSession();
@@ -234,18 +233,18 @@ namespace MivaLia
             PRIVITORSession privitorSession = value as PRIVITORSession;
             if (privitorSession == null || reason != CacheItemRemovedReason.Expired)
                 return;
-            CyviRelAPI.Vault vault2 = (CyviRelAPI.Vault)null;
+            CyviRelAPI.Vault vault = null;
             try
             {
-                vault2 = ((IConnection)privitorSession["Connection"]).Vault;
+                vault = ((IConnection)privitorSession["Connection"]).Vault;
             }
             catch (Exception )
             {
             }
-            if (vault2 == null || !((CyviRelAPI.IVault)vault2).LoggedIn)
+            if (vault == null || !vault.LoggedIn)
                 return;
 
-            ((CyviRelAPI.IVault)vault2).LogOutSilent();
+            vault.LogOutSilent();
         }
 
         public void InitSession()
@@ -260,17 +259,17 @@ namespace MivaLia
             }
             bool readOnlySession = this.ReadOnlySession;
             this.ReadOnlySession = false;
-            object obj1 = new object();
-            this.Session["RegistryLock"] = obj1;
+            object registryLock = new object();
+            this.Session["RegistryLock"] = registryLock;
             bool lockTaken = false;
-            object obj2 = null;
+            object lockObject = null;
             try
             {
-                Monitor.Enter(obj2 = obj1, ref lockTaken);
+                Monitor.Enter(lockObject = registryLock, ref lockTaken);
                 try
                 {
                     this.LoadDefaultSessionSettings();
-                    this.Session["isInitialized"] = (object)true;
+                    this.Session["isInitialized"] = true;
                     this.ReadOnlySession = readOnlySession;
                 }
                 finally
@@ -281,14 +280,14 @@ namespace MivaLia
             finally
             {
                 if (lockTaken)
-                    Monitor.Exit(obj2);
+                    Monitor.Exit(lockObject);
             }
         }
 
-        public List<CyviRelAPI.MFAuthType> GetAuthTypePriority(COMAPI.Authentication auth)
+        public List<CyviRelAPI.MFAuthType> GetAuthTypePriority(Authentication auth)
         {
             List<CyviRelAPI.MFAuthType> mfAuthTypeList = new List<CyviRelAPI.MFAuthType>();
-            if (auth.authenticationType == COMAPI.Authentication.AuthType.Automatic)
+            if (auth.authenticationType == Authentication.AuthType.Automatic)
             {
                 mfAuthTypeList.Add(CyviRelAPI.MFAuthType.MFAuthTypeSpecificCyviRelUser);
                 mfAuthTypeList.Add(CyviRelAPI.MFAuthType.MFAuthTypeSpecificWindowsUser);
@@ -296,25 +295,25 @@ namespace MivaLia
                     mfAuthTypeList.Reverse();
             }
             else
-                mfAuthTypeList.Add(auth.authenticationType == COMAPI.Authentication.AuthType.Windows ? CyviRelAPI.MFAuthType.MFAuthTypeSpecificWindowsUser : CyviRelAPI.MFAuthType.MFAuthTypeSpecificCyviRelUser);
+                mfAuthTypeList.Add(auth.authenticationType == Authentication.AuthType.Windows ? CyviRelAPI.MFAuthType.MFAuthTypeSpecificWindowsUser : CyviRelAPI.MFAuthType.MFAuthTypeSpecificCyviRelUser);
             return mfAuthTypeList;
         }
 
-        public CyviRelAPI.MFServerConnection LogIn(COMAPI.Authentication auth)
+        public CyviRelAPI.MFServerConnection LogIn(Authentication auth)
         {
             string authority = System.Web.HttpContext.Current.Request.Url.Authority;
-            if (auth.authenticationType != COMAPI.Authentication.AuthType.SSO)
+            if (auth.authenticationType != Authentication.AuthType.SSO)
             {
                 BasicConnection connection = new BasicConnection(authority, this.Options);
                 CyviRelAPI.MFServerConnection serverConnection = connection.Connect(auth, this.Settings.SystemLevel);
-                this.SetConnection((IConnection)connection);
+                this.SetConnection(connection);
                 return serverConnection;
             }
             if (string.IsNullOrEmpty(auth.Plugin))
             {
                 WindowsConnection connection = new WindowsConnection(authority, this.Options);
                 CyviRelAPI.MFServerConnection serverConnection = connection.Connect(auth);
-                this.SetConnection((IConnection)connection);
+                this.SetConnection(connection);
                 return serverConnection;
             }
             throw new NotImplementedException();
@@ -331,19 +330,19 @@ namespace MivaLia
         public void LogInToVault(string guid)
         {
             this.Connection.LogInToVault(guid);
-            object obj = new object();
-            int currentLoggedInUserId = ((CyviRelAPI.IVault)this.Vault).CurrentLoggedInUserID;
-            if (this.Vault != (CyviRelAPI.Vault)null && this.Application[currentLoggedInUserId.ToString()] == null)
-                this.Application[currentLoggedInUserId.ToString()] = obj;
+            object userLock = new object();
+            int currentLoggedInUserId = this.Vault.CurrentLoggedInUserID;
+            if (this.Vault != null && this.Application[currentLoggedInUserId.ToString()] == null)
+                this.Application[currentLoggedInUserId.ToString()] = userLock;
         }
 
         public void LogOut(bool resetSession)
         {
-            if (this.IsLoggedOnToVault && ((CyviRelAPI.IVault)this.Vault).LoggedIn)
-                ((CyviRelAPI.IVault)this.Vault).LogOutSilent();
+            if (this.IsLoggedOnToVault && this.Vault.LoggedIn)
+                this.Vault.LogOutSilent();
             if (this.IsLoggedOnToApplication)
-                ((CyviRelAPI.CyviRelServerApplication)this.CyviRelApplication).Disconnect();
-            this.Connection = (IConnection)null;
+                this.CyviRelApplication.Disconnect();
+            this.Connection = null;
             this.SessionMaintainer.ClearItems();
             if (resetSession)
             {
@@ -354,25 +353,24 @@ namespace MivaLia
 
         public void SetFileTransferMACKey(byte[] key)
         {
-            this.Session["FileTransferMACKey"] = (object)key;
+            this.Session["FileTransferMACKey"] = key;
         }
 
         public HMAC GetFileTransferMACCipher()
         {
             if (!this.IsLoggedOnToVault)
                 throw new SystemException();
-            byte[] numArray = (byte[])this.Session["FileTransferMACKey"];
-            if (numArray == null || numArray.Length == 0)
+            byte[] key = (byte[])this.Session["FileTransferMACKey"];
+            if (key == null || key.Length == 0)
                 throw new SystemException("Invalid file transfer key.");
-             byte[] key = numArray;
-            return (HMAC)new HMACSHA256(key);
+            return new HMACSHA256(key);
         }
 
         public void LoadDefaultSessionSettings()
         {
             PRIVITORSession session = this.m_Session;
-            this.AuthenticationToken = (COMAPI.Authentication)null;
-            this.Connection = (IConnection)null;
+            this.AuthenticationToken = null;
+            this.Connection = null;
             if (this.Options.SessionTimeout > 0)
                 System.Web.HttpContext.Current.Session.Timeout = this.Options.SessionTimeout;
             string applicationTitle = this.Options.ApplicationTitle;
@@ -390,7 +388,7 @@ namespace MivaLia
             bool loginAllowed = this.Options.IsWindowsLoginAllowed;
             this.Options.AssociateVaultIDsAndGUIDs();
             session["szTitle"] = string.Concat((object)Helper.LoadResourceString(0, 30000, false), (object)" ", this.Application["Version"]);
-            session["bConfirmBeforeOpenFileIfCheckedOutToOtherUser"] = (object)false;
+            session["bConfirmBeforeOpenFileIfCheckedOutToOtherUser"] = false;
         }
 
         public void UpgradeToWriter()
@@ -411,18 +409,18 @@ namespace MivaLia
 
         public Action AcquireWriterLock()
         {
-            Action releaseMethod = (Action)null;
+            Action releaseMethod = null;
             if (this.Session.Lock.IsWriteLockHeld)
-                return (Action)(() => {});
+                return () => {};
             if (this.Session.Lock.IsReadLockHeld)
             {
                 this.UpgradeToWriter();
                 if (releaseMethod == null)
-                    releaseMethod = (Action)(() => this.DowngradeToReader());
+                    releaseMethod = () => this.DowngradeToReader();
                 return releaseMethod;
             }
             this.Session.Lock.EnterWriteLock();
-            return (Action)(() => this.Session.Lock.ExitWriteLock());
+            return () => this.Session.Lock.ExitWriteLock();
         }
 
         public void WithImpersonation(Action action)
@@ -436,7 +434,7 @@ namespace MivaLia
             {
                 if (this.Connection is WindowsConnection)
                 {
-                    WindowsImpersonationContext impersonationContext = (WindowsImpersonationContext)null;
+                    WindowsImpersonationContext impersonationContext = null;
                     try
                     {
                         impersonationContext = WindowsIdentity.Impersonate(((WindowsConnection)this.Connection).Token);
@@ -490,10 +488,10 @@ namespace MivaLia
             {
                 if (this.m_settingsCache == null)
                 {
-                    if (this.Vault == (CyviRelAPI.Vault)null || !((CyviRelAPI.IVault)this.Vault).LoggedIn)
+                    if (this.Vault == null || !this.Vault.LoggedIn)
                         this.m_settingsCache = new Settings();
                     else
-                        this.m_settingsCache = new Settings(this, ((CyviRelAPI.IVault)this.Vault).GetGUID());
+                        this.m_settingsCache = new Settings(this, this.Vault.GetGUID());
                 }
                 return this.m_settingsCache;
             }
@@ -511,7 +509,7 @@ namespace MivaLia
         {
             get
             {
-                return this.Vault != (CyviRelAPI.Vault)null;
+                return this.Vault != null;
             }
         }
 
@@ -519,7 +517,7 @@ namespace MivaLia
         {
             get
             {
-                return CyviRel.Web.Service.Structs.Vault.parseCollection(((CyviRelAPI.CyviRelServerApplication)this.CyviRelApplication).GetOnlineVaults());
+                return CyviRel.Web.Service.Structs.Vault.parseCollection(this.CyviRelApplication.GetOnlineVaults());
             }
         }
 
@@ -530,8 +528,8 @@ namespace MivaLia
                 IConnection connection = this.Connection;
                 if (connection == null)
                     return false;
-                CyviRelAPI.CyviRelServerApplication mfFilesApplication = connection.Application;
-                return mfFilesApplication != (CyviRelAPI.CyviRelServerApplication)null;
+                CyviRelAPI.CyviRelServerApplication application = connection.Application;
+                return application != null;
             }
         }
 
@@ -543,7 +541,7 @@ namespace MivaLia
             }
             private set
             {
-                this.Session["Connection"] = (object)value;
+                this.Session["Connection"] = value;
             }
         }
 
@@ -553,7 +551,7 @@ namespace MivaLia
             {
                 IConnection connection = this.Connection;
                 if (connection == null)
-                    return (CyviRelAPI.Vault)null;
+                    return null;
                 return connection.Vault;
             }
         }
@@ -564,7 +562,7 @@ namespace MivaLia
             {
                 IConnection connection = this.Connection;
                 if (connection == null)
-                    return (CyviRelAPI.CyviRelServerApplication)null;
+                    return null;
                 return connection.Application;
             }
         }
@@ -577,7 +575,7 @@ namespace MivaLia
             }
             set
             {
-                this.Session["canUseMobileSite"] = (object)value;
+                this.Session["canUseMobileSite"] = value;
             }
         }
 
@@ -607,24 +605,24 @@ namespace MivaLia
             }
         }
 
-        public COMAPI.Authentication AuthenticationToken
+        public Authentication AuthenticationToken
         {
             get
             {
-                return (COMAPI.Authentication)this.Session["AuthenticationToken"];
+                return (Authentication)this.Session["AuthenticationToken"];
             }
             protected set
             {
-                this.Session["AuthenticationToken"] = (object)value;
+                this.Session["AuthenticationToken"] = value;
             }
         }
 
-        public COMAPI.Authentication CurrentAuthenticationToken
+        public Authentication CurrentAuthenticationToken
         {
             get
             {
                 if (this.Connection == null)
-                    return (COMAPI.Authentication)null;
+                    return null;
                 return this.Connection.AuthenticationToken;
             }
         }
@@ -654,7 +652,7 @@ namespace MivaLia
         {
             get
             {
-                return this.Application[((CyviRelAPI.ISessionInfo)((CyviRelAPI.IVault)this.Vault).SessionInfo).UserID.ToString()];
+                return this.Application[this.Vault.SessionInfo.UserID.ToString()];
             }
         }
 
@@ -670,9 +668,9 @@ namespace MivaLia
         private void SetSecureStringToSession(string str, string key)
         {
             SecureString secureString1 = this.Session[key] as SecureString;
-            if (secureString1 != (SecureString)null)
+            if (secureString1 != null)
                 secureString1.Dispose();
-            SecureString secureString2 = (SecureString)null;
+            SecureString secureString2 = null;
             if (str != null)
             {
                 secureString2 = new SecureString();
@@ -680,14 +678,14 @@ namespace MivaLia
                     secureString2.AppendChar(c);
                 secureString2.MakeReadOnly();
             }
-            this.Session[key] = (object)secureString2;
+            this.Session[key] = secureString2;
         }
 
         private string GetSecureStringFromSession(string key)
         {
             SecureString secureString = this.Session[key] as SecureString;
-            if (secureString == (SecureString)null)
-                return (string)null;
+            if (secureString == null)
+                return null;
             IntPtr bstr = Marshal.SecureStringToBSTR(secureString);
             try
             {
