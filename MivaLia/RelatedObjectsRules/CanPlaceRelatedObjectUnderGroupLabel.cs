@@ -39,22 +39,20 @@ namespace MivaLia.RelatedObjectsRules
 			string regPath = Helper.GetRelationshipRuleKey( logicContext.CyviRelVersion, logicContext.Vault.Name );
 			regPath += @"\CanPlaceRelatedObjectUnderGroupLabel";
 
-			// The variable name is reused from another rule class; the key opened here is the
-			// group label rule key.
-			RegistryKey CanShowRelatedObjectsForMainObject = Registry.LocalMachine.OpenSubKey(regPath);
+			RegistryKey rulesKey = Registry.LocalMachine.OpenSubKey(regPath);
 
 			List<CanPlaceRelatedObjectUnderGroupLabel> list = new List<CanPlaceRelatedObjectUnderGroupLabel>();
 			// A missing rule key yields an empty list.
-			if (CanShowRelatedObjectsForMainObject == null)
+			if (rulesKey == null)
 			{
 				return list;
 			}
 
-			foreach (string name in CanShowRelatedObjectsForMainObject.GetSubKeyNames())
+			foreach (string name in rulesKey.GetSubKeyNames())
             {
                 CanPlaceRelatedObjectUnderGroupLabel rule;
                 // Each subkey is one rule; the subkey is disposed once its values are read.
-                using (RegistryKey ruleKey = CanShowRelatedObjectsForMainObject.OpenSubKey(name))
+                using (RegistryKey ruleKey = rulesKey.OpenSubKey(name))
                 {
                     rule = GetRule();
                     rule.ReadFromRegistry(ruleKey);
@@ -62,7 +60,7 @@ namespace MivaLia.RelatedObjectsRules
 
 				list.Add(rule);
 			}
-			CanShowRelatedObjectsForMainObject.Close();
+			rulesKey.Close();
 
 			return list;
 		}

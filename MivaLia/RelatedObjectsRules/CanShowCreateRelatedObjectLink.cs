@@ -66,20 +66,20 @@ namespace MivaLia.RelatedObjectsRules
 			// rule lists come from one set of entries.
 			regPath += @"\CanPlaceRelatedObjectUnderGroupLabel"; // We use the same types
 
-			RegistryKey CanShowRelatedObjectsForMainObject = Registry.LocalMachine.OpenSubKey(regPath);
+			RegistryKey rulesKey = Registry.LocalMachine.OpenSubKey(regPath);
 
 			List<CanShowCreateRelatedObjectLink> list = new List<CanShowCreateRelatedObjectLink>();
 			// A missing rule key yields an empty list.
-			if (CanShowRelatedObjectsForMainObject == null)
+			if (rulesKey == null)
 			{
 				return list;
 			}
 
-			foreach (string name in CanShowRelatedObjectsForMainObject.GetSubKeyNames())
+			foreach (string name in rulesKey.GetSubKeyNames())
             {
                 CanShowCreateRelatedObjectLink rule;
                 // Each subkey is one rule, disposed once read.
-                using (RegistryKey ruleKey = CanShowRelatedObjectsForMainObject.OpenSubKey(name))
+                using (RegistryKey ruleKey = rulesKey.OpenSubKey(name))
                 {
                     rule = GetRule();
                     rule.ReadFromRegistry(ruleKey);

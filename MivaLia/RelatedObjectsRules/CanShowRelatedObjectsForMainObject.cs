@@ -34,27 +34,27 @@ namespace MivaLia.RelatedObjectsRules
 			string regPath = Helper.GetRelationshipRuleKey( logicContext.CyviRelVersion, logicContext.Vault.Name );
 			regPath += @"\CanShowRelatedObjectsForMainObject";
 
-			RegistryKey CanShowRelatedObjectsForMainObject = Registry.LocalMachine.OpenSubKey(regPath);
+			RegistryKey rulesKey = Registry.LocalMachine.OpenSubKey(regPath);
 
 			List<CanShowRelatedObjectsForMainObject> list = new List<CanShowRelatedObjectsForMainObject>();
 			// A missing rule key yields an empty list, not null.
-			if (CanShowRelatedObjectsForMainObject == null)
+			if (rulesKey == null)
 			{
 				return list;
 			}
 
-			foreach (string name in CanShowRelatedObjectsForMainObject.GetSubKeyNames())
+			foreach (string name in rulesKey.GetSubKeyNames())
             {
                 CanShowRelatedObjectsForMainObject rule;
                 // Each subkey is one rule, and it is closed once read.
-                using (RegistryKey ruleKey = CanShowRelatedObjectsForMainObject.OpenSubKey(name))
+                using (RegistryKey ruleKey = rulesKey.OpenSubKey(name))
                 {
                     rule = GetCanShowRelatedObjectsForMainObjectRule();
                     rule.ReadFromRegistry(ruleKey);
                 }
                 list.Add(rule);
             }
-			CanShowRelatedObjectsForMainObject.Close();
+			rulesKey.Close();
 
 			return list;
 		}

@@ -67,23 +67,21 @@ namespace MivaLia.RelatedObjectsRules
 			string regPath = Helper.GetRelationshipRuleKey( logicContext.CyviRelVersion, logicContext.Vault.Name );
 			regPath += @"\CanShowRelationshipAsRelatedObject";
 
-			RegistryKey CanShowRelationshipAsRelatedObject = Registry.LocalMachine.OpenSubKey(regPath);
+			RegistryKey rulesKey = Registry.LocalMachine.OpenSubKey(regPath);
 
 			List<CanShowRelationshipAsRelatedObject> list = new List<CanShowRelationshipAsRelatedObject>();
 			// A missing rule key yields an empty list.
-			if (CanShowRelationshipAsRelatedObject == null)
+			if (rulesKey == null)
 			{
 				return list;
 			}
 
-			foreach (string name in CanShowRelationshipAsRelatedObject.GetSubKeyNames())
+			foreach (string name in rulesKey.GetSubKeyNames())
 			{
 			    CanShowRelationshipAsRelatedObject rule;
-			    using (RegistryKey ruleKey = CanShowRelationshipAsRelatedObject.OpenSubKey(name))
+			    using (RegistryKey ruleKey = rulesKey.OpenSubKey(name))
 			    {
-			        // The factory here has the same name as the one in
-			        // CanShowRelatedObjectsForMainObject but returns this class.
-			        rule = GetCanShowRelatedObjectsForMainObjectRule();
+			        rule = GetCanShowRelationshipAsRelatedObjectRule();
 			        rule.ReadFromRegistry(ruleKey);
 			    }
 			    list.Add(rule);
@@ -137,7 +135,7 @@ namespace MivaLia.RelatedObjectsRules
 			}
 		}
 
-		public static CanShowRelationshipAsRelatedObject GetCanShowRelatedObjectsForMainObjectRule()
+		public static CanShowRelationshipAsRelatedObject GetCanShowRelationshipAsRelatedObjectRule()
 		{
 			return new CanShowRelationshipAsRelatedObject();
 		}
