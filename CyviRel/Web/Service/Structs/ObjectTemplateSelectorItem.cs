@@ -79,13 +79,13 @@ namespace CyviRel.Web.Service.Structs
 			// Where applicable, add the type-specific details.
 			if (type == ObjectTemplateSelectorItemType.ObjectTemplate)
 			{
-				int created = int.Parse(parts[1]);
-				int layoutID = int.Parse(parts[2]);
+				int objectId = int.Parse(parts[1]);
+				int classId = int.Parse(parts[2]);
 				return new ObjectTemplateSelectorItem
 				{
 					Type = type,
-					ObjectID = created,
-					ClassID = layoutID
+					ObjectID = objectId,
+					ClassID = classId
 				};
 
 			}
