@@ -103,7 +103,7 @@ namespace CyviRel.Web.Service.Structs
             this.LastModifiedUtc = DateTime.SpecifyKind(mfObjVersion.LastModifiedUtc, DateTimeKind.Utc);
             // The local field starts as the same UTC instant and is shifted below only when a
             // valid offset header is present.
-            this.LastModified = (DateTime)this.LastModifiedUtc;
+            this.LastModified = this.LastModifiedUtc;
             this.Class = mfObjVersion.Class;
             this.Deleted = mfObjVersion.Deleted;
             this.DisplayID = mfObjVersion.DisplayID;
@@ -114,7 +114,7 @@ namespace CyviRel.Web.Service.Structs
             this.CheckedOutToUserName = mfObjVersion.CheckedOutToUserName;
             this.CheckedOutFrom = mfObjVersion.CheckedOutToHostName;
             this.CheckedOutAtUtc = DateTime.SpecifyKind(mfObjVersion.CheckedOutAtUtc, DateTimeKind.Utc);
-            this.CheckedOutAt = (DateTime)this.CheckedOutAtUtc;
+            this.CheckedOutAt = this.CheckedOutAtUtc;
             this.SingleFile = mfObjVersion.SingleFile;
             // Both the From and FromThis fields take the same source flag, and To and ToThis
             // likewise, so each pair always matches.
@@ -125,12 +125,12 @@ namespace CyviRel.Web.Service.Structs
             this.HasAssignments = mfObjVersion.HasAssignments;
             this.ThisVersionLatestToThisUser = mfObjVersion.ThisVersionLatestToThisUser;
             this.CreatedUtc = DateTime.SpecifyKind(mfObjVersion.CreatedUtc, DateTimeKind.Utc);
-            this.Created = (DateTime)this.CreatedUtc;
+            this.Created = this.CreatedUtc;
             this.VisibleAfterOperation = mfObjVersion.VisibleAfterOperation;
             this.ObjectVersionFlags = mfObjVersion.ObjectVersionFlags;
             this.IsStub = mfObjVersion.IsStub;
             this.AccessedByMeUtc = DateTime.SpecifyKind(mfObjVersion.AccessedByMeUtc, DateTimeKind.Utc);
-            this.AccessedByMe = (DateTime)this.AccessedByMeUtc;
+            this.AccessedByMe = this.AccessedByMeUtc;
             this.ObjectGUID = mfObjVersion.ObjectGUID;
 
             DateTime modified = this.LastModifiedUtc;
