@@ -176,15 +176,11 @@ namespace CyviRel.Web.Service
             // complete in one round are usable here.
             PluginConnection connection = new PluginConnection(appl, logic.Options, PluginInfo, attempt, stringDictionary);
 
-            CyviRel.Web.Service.Context.Connection.PluginConnection connectionTmp = connection;
-
             // The second login targets the same vault as the session, identified by GUID.
-            CyviRelAPI.Vault vault = connectionTmp.LogInToVault(logic.Vault.GetGUID());
+            CyviRelAPI.Vault vault = connection.LogInToVault(logic.Vault.GetGUID());
 
             if (vault.LoggedIn)
             {
-                CyviRelAPI.VaultObjectPropertyOperations propertyOperations = vault.ObjectPropertyOperations;
-
                 CyviRelAPI.ObjectVersionAndProperties propAndVersion;
                 try
                 {
