@@ -84,7 +84,7 @@ namespace CyviRel.Web.Service.Context.Connection
         private void WithImpersonation(Action action)
         {
             var winId = (WindowsIdentity)System.Web.HttpContext.Current.User.Identity;
-            var hook = this.Token;
+            var impersonationToken = this.Token;
 
             // Mono has no Windows tokens to impersonate: the call runs under the request's principal.
             if (Type.GetType("Mono.Runtime") != null)
@@ -96,7 +96,7 @@ namespace CyviRel.Web.Service.Context.Connection
             // A delegation-level token can be passed on to a remote server, so it is always used.
             if (winId.ImpersonationLevel == TokenImpersonationLevel.Delegation)
             {
-                hook = winId.Token;
+                impersonationToken = winId.Token;
             }
             else if (winId.ImpersonationLevel == TokenImpersonationLevel.Impersonation)
             {
@@ -105,7 +105,7 @@ namespace CyviRel.Web.Service.Context.Connection
                 if (String.IsNullOrEmpty(options.Server) || options.Server.ToLowerInvariant() == "localhost")
                 {
                     // The code is executed in process, the impersonated token will suffice
-                    hook = winId.Token;
+                    impersonationToken = winId.Token;
                 }
                 else if (this.Token == IntPtr.Zero)
                 {
@@ -115,7 +115,7 @@ namespace CyviRel.Web.Service.Context.Connection
 
             // Reached when the identity has neither level and no token was stored from an earlier
             // call.
-            if (hook == IntPtr.Zero)
+            if (impersonationToken == IntPtr.Zero)
             {
                 throw new InvalidOperationException("Authentication failed. Single sign-on requires impersonation context.");
             }
@@ -123,18 +123,17 @@ namespace CyviRel.Web.Service.Context.Connection
             WindowsImpersonationContext context = null;
             try
             {
-                context = WindowsIdentity.Impersonate(hook);
+                context = WindowsIdentity.Impersonate(impersonationToken);
 
-                var ident = WindowsIdentity.GetCurrent();
                 action();
 
                 // The stored copy lets later requests reach a remote server without a delegating
                 // identity; level 2 is the impersonation level passed to DuplicateToken. The copy it
                 // replaces is closed.
-                if (Token != hook)
+                if (Token != impersonationToken)
                 {
                     System.IntPtr tkn;
-                    WindowsConnection.DuplicateToken(hook, 2, out tkn);
+                    WindowsConnection.DuplicateToken(impersonationToken, 2, out tkn);
                     if (this.Token != IntPtr.Zero)
                         WindowsConnection.CloseHandle(this.Token);
                     this.Token = tkn;
