@@ -109,13 +109,13 @@ namespace CyviRel.Web.Service.Structs
                                 {
                                     // The icon comes from the first character after the last "/",
                                     // e.g. "/V9" gives 'V' and "Listing/CommonViewFolder".
-                                    int iconTypeVV = goToItem.TargetPath.LastIndexOf("/") + 1;
+                                    int iconTypeIndex = goToItem.TargetPath.LastIndexOf("/") + 1;
                                     // A path ending in "/" has no character after the slash; the
                                     // item keeps its empty icon and processing moves to the next
                                     // subkey.
-                                    if (iconTypeVV >= goToItem.TargetPath.Length)
+                                    if (iconTypeIndex >= goToItem.TargetPath.Length)
                                         continue;
-                                    char iconType = goToItem.TargetPath[iconTypeVV];
+                                    char iconType = goToItem.TargetPath[iconTypeIndex];
                                     switch(iconType)
                                     {
                                         case 'V': goToItem.Icon = "Listing/CommonViewFolder"; break;
