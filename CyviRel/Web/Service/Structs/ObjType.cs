@@ -73,13 +73,13 @@ namespace CyviRel.Web.Service.Structs
 					this.ReadOnlyPropertiesDuringInsert.Add(Convert.ToInt32(enumerator.Current));
 				}
 			}
-			List<ObjectTypeTargetForBrowsing> otftb = new List<ObjectTypeTargetForBrowsing>();
-			foreach (CyviRelAPI.ObjectTypeTargetForBrowsing _otftb in objType.ObjectTypeTargetsForBrowsing)
+			List<ObjectTypeTargetForBrowsing> targetsForBrowsing = new List<ObjectTypeTargetForBrowsing>();
+			foreach (CyviRelAPI.ObjectTypeTargetForBrowsing mfTargetForBrowsing in objType.ObjectTypeTargetsForBrowsing)
 			{
-				ObjectTypeTargetForBrowsing otftbs = new ObjectTypeTargetForBrowsing(_otftb);
-				otftb.Add(otftbs);
+				ObjectTypeTargetForBrowsing targetForBrowsing = new ObjectTypeTargetForBrowsing(mfTargetForBrowsing);
+				targetsForBrowsing.Add(targetForBrowsing);
 			}
-			objectTypeTargetsForBrowsing = otftb.ToArray();
+			objectTypeTargetsForBrowsing = targetsForBrowsing.ToArray();
 		}
 		public ObjType()
 		{
