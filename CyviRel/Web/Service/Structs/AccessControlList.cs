@@ -39,8 +39,8 @@ namespace CyviRel.Web.Service.Structs
             // ID, so callers must check for null.
             if (IsPsudoUser)
             {
-                UserOrUserGroupIDs pudoUserIds = entryKey.GetResolvedPseudoUserOrGroupIDs();
-                foreach (UserOrUserGroupID uoid in pudoUserIds)
+                UserOrUserGroupIDs pseudoUserIds = entryKey.GetResolvedPseudoUserOrGroupIDs();
+                foreach (UserOrUserGroupID uoid in pseudoUserIds)
                 {
                     if (PsudoUserID == null)
                         PsudoUserID = new List<UserOrGroupIDObject>();

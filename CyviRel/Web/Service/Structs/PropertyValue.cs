@@ -58,12 +58,12 @@ namespace CyviRel.Web.Service.Structs
 		public static PropertyValues ParseProperties(IEnumerable<PropertyValue> values, bool cullNullValues)
 		{
 			PropertyValues returnValues = new PropertyValuesClass();
-			foreach (PropertyValue reportValue in values)
+			foreach (PropertyValue propertyValue in values)
 			{
-				if (!cullNullValues || reportValue.TypedValue != null)
+				if (!cullNullValues || propertyValue.TypedValue != null)
 				{
 					// Index -1 appends, so input order is kept.
-					returnValues.Add(-1, reportValue.toMFType());
+					returnValues.Add(-1, propertyValue.toMFType());
 				}
 			}
 			return returnValues;
