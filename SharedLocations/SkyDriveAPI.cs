@@ -256,35 +256,35 @@ namespace SharedLocations
 
             // Upload the file by making a PUT request
             // to the SkyDrive API.
-            SkyDriveUploadResponse result2 = null;
+            SkyDriveUploadResponse uploadResponse = null;
 
             SkyDriveAPI.MakeRequest(
                 "PUT",    /* verb */
                 null,     /* contentType */
                 uri,      /* uri */
                 body,     /* body */
-                out result2        /* result */
+                out uploadResponse        /* result */
                 );
 
             // The id of the uploaded file is then used to request a share link of the chosen kind.
-            fileId = result2.id;
+            fileId = uploadResponse.id;
 
             uri = string.Format(
                 "https://apis.live.net/v5.0/{0}/{1}?access_token={2}",
-                Uri.EscapeDataString(result2.id),
+                Uri.EscapeDataString(uploadResponse.id),
                 Uri.EscapeDataString(GetLinkTypeIdentifier(linkType)),
                 Uri.EscapeDataString(accessToken)
                 );
-            SkyDriveLink result3 = null;
+            SkyDriveLink linkResponse = null;
             SkyDriveAPI.MakeRequest(
                 "GET",    /* verb */
                 null,     /* contentType */
                 uri,      /* uri */
                 null,     /* body */
-                out result3        /* result */
+                out linkResponse        /* result */
                 );
 
-            string link = result3.link;
+            string link = linkResponse.link;
 
             // The link is rewritten only when all three markers are present, e.g.
             // ".../redir.aspx?cid=X&parid=Y&page=1" becomes ".../redir?page=1". The parid rule
@@ -319,17 +319,17 @@ namespace SharedLocations
                   Uri.EscapeDataString(link)
                   );
 
-            ShortenedLink result2 = null;
+            ShortenedLink shortenedLink = null;
 
             SkyDriveAPI.MakeRequest(
                 "GET",    /* verb */
                 null,     /* contentType */
                 uri,      /* uri */
                 null,     /* body */
-                out result2        /* result */
+                out shortenedLink        /* result */
                 );
             
-            return result2.data.url;
+            return shortenedLink.data.url;
         }
 
         private class ShortenedLink
@@ -379,34 +379,34 @@ namespace SharedLocations
 
                 // Upload the file by making a PUT request
                 // to the SkyDrive API.
-                SkyDriveUploadResponse result2 = null;
+                SkyDriveUploadResponse uploadResponse = null;
 
                 SkyDriveAPI.MakeRequest(
                     "PUT",    /* verb */
                     null,     /* contentType */
                     uri,      /* uri */
                     body,     /* body */
-                    out result2        /* result */
+                    out uploadResponse        /* result */
                     );
 
-                fileId = result2.id;
+                fileId = uploadResponse.id;
 
                 uri = string.Format(
                     "https://apis.live.net/v5.0/{0}/{1}?access_token={2}",
-                    Uri.EscapeDataString(result2.id),
+                    Uri.EscapeDataString(uploadResponse.id),
                     Uri.EscapeDataString(GetLinkTypeIdentifier(linkType)),
                     Uri.EscapeDataString(accessToken)
                     );
-                SkyDriveLink result3 = null;
+                SkyDriveLink linkResponse = null;
                 SkyDriveAPI.MakeRequest(
                     "GET",    /* verb */
                     null,     /* contentType */
                     uri,      /* uri */
                     null,     /* body */
-                    out result3        /* result */
+                    out linkResponse        /* result */
                     );
 
-                string link = result3.link;
+                string link = linkResponse.link;
                 if (link.IndexOf("/redir.aspx?") != -1 &&
                     link.IndexOf("?cid=") != -1 &&
                     link.IndexOf("&parid=") != -1
