@@ -3,7 +3,6 @@ using System.Web;
 using PRIVITOR.Utils;
 using PRIVITOR.RestFilters;
 using CyviRel.Web.Service.Extension;
-using PRIVITOR.RestCommon;
 
 namespace PRIVITOR.RestFilters
 {

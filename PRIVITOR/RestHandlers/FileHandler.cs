@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using PRIVITOR.Utils;
-using Parser = CyviRel.Web.Service.Parser;
 using CyviRel.Web.Service;
 using System.Runtime.InteropServices;
 using CyviRelAPI;

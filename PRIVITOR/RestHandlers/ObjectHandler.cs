@@ -12,7 +12,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using PRIVITOR.Comparers;
 using System.Reflection;
-using PRIVITOR.ObjectSummary;
 using ObjectVersion = CyviRel.Web.Service.Structs.ObjectVersion;
 using PropertyValue = CyviRel.Web.Service.Structs.PropertyValue;
 using Lookup = CyviRel.Web.Service.Structs.Lookup;

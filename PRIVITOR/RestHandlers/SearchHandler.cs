@@ -9,8 +9,6 @@ using System.Web.Script.Serialization;
 using CyviRel.Web.Service;
 using CyviRel.Web.Service.Structs;
 using CyviRel.Web.Service.Structs.Input;
-using CyviRel.Web.Service.Attributes;
-using CyviRel.Web.Service.Exceptions;
 using System.Collections;
 using CyviRelAPI;
 using PRIVITOR.Utils;

@@ -14,7 +14,6 @@ using CyviRelAPI;
 using CyviRel.Web.Service;
 using CyviRel.Web.Service.Structs;
 using MivaLia;
-using CyviRel.Web.Service.Util;
 using CyviRel.Web.Resources;
 
 using M_Files = CyviRelAPI;

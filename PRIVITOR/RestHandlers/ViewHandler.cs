@@ -4,15 +4,11 @@ namespace PRIVITOR.RestHandlers
     using System.Collections.Generic;
     using CyviRelAPI;
     using MivaLia;
-    using PRIVITOR.MFWSR;
     using System.IO;
     using System.Text;
-    using PRIVITOR.Logic;
     using CyviRel.Web.Service;
     using CyviRel.Web.Service.Structs.Input;
-    using CyviRel.Web.Service.Attributes;
     using PRIVITOR.Utils;
-    using PRIVITOR.AppContext.Utils;
 
     /// <summary>
     /// Handles Views(VaultView) based requests.

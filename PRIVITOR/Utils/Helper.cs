@@ -14,7 +14,6 @@ using System.IO;
 
 using Microsoft.Win32;
 using CyviRelAPI;
-using PRIVITOR.WebClasses.Exceptions;
 namespace PRIVITOR.Utils
 {
     /// <summary>

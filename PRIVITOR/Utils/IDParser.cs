@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using CyviRel.Web.Service.Extension;
-using PRIVITOR.WebClasses.Exceptions;
 
 namespace PRIVITOR.Utils
 {

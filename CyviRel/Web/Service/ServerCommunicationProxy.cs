@@ -4,17 +4,9 @@ namespace CyviRel.Web.Service
     using CyviRelAPI;
     using System.Web;
     using CyviRel.AuthenticationProviders;
-    using PRIVITOR.MFWSR;
-    using PRIVITOR.MFWSR.Error;
-    using PRIVITOR.Logic;
     using MivaLia;
-    using CyviRel.Web.Service.Context.Commands;
     using CyviRel.Web.Service.Context.Connection;
-    using PRIVITOR.AppContext.Logger;
     using PRIVITOR.Utils;
-    using PRIVITOR.Logic.SessionMaintainer;
-    using CyviRel.Web.Service.Container;
-    using PRIVITOR.AppContext.Utils;
 
     /// <summary>
     /// Signs a user in through an authentication plugin, which may take several rounds. Also
