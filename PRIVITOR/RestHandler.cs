@@ -27,7 +27,7 @@ namespace PRIVITOR
         /// <summary>
         /// Condition type used when the filter allows all items.
         /// </summary>
-        private const MFConditionType AllowAllConditionType = (MFConditionType)12;
+        private const MFConditionType AllowAllConditionType = MFConditionType.MFConditionTypeMatchesWildcardPattern;
 
         private LogicContext logicContext;
 

@@ -530,7 +530,7 @@ namespace PRIVITOR.RestHandlers
             foreach (CyviRelAPI.PropertyValue PropertyValue in pv)
             {
                 bool bEnded = false;
-                if (PropertyValue.PropertyDef == 44)
+                if (PropertyValue.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefAssignedTo)
                 {
                     CyviRel.Web.Service.Structs.TypedValue ztv = new CyviRel.Web.Service.Structs.TypedValue(PropertyValue.TypedValue);
                     if (ztv.Lookups == null || ztv.Lookups.Length <= 0)
@@ -722,14 +722,14 @@ namespace PRIVITOR.RestHandlers
             var objectAndProperties = LogicContext.Vault.ObjectOperations.GetLatestObjectVersionAndProperties(objVer.ObjID, true, false);
 
             // Check if the client wants to change the name. 
-            bool wantsToChangeName = properties.Any(x => x.PropertyDef == 0);
+            bool wantsToChangeName = properties.Any(x => x.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle);
 
             bool different = false;
             int paramMatch = 0;
 
             foreach (CyviRelAPI.PropertyValue pv in objectAndProperties.Properties)
             {
-                if (wantsToChangeName || pv.PropertyDef != 0)
+                if (wantsToChangeName || pv.PropertyDef != (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle)
                 {
                     bool match = false;
 
@@ -749,7 +749,7 @@ namespace PRIVITOR.RestHandlers
                                     pv.PropertyDef == 33)
                                 {
                                     // A change of the class property requires setting all properties
-                                    if (newMFPropertyValue.PropertyDef == 100)
+                                    if (newMFPropertyValue.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass)
                                     {
                                         bResend = true;
                                     }
@@ -812,7 +812,7 @@ namespace PRIVITOR.RestHandlers
                     for (int i = 1; i <= intPropertyValues.Count; ++i)
                     {
                         CyviRelAPI.PropertyValue pv = intPropertyValues[i];
-                        if (pv.PropertyDef == 100)
+                        if (pv.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass)
                         {
                             intPropertyValues.Remove(i);
                             break;
@@ -863,7 +863,7 @@ namespace PRIVITOR.RestHandlers
             }
 
             // Get the object's class and the class's name property def.
-            var classId = objectAndProperties.Properties.SearchForProperty(100).TypedValue.GetValueAsLookup().Item;
+            var classId = objectAndProperties.Properties.SearchForProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass).TypedValue.GetValueAsLookup().Item;
             var objectClass = LogicContext.Vault.ClassOperations.GetObjectClass(classId);
             var classNamePropertyID = objectClass.NamePropertyDef;
 
@@ -1273,7 +1273,7 @@ namespace PRIVITOR.RestHandlers
                 var properties = LogicContext.Vault.ObjectPropertyOperations.GetProperties(objVersion.ObjVer);
 
                 // Get the object's class and the class's name property def.
-                var SFOclassId = properties.SearchForProperty(100).TypedValue.GetValueAsLookup().Item;
+                var SFOclassId = properties.SearchForProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass).TypedValue.GetValueAsLookup().Item;
                 var SFOLclass = LogicContext.Vault.ClassOperations.GetObjectClass(SFOclassId);
                 var SFOclassNamePropertyDefId = SFOLclass.NamePropertyDef;
 
@@ -1286,13 +1286,13 @@ namespace PRIVITOR.RestHandlers
                     object inpValue = null;
                     try
                     {
-                        inpValue = properties.SearchForProperty(37).TypedValue.Value;
+                        inpValue = properties.SearchForProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefIsTemplate).TypedValue.Value;
                     }
                     catch (Exception ex)
                     {
                         throw new Exception(string.Format("The property '{0}' has an automatically generated value.", classNamePropertyDef.Name), ex);
                     }
-                    if (properties.SearchForProperty(37).TypedValue.IsNULL() || !(bool)inpValue)
+                    if (properties.SearchForProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefIsTemplate).TypedValue.IsNULL() || !(bool)inpValue)
                     {
                         // If the value is NULL, no value exists to be used
                         // => no input property value for the value function => trigger now
@@ -1434,7 +1434,7 @@ namespace PRIVITOR.RestHandlers
                 if (property.TypedValue != null)
                 {
                     properties.Add(-1, property.toMFType());
-                    if (property.PropertyDef == 22)
+                    if (property.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefSingleFileObject)
                     {
                         singleFileFound = (bool)property.TypedValue.Value;
                     }
@@ -1451,7 +1451,7 @@ namespace PRIVITOR.RestHandlers
                 tv.SetValueToLookup(newLookup);
 
                 var pv = new CyviRelAPI.PropertyValue();
-                pv.PropertyDef = 38;
+                pv.PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefWorkflow;
                 pv.Value = tv;
                 properties.Add(-1, pv);
             }
@@ -1766,8 +1766,8 @@ namespace PRIVITOR.RestHandlers
 
             // Make versionstate pv
             var versionState = new CyviRelAPI.ObjectVersionWorkflowState();
-            int xWorkflowPropertyDefID = 38;
-            int xStatePropertyDefID = 39;
+            int xWorkflowPropertyDefID = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefWorkflow;
+            int xStatePropertyDefID = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState;
             int xCommentPropertyDefID = 33;
 
             // Set workflow

@@ -232,7 +232,7 @@ namespace PRIVITOR.RestHandlers
         public String UserName()
         {
             int uid = LogicContext.Vault.CurrentLoggedInUserID;
-            return LogicContext.Vault.ValueListItemOperations.GetValueListItemByID(6, uid).Name;
+            return LogicContext.Vault.ValueListItemOperations.GetValueListItemByID((int)CyviRelAPI.MFBuiltInValueList.MFBuiltInValueListUsers, uid).Name;
         }
 
         [RestMethod("/session/onlinevaults")]

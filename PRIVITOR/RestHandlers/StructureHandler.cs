@@ -144,7 +144,7 @@ namespace PRIVITOR.RestHandlers
         [RestMethod("/objects/(int:typeID)/(int:objectID)/(int:version)/objectClassIcon", RawOutput = true)]
         public void GetObjectIcon(string typeID, string objectID, string version)
         {
-            int classPropertyDef = 100;
+            int classPropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass;
             PropertyValue classProperty = LogicContext.Vault.ObjectPropertyOperations.GetProperty(Parser.GetObjVer(typeID, objectID, version), classPropertyDef);
             CyviRel.Web.Service.Structs.PropertyValue classPropvalue = new CyviRel.Web.Service.Structs.PropertyValue(classProperty);
             this.GetClassIcon(typeID, classPropvalue.TypedValue.Lookup.Item.ToString());
