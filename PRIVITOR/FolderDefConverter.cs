@@ -58,7 +58,7 @@ namespace PRIVITOR
                                                 new StackNode<string>("value", "valueSegment", new IParserNode[] {
                                                     new CollectionNode<string>("value", "valueSegment",
                                                         new CharNode('/', new IParserNode[] {
-                                                            new ValueNode("valueSegment", (object)"/",
+                                                            new ValueNode("valueSegment", "/",
                                                                 new StackNode<string>("value", "valueSegment", new IParserNode[] {
                                                                     new FindNode('/', "valueSegment", true, new IParserNode[0])
                                                                 }))

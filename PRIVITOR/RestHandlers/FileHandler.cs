@@ -1018,7 +1018,7 @@ namespace PRIVITOR.RestHandlers
         {
             // Begins a new server-side upload session. The returned ID is what a later
             // UploadFileCommit attaches to a file version.
-            var uploadID = (int)LogicContext.Vault.ObjectFileOperations.UploadFileBlockBegin_32bit();
+            var uploadID = LogicContext.Vault.ObjectFileOperations.UploadFileBlockBegin_32bit();
             int tmp = UploadFileToCyviRel(inputStream, size, uploadID);
             return tmp;
         }
@@ -1066,7 +1066,7 @@ namespace PRIVITOR.RestHandlers
                 // that count, so a short read is continued on the next pass.
                 bytesRead = inputStream.Read(fileBlockArray, 0, blockBytes);
                 LogicContext.Vault.ObjectFileOperations.UploadFileBlock(uploadID, bytesRead,
-                    startingPoint + totalBytesRead, fileBlockArray as Array);
+                    startingPoint + totalBytesRead, fileBlockArray);
                 totalBytesRead += bytesRead;
             }
 

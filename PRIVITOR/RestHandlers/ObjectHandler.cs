@@ -127,7 +127,7 @@ namespace PRIVITOR.RestHandlers
         [RestMethod("/objects/(int:typeID)/(int:objID)/(int:version)/references/(int:referencedTypeID)/count")]
         public PrimitiveType<int> GetObjectReferencesCount(string typeID, string objectID, string version, string referencedTypeID)
         {
-            return (PrimitiveType<int>)this.GetObjectReferences(typeID, objectID, version, referencedTypeID).Length;
+            return this.GetObjectReferences(typeID, objectID, version, referencedTypeID).Length;
         }
 
         /// <summary>
@@ -2232,7 +2232,7 @@ namespace PRIVITOR.RestHandlers
         {
             ObjVer objVer = Parser.GetObjVer(typeID, objectID, "latest", true /*anyDeletedState*/);
             CyviRelAPI.ObjectVersion objInfo = LogicContext.Vault.ObjectOperations.GetObjectInfo(objVer, true /*latest version*/);
-            return (PrimitiveType<bool>)objInfo.Deleted;
+            return objInfo.Deleted;
         }
 
         [RestMethod("/objects/(type)/(objectid)/(version)/title", Method = "GET")]

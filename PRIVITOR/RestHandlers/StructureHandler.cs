@@ -860,7 +860,7 @@ namespace PRIVITOR.RestHandlers
         public ObjType[] GetAllObjecttypes()
         {
             var objTypes = LogicContext.Vault.ObjectTypeOperations.GetObjectTypes();
-            return ObjType.ParseCollection(objTypes).ToList().ToArray();
+            return ObjType.ParseCollection(objTypes).ToArray();
         }
 
         /// <summary>

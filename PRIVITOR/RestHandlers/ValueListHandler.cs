@@ -388,7 +388,7 @@ namespace PRIVITOR.RestHandlers
 		[RestMethod("/valuelists/(id)/items/(objectid)/title", Method = "GET")]
 		public PrimitiveType<string> GetValueListItemTitle(string listID, string itemID)
 		{
-			return (PrimitiveType<string>)GetValueListItem(listID, itemID).Name;
+			return GetValueListItem(listID, itemID).Name;
 		}
 
         [RestMethod("/valuelists/(id)/items/(objectid)/title", Method = "PUT")]

@@ -62,7 +62,7 @@ namespace PRIVITOR.Utils
             PropertyValues propertyValues = new PropertyValues();
             // The web-service struct is converted to the native API type before it goes into the
             // native PropertyValues collection, because the vault call accepts only native types.
-            propertyValues.Add(0, (PropertyValue)propertyValue.toMFType());
+            propertyValues.Add(0, propertyValue.toMFType());
             //Now get the set of permissions generated from the property definition.
             return currentVault.ObjectPropertyOperations.GenerateAutomaticPermissionsFromPropertyValues(propertyValues);
         }
@@ -340,7 +340,7 @@ namespace PRIVITOR.Utils
 
             int vaultID = -1;
             // A vaultid of -1 counts as absent, the same as a missing or non-numeric value.
-            if (int.TryParse((string)Request["vaultid"], out vaultID) == true && vaultID != -1)
+            if (int.TryParse(Request["vaultid"], out vaultID) == true && vaultID != -1)
             {
                 vaultGUID = lc.Options.GetVaultWithID(vaultID);
                 return vaultGUID;
