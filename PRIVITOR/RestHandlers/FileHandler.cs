@@ -1019,8 +1019,7 @@ namespace PRIVITOR.RestHandlers
             // Begins a new server-side upload session. The returned ID is what a later
             // UploadFileCommit attaches to a file version.
             var uploadID = LogicContext.Vault.ObjectFileOperations.UploadFileBlockBegin_32bit();
-            int tmp = UploadFileToCyviRel(inputStream, size, uploadID);
-            return tmp;
+            return UploadFileToCyviRel(inputStream, size, uploadID);
         }
 
         /// <summary>
@@ -1032,8 +1031,7 @@ namespace PRIVITOR.RestHandlers
         /// <returns>Upload ID</returns>
         protected int UploadFileToCyviRel(Stream inputStream, long size, int uploadID)
         {
-            int tmp = UploadFileToCyviRel(inputStream, size, uploadID, 0);
-            return tmp;
+            return UploadFileToCyviRel(inputStream, size, uploadID, 0);
         }
 
         /// <summary>
@@ -1456,8 +1454,7 @@ namespace PRIVITOR.RestHandlers
                     objectVersion = scope.ObjectVersion;
 
                 // There's now a new version of the second file, as well as the target object also has a new version.
-                var objVersion2 = CyviRel.Web.Service.Structs.ExtendedObjectVersion.CreateAndFillMissingExtensionsFromServer(objectVersion, null, GetParameter("include", ""), LogicContext);
-                return objVersion2;
+                return CyviRel.Web.Service.Structs.ExtendedObjectVersion.CreateAndFillMissingExtensionsFromServer(objectVersion, null, GetParameter("include", ""), LogicContext);
             }
         }
 

@@ -1938,9 +1938,7 @@ namespace PRIVITOR.RestHandlers
             var objVer = Parser.GetObjVer(typeID, objectID, version);
 
             CyviRelAPI.ObjectVersionPermissions objectVersionPermissions = LogicContext.Vault.ObjectOperations.GetObjectPermissions(objVer);
-            var ovp = new ObjectVersionPermissions(objectVersionPermissions);
-
-            return ovp;
+            return new ObjectVersionPermissions(objectVersionPermissions);
         }
 
         [RestMethod("/objects/(int:typeID)/(int:objectID)/(int:version)/acl")]

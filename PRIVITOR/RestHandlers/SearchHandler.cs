@@ -915,8 +915,7 @@ namespace PRIVITOR.RestHandlers
                     currentView.SearchConditions = getAllSearchConditions(searchInPath, searchConditions);
                     currentView.Common = newUpdatedView.Common;
                     updatedView = LogicContext.Vault.ViewOperations.UpdateView(currentView);
-                    View updatedSv = new View(updatedView);
-                    return updatedSv;
+                    return new View(updatedView);
                 }
             }
             return null;

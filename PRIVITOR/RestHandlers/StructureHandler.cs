@@ -833,9 +833,7 @@ namespace PRIVITOR.RestHandlers
         {
             NamedACLs namedACLs = LogicContext.Vault.NamedACLOperations.GetNamedACLs();
 
-            NamedACL[] nACL = NamedACL.ParseCollection(namedACLs);
-
-            return nACL;
+            return NamedACL.ParseCollection(namedACLs);
         }
 
         /// <summary>
@@ -958,9 +956,7 @@ namespace PRIVITOR.RestHandlers
             // Convert.ToInt32 throws FormatException for non-numeric ids, and the null string
             // becomes 0.
             M_Files.Workflow oWorkflow = LogicContext.Vault.WorkflowOperations.GetWorkflowForClient(System.Convert.ToInt32(workflowID), true);
-            Workflow nWorkflow = new Workflow(oWorkflow);
-
-            return nWorkflow;
+            return new Workflow(oWorkflow);
         }
 
 

@@ -257,8 +257,7 @@ namespace PRIVITOR.RestHandlers
         {
             lock (LogicContext.Session["RegistryLock"])
             {
-                CyviRel.Web.Service.Structs.TaskPaneGoToItem[] tmp = CyviRel.Web.Service.Structs.TaskPaneGoToItem.UnseserializeItems(LogicContext);
-                return tmp;
+                return CyviRel.Web.Service.Structs.TaskPaneGoToItem.UnseserializeItems(LogicContext);
             }
         }
 
