@@ -125,7 +125,7 @@ namespace PRIVITOR
 						stackBuilder.AppendLine(line.Replace("\r", ""));
 					}
 					var newInnerNode = new RESTException();
-					newInnerNode.Stack = StackTraceElement.PraseCyviRel(innerMessage);
+					newInnerNode.Stack = StackTraceElement.ParseCyviRel(innerMessage);
 					newInnerNode.Name = "CyviRelException";
 					newInnerNode.Message = innerException.Message.Substring(0, no);
 					try

@@ -57,7 +57,7 @@ namespace PRIVITOR
             return r;
         }
 
-        public static List<StackTraceElement> PraseCyviRel(string stack)
+        public static List<StackTraceElement> ParseCyviRel(string stack)
         {
             List<StackTraceElement> r = new List<StackTraceElement>();
             string[] l = stack.Split(new Char[] { '\n' });

@@ -527,12 +527,12 @@ namespace PRIVITOR.RestHandlers
             string typestring = "10";
             PropertyValues pv = LogicContext.Vault.ObjectPropertyOperations.GetProperties(Parser.GetObjVer(typestring, objectID, version));
             bool freturn = false;
-            foreach (CyviRelAPI.PropertyValue PropertyValue in pv)
+            foreach (CyviRelAPI.PropertyValue propertyValue in pv)
             {
                 bool bEnded = false;
-                if (PropertyValue.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefAssignedTo)
+                if (propertyValue.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefAssignedTo)
                 {
-                    CyviRel.Web.Service.Structs.TypedValue ztv = new CyviRel.Web.Service.Structs.TypedValue(PropertyValue.TypedValue);
+                    CyviRel.Web.Service.Structs.TypedValue ztv = new CyviRel.Web.Service.Structs.TypedValue(propertyValue.TypedValue);
                     if (ztv.Lookups == null || ztv.Lookups.Length <= 0)
                         break;
                     foreach (CyviRel.Web.Service.Structs.Lookup lookup in ztv.Lookups)
@@ -1633,12 +1633,12 @@ namespace PRIVITOR.RestHandlers
 			ObjectWorkflowState differentValue = new ObjectWorkflowState();
             var wfInfos = new List<ObjectWorkflowState>();
 
-            foreach (CyviRel.Web.Service.Structs.ObjVer ObjVer in objVers)
+            foreach (CyviRel.Web.Service.Structs.ObjVer objVer in objVers)
             {
                 // get input
-                var objtype = System.Convert.ToString(ObjVer.Type);
-                var objid = System.Convert.ToString(ObjVer.ID);
-                var objvers = System.Convert.ToString(ObjVer.Version);
+                var objtype = System.Convert.ToString(objVer.Type);
+                var objid = System.Convert.ToString(objVer.ID);
+                var objvers = System.Convert.ToString(objVer.Version);
 
                 // Notify we have access
                 NotifyObjectAccess(objtype, objid, objvers);

@@ -635,9 +635,9 @@ namespace PRIVITOR.RestHandlers
                             {
                                 // The entry itself is decoded; an encoded ',' in it splits it
                                 // into further ids.
-                                String encodedVl = TypedValueConverter.DecodeURIPart(valueId);
-                                string[] vetrSplit = encodedVl.Split(',');
-                                foreach (var vlItem in vetrSplit)
+                                String decodedVl = TypedValueConverter.DecodeURIPart(valueId);
+                                string[] vlItems = decodedVl.Split(',');
+                                foreach (var vlItem in vlItems)
                                 {
                                     ids.Add(int.Parse(vlItem));
                                 }

@@ -382,11 +382,11 @@ namespace PRIVITOR.RestHandlers
 
             // "V15" is read as a folder path. Only the object version of each returned item is
             // kept.
-            CyviRel.Web.Service.Structs.FolderContentItems foCoInfo=getFolderContentItems("V15");
-            int rTC = foCoInfo.Items.Length;
-            for (int i = 0; i < rTC; ++i)
+            CyviRel.Web.Service.Structs.FolderContentItems folderContents = getFolderContentItems("V15");
+            int itemCount = folderContents.Items.Length;
+            for (int i = 0; i < itemCount; ++i)
             {
-                CyviRel.Web.Service.Structs.ObjectVersion objVerInfo = foCoInfo.Items[i].ObjectVersion;
+                CyviRel.Web.Service.Structs.ObjectVersion objVerInfo = folderContents.Items[i].ObjectVersion;
                 ret.Add( objVerInfo );
             }
 
@@ -444,11 +444,11 @@ namespace PRIVITOR.RestHandlers
 
             // Reaches the "/V14" branch in getFolderContentItems, so the list is paged rather than
             // limited.
-            CyviRel.Web.Service.Structs.FolderContentItems foCoInfo = getFolderContentItems("V14");
-            int rTC = foCoInfo.Items.Length;
-            for (int i = 0; i < rTC; ++i)
+            CyviRel.Web.Service.Structs.FolderContentItems folderContents = getFolderContentItems("V14");
+            int itemCount = folderContents.Items.Length;
+            for (int i = 0; i < itemCount; ++i)
             {
-                CyviRel.Web.Service.Structs.ObjectVersion objVerInfo = foCoInfo.Items[i].ObjectVersion;
+                CyviRel.Web.Service.Structs.ObjectVersion objVerInfo = folderContents.Items[i].ObjectVersion;
                 ret.Add(objVerInfo);
             }
 
