@@ -147,7 +147,6 @@ namespace PRIVITOR.RestHandlers
 
             // Construct a "virtual" folder with the view mode and UI state the object has.
             string view = "_singleObject";
-            string parentView = string.Empty;
             ViewModeInfo viewMode = ViewModeInfo.UnserializeViewMode(LogicContext, view);
             CyviRel.Web.Service.Structs.Input.FolderInfo virtualFolder = new CyviRel.Web.Service.Structs.Input.FolderInfo(string.Format("V12/T{0}/I0/I0/I0/L1/L1",
                 LogicContext.Vault.SessionInfo.VaultGUID.Replace("{", "").Replace("}", "")),
@@ -164,7 +163,6 @@ namespace PRIVITOR.RestHandlers
 
             // Construct a "virtual" folder with the view mode and UI state the object has.
             string view = "_history";
-            string parentView = string.Empty;
             ViewModeInfo viewMode = ViewModeInfo.UnserializeViewMode(LogicContext, view);
             CyviRel.Web.Service.Structs.Input.FolderInfo virtualFolder = new CyviRel.Web.Service.Structs.Input.FolderInfo(SpecialFolderLocationIDs.VersionHistory);
             FolderUIState uiState = new FolderUIState(FolderUIStateProvider.GetUIState(virtualFolder, false, LogicContext));
@@ -180,7 +178,6 @@ namespace PRIVITOR.RestHandlers
 
             // Construct a "virtual" folder with the view mode and UI state the object has.
             string view = "_members";
-            string parentView = string.Empty;
             ViewModeInfo viewMode = ViewModeInfo.UnserializeViewMode(LogicContext, view);
             CyviRel.Web.Service.Structs.Input.FolderInfo virtualFolder = new CyviRel.Web.Service.Structs.Input.FolderInfo(SpecialFolderLocationIDs.CollectionMembers);
             FolderUIState uiState = new FolderUIState(FolderUIStateProvider.GetUIState(virtualFolder, false, LogicContext));
@@ -203,7 +200,6 @@ namespace PRIVITOR.RestHandlers
 
             // Construct a "virtual" folder with the view mode and UI state the object has.
             string view = "_relationships";
-            string parentView = string.Empty;
             ViewModeInfo viewMode = ViewModeInfo.UnserializeViewMode(LogicContext, view);
             CyviRel.Web.Service.Structs.Input.FolderInfo virtualFolder = new CyviRel.Web.Service.Structs.Input.FolderInfo(SpecialFolderLocationIDs.RelationshipsPane);
             FolderUIState uiState = new FolderUIState(FolderUIStateProvider.GetUIState(virtualFolder, false, LogicContext));
@@ -578,7 +574,6 @@ namespace PRIVITOR.RestHandlers
 
             // Construct a "virtual" folder with the view mode and UI state the object has.
             string view = "_subobjects";
-            string parentView = string.Empty;
             ViewModeInfo viewMode = ViewModeInfo.UnserializeViewMode(LogicContext, view);
             CyviRel.Web.Service.Structs.Input.FolderInfo virtualFolder = new CyviRel.Web.Service.Structs.Input.FolderInfo(SpecialFolderLocationIDs.SubobjectsPane);
             FolderUIState uiState = new FolderUIState(FolderUIStateProvider.GetUIState(virtualFolder, false, LogicContext));
@@ -623,8 +618,6 @@ namespace PRIVITOR.RestHandlers
 
             string parentView = GetParameter("parentView", "/");
             string view = parentView + "O";
-
-            string diag = string.Empty;
 
             var virtualFolder = new CyviRel.Web.Service.Structs.Input.FolderInfo(parentView, true);
 
