@@ -115,8 +115,8 @@ namespace PRIVITOR
 				var match = comRegex.Match(innerException.Message);
 				if (match.Success)
 				{
-					var no = match.Index;
-					var innerMessage = innerException.Message.Substring(no, innerException.Message.Length - no - match.Length).Trim();
+					var index = match.Index;
+					var innerMessage = innerException.Message.Substring(index, innerException.Message.Length - index - match.Length).Trim();
 					stackBuilder.AppendLine();
 					stackBuilder.AppendLine("CyviRel:");
 					foreach (var line in innerMessage.Split('\n'))
@@ -127,7 +127,7 @@ namespace PRIVITOR
 					var newInnerNode = new RESTException();
 					newInnerNode.Stack = StackTraceElement.ParseCyviRel(innerMessage);
 					newInnerNode.Name = "CyviRelException";
-					newInnerNode.Message = innerException.Message.Substring(0, no);
+					newInnerNode.Message = innerException.Message.Substring(0, index);
 					try
 					{
 						newInnerNode.ErrorCode = ErrorHelper.ExtractCyviRelErrorCode(innerException.Message).ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -135,7 +135,7 @@ namespace PRIVITOR
 					catch
 					{
 					}
-					parentNode.Message = innerException.Message.Substring(0, no);
+					parentNode.Message = innerException.Message.Substring(0, index);
 					parentNode.InnerException = newInnerNode;
 				}
 			}

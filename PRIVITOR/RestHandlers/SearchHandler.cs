@@ -687,9 +687,9 @@ namespace PRIVITOR.RestHandlers
                         MFPredefinedSearchFilterType mfilterType = (MFPredefinedSearchFilterType)Enum.Parse(typeof(MFPredefinedSearchFilterType), criteriaName, true);
                         searchCriteria.PredefinedSearchFilter = mfilterType;
                         SearchConditions conds = searchCriteria.GetAsSearchConditions(false, false, false);
-                        foreach (SearchCondition cols in conds)
+                        foreach (SearchCondition condition in conds)
                         {
-                            searchConditions.Add(-1, cols);
+                            searchConditions.Add(-1, condition);
                         }
                     }
                     else if(decodedValues == "0")

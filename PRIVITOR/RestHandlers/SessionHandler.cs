@@ -163,10 +163,10 @@ namespace PRIVITOR.RestHandlers
         {
 
             string vaultGuid = auth.VaultGuid;
-            CyviRelAPI.MFAuthType MFAuthType = auth.GetMFAuthType();
+            CyviRelAPI.MFAuthType authType = auth.GetMFAuthType();
             try
             {
-                CyviRelAPI.Vault vault = LogicContext.CyviRelApplication.LogInAsUserToVault(vaultGuid, null, MFAuthType, auth.Username, auth.Password, auth.Domain);
+                CyviRelAPI.Vault vault = LogicContext.CyviRelApplication.LogInAsUserToVault(vaultGuid, null, authType, auth.Username, auth.Password, auth.Domain);
                 vault.LogOutSilent();
             }
             catch { throw; }
@@ -178,12 +178,12 @@ namespace PRIVITOR.RestHandlers
         [RestMethod("/session/(:guid)/vault", Method = "GET")]
         public PrimitiveType<bool> IsLoggedInToVault(string guid)
         {
-            bool recBoolVal = false;
+            bool loggedIn = false;
             if (LogicContext.IsLoggedOnToVault && Helper.CompareGUIDs(LogicContext.Vault.GetGUID(), guid))
             {
-                recBoolVal = true;
+                loggedIn = true;
             }
-            return recBoolVal;
+            return loggedIn;
         }
 
         [MethodSecurity(MethodSecurity.None)]
