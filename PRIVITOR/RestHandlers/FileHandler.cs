@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using PRIVITOR.Utils;
-using Parser = CyviRel.Web.Service.Parser;
 using CyviRel.Web.Service;
 using System.Runtime.InteropServices;
 using CyviRelAPI;
@@ -1019,9 +1018,8 @@ namespace PRIVITOR.RestHandlers
         {
             // Begins a new server-side upload session. The returned ID is what a later
             // UploadFileCommit attaches to a file version.
-            var uploadID = (int)LogicContext.Vault.ObjectFileOperations.UploadFileBlockBegin_32bit();
-            int tmp = UploadFileToCyviRel(inputStream, size, uploadID);
-            return tmp;
+            var uploadID = LogicContext.Vault.ObjectFileOperations.UploadFileBlockBegin_32bit();
+            return UploadFileToCyviRel(inputStream, size, uploadID);
         }
 
         /// <summary>
@@ -1033,8 +1031,7 @@ namespace PRIVITOR.RestHandlers
         /// <returns>Upload ID</returns>
         protected int UploadFileToCyviRel(Stream inputStream, long size, int uploadID)
         {
-            int tmp = UploadFileToCyviRel(inputStream, size, uploadID, 0);
-            return tmp;
+            return UploadFileToCyviRel(inputStream, size, uploadID, 0);
         }
 
         /// <summary>
@@ -1067,7 +1064,7 @@ namespace PRIVITOR.RestHandlers
                 // that count, so a short read is continued on the next pass.
                 bytesRead = inputStream.Read(fileBlockArray, 0, blockBytes);
                 LogicContext.Vault.ObjectFileOperations.UploadFileBlock(uploadID, bytesRead,
-                    startingPoint + totalBytesRead, fileBlockArray as Array);
+                    startingPoint + totalBytesRead, fileBlockArray);
                 totalBytesRead += bytesRead;
             }
 
@@ -1457,8 +1454,7 @@ namespace PRIVITOR.RestHandlers
                     objectVersion = scope.ObjectVersion;
 
                 // There's now a new version of the second file, as well as the target object also has a new version.
-                var objVersion2 = CyviRel.Web.Service.Structs.ExtendedObjectVersion.CreateAndFillMissingExtensionsFromServer(objectVersion, null, GetParameter("include", ""), LogicContext);
-                return objVersion2;
+                return CyviRel.Web.Service.Structs.ExtendedObjectVersion.CreateAndFillMissingExtensionsFromServer(objectVersion, null, GetParameter("include", ""), LogicContext);
             }
         }
 

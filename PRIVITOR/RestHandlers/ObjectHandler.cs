@@ -12,7 +12,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using PRIVITOR.Comparers;
 using System.Reflection;
-using PRIVITOR.ObjectSummary;
 using ObjectVersion = CyviRel.Web.Service.Structs.ObjectVersion;
 using PropertyValue = CyviRel.Web.Service.Structs.PropertyValue;
 using Lookup = CyviRel.Web.Service.Structs.Lookup;
@@ -128,7 +127,7 @@ namespace PRIVITOR.RestHandlers
         [RestMethod("/objects/(int:typeID)/(int:objID)/(int:version)/references/(int:referencedTypeID)/count")]
         public PrimitiveType<int> GetObjectReferencesCount(string typeID, string objectID, string version, string referencedTypeID)
         {
-            return (PrimitiveType<int>)this.GetObjectReferences(typeID, objectID, version, referencedTypeID).Length;
+            return this.GetObjectReferences(typeID, objectID, version, referencedTypeID).Length;
         }
 
         /// <summary>
@@ -148,7 +147,6 @@ namespace PRIVITOR.RestHandlers
 
             // Construct a "virtual" folder with the view mode and UI state the object has.
             string view = "_singleObject";
-            string parentView = string.Empty;
             ViewModeInfo viewMode = ViewModeInfo.UnserializeViewMode(LogicContext, view);
             CyviRel.Web.Service.Structs.Input.FolderInfo virtualFolder = new CyviRel.Web.Service.Structs.Input.FolderInfo(string.Format("V12/T{0}/I0/I0/I0/L1/L1",
                 LogicContext.Vault.SessionInfo.VaultGUID.Replace("{", "").Replace("}", "")),
@@ -165,7 +163,6 @@ namespace PRIVITOR.RestHandlers
 
             // Construct a "virtual" folder with the view mode and UI state the object has.
             string view = "_history";
-            string parentView = string.Empty;
             ViewModeInfo viewMode = ViewModeInfo.UnserializeViewMode(LogicContext, view);
             CyviRel.Web.Service.Structs.Input.FolderInfo virtualFolder = new CyviRel.Web.Service.Structs.Input.FolderInfo(SpecialFolderLocationIDs.VersionHistory);
             FolderUIState uiState = new FolderUIState(FolderUIStateProvider.GetUIState(virtualFolder, false, LogicContext));
@@ -181,7 +178,6 @@ namespace PRIVITOR.RestHandlers
 
             // Construct a "virtual" folder with the view mode and UI state the object has.
             string view = "_members";
-            string parentView = string.Empty;
             ViewModeInfo viewMode = ViewModeInfo.UnserializeViewMode(LogicContext, view);
             CyviRel.Web.Service.Structs.Input.FolderInfo virtualFolder = new CyviRel.Web.Service.Structs.Input.FolderInfo(SpecialFolderLocationIDs.CollectionMembers);
             FolderUIState uiState = new FolderUIState(FolderUIStateProvider.GetUIState(virtualFolder, false, LogicContext));
@@ -204,7 +200,6 @@ namespace PRIVITOR.RestHandlers
 
             // Construct a "virtual" folder with the view mode and UI state the object has.
             string view = "_relationships";
-            string parentView = string.Empty;
             ViewModeInfo viewMode = ViewModeInfo.UnserializeViewMode(LogicContext, view);
             CyviRel.Web.Service.Structs.Input.FolderInfo virtualFolder = new CyviRel.Web.Service.Structs.Input.FolderInfo(SpecialFolderLocationIDs.RelationshipsPane);
             FolderUIState uiState = new FolderUIState(FolderUIStateProvider.GetUIState(virtualFolder, false, LogicContext));
@@ -528,12 +523,12 @@ namespace PRIVITOR.RestHandlers
             string typestring = "10";
             PropertyValues pv = LogicContext.Vault.ObjectPropertyOperations.GetProperties(Parser.GetObjVer(typestring, objectID, version));
             bool freturn = false;
-            foreach (CyviRelAPI.PropertyValue PropertyValue in pv)
+            foreach (CyviRelAPI.PropertyValue propertyValue in pv)
             {
                 bool bEnded = false;
-                if (PropertyValue.PropertyDef == 44)
+                if (propertyValue.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefAssignedTo)
                 {
-                    CyviRel.Web.Service.Structs.TypedValue ztv = new CyviRel.Web.Service.Structs.TypedValue(PropertyValue.TypedValue);
+                    CyviRel.Web.Service.Structs.TypedValue ztv = new CyviRel.Web.Service.Structs.TypedValue(propertyValue.TypedValue);
                     if (ztv.Lookups == null || ztv.Lookups.Length <= 0)
                         break;
                     foreach (CyviRel.Web.Service.Structs.Lookup lookup in ztv.Lookups)
@@ -579,7 +574,6 @@ namespace PRIVITOR.RestHandlers
 
             // Construct a "virtual" folder with the view mode and UI state the object has.
             string view = "_subobjects";
-            string parentView = string.Empty;
             ViewModeInfo viewMode = ViewModeInfo.UnserializeViewMode(LogicContext, view);
             CyviRel.Web.Service.Structs.Input.FolderInfo virtualFolder = new CyviRel.Web.Service.Structs.Input.FolderInfo(SpecialFolderLocationIDs.SubobjectsPane);
             FolderUIState uiState = new FolderUIState(FolderUIStateProvider.GetUIState(virtualFolder, false, LogicContext));
@@ -624,8 +618,6 @@ namespace PRIVITOR.RestHandlers
 
             string parentView = GetParameter("parentView", "/");
             string view = parentView + "O";
-
-            string diag = string.Empty;
 
             var virtualFolder = new CyviRel.Web.Service.Structs.Input.FolderInfo(parentView, true);
 
@@ -723,14 +715,14 @@ namespace PRIVITOR.RestHandlers
             var objectAndProperties = LogicContext.Vault.ObjectOperations.GetLatestObjectVersionAndProperties(objVer.ObjID, true, false);
 
             // Check if the client wants to change the name. 
-            bool wantsToChangeName = properties.Any(x => x.PropertyDef == 0);
+            bool wantsToChangeName = properties.Any(x => x.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle);
 
             bool different = false;
             int paramMatch = 0;
 
             foreach (CyviRelAPI.PropertyValue pv in objectAndProperties.Properties)
             {
-                if (wantsToChangeName || pv.PropertyDef != 0)
+                if (wantsToChangeName || pv.PropertyDef != (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle)
                 {
                     bool match = false;
 
@@ -750,7 +742,7 @@ namespace PRIVITOR.RestHandlers
                                     pv.PropertyDef == 33)
                                 {
                                     // A change of the class property requires setting all properties
-                                    if (newMFPropertyValue.PropertyDef == 100)
+                                    if (newMFPropertyValue.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass)
                                     {
                                         bResend = true;
                                     }
@@ -813,7 +805,7 @@ namespace PRIVITOR.RestHandlers
                     for (int i = 1; i <= intPropertyValues.Count; ++i)
                     {
                         CyviRelAPI.PropertyValue pv = intPropertyValues[i];
-                        if (pv.PropertyDef == 100)
+                        if (pv.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass)
                         {
                             intPropertyValues.Remove(i);
                             break;
@@ -864,7 +856,7 @@ namespace PRIVITOR.RestHandlers
             }
 
             // Get the object's class and the class's name property def.
-            var classId = objectAndProperties.Properties.SearchForProperty(100).TypedValue.GetValueAsLookup().Item;
+            var classId = objectAndProperties.Properties.SearchForProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass).TypedValue.GetValueAsLookup().Item;
             var objectClass = LogicContext.Vault.ClassOperations.GetObjectClass(classId);
             var classNamePropertyID = objectClass.NamePropertyDef;
 
@@ -1274,7 +1266,7 @@ namespace PRIVITOR.RestHandlers
                 var properties = LogicContext.Vault.ObjectPropertyOperations.GetProperties(objVersion.ObjVer);
 
                 // Get the object's class and the class's name property def.
-                var SFOclassId = properties.SearchForProperty(100).TypedValue.GetValueAsLookup().Item;
+                var SFOclassId = properties.SearchForProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass).TypedValue.GetValueAsLookup().Item;
                 var SFOLclass = LogicContext.Vault.ClassOperations.GetObjectClass(SFOclassId);
                 var SFOclassNamePropertyDefId = SFOLclass.NamePropertyDef;
 
@@ -1287,13 +1279,13 @@ namespace PRIVITOR.RestHandlers
                     object inpValue = null;
                     try
                     {
-                        inpValue = properties.SearchForProperty(37).TypedValue.Value;
+                        inpValue = properties.SearchForProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefIsTemplate).TypedValue.Value;
                     }
                     catch (Exception ex)
                     {
                         throw new Exception(string.Format("The property '{0}' has an automatically generated value.", classNamePropertyDef.Name), ex);
                     }
-                    if (properties.SearchForProperty(37).TypedValue.IsNULL() || !(bool)inpValue)
+                    if (properties.SearchForProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefIsTemplate).TypedValue.IsNULL() || !(bool)inpValue)
                     {
                         // If the value is NULL, no value exists to be used
                         // => no input property value for the value function => trigger now
@@ -1435,7 +1427,7 @@ namespace PRIVITOR.RestHandlers
                 if (property.TypedValue != null)
                 {
                     properties.Add(-1, property.toMFType());
-                    if (property.PropertyDef == 22)
+                    if (property.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefSingleFileObject)
                     {
                         singleFileFound = (bool)property.TypedValue.Value;
                     }
@@ -1452,7 +1444,7 @@ namespace PRIVITOR.RestHandlers
                 tv.SetValueToLookup(newLookup);
 
                 var pv = new CyviRelAPI.PropertyValue();
-                pv.PropertyDef = 38;
+                pv.PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefWorkflow;
                 pv.Value = tv;
                 properties.Add(-1, pv);
             }
@@ -1634,12 +1626,12 @@ namespace PRIVITOR.RestHandlers
 			ObjectWorkflowState differentValue = new ObjectWorkflowState();
             var wfInfos = new List<ObjectWorkflowState>();
 
-            foreach (CyviRel.Web.Service.Structs.ObjVer ObjVer in objVers)
+            foreach (CyviRel.Web.Service.Structs.ObjVer objVer in objVers)
             {
                 // get input
-                var objtype = System.Convert.ToString(ObjVer.Type);
-                var objid = System.Convert.ToString(ObjVer.ID);
-                var objvers = System.Convert.ToString(ObjVer.Version);
+                var objtype = System.Convert.ToString(objVer.Type);
+                var objid = System.Convert.ToString(objVer.ID);
+                var objvers = System.Convert.ToString(objVer.Version);
 
                 // Notify we have access
                 NotifyObjectAccess(objtype, objid, objvers);
@@ -1767,8 +1759,8 @@ namespace PRIVITOR.RestHandlers
 
             // Make versionstate pv
             var versionState = new CyviRelAPI.ObjectVersionWorkflowState();
-            int xWorkflowPropertyDefID = 38;
-            int xStatePropertyDefID = 39;
+            int xWorkflowPropertyDefID = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefWorkflow;
+            int xStatePropertyDefID = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState;
             int xCommentPropertyDefID = 33;
 
             // Set workflow
@@ -1939,9 +1931,7 @@ namespace PRIVITOR.RestHandlers
             var objVer = Parser.GetObjVer(typeID, objectID, version);
 
             CyviRelAPI.ObjectVersionPermissions objectVersionPermissions = LogicContext.Vault.ObjectOperations.GetObjectPermissions(objVer);
-            var ovp = new ObjectVersionPermissions(objectVersionPermissions);
-
-            return ovp;
+            return new ObjectVersionPermissions(objectVersionPermissions);
         }
 
         [RestMethod("/objects/(int:typeID)/(int:objectID)/(int:version)/acl")]
@@ -2233,7 +2223,7 @@ namespace PRIVITOR.RestHandlers
         {
             ObjVer objVer = Parser.GetObjVer(typeID, objectID, "latest", true /*anyDeletedState*/);
             CyviRelAPI.ObjectVersion objInfo = LogicContext.Vault.ObjectOperations.GetObjectInfo(objVer, true /*latest version*/);
-            return (PrimitiveType<bool>)objInfo.Deleted;
+            return objInfo.Deleted;
         }
 
         [RestMethod("/objects/(type)/(objectid)/(version)/title", Method = "GET")]

@@ -9,8 +9,6 @@ using System.Web.Script.Serialization;
 using CyviRel.Web.Service;
 using CyviRel.Web.Service.Structs;
 using CyviRel.Web.Service.Structs.Input;
-using CyviRel.Web.Service.Attributes;
-using CyviRel.Web.Service.Exceptions;
 using System.Collections;
 using CyviRelAPI;
 using PRIVITOR.Utils;
@@ -637,9 +635,9 @@ namespace PRIVITOR.RestHandlers
                             {
                                 // The entry itself is decoded; an encoded ',' in it splits it
                                 // into further ids.
-                                String encodedVl = TypedValueConverter.DecodeURIPart(valueId);
-                                string[] vetrSplit = encodedVl.Split(',');
-                                foreach (var vlItem in vetrSplit)
+                                String decodedVl = TypedValueConverter.DecodeURIPart(valueId);
+                                string[] vlItems = decodedVl.Split(',');
+                                foreach (var vlItem in vlItems)
                                 {
                                     ids.Add(int.Parse(vlItem));
                                 }
@@ -689,9 +687,9 @@ namespace PRIVITOR.RestHandlers
                         MFPredefinedSearchFilterType mfilterType = (MFPredefinedSearchFilterType)Enum.Parse(typeof(MFPredefinedSearchFilterType), criteriaName, true);
                         searchCriteria.PredefinedSearchFilter = mfilterType;
                         SearchConditions conds = searchCriteria.GetAsSearchConditions(false, false, false);
-                        foreach (SearchCondition cols in conds)
+                        foreach (SearchCondition condition in conds)
                         {
-                            searchConditions.Add(-1, cols);
+                            searchConditions.Add(-1, condition);
                         }
                     }
                     else if(decodedValues == "0")
@@ -917,8 +915,7 @@ namespace PRIVITOR.RestHandlers
                     currentView.SearchConditions = getAllSearchConditions(searchInPath, searchConditions);
                     currentView.Common = newUpdatedView.Common;
                     updatedView = LogicContext.Vault.ViewOperations.UpdateView(currentView);
-                    View updatedSv = new View(updatedView);
-                    return updatedSv;
+                    return new View(updatedView);
                 }
             }
             return null;

@@ -14,7 +14,6 @@ using CyviRelAPI;
 using CyviRel.Web.Service;
 using CyviRel.Web.Service.Structs;
 using MivaLia;
-using CyviRel.Web.Service.Util;
 using CyviRel.Web.Resources;
 
 using M_Files = CyviRelAPI;
@@ -145,7 +144,7 @@ namespace PRIVITOR.RestHandlers
         [RestMethod("/objects/(int:typeID)/(int:objectID)/(int:version)/objectClassIcon", RawOutput = true)]
         public void GetObjectIcon(string typeID, string objectID, string version)
         {
-            int classPropertyDef = 100;
+            int classPropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass;
             PropertyValue classProperty = LogicContext.Vault.ObjectPropertyOperations.GetProperty(Parser.GetObjVer(typeID, objectID, version), classPropertyDef);
             CyviRel.Web.Service.Structs.PropertyValue classPropvalue = new CyviRel.Web.Service.Structs.PropertyValue(classProperty);
             this.GetClassIcon(typeID, classPropvalue.TypedValue.Lookup.Item.ToString());
@@ -834,9 +833,7 @@ namespace PRIVITOR.RestHandlers
         {
             NamedACLs namedACLs = LogicContext.Vault.NamedACLOperations.GetNamedACLs();
 
-            NamedACL[] nACL = NamedACL.ParseCollection(namedACLs);
-
-            return nACL;
+            return NamedACL.ParseCollection(namedACLs);
         }
 
         /// <summary>
@@ -861,7 +858,7 @@ namespace PRIVITOR.RestHandlers
         public ObjType[] GetAllObjecttypes()
         {
             var objTypes = LogicContext.Vault.ObjectTypeOperations.GetObjectTypes();
-            return ObjType.ParseCollection(objTypes).ToList().ToArray();
+            return ObjType.ParseCollection(objTypes).ToArray();
         }
 
         /// <summary>
@@ -959,9 +956,7 @@ namespace PRIVITOR.RestHandlers
             // Convert.ToInt32 throws FormatException for non-numeric ids, and the null string
             // becomes 0.
             M_Files.Workflow oWorkflow = LogicContext.Vault.WorkflowOperations.GetWorkflowForClient(System.Convert.ToInt32(workflowID), true);
-            Workflow nWorkflow = new Workflow(oWorkflow);
-
-            return nWorkflow;
+            return new Workflow(oWorkflow);
         }
 
 

@@ -4,15 +4,11 @@ namespace PRIVITOR.RestHandlers
     using System.Collections.Generic;
     using CyviRelAPI;
     using MivaLia;
-    using PRIVITOR.MFWSR;
     using System.IO;
     using System.Text;
-    using PRIVITOR.Logic;
     using CyviRel.Web.Service;
     using CyviRel.Web.Service.Structs.Input;
-    using CyviRel.Web.Service.Attributes;
     using PRIVITOR.Utils;
-    using PRIVITOR.AppContext.Utils;
 
     /// <summary>
     /// Handles Views(VaultView) based requests.
@@ -261,8 +257,7 @@ namespace PRIVITOR.RestHandlers
         {
             lock (LogicContext.Session["RegistryLock"])
             {
-                CyviRel.Web.Service.Structs.TaskPaneGoToItem[] tmp = CyviRel.Web.Service.Structs.TaskPaneGoToItem.UnseserializeItems(LogicContext);
-                return tmp;
+                return CyviRel.Web.Service.Structs.TaskPaneGoToItem.UnseserializeItems(LogicContext);
             }
         }
 
@@ -387,11 +382,11 @@ namespace PRIVITOR.RestHandlers
 
             // "V15" is read as a folder path. Only the object version of each returned item is
             // kept.
-            CyviRel.Web.Service.Structs.FolderContentItems foCoInfo=getFolderContentItems("V15");
-            int rTC = foCoInfo.Items.Length;
-            for (int i = 0; i < rTC; ++i)
+            CyviRel.Web.Service.Structs.FolderContentItems folderContents = getFolderContentItems("V15");
+            int itemCount = folderContents.Items.Length;
+            for (int i = 0; i < itemCount; ++i)
             {
-                CyviRel.Web.Service.Structs.ObjectVersion objVerInfo = foCoInfo.Items[i].ObjectVersion;
+                CyviRel.Web.Service.Structs.ObjectVersion objVerInfo = folderContents.Items[i].ObjectVersion;
                 ret.Add( objVerInfo );
             }
 
@@ -449,11 +444,11 @@ namespace PRIVITOR.RestHandlers
 
             // Reaches the "/V14" branch in getFolderContentItems, so the list is paged rather than
             // limited.
-            CyviRel.Web.Service.Structs.FolderContentItems foCoInfo = getFolderContentItems("V14");
-            int rTC = foCoInfo.Items.Length;
-            for (int i = 0; i < rTC; ++i)
+            CyviRel.Web.Service.Structs.FolderContentItems folderContents = getFolderContentItems("V14");
+            int itemCount = folderContents.Items.Length;
+            for (int i = 0; i < itemCount; ++i)
             {
-                CyviRel.Web.Service.Structs.ObjectVersion objVerInfo = foCoInfo.Items[i].ObjectVersion;
+                CyviRel.Web.Service.Structs.ObjectVersion objVerInfo = folderContents.Items[i].ObjectVersion;
                 ret.Add(objVerInfo);
             }
 
