@@ -45,13 +45,13 @@ namespace NORRARIA.js
             writer.WritePropertyName(prefix);
             writer.WriteStartObject();
 
-            foreach (object flag in Enum.GetValues(enumType))
+            foreach (object value in Enum.GetValues(enumType))
             {
                 // Substring assumes each member name starts with the type name; a shorter member
                 // name would throw here.
-                var name = Enum.GetName(enumType, flag).Substring(prefix.Length);
+                var name = Enum.GetName(enumType, value).Substring(prefix.Length);
                 writer.WritePropertyName(name);
-                writer.WriteValue((int)flag);
+                writer.WriteValue((int)value);
             }
 
             writer.WriteEndObject();
