@@ -11,7 +11,7 @@ namespace CyviRel.Web.Service
 {
     /// <summary>
     /// Localized strings of the current UI culture. The strings of a culture are read once from
-    /// 003's resource Strings.{culture}.json, else from its Strings.json.
+    /// the embedded resource Strings.{culture}.json, else from Strings.json (CyviRel/Web/Resources).
     /// </summary>
     public static class I18n
     {
